@@ -1,0 +1,7 @@
+namespace PribeVio.Simulation.Data
+{
+    /// <summary>
+    /// None means the building offers no amenity.
+    /// </summary>
+    public enum Amenity { None, Baths, Inn }
+}
