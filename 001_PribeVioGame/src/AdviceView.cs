@@ -327,7 +327,7 @@ namespace PribeVio.Game
             Fill(rect, Row);
             // A celebration is always green, whatever its severity; otherwise 2 and above is
             // serious, 1 needs attention, and anything else is information.
-            Color stripe = advice.Kind == AdviceKind.Celebration ? Good
+            Color stripe = advice.Kind == AdviceKind.AllWell ? Good
                 : advice.Severity >= 2 ? Grave : advice.Severity == 1 ? Attention : Info;
             Fill(new Rect(rect.x, rect.y, 7f, rect.height), stripe);
 
@@ -352,7 +352,7 @@ namespace PribeVio.Game
             }
 
             // Une felicitation n'a pas besoin d'etre rangee a la main.
-            if (advice.Kind != AdviceKind.Celebration)
+            if (advice.Kind != AdviceKind.AllWell)
             {
                 if (GUI.Button(new Rect(actionX, rect.y + (action != null ? 50f : 28f), 150f, 32f), "Compris", _plain))
                 {
@@ -367,13 +367,13 @@ namespace PribeVio.Game
         {
             return advice.Kind switch
             {
-                AdviceKind.FoodShortage or AdviceKind.WentUnfed => "berries",
-                AdviceKind.FuelShortage or AdviceKind.Shivered => "wood",
-                AdviceKind.HousingFull => "hut_double",
-                AdviceKind.JobOpen => "evtador",
-                AdviceKind.BlockedBuilding => advice.Resource == null ? "warehouse" : advice.Resource.Id,
-                AdviceKind.StorageFull => "warehouse",
-                AdviceKind.ResearchIdle or AdviceKind.MissingConditions => "arbre-savoir",
+                AdviceKind.WinterFood or AdviceKind.Hungry => "berries",
+                AdviceKind.WinterWood or AdviceKind.Cold => "wood",
+                AdviceKind.WorkersShort => "hut_double",
+                AdviceKind.JobsOpen => "evtador",
+                AdviceKind.Overflow => advice.Resource == null ? "warehouse" : advice.Resource.Id,
+                AdviceKind.WaitingForCarriers => "warehouse",
+                AdviceKind.NoResearch or AdviceKind.NextAge => "arbre-savoir",
                 _ => "mimo",
             };
         }
@@ -428,82 +428,82 @@ namespace PribeVio.Game
 
         private static string AdviceTitle(Advice advice, Village village) => advice.Kind switch
         {
-            AdviceKind.FoodShortage => village.IsWinter
+            AdviceKind.WinterFood => village.IsWinter
                 ? "La nourriture ne tiendra pas jusqu'au printemps"
                 : "La nourriture ne couvre pas l'hiver",
-            AdviceKind.FuelShortage => village.IsWinter
+            AdviceKind.WinterWood => village.IsWinter
                 ? "Le chauffage ne tiendra pas jusqu'au printemps"
                 : "Le bois ne chauffera pas tout l'hiver",
-            AdviceKind.HousingFull => $"Il manque {advice.Count} travailleurs",
-            AdviceKind.JobOpen => $"{advice.Count} postes vides",
-            AdviceKind.BlockedBuilding => advice.Resource == null
+            AdviceKind.WorkersShort => $"Il manque {advice.Count} travailleurs",
+            AdviceKind.JobsOpen => $"{advice.Count} postes vides",
+            AdviceKind.Overflow => advice.Resource == null
                 ? "Une production est arrêtée"
                 : GameTexts.Name(advice.Resource.Id) + " : plus de place",
-            AdviceKind.StorageFull => advice.Count <= 1
+            AdviceKind.WaitingForCarriers => advice.Count <= 1
                 ? "Une production attend les porteurs"
                 : $"{advice.Count} productions attendent les porteurs",
-            AdviceKind.ResearchIdle => "Aucune recherche en cours",
-            AdviceKind.MissingConditions => "Vers " + GameTexts.AgeName((int)advice.Value),
-            AdviceKind.EldersDue => village.IsWinter
+            AdviceKind.NoResearch => "Aucune recherche en cours",
+            AdviceKind.NextAge => "Vers " + GameTexts.AgeName((int)advice.Value),
+            AdviceKind.Elders => village.IsWinter
                 ? $"{advice.Count} aînés vont rejoindre l'Arbre cet hiver"
                 : $"{advice.Count} aînés vont rejoindre l'Arbre cette saison",
             AdviceKind.Lonely => $"{advice.Count} evtador sans ami",
-            AdviceKind.Leaving => advice.Count <= 1 ? "Un mimo s'ennuie et pourrait partir"
+            AdviceKind.Bored => advice.Count <= 1 ? "Un mimo s'ennuie et pourrait partir"
                 : $"{advice.Count} evtador s'ennuient et pourraient partir",
-            AdviceKind.Struggling => advice.Count <= 1 ? "Un mimo malheureux pourrait partir"
+            AdviceKind.Unhappy => advice.Count <= 1 ? "Un mimo malheureux pourrait partir"
                 : $"{advice.Count} evtador malheureux pourraient partir",
-            AdviceKind.WentUnfed => advice.Count <= 1 ? "Un mimo a faim" : $"{advice.Count} evtador ont faim",
-            AdviceKind.Shivered => advice.Count <= 1 ? "Une maison n'a pas été chauffée"
+            AdviceKind.Hungry => advice.Count <= 1 ? "Un mimo a faim" : $"{advice.Count} evtador ont faim",
+            AdviceKind.Cold => advice.Count <= 1 ? "Une maison n'a pas été chauffée"
                 : $"{advice.Count} maisons n'ont pas été chauffées",
             _ => "Tout va bien",
         };
 
         private static string AdviceText(Advice advice, Village village) => advice.Kind switch
         {
-            AdviceKind.FoodShortage =>
+            AdviceKind.WinterFood =>
                 $"Les réserves nourrissent le village {advice.Value:0} jours sur les {advice.Target:0} à venir, en comptant la maigre récolte d'hiver. " +
                 (village.IsWinter ? "Garde les chasseurs et les éleveurs au travail."
                                   : "Range encore des légumes, de la viande fumée, du lait."),
-            AdviceKind.FuelShortage =>
+            AdviceKind.WinterWood =>
                 $"Le bois et le charbon chauffent les maisons {advice.Value:0} nuits sur {advice.Target:0}, avec ce que les bûcherons coupent encore. " +
                 "Ajoute un bûcheron, ou du charbon au marché.",
-            AdviceKind.HousingFull =>
+            AdviceKind.WorkersShort =>
                 $"Toutes les maisons sont pleines ({advice.Value:0} evtador pour {advice.Target:0} places) : le village ne peut plus grandir. " +
                 "Une maison de plus, c'est de la place pour des bébés et des migrants.",
-            AdviceKind.JobOpen =>
+            AdviceKind.JobsOpen =>
                 "Des evtador arriveront : il reste de la place dans les maisons. En attendant, choisis les emplois qui comptent le plus (« Les emplois »).",
-            AdviceKind.BlockedBuilding =>
+            AdviceKind.Overflow =>
                 "Le bâtiment est plein et aucun stockage n'a de place" +
                 (advice.Evtador.Count > 0 ? " ; " + Names(advice) + " attendent" : "") +
                 ". Mets cette production en pause, ou fais un entrepôt de plus.",
-            AdviceKind.StorageFull =>
+            AdviceKind.WaitingForCarriers =>
                 "Un dépôt a de la place, mais personne ne vient vider ces bâtiments : il manque des employés d'entrepôt.",
-            AdviceKind.ResearchIdle => "Le savoir s'accumule sans servir : lance une recherche dans l'arbre du savoir.",
-            AdviceKind.MissingConditions =>
+            AdviceKind.NoResearch => "Le savoir s'accumule sans servir : lance une recherche dans l'arbre du savoir.",
+            AdviceKind.NextAge =>
                 $"Il manque encore {advice.Count} condition{(advice.Count > 1 ? "s" : "")} sur {advice.Target:0} : l'arbre du savoir les montre.",
-            AdviceKind.EldersDue =>
+            AdviceKind.Elders =>
                 $"{Names(advice)} arrivent au bout de leur vie. Ce n'est pas une perte évitable, mais prépare la relève : leurs postes se videront.",
             AdviceKind.Lonely =>
                 $"{Names(advice)}. Une veillée autour du feu de camp ou une fête les rapprocherait.",
-            AdviceKind.Leaving =>
+            AdviceKind.Bored =>
                 $"{Names(advice)} : sans emploi depuis trop longtemps. Donne-leur un poste avant qu'ils ne partent.",
-            AdviceKind.Struggling =>
+            AdviceKind.Unhappy =>
                 $"{Names(advice)} : regarde leur fiche, elle dit ce qui leur manque (nourriture, maison, chaleur, amis).",
-            AdviceKind.WentUnfed =>
+            AdviceKind.Hungry =>
                 $"{Names(advice)} : il n'y a plus de repas pour eux. Rapproche la nourriture, ou remets des chasseurs.",
-            AdviceKind.Shivered =>
+            AdviceKind.Cold =>
                 "Ses habitants ont froid : il n'y avait plus assez de bois ni de charbon. Les bûcherons et les marchés d'abord.",
             _ => "Rien d'important pour ce bilan. Continue ainsi !",
         };
 
         private static string ActionLabel(Advice advice) => advice.Kind switch
         {
-            AdviceKind.FoodShortage or AdviceKind.FuelShortage => "Les saisons",
-            AdviceKind.HousingFull or AdviceKind.JobOpen or AdviceKind.EldersDue
-                or AdviceKind.Leaving => "Les emplois",
-            AdviceKind.BlockedBuilding or AdviceKind.StorageFull or AdviceKind.Shivered =>
+            AdviceKind.WinterFood or AdviceKind.WinterWood => "Les saisons",
+            AdviceKind.WorkersShort or AdviceKind.JobsOpen or AdviceKind.Elders
+                or AdviceKind.Bored => "Les emplois",
+            AdviceKind.Overflow or AdviceKind.WaitingForCarriers or AdviceKind.Cold =>
                 advice.BuildingId >= 0 ? "Voir le bâtiment" : null,
-            AdviceKind.ResearchIdle or AdviceKind.MissingConditions => "L'arbre du savoir",
+            AdviceKind.NoResearch or AdviceKind.NextAge => "L'arbre du savoir",
             _ => null,
         };
 
@@ -513,20 +513,20 @@ namespace PribeVio.Game
             IsOpen = false;
             switch (advice.Kind)
             {
-                case AdviceKind.FoodShortage:
-                case AdviceKind.FuelShortage:
+                case AdviceKind.WinterFood:
+                case AdviceKind.WinterWood:
                     _game.Seasons?.Open();
                     break;
 
-                case AdviceKind.HousingFull:
-                case AdviceKind.JobOpen:
-                case AdviceKind.EldersDue:
-                case AdviceKind.Leaving:
+                case AdviceKind.WorkersShort:
+                case AdviceKind.JobsOpen:
+                case AdviceKind.Elders:
+                case AdviceKind.Bored:
                     _game.Jobs?.Open();
                     break;
 
-                case AdviceKind.ResearchIdle:
-                case AdviceKind.MissingConditions:
+                case AdviceKind.NoResearch:
+                case AdviceKind.NextAge:
                     _game.Research?.Open(null);
                     break;
 

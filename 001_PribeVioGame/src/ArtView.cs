@@ -160,11 +160,11 @@ namespace PribeVio.Game
         }
 
         /// <summary>
-        /// Music gives notes from the head. Any other art kind gives colour dabs at the canvas.
+        /// Flute gives notes from the head. Any other art kind gives colour dabs at the canvas.
         /// </summary>
         private void Emit(Mimo mimo)
         {
-            bool note = mimo.Art == ArtKind.Music;
+            bool note = mimo.Art == ArtKind.Flute;
 
             // Chaque Mimo a son rythme, decale dans le temps : tous ensemble, ce serait une vitrine.
             if (!_next.TryGetValue(mimo.Id, out float next))

@@ -59,7 +59,7 @@ namespace PribeVio.Game
             // Returns the first visit waiting at this pad, or null when there is none.
             IReadOnlyList<TradeShipment> trades = village.Trades;
             for (int i = 0; i < trades.Count; i++)
-                if (trades[i].Kind == TradeKind.FixaiVisit && trades[i].PadId == building.Id && trades[i].State == TradeState.AtPad)
+                if (trades[i].Kind == TradeKind.ParcelIn && trades[i].PadId == building.Id && trades[i].State == TradeState.Landing)
                     return trades[i];
             return null;
         }
@@ -116,7 +116,7 @@ namespace PribeVio.Game
             IReadOnlyList<TradeShipment> trades = village.Trades;
             for (int i = 0; i < trades.Count; i++)
                 if (trades[i].PadId == place.Id &&
-                    (trades[i].State == TradeState.Loading || trades[i].State == TradeState.TakingOff || trades[i].State == TradeState.AtPad))
+                    (trades[i].State == TradeState.Loading || trades[i].State == TradeState.Away || trades[i].State == TradeState.Landing))
                     trip = trades[i];
 
             SimulationSettings settings = village.Settings;
@@ -144,14 +144,14 @@ namespace PribeVio.Game
                                  (trip.Picked <= 0f && elapsed / Mathf.Max(1f, (float)settings.TradeLoadingMinutes) > 0.8f);
                         flame = true;
                         break;
-                    case TradeState.TakingOff:
+                    case TradeState.Away:
                         // With up = 0.5 after 45 minutes, rise is 30 × 0.25 = 7.5 and scale is
                         // 0.575. The balloon hides once up reaches 1.
                         float up = Mathf.Clamp01(elapsed / RiseMinutes);
                         crates = true; flame = true; rise = RiseHeight * up * up;
                         scale = Mathf.Lerp(1f, 0.15f, up); visible = up < 1f;
                         break;
-                    case TradeState.AtPad:
+                    case TradeState.Landing:
                         // Descent lasts 70% of the landing time, at least 1, and eases in as (1 −
                         // down)² from full height.
                         float down = Mathf.Clamp01(elapsed / Mathf.Max(1f, settings.TradeLandingMinutes * 0.7f));

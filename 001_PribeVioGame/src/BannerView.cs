@@ -44,10 +44,10 @@ namespace PribeVio.Game
             Village village = _game.Village;
             switch (e.Type)
             {
-                case SimulationEventType.FestivalHeld:
+                case SimulationEventType.FestivalStarted:
                     Show("Fête de l'Arbre de vie !", string.Format("{0} evtador viennent danser la ronde autour de l'Arbre.", e.Count));
                     break;
-                case SimulationEventType.SeasonChanged:
+                case SimulationEventType.SeasonStarted:
                     // For this event, Count carries the new season as its enum value.
                     Show(SeasonTitle((Season)e.Count), SeasonText(village));
                     break;

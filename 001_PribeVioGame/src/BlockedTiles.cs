@@ -8,7 +8,7 @@ namespace PribeVio.Game
     // Tints the map while a build is being placed: grey where the ground
     // refuses the build, a dark veil beyond the builders' range, a gold line
     // along the edge of that range, and green for the tiles a previewed
-    // footprint would bring into range. Grotto tiles are left untouched.
+    // footprint would bring into range. Void tiles are left untouched.
     internal sealed class BlockedTiles
     {
         private static readonly Color Grey = new Color(0.92f, 0.92f, 0.9f, 0.6f);
@@ -162,7 +162,7 @@ namespace PribeVio.Game
                 {
                     var pos = new GridPos(x, y);
                     Terrain terrain = map.GetTerrain(pos);
-                    if (terrain == Terrain.Grotto) continue; // no region over it at all
+                    if (terrain == Terrain.Void) continue; // no region over it at all
 
                     // Out-of-range tiles get either green or veil and never grey or gold.
                     if (!_inRange[y * map.Width + x])
@@ -201,10 +201,10 @@ namespace PribeVio.Game
         private void AddEdge(WorldMap map, int x, int y, int dx, int dy)
         {
             int nx = x + dx, ny = y + dy;
-            // The map edge draws no border. Grotto neighbours are skipped because grotto tiles
+            // The map edge draws no border. Void neighbours are skipped because void tiles
             // have no tint.
             if (nx < 0 || ny < 0 || nx >= map.Width || ny >= map.Height) return;
-            if (_inRange[ny * map.Width + nx] || map.GetTerrain(new GridPos(nx, ny)) == Terrain.Grotto) return;
+            if (_inRange[ny * map.Width + nx] || map.GetTerrain(new GridPos(nx, ny)) == Terrain.Void) return;
             // Offset 0.41 of a tile towards the neighbour, so the line sits on the shared edge.
             Vector3 centre = WorldSpace.FlatTileCenter(new GridPos(x, y), 0.08f) + new Vector3(dx * 0.41f, 0f, dy * 0.41f);
             Vector3 size = dx != 0 ? new Vector3(0.2f, 0.08f, 1.02f) : new Vector3(1.02f, 0.08f, 0.2f);

@@ -21,10 +21,10 @@ namespace PribeVio.Game
         {
             switch (result)
             {
-            case DemolishResult.Done:    return string.Format("Rasé : {0}. Son contenu est parti dans les stockages proches.", GameTexts.Name(target.Def.Id));
-            case DemolishResult.NoRoom:  return "Aucun stockage de ces ressources n'a assez de place pour reprendre son contenu : construis d'abord un entrepôt.";
-            case DemolishResult.FreeOnce:return "Une caisse de départ disparaît d'elle-même une fois vide.";
-            case DemolishResult.CoreBuilding: return "Le centre du village et son Arbre de vie ne se rasent pas.";
+            case DemolishResult.Ok:    return string.Format("Rasé : {0}. Son contenu est parti dans les stockages proches.", GameTexts.Name(target.Def.Id));
+            case DemolishResult.NotEnoughStorage:  return "Aucun stockage de ces ressources n'a assez de place pour reprendre son contenu : construis d'abord un entrepôt.";
+            case DemolishResult.StarterCrate:return "Une caisse de départ disparaît d'elle-même une fois vide.";
+            case DemolishResult.VillageCenter: return "Le centre du village et son Arbre de vie ne se rasent pas.";
             default:                     return "Ce bâtiment n'existe plus.";
             }
         }
@@ -291,7 +291,7 @@ namespace PribeVio.Game
             if (_pathTool != PathTool.None) { SetPathTool(PathTool.None); }
             // Picking the selected building again deselects it.
             _selected = _selected == def ? null : def;
-            _facing       = Facing.H;
+            _facing       = Facing.South;
             _facingByHand = false;
             _inspected    = null;
             _hasGhost    = false;
@@ -639,7 +639,7 @@ namespace PribeVio.Game
                 }
                 else if (GUILayout.Button("<color=#c0392b><b>" + path + "</b></color>  <size=12>(voir l'arbre)</size>", _sheetText))
                 {
-                    _game.Research.Open(village.ResearchFor(def));
+                    _game.Research.Open(def.UnlockResearch);
                 }
             }
 

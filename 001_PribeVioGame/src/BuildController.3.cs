@@ -135,7 +135,7 @@ namespace PribeVio.Game {
             var tutorial = village.Tutorial;
             if (!tutorial.IsActive || WelcomeView.IsShowing) return;
             var step = tutorial.CurrentStep;
-            if (step == PribeVio.Simulation.TutorialStep.Ring) {
+            if (step == PribeVio.Simulation.TutorialStep.Path) {
                 // During the ring step the path tool itself is highlighted, but only while no path
                 // tool is in hand.
                 _guidePath = _pathTool == PathTool.None;
@@ -153,8 +153,7 @@ namespace PribeVio.Game {
                 _guideId = _selected != null && _selected.Id == building ? null : building;
                 return;
             }
-            if (step == PribeVio.Simulation.TutorialStep.Craft || step == PribeVio.Simulation.TutorialStep.Farm
-                || step == PribeVio.Simulation.TutorialStep.Herd) {
+            if (!PribeVio.Simulation.Tutorial.CountsBuildings(step)) {
                 for (int i = 0; i < cells.Count; i++)
                     if (cells[i].Def.Id == building && !cells[i].IsUnderConstruction
                         && cells[i].Workers.Count < cells[i].Def.JobSlotsAt(cells[i].Level)) {
@@ -177,10 +176,10 @@ namespace PribeVio.Game {
             // Framed at most once, and only on a phone, during the ring step, with a ring defined
             // and a camera rig present.
             if (_ringFocused || !GameSettings.IsPhone || !village.Tutorial.IsActive
-                || village.Tutorial.CurrentStep != PribeVio.Simulation.TutorialStep.Ring
-                || !village.FestivalRing(ref a, ref b) || _game.CameraRig == null) return;
+                || village.Tutorial.CurrentStep != PribeVio.Simulation.TutorialStep.Path
+                || !village.FestivalRing(out a, out b) || _game.CameraRig == null) return;
             _ringFocused = true;
-            var te = WorldSpace.FlatTileCenter(a, 0f), oppTe = WorldSpace.FlatTileCenter(b, 0f);
+            UnityEngine.Vector3 te = WorldSpace.FlatTileCenter(a, 0f), oppTe = WorldSpace.FlatTileCenter(b, 0f);
             // The larger of the two spans, plus one so the outermost tiles fit, gives the distance
             // scale. Corners 4 tiles apart in x and 2 in z give an extent of 5.
             float extent = UnityEngine.Mathf.Max(UnityEngine.Mathf.Abs(oppTe.x - te.x),
@@ -193,7 +192,7 @@ namespace PribeVio.Game {
         private void UpdateRingGuide() {
             var village = _game.Village;
             PribeVio.Simulation.Core.GridPos a = default, b = default;
-            if (!village.FestivalRing(ref a, ref b)) return;
+            if (!village.FestivalRing(out a, out b)) return;
             int next = -1;
             // Sides are checked in order 0 to 3, and the first one not yet laid is the next to
             // head for.
@@ -511,8 +510,8 @@ namespace PribeVio.Game {
 
         private void FoldBuildBar() {
             _drawerTab = -1;
-            // In Auto mode the bar is left as it is. Otherwise it is folded away.
-            if (GameSettings.BuildBar != BuildBarMode.Auto && !BottomBar.IsHidden)
+            // In Classic mode the bar is left as it is. Otherwise it is folded away.
+            if (GameSettings.BuildBar != BuildBarStyle.Classic && !BottomBar.IsHidden)
                 BottomBar.SetHidden(true);
         }
 

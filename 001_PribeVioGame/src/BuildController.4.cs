@@ -82,7 +82,7 @@ namespace PribeVio.Game
             GUI.color = tint;
             if (!unlocked && !_game.Village.IsUnlockedByResearch(def))
             {
-                var text = "À rechercher :\n" + GameTexts.ResearchName(_game.Village.ResearchFor(def));
+                var text = "À rechercher :\n" + GameTexts.ResearchName(def.UnlockResearch);
                 // The overlay is at least one label line high (26 px) and never grows into the 26
                 // px name strip at the bottom.
                 var textHeight = Mathf.Clamp(_itemResearch.CalcHeight(new GUIContent(text), rect.width + 4f), 26f,
@@ -221,8 +221,8 @@ namespace PribeVio.Game
             // Only the first matching case is shown: a tap on the festival ground, then a refusal,
             // then a restart, then whether a start tile exists.
             var text = _pathDrawer.TappedFestivalGround
-                ? GameTexts.Placement(PlacementResult.FestivalGround) + ". Touche une case en dehors de la place."
-                : _pathDrawer.Refusal != PlacementResult.Valid
+                ? GameTexts.Placement(PlacementResult.TooCloseToTree) + ". Touche une case en dehors de la place."
+                : _pathDrawer.Refusal != PlacementResult.Ok
                     ? GameTexts.Placement(_pathDrawer.Refusal, _pathDrawer.RefusalMissing, _game.Village.Settings)
                     + ". Les cases grises ne se construisent pas."
                     : _pathDrawer.RestartedElsewhere
@@ -242,7 +242,7 @@ namespace PribeVio.Game
             UiBlocker.Register(panel);
             DrawToolBackground(panel);
             GUILayout.BeginArea(new Rect(panel.x + 10f, panel.y + 6f, panel.width - 20f, panel.height - 12f));
-            if (_pathDrawer.Kind == PathKind.Paved)
+            if (_pathDrawer.Kind == PathKind.Stone)
             {
                 var reachable = _game.Village.PavableTiles;
                 GUILayout.Label(string.Format("<b>Chemin pavé</b>  <size=12>1 pavé la case · {0} pavé",
@@ -298,9 +298,9 @@ namespace PribeVio.Game
             var result = _game.Village.CanPlace(_selected.Id, _ghostOrigin, _facing, out var missing);
             // A valid placement with a reserved site gets the reserved-site message. Every other
             // case depends on the result, and NotUnlocked has its own text.
-            var sentence = result != PlacementResult.Valid || _selected.ReservedSite == null
+            var sentence = result != PlacementResult.Ok || _selected.ReservedSite == null
                 ? result == PlacementResult.NotUnlocked ? GameTexts.NotUnlocked(_game.Village, _selected)
-                  : result == PlacementResult.Valid
+                  : result == PlacementResult.Ok
                       ? UiBlocker.IsLow
                           ? "Glisse-le du doigt (au bord, la vue suit), puis touche la coche verte."
                           : "Fais glisser le bâtiment du doigt, puis touche la coche verte. Sa porte est la flèche "
@@ -365,7 +365,7 @@ namespace PribeVio.Game
             }
 
             // La coche verte (grise si la pose est refusée), la croix rouge et le rond de rotation.
-            var accepted = result == PlacementResult.Valid;
+            var accepted = result == PlacementResult.Ok;
             // A refused placement still catches the tap on its grey button. It plays the refusal
             // sound instead of letting the tap go through.
             if (RoundButton(confirmRect, accepted ? ConfirmGreen : DisabledGrey, true))

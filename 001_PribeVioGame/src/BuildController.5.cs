@@ -600,7 +600,7 @@ namespace PribeVio.Game
 					? "<b>Chargement</b> pour " + parcel.Partner + " : " +
 						parcel.GiveAmount.ToString("0") + " " +
 						GameTexts.Unit(parcel.Give?.Id ?? "", (int)parcel.GiveAmount) + "."
-					: parcel.State == TradeState.Outbound
+					: parcel.State == TradeState.Away
 						? "<b>En vol</b> vers " + parcel.Partner + " : retour dans " +
 							Mathf.CeilToInt(Mathf.Max(0f,
 								(parcel.ReturnTick - village.Clock.Tick) / 1440f)) +

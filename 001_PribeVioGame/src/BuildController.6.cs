@@ -41,7 +41,7 @@ namespace PribeVio.Game
             }
 
             bool open = v.IsAmenityOpen(_inspected);
-            if (def.Amenity == Amenity.Bathhouse)
+            if (def.Amenity == Amenity.Baths)
             {
                 // A bathhouse that is closed but staffed can only be short of charcoal, because
                 // the missing-worker case is tested first.
@@ -105,23 +105,23 @@ namespace PribeVio.Game
             // Once plots exist, only the current kind's button stays enabled, so the kind cannot
             // change until the plots are cleared. While there are no plots, both buttons are
             // clickable.
-            GUI.enabled = !built || farm.FarmKind == FarmKind.Fields;
-            if (GUILayout.Button("Cultures", farm.FarmKind == FarmKind.Fields ? _sheetChosen : _sheetButton, GUILayout.Height(32f)))
-                v.TrySetFarmKind(farm, FarmKind.Fields);
-            GUI.enabled = !built || farm.FarmKind == FarmKind.Herd;
-            if (GUILayout.Button("Élevage", farm.FarmKind == FarmKind.Herd ? _sheetChosen : _sheetButton, GUILayout.Height(32f)))
-                v.TrySetFarmKind(farm, FarmKind.Herd);
+            GUI.enabled = !built || farm.FarmKind == FarmKind.Crops;
+            if (GUILayout.Button("Cultures", farm.FarmKind == FarmKind.Crops ? _sheetChosen : _sheetButton, GUILayout.Height(32f)))
+                v.TrySetFarmKind(farm, FarmKind.Crops);
+            GUI.enabled = !built || farm.FarmKind == FarmKind.Livestock;
+            if (GUILayout.Button("Élevage", farm.FarmKind == FarmKind.Livestock ? _sheetChosen : _sheetButton, GUILayout.Height(32f)))
+                v.TrySetFarmKind(farm, FarmKind.Livestock);
             GUI.enabled = true;
             GUILayout.EndHorizontal();
 
             // An undecided farm has no plots to list yet, so the panel stops after the prompt.
-            if (farm.FarmKind == FarmKind.Undecided)
+            if (farm.FarmKind == FarmKind.None)
             {
                 GUILayout.Label($"Une ferme cultive des champs ou élève des bêtes : choisis, puis pose ses cases (jusqu'à {spec.MaxPlots}).", _sheetSmall);
                 return;
             }
 
-            bool fields = farm.FarmKind == FarmKind.Fields;
+            bool fields = farm.FarmKind == FarmKind.Crops;
             GUILayout.Label($"<b>{(fields ? "Champs" : "Enclos")}</b> {farm.PlotCount}/{spec.MaxPlots} cases", _sheetText);
             if (fields)
             {

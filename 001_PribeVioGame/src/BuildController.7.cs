@@ -82,7 +82,7 @@ namespace PribeVio.Game
             GUILayout.Label(current == null ? string.Format("Emplacement {0} : quelle ressource ?", slot + 1)
                 : draining ? string.Format("Emplacement {0} : se vide de {1}. Touche ", slot + 1, GameTexts.Name(current.Id).ToLowerInvariant()) + GameTexts.Name(current.Id).ToLowerInvariant() + " pour l'arrêter, ou une autre ressource."
                 : string.Format("Emplacement {0} : {1}. Touche une autre ressource pour changer.", slot + 1, GameTexts.Name(current.Id).ToLowerInvariant()), _sheetSmall);
-            StorageTypeResult refused = StorageTypeResult.Success;
+            StorageTypeResult refused = StorageTypeResult.Ok;
             int shown = 0;
             GUILayout.BeginHorizontal();
             // L'emplacement vide : bouton ×, important en tactile, qui lance la vidange pour changer de type.
@@ -120,7 +120,7 @@ namespace PribeVio.Game
                 {
                     // The sheet closes only when the type change succeeds. A failed attempt keeps
                     // the choices open.
-                    if (village.TrySetStorageType(_inspected, slot, resource) == StorageTypeResult.Success)
+                    if (village.TrySetStorageType(_inspected, slot, resource) == StorageTypeResult.Ok)
                     {
                         _typeSlotOpen = -1;
                         GUIUtility.ExitGUI();
@@ -138,7 +138,7 @@ namespace PribeVio.Game
             }
             // Only the first refusal seen in this pass is kept. This note appears only when that
             // first refusal was a duplicate type, not for other reasons.
-            if (refused == StorageTypeResult.TypeAlreadyUsed)
+            if (refused == StorageTypeResult.AlreadyStored)
             {
                 GUILayout.Label("Les choix grisés sont déjà rangés ailleurs dans cet entrepôt : chaque type n'y est qu'une fois.", _sheetSmall);
             }
@@ -149,10 +149,10 @@ namespace PribeVio.Game
         {
             // Only the first refusal is recorded, so one reason can be written under the row even
             // if several buttons are disabled for different reasons.
-            if (result != StorageTypeResult.Success && refused == StorageTypeResult.Success) refused = result;
+            if (result != StorageTypeResult.Ok && refused == StorageTypeResult.Ok) refused = result;
             // GUI.enabled is global IMGUI state. It must go back to true after the button, or
             // every control drawn after it would be greyed.
-            GUI.enabled = result == StorageTypeResult.Success;
+            GUI.enabled = result == StorageTypeResult.Ok;
             bool clicked = GUILayout.Button(content, chosen ? _sheetIconChosen : _sheetIcon, GUILayout.Height(34f),
                 GUILayout.Width(content.image != null ? 48f : 40f));
             GUI.enabled = true;
@@ -193,14 +193,14 @@ namespace PribeVio.Game
             }
             builder.Append('.');
             GUILayout.Label(builder.ToString(), _sheetText);
-            GUI.enabled = result == StorageUpgradeResult.Success;
+            GUI.enabled = result == StorageUpgradeResult.Ok;
             if (GUILayout.Button("Améliorer", _sheetButton, GUILayout.Height(32f))) village.TryUpgradeStorage(_inspected);
             GUI.enabled = true;
             ResearchDef upgradeResearch = def.UpgradeResearch(_inspected.Level + 1);
             // The first matching case wins. A refusal reason outranks any preview of the next
             // level, and the preview depends on what the building gains per level.
-            GUILayout.Label(result == StorageUpgradeResult.MissingResearch && upgradeResearch != null ? "Il faut d'abord la recherche « " + GameTexts.ResearchName(upgradeResearch) + " »."
-                : result != StorageUpgradeResult.Success ? GameTexts.StorageUpgrade(result)
+            GUILayout.Label(result == StorageUpgradeResult.NeedsResearch && upgradeResearch != null ? "Il faut d'abord la recherche « " + GameTexts.ResearchName(upgradeResearch) + " »."
+                : result != StorageUpgradeResult.Ok ? GameTexts.StorageUpgrade(result)
                 : def.HousingPerLevel > 0 ? string.Format("Niveau {0} : {1} places.", _inspected.Level + 1, def.HousingAt(_inspected.Level + 1))
                 : def.JobSlotsPerLevel > 0 ? string.Format("Niveau {0} : {1} postes.", _inspected.Level + 1, def.JobSlotsAt(_inspected.Level + 1))
                 : def.HarvestGrowsWithLevel ? string.Format("Niveau {0} : chaque récolte rapporte {1} ", _inspected.Level + 1, HarvestFactorText(_inspected.Level + 1)) + "(aujourd'hui " + HarvestFactorText(_inspected.Level) + ")."
@@ -281,7 +281,7 @@ namespace PribeVio.Game
             {
                 ResearchDef suggested = village.SuggestedResearch;
                 ResearchResult suggestedResult = village.CanStartResearch(suggested);
-                GUILayout.Label(suggestedResult == ResearchResult.Success
+                GUILayout.Label(suggestedResult == ResearchResult.Ok
                     ? "Aucune recherche en cours. Conseil : <b>" + GameTexts.ResearchName(suggested) + "</b>, prête à lancer."
                     : "Aucune recherche en cours. Conseil : <b>" + GameTexts.ResearchName(suggested) + "</b>. " + GameTexts.ResearchBlocked(village, suggested, suggestedResult), _sheetSmall);
             }
@@ -299,8 +299,8 @@ namespace PribeVio.Game
             DemolishResult result = _game.Village.TryDemolish(building);
             // A failed demolition keeps the sheet open with the reason. A success closes it and
             // moves the message to the demolish note.
-            _inspectNote = result == DemolishResult.Success ? null : DemolishMessage(result, building);
-            if (result == DemolishResult.Success) { _inspected = null; _demolishNote = DemolishMessage(result, building); }
+            _inspectNote = result == DemolishResult.Ok ? null : DemolishMessage(result, building);
+            if (result == DemolishResult.Ok) { _inspected = null; _demolishNote = DemolishMessage(result, building); }
         }
 
         void DrawNameLinks(IReadOnlyList<Mimo> evtador, float width)

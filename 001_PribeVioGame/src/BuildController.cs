@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PribeVio.Game.Debugging;
 using PribeVio.Simulation.Core;
 using PribeVio.Simulation.Data;
 using PribeVio.Simulation.World;
@@ -251,7 +250,7 @@ namespace PribeVio.Game
             _sceneStart = Time.realtimeSinceStartupAsDouble;
             Popups.Opened += OnPopupOpened;
             FillTabs(game.Village.Definitions.Buildings);
-            if (GameSettings.BuildBar != BuildBarSetting.Always && !BottomBar.IsHidden) BottomBar.SetHidden(true);
+            if (GameSettings.BuildBar != BuildBarStyle.Classic && !BottomBar.IsHidden) BottomBar.SetHidden(true);
 
             GameObject ghost = PrimitiveMeshes.Spawn(transform, PrimitiveType.Cube, game.Theme.GhostValid, Vector3.zero, Vector3.one);
             ghost.name = "Fantôme de placement";
@@ -485,7 +484,7 @@ namespace PribeVio.Game
         private void DrawPlotPanel(float width, float bottom)
         {
             Building farm = _plotFarm;
-            bool fields = farm.FarmKind == FarmKind.Field;
+            bool fields = farm.FarmKind == FarmKind.Crops;
             string hint = _plotNote;
             if (hint == null)
             {

@@ -167,17 +167,17 @@ namespace PribeVio.Game
 
         private void OnEvent(SimulationEvent e)
         {
-            // An undone site is removed at once with no sinking. Only BuildingRazed goes through
-            // the timed sink below.
-            if (e.Type == SimulationEventType.BuildingRemoved
-                && _views.TryGetValue(e.SubjectId, out View removed))
+            // An undone site is removed at once with no sinking. Only a standing building goes
+            // through the timed sink below.
+            if (e.Type == SimulationEventType.BuildingDemolished
+                && _views.TryGetValue(e.SubjectId, out View removed) && removed.ShowsSite)
             {
                 // A site that was undone has nothing standing on it: its foundation is gone too.
                 _views.Remove(e.SubjectId);
                 Destroy(removed.Root);
                 return;
             }
-            if (e.Type != SimulationEventType.BuildingRazed
+            if (e.Type != SimulationEventType.BuildingDemolished
                 || !_views.TryGetValue(e.SubjectId, out View razed))
                 return;
             // The view leaves _views at once, so Update cannot rebuild a model under the sinking
@@ -352,13 +352,13 @@ namespace PribeVio.Game
         private void CreatePathSite(Building site, Transform root)
         {
             VillageTheme theme = _game.Theme;
-            bool cart = site.Def.PathKind == PathKind.Cart;
+            bool cart = site.Def.PathKind == PathKind.Stone;
             // A cart path uses the ghost-valid material as its bed when the theme has one, and
             // falls back to the path-candidate material otherwise.
             Material ground = cart && theme.GhostValid != null ? theme.GhostValid : theme.PathCandidate;
             PrimitiveMeshes.Spawn(root, PrimitiveType.Cube, ground,
                 new Vector3(0f, 0.02f, 0f), new Vector3(0.96f, cart ? 0.012f : 0.03f, 0.96f));
-            Material stone = site.Def.PathKind == PathKind.Cart ? theme.Stone : theme.Path;
+            Material stone = site.Def.PathKind == PathKind.Stone ? theme.Stone : theme.Path;
             int count = PavedStones(site);
             for (int i = 0; i < count; i++)
             {
@@ -429,8 +429,8 @@ namespace PribeVio.Game
                 PrimitiveMeshes.Spawn(root, PrimitiveType.Cube, FieldMaterial(Furrow),
                     new Vector3(0f, 0.045f, z), new Vector3(0.9f, 0.02f, 0.08f));
             }
-            // Test fields show only their furrows, like empty ones.
-            if (field.IsUnderConstruction || field.CropPhase == CropPhase.Empty || field.CropPhase == CropPhase.Test)
+            // Resting fields show only their furrows, like fallow ones.
+            if (field.IsUnderConstruction || field.CropPhase == CropPhase.Fallow || field.CropPhase == CropPhase.Resting)
             {
                 return;
             }
@@ -722,7 +722,7 @@ namespace PribeVio.Game
                 // A stock yard: the model stands on the part of the footprint the walls take.
                 GridPos wallOrigin = default;
                 int width = 0, height = 0;
-                building.GetModelFootprint(ref wallOrigin, ref width, ref height);
+                building.GetModelFootprint(out wallOrigin, out width, out height);
                 chests = new Vector3(wallOrigin.X + width * 0.5f, 0f, wallOrigin.Y + height * 0.5f)
                     - WorldSpace.FlatFootprintCenter(building);
                 sizeX = width;

@@ -84,7 +84,7 @@ namespace PribeVio.Game
             if (_game.IsCatchingUp)
                 return;
 
-            if (e.Type == SimulationEventType.MimoDied)
+            if (e.Type == SimulationEventType.JoinedTree)
                 Begin(e.SubjectId);
         }
 

@@ -299,7 +299,7 @@ namespace PribeVio.Game
 
             switch (SaveSync.Decide(local, common, serverETag))
             {
-                case SyncAction.InSync:
+                case SyncAction.None:
                     if (local != null && local != common)
                     {
                         slot.SetCommonETag(player, local);
@@ -322,14 +322,14 @@ namespace PribeVio.Game
                     yield return Download(token, player, slot, null);
                     yield break;
 
-                case SyncAction.Remove:
+                case SyncAction.DeleteLocal:
                     SaveFiles.Trash(slot);
                     yield break;
 
                 // The upload runs before the download on purpose. The renamed folder keeps the
                 // local bytes read above, and only then is the old folder overwritten by the
                 // server's copy.
-                case SyncAction.Conflict:
+                case SyncAction.RenameLocal:
                 {
                     // The local copy goes on under a new name, beside the
                     // server's version in the old folder (design § 8).
@@ -427,16 +427,16 @@ namespace PribeVio.Game
                     break;
 
                 case SyncAction.Upload:
-                case SyncAction.Remove:
-                    // Upload and Remove both push the local bytes here, since this device now
+                case SyncAction.DeleteLocal:
+                    // Upload and DeleteLocal both push the local bytes here, since this device now
                     // holds the lock. If-Match is null when the server has no copy, so the upload
                     // creates it.
                     yield return Upload(token, player, slot, bytes, serverETag == null ? null : common, null);
                     break;
 
-                case SyncAction.Conflict:
+                case SyncAction.RenameLocal:
                 {
-                    // Both sides have new work. The local copy goes on under a
+                    // Both sides hold a copy with no shared history. The local copy goes on under a
                     // new name, and the server's version takes the old folder.
                     Release(slot.Id);
                     var renamed = SaveFiles.Rename(slot);
@@ -453,7 +453,7 @@ namespace PribeVio.Game
                     yield break;
                 }
 
-                case SyncAction.Ask:
+                case SyncAction.Conflict:
                     if (!TryReadSummary(online.Bytes, out var remoteSummary, out _))
                     {
                         // When the server's copy cannot be read, no choice is offered. The local
@@ -474,7 +474,7 @@ namespace PribeVio.Game
                     }
                     break;
 
-                case SyncAction.InSync:
+                case SyncAction.None:
                 default:
                     if (local != null && local != common)
                     {

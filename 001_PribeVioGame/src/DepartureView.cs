@@ -104,15 +104,15 @@ namespace PribeVio.Game
 
             switch (e.Type)
             {
-                case SimulationEventType.MimoLeaving:
+                case SimulationEventType.MimoDeparted:
                     Begin(e, e.SubjectName + " quitte le village !",
                         "Malheureux depuis trop longtemps, il part chercher mieux ailleurs.");
                     break;
-                case SimulationEventType.MimoLeftUnemployed:
+                case SimulationEventType.LeftOutOfBoredom:
                     Begin(e, e.SubjectName + " quitte le village !",
                         "Sans travail, il s'ennuyait depuis trop longtemps.");
                     break;
-                case SimulationEventType.HouseholdLeft:
+                case SimulationEventType.LeftOutOfHunger:
                     Begin(e, e.Count > 1
                             ? string.Format("Le foyer de {0} quitte le village ({1} evtador) !", e.SubjectName, e.Count)
                             : e.SubjectName + " quitte le village !",
@@ -130,7 +130,7 @@ namespace PribeVio.Game
             _household.Clear();
             // Only a household departure gathers the other members; the subject always leaves
             // first with index 0.
-            if (e.Type == SimulationEventType.HouseholdLeft) _evtador.CollectHousehold(e.SubjectId, _household);
+            if (e.Type == SimulationEventType.LeftOutOfHunger) _evtador.CollectHousehold(e.SubjectId, _household);
 
             // May be null if the subject can't be detached; the banner still shows, without the
             // "Aller voir" button.
@@ -256,10 +256,10 @@ namespace PribeVio.Game
                     Vector3 next = walker.Flat + leaver.Direction * WalkSpeed * dt;
                     next = MimoView.KeepOutOfBuildings(village, next);
                     GridPos tile = new GridPos(Mathf.FloorToInt(next.x), Mathf.FloorToInt(next.z));
-                    // Leaving the map or reaching sand stops the walk, and the leaver fades where
+                    // Leaving the map or reaching the void stops the walk, and the leaver fades where
                     // it stands.
                     bool blocked = !map.InBounds(tile)
-                        || map.GetTerrain(tile) == PribeVio.Simulation.World.Terrain.Sand;
+                        || map.GetTerrain(tile) == PribeVio.Simulation.World.Terrain.Void;
 
                     if (blocked || leaver.Walked >= WalkDistance)
                     {

@@ -84,7 +84,7 @@ namespace PribeVio.Game
             {
                 Building building = buildings[i];
                 if (building.IsDemolished || building.Def.IsGround
-                    || building.Def.PathKind != PathKind.Straight) continue;
+                    || building.Def.PathKind != PathKind.None) continue;
                 _doors.Add(Arrow(building.EntryTile, Inward(building.EntryTile, building.Origin,
                     building.Width, building.Height), 0.06f, 0f));
             }

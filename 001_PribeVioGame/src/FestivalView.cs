@@ -92,12 +92,12 @@ namespace PribeVio.Game
             var tree = TreePosition();
             switch (e.Type)
             {
-                case SimulationEventType.MimoInvited:
+                case SimulationEventType.HeartSent:
                     if (_evtador.TryGetPosition(e.SubjectId, out var newMimo))
                         Launch(newMimo + Vector3.up * 0.8f, tree, 0.38f, true);
                     break;
 
-                case SimulationEventType.FestivalCompleted:
+                case SimulationEventType.FestivalEnded:
                     if (e.Count > 0)
                     {
                         // Gerbe de cœurs autour de l'arbre à l'aboutissement de la veillée.

@@ -311,9 +311,9 @@ namespace PribeVio.Game
                     var placed = default(Building);
                     foreach (string buildingId in StarterBuildings)
                     {
-                        if (Village.TryFindPlacement(buildingId, Village.Map.Center, 20, ref spot))
+                        if (Village.TryFindPlacement(buildingId, Village.Map.Center, 20, out spot))
                         {
-                            Village.TryPlace(buildingId, spot, ref placed);
+                            Village.TryPlace(buildingId, spot, out placed);
                         }
                     }
                 }

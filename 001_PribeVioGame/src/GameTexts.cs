@@ -149,10 +149,10 @@ namespace PribeVio.Game
         {
             return skill switch
             {
-                ResearchSkill.OxCart =>
+                ResearchSkill.Oxen =>
                     $"Savoir-faire : les employés des entrepôts ont une charrette tirée par des bœufs : {settings.CarryCapacity * settings.OxCartCapacityFactor:0} " +
                     $"à la fois (au lieu de {settings.CarryCapacity * settings.HaulerCapacityFactor:0}).",
-                ResearchSkill.Roster =>
+                ResearchSkill.MutualAid =>
                     "Savoir-faire : les travailleurs d'un bâtiment en pause, d'une ferme de cultures l'hiver ou de bâtisseurs sans chantier vont aider aux postes libres, " +
                     "par priorité des emplois (case jaune), et reviennent dès qu'il reprend.",
                 ResearchSkill.Tales =>
@@ -299,11 +299,11 @@ namespace PribeVio.Game
             {
                 case ResearchResult.Ok:
                     return null;
-                case ResearchResult.AlreadyResearched:
+                case ResearchResult.AlreadyDone:
                     return "Déjà recherchée.";
-                case ResearchResult.DuringTutorial:
+                case ResearchResult.AfterTutorial:
                     return "Pas pendant les premiers pas : seule « Stockage & Conservation » se recherche, à l'étape de l'entrepôt. Toutes les autres viendront ensuite.";
-                case ResearchResult.AlreadyResearching:
+                case ResearchResult.Busy:
                     return $"Une recherche à la fois : {ResearchName(village.CurrentResearch)} se termine dans {Duration(village.ResearchTicksLeft)}.";
                 case ResearchResult.MissingPrerequisite:
                     {
@@ -343,7 +343,7 @@ namespace PribeVio.Game
                             village.ResearchKnowledgeCost(research) - village.Knowledge);
                         return $"Il faut encore {Math.Max(1, missing)} points de savoir : les lucioles de l'Arbre en rassemblent un toutes les {Period(village.KnowledgeSecondsPerPoint)} quand tu joues.";
                     }
-                case ResearchResult.LackResource:
+                case ResearchResult.MissingMaterials:
                     {
                         ResourceDef resource =
                             village.MissingResearchResource(research, out float shortfall);
@@ -365,7 +365,7 @@ namespace PribeVio.Game
         /// </summary>
         public static string ToResearch(Village village, BuildingDef def)
         {
-            ResearchDef research = village.ResearchFor(def);
+            ResearchDef research = def.UnlockResearch;
             return research != null && !village.IsUnlockedByResearch(def)
                 ? $"À rechercher : {ResearchName(research)}"
                 : null;
@@ -403,8 +403,8 @@ namespace PribeVio.Game
         {
             return art switch
             {
-                ArtKind.Painter => "peintre",
-                ArtKind.Bard => "barde",
+                ArtKind.Painting => "peintre",
+                ArtKind.Flute => "barde",
                 _ => null,
             };
         }
@@ -608,13 +608,13 @@ namespace PribeVio.Game
         {
             return result switch
             {
-                StorageUpgradeResult.NotBuilt => "Il faut d'abord finir de le construire.",
-                StorageUpgradeResult.AlreadyWorking => "Les bâtisseurs l'agrandissent déjà.",
-                StorageUpgradeResult.Maxed => "Il est déjà au niveau maximal.",
+                StorageUpgradeResult.UnderConstruction => "Il faut d'abord finir de le construire.",
+                StorageUpgradeResult.AlreadyUpgrading => "Les bâtisseurs l'agrandissent déjà.",
+                StorageUpgradeResult.MaxLevel => "Il est déjà au niveau maximal.",
                 StorageUpgradeResult.NeedsResearch => "Il faut d'abord la recherche de ce niveau.",
-                StorageUpgradeResult.MissingResources => "Pas assez de matériaux dans les stockages.",
-                StorageUpgradeResult.NoFreeTile => "Pas assez de cases libres autour pour l'agrandir.",
-                StorageUpgradeResult.NoBuilder => "Trop loin des bâtisseurs : il faut une cabane des bâtisseurs terminée plus près.",
+                StorageUpgradeResult.NotEnoughResources => "Pas assez de matériaux dans les stockages.",
+                StorageUpgradeResult.NoRoom => "Pas assez de cases libres autour pour l'agrandir.",
+                StorageUpgradeResult.OutOfBuilderRange => "Trop loin des bâtisseurs : il faut une cabane des bâtisseurs terminée plus près.",
                 _ => "Ce bâtiment ne s'agrandit pas.",
             };
         }
@@ -624,8 +624,8 @@ namespace PribeVio.Game
         {
             return result switch
             {
-                StorageTypeResult.Emptying => "Il faut d'abord qu'on le vide.",
-                StorageTypeResult.Duplicate => "Un autre emplacement le range déjà.",
+                StorageTypeResult.NotEmpty => "Il faut d'abord qu'on le vide.",
+                StorageTypeResult.AlreadyStored => "Un autre emplacement le range déjà.",
                 StorageTypeResult.NotStorable => "Cet entrepôt ne range pas cette ressource.",
                 _ => "Impossible ici.",
             };
@@ -686,51 +686,51 @@ namespace PribeVio.Game
 
             switch (doing)
             {
-                case MimoDoing.SleepingHome:
+                case MimoDoing.Sleeping:
                     return "dort chez lui.";
-                case MimoDoing.SleepingHomeHungry:
+                case MimoDoing.SleepingHungry:
                     return "dort chez lui, le ventre vide : il mangera dès qu'un repas se libère.";
                 case MimoDoing.SleepingOutside:
                     return "dort dehors, faute de maison.";
-                case MimoDoing.GoingHome:
+                case MimoDoing.GoingToBed:
                     return "rentre se coucher.";
                 case MimoDoing.GoingToEat:
                     return placeName == null ? "va manger." : $"va manger ({placeName}).";
                 case MimoDoing.Eating:
                     return "mange.";
-                case MimoDoing.HungryIdle:
+                case MimoDoing.WaitingForFood:
                     return "<color=#c0392b><b>a faim</b></color> : plus aucun repas libre au village, il attend à manger devant sa maison au lieu de travailler.";
                 case MimoDoing.WorkingHungry:
                     return "<color=#c0392b><b>a faim</b></color>, mais continue de travailler : il fait vivre le village en nourriture.";
                 case MimoDoing.GoingToWork:
                     return placeName == null ? "part au travail." : $"part au travail ({placeName}).";
-                case MimoDoing.WorkingAtPost:
+                case MimoDoing.WaitingAtWork:
                     return placeName == null ? "à son poste." : $"à son poste ({placeName}).";
                 case MimoDoing.GoingToHarvest:
                     return resourceName == null ? "va récolter." : $"va récolter ({resourceName}).";
                 case MimoDoing.Harvesting:
                     return resourceName == null ? "travaille." : $"récolte ({resourceName}).";
-                case MimoDoing.CarryingBack:
+                case MimoDoing.Carrying:
                     return resourceName == null ? "rapporte sa récolte." : $"porte {resourceName} ({placeName}).";
-                case MimoDoing.Storing:
+                case MimoDoing.Depositing:
                     return placeName == null ? "range sa charge." : $"range sa charge ({placeName}).";
-                case MimoDoing.Collecting:
+                case MimoDoing.GoingToPickUp:
                     return placeName == null ? "va chercher des matériaux." : $"va chercher des matériaux ({placeName}).";
-                case MimoDoing.CollectingCrate:
+                case MimoDoing.PickingUp:
                     return "prend une charge.";
-                case MimoDoing.CarryingToSite:
+                case MimoDoing.GoingToSite:
                     return placeName == null ? "va au chantier." : $"porte {resourceName ?? "des matériaux"} au chantier ({placeName}).";
-                case MimoDoing.Building:
+                case MimoDoing.Constructing:
                     return placeName == null ? "construit." : $"construit ({placeName}).";
-                case MimoDoing.PlayingMusic:
+                case MimoDoing.PlayingFlute:
                     return "joue de la flûte pour le village.";
                 case MimoDoing.Painting:
                     return "peint, dehors dans le village.";
                 case MimoDoing.AtCampfire:
                     return "passe la veillée au feu de camp.";
-                case MimoDoing.AtPole:
+                case MimoDoing.Celebrating:
                     return "fait la fête à l'Arbre de vie.";
-                case MimoDoing.AtCemetery:
+                case MimoDoing.Mourning:
                     return "se recueille au pied de l'Arbre de vie.";
                 case MimoDoing.Bored:
                     return "s'ennuie : il n'a pas de travail.";
@@ -756,14 +756,14 @@ namespace PribeVio.Game
         {
             return result switch
             {
-                ZonePaintResult.NotPaintable => "Ce bâtiment n'a pas de zone.",
-                ZonePaintResult.OutOfBounds => "Hors de la carte.",
+                ZonePaintResult.NoZone => "Ce bâtiment n'a pas de zone.",
+                ZonePaintResult.OutOfMap => "Hors de la carte.",
                 ZonePaintResult.NotLand => "Seule la terre se peint : ni l'eau, ni le bord du monde.",
                 ZonePaintResult.TooFar => "Trop loin de la cabane : ses travailleurs ne vont pas si loin.",
-                ZonePaintResult.TooBig => "La zone a atteint sa taille maximale : efface d'abord ailleurs.",
-                ZonePaintResult.AlreadyClaimed => "Ces cases sont déjà dans la zone.",
+                ZonePaintResult.ZoneFull => "La zone a atteint sa taille maximale : efface d'abord ailleurs.",
+                ZonePaintResult.AlreadyInZone => "Ces cases sont déjà dans la zone.",
                 ZonePaintResult.NotInZone => "Ces cases ne sont pas dans la zone.",
-                ZonePaintResult.WouldBreak => "Une zone garde au moins une case.",
+                ZonePaintResult.LastTile => "Une zone garde au moins une case.",
                 _ => null,
             };
         }
@@ -773,9 +773,9 @@ namespace PribeVio.Game
         {
             return trait switch
             {
-                MimoTraits.Social => "sociable",
+                MimoTraits.Sociable => "sociable",
                 MimoTraits.Shy => "timide",
-                MimoTraits.Worker => "travailleur",
+                MimoTraits.Hardworking => "travailleur",
                 MimoTraits.Dreamer => "rêveur",
                 MimoTraits.Affectionate => "affectueux",
                 _ => null,
@@ -788,15 +788,15 @@ namespace PribeVio.Game
             return kind switch
             {
                 MoodFactorKind.Home => "Sa maison",
-                MoodFactorKind.Hunger => "Le ventre plein",
-                MoodFactorKind.Fatigue => "Bien reposé",
+                MoodFactorKind.Food => "Le ventre plein",
+                MoodFactorKind.Rest => "Bien reposé",
                 MoodFactorKind.Variety => "Des repas variés",
-                MoodFactorKind.Friends => "Ses amis et son foyer",
+                MoodFactorKind.Social => "Ses amis et son foyer",
                 MoodFactorKind.Art => "La musique et la peinture",
-                MoodFactorKind.Landmarks => "Un beau monument près de chez soi",
+                MoodFactorKind.Beauty => "Un beau monument près de chez soi",
                 MoodFactorKind.Campfire => "La veillée au coin du feu",
-                MoodFactorKind.Storytelling => "Les contes du village",
-                MoodFactorKind.Tableware => "De la belle vaisselle",
+                MoodFactorKind.Tales => "Les contes du village",
+                MoodFactorKind.Pottery => "De la belle vaisselle",
                 MoodFactorKind.Baths => "Des bains chauds près de chez soi",
                 MoodFactorKind.Inn => "Une auberge près de chez soi",
                 _ => kind.ToString(),
@@ -809,17 +809,17 @@ namespace PribeVio.Game
             return kind switch
             {
                 MoodFactorKind.Home => "Pas de maison",
-                MoodFactorKind.Hunger => "La faim",
-                MoodFactorKind.Fatigue => "La fatigue",
+                MoodFactorKind.Food => "La faim",
+                MoodFactorKind.Rest => "La fatigue",
                 MoodFactorKind.Variety => "Toujours le même repas",
-                MoodFactorKind.Friends => "Peu d'amis, pas de foyer",
+                MoodFactorKind.Social => "Peu d'amis, pas de foyer",
                 MoodFactorKind.Art => "Pas d'art ces temps-ci",
                 MoodFactorKind.Campfire => "Pas de veillée au feu",
-                MoodFactorKind.Storytelling => "Pas assez de conteurs",
-                MoodFactorKind.Tableware => "Pas de poterie (au marché)",
+                MoodFactorKind.Tales => "Pas assez de conteurs",
+                MoodFactorKind.Pottery => "Pas de poterie (au marché)",
                 MoodFactorKind.Baths => "Pas de bains chauds près de chez soi",
                 MoodFactorKind.Inn => "Pas d'auberge près de chez soi",
-                MoodFactorKind.Idle => "L'ennui, sans emploi",
+                MoodFactorKind.Boredom => "L'ennui, sans emploi",
                 MoodFactorKind.Cold => "Le froid de l'hiver",
                 _ => kind.ToString(),
             };
@@ -1055,41 +1055,41 @@ namespace PribeVio.Game
                     return "Hors de la carte";
                 case PlacementResult.NotBuildable:
                     return "Impossible sur l'eau ou la roche";
-                case PlacementResult.Occupied:
+                case PlacementResult.BlockedByNode:
                     return "Une ressource occupe la place";
-                case PlacementResult.Blocked:
+                case PlacementResult.Occupied:
                     return "Déjà occupé";
-                case PlacementResult.NotEnough:
+                case PlacementResult.NotEnoughResources:
                     return "Pas assez de ressources";
                 case PlacementResult.AlreadyBuilt:
                     return "Déjà construit";
-                case PlacementResult.TrapsEntrance:
+                case PlacementResult.BlocksEntrance:
                     return "Bloquerait l'entrée d'un bâtiment (les flèches orange) ou enfermerait un mimo";
                 case PlacementResult.NoEntrance:
                     return "Aucun accès possible à ce bâtiment : il faut une case libre devant sa porte (la flèche dorée). Tourne-le (flèche bleue) ou éloigne-le des bâtiments et des rochers";
-                case PlacementResult.NotOnPath:
+                case PlacementResult.OnPath:
                     return "Impossible sur un sentier";
-                case PlacementResult.CannotBuild:
+                case PlacementResult.UnknownBuilding:
                     return "Ne se construit pas";
-                case PlacementResult.ResearchLocked:
+                case PlacementResult.NotUnlocked:
                     return "Pas encore débloqué : il faut d'abord le rechercher (touche l'Arbre de vie)";
-                case PlacementResult.NeedsCliff:
+                case PlacementResult.NoRockNearby:
                     return "La mine se pose contre la roche";
-                case PlacementResult.BuildOnQuarry:
+                case PlacementResult.NotOnReservedSite:
                     return "Une mine se pose sur un emplacement réservé libre (les piquets au sol)";
-                case PlacementResult.QuarryOnly:
+                case PlacementResult.OnReservedSite:
                     return "Emplacement réservé à une mine (les piquets au sol)";
-                case PlacementResult.NeedsFarm:
+                case PlacementResult.NoFarmNearby:
                     return "À poser contre la ferme ou contre une de ses cases";
                 case PlacementResult.FarmFull:
                     return "La ferme a déjà toutes ses cases";
-                case PlacementResult.FarmTypeNeeded:
+                case PlacementResult.FarmKindNotChosen:
                     return "Choisis d'abord le type de la ferme : cultures ou élevage";
-                case PlacementResult.OutOfRange:
+                case PlacementResult.OutOfBuilderRange:
                     return "Hors de portée des bâtisseurs";
-                case PlacementResult.NeedSource:
+                case PlacementResult.NoResourceNearby:
                     return "Un matériau manque à proximité";
-                case PlacementResult.TooCloseToPole:
+                case PlacementResult.TooCloseToTree:
                     return "Trop près de l'Arbre de vie : la place reste libre pour la fête";
                 default:
                     return result.ToString();
@@ -1101,10 +1101,10 @@ namespace PribeVio.Game
         {
             switch (result)
             {
-                case PlacementResult.OutOfRange:
+                case PlacementResult.OutOfBuilderRange:
                     return $"Hors de portée des bâtisseurs : il faut une cabane des bâtisseurs terminée à {settings.BuilderRange} cases au plus " +
                            "(l'Arbre de vie tant qu'il n'y en a aucune).";
-                case PlacementResult.NeedSource when missing != null:
+                case PlacementResult.NoResourceNearby when missing != null:
                     return $"Pas de {Name(missing.Id).ToLowerInvariant()} à moins de {settings.ResourceSourceRange} " +
                            "cases : il faut un bâtiment terminé qui en produit, ou un stockage qui en range, plus près.";
                 default:
@@ -1118,11 +1118,11 @@ namespace PribeVio.Game
             string plot = farm.FarmKind == FarmKind.Crops ? "champ" : "enclos";
             switch (result)
             {
-                case PlacementResult.OutOfRange:
+                case PlacementResult.OutOfBuilderRange:
                     return $"Aucun {plot} possible : il faut une cabane des bâtisseurs terminée à {settings.BuilderRange} cases au plus.";
                 case PlacementResult.Occupied:
                     return "Aucune place libre contre la ferme ni contre ses cases : rase les arbres, les pierres ou les sentiers autour.";
-                case PlacementResult.NeedSource when missing != null:
+                case PlacementResult.NoResourceNearby when missing != null:
                     return $"Aucun {plot} possible : pas de {Name(missing.Id).ToLowerInvariant()} à moins de {settings.ResourceSourceRange} " +
                            "cases. Il faut un bâtiment terminé qui en produit (l'ébéniste pour les planches), ou un stockage qui en range.";
                 default:
@@ -1135,16 +1135,16 @@ namespace PribeVio.Game
         {
             switch (step)
             {
-                case TutorialStep.PaintPlaza:
+                case TutorialStep.Path:
                     return "Le tour de la place";
-                case TutorialStep.Tent: return "Cabane des bâtisseurs";
+                case TutorialStep.BuilderHut: return "Cabane des bâtisseurs";
                 case TutorialStep.Huts: return "Petites maisons";
-                case TutorialStep.HutsCouples: return "Maisons doubles";
+                case TutorialStep.DoubleHuts: return "Maisons doubles";
                 case TutorialStep.Campfire: return "Feu de camp";
                 case TutorialStep.Woodcutter: return "Bûcheron";
-                case TutorialStep.Forager: return "Cueillette";
-                case TutorialStep.StoneMine: return "Mine de pierre";
-                case TutorialStep.StorageBuild: return "Entrepôt (recherche « Stockage & Conservation »)";
+                case TutorialStep.Gatherer: return "Cueillette";
+                case TutorialStep.Quarry: return "Mine de pierre";
+                case TutorialStep.Warehouse: return "Entrepôt (recherche « Stockage & Conservation »)";
                 default: return "Puits";
             }
         }
@@ -1169,17 +1169,17 @@ namespace PribeVio.Game
         {
             switch (step)
             {
-                case TutorialStep.PaintPlaza:
+                case TutorialStep.Path:
                     return $"{progress}/{target} côtés";
-                case TutorialStep.Tent:
+                case TutorialStep.BuilderHut:
                     return $"{progress}/{target} bâtisseurs";
                 case TutorialStep.Huts:
                 case TutorialStep.Well:
-                case TutorialStep.HutsCouples:
+                case TutorialStep.DoubleHuts:
                 case TutorialStep.Campfire:
-                case TutorialStep.StorageBuild:
+                case TutorialStep.Warehouse:
                     return $"{progress}/{target}";
-                case TutorialStep.StoneMine:
+                case TutorialStep.Quarry:
                     return $"{progress}/{target} mineur";
                 default:
                     return target > 1 ? $"{progress}/{target} travailleurs" : $"{progress}/{target} travailleur";
@@ -1188,7 +1188,7 @@ namespace PribeVio.Game
 
         public static string TutorialHint(TutorialStep step, bool placed, int target = 2, int unemployed = 0)
         {
-            if (placed && step == TutorialStep.StoneMine && unemployed > 0)
+            if (placed && step == TutorialStep.Quarry && unemployed > 0)
             {
                 return "Touche la mine de pierre pour ouvrir sa fiche, puis « + » pour y envoyer un mimo sans emploi (ou « Les emplois », la hache en haut). « Zone » montre les rochers qu'il taille.";
             }
@@ -1197,23 +1197,23 @@ namespace PribeVio.Game
             {
                 return step switch
                 {
-                    TutorialStep.PaintPlaza =>
+                    TutorialStep.Path =>
                         "Trace un sentier tout autour de la place de la fête. Touche l'outil « Chemin » (le sentier, dans la barre de construction), puis le coin doré qui palpite, juste en dehors de la place : c'est le départ. Touche ensuite chaque coin doré, l'un après l'autre, jusqu'à revenir au premier. Un mimo marche plus vite sur un sentier que dans l'herbe.",
-                    TutorialStep.Tent =>
+                    TutorialStep.BuilderHut =>
                         "Ouvre l'onglet « Village » de la barre de construction, fais glisser « Cabane des bâtisseurs » jusqu'à sa place sur la carte, puis valide avec la coche verte. Les bâtisseurs de l'Arbre prennent le bois dans les caisses.",
                     TutorialStep.Huts =>
                         "Ouvre l'onglet « Habitat », fais glisser « Petite maison » sur la carte, là où tu veux la poser, et valide. Il en faut 3 : chaque mimo aimera avoir un toit. Les places de logement se comptent en haut, à côté des evtador : c'est le nombre après le « / ».",
                     TutorialStep.Campfire =>
                         "Ouvre l'onglet « Confort », fais glisser « Feu de camp » sur la carte, près des maisons, et valide (15 bois, 10 pierres). Le soir, de 18 h à 21 h, les evtador qui ne travaillent pas viennent s'asseoir autour : la veillée les rend plus heureux. Il en accueille 3 (5, puis 8 en l'améliorant). Allumé, il brûle un peu de bois : les employés de l'entrepôt (le dernier des premiers pas) le remplissent ; éteint, la veillée fait tout de même un peu plaisir.",
-                    TutorialStep.HutsCouples =>
+                    TutorialStep.DoubleHuts =>
                         $"Ouvre l'onglet « Habitat », fais glisser « Maison double » sur la carte et valide. Il en faut {target}, de quoi loger tout le village et un premier enfant. Chaque logement a ses places : la petite maison abrite 1 mimo, la maison double 2, la grande hutte jusqu'à 6. Les evtador d'un même foyer (2 à 4 adultes) aiment vivre sous le même toit : une maison double loge un foyer de deux, une grande hutte un foyer entier. Les evtador logés sont plus heureux, et pour accueillir un enfant de l'Arbre, il faut une maison.",
                     TutorialStep.Woodcutter =>
                         "Ouvre l'onglet « Industrie », fais glisser « Bûcheron » sur la carte, près des arbres, et valide : un bâtiment ne travaille qu'autour de lui, dans sa zone.",
-                    TutorialStep.Forager =>
+                    TutorialStep.Gatherer =>
                         "Ouvre l'onglet « Alimentation », fais glisser « Cabane de cueillette » sur la carte, près des buissons de baies, et valide : elle ne cueille qu'autour d'elle. La nourriture des caisses ne dure que quelques jours : c'est la première chose à faire. Astuce : pose-la contre un sentier, ou traces-en un jusqu'à elle ; rien d'obligé, mais les evtador y marchent plus vite.",
-                    TutorialStep.StoneMine =>
+                    TutorialStep.Quarry =>
                         "Ouvre l'onglet « Industrie », touche « Mine de pierre » puis « Construire » : elle se pose seule sur l'emplacement réservé le plus proche du village (les piquets gris, entourés de gros rochers). Valide : ses mineurs taillent ces rochers, qui ne s'épuisent jamais. Une mine de pierre ne se pose que sur un emplacement réservé ; la carte en compte 5.",
-                    TutorialStep.StorageBuild =>
+                    TutorialStep.Warehouse =>
                         "L'entrepôt range la nourriture et les matériaux du village, mais il faut d'abord le rechercher. Touche l'Arbre de vie, ou l'arbre en haut, pour ouvrir l'arbre du savoir : choisis « Stockage & Conservation » et touche « Rechercher » (5 bois et 5 pierres, sans point de savoir). Les lucioles de l'Arbre font le reste en 3 heures. Ensuite, onglet « Village » : fais glisser « Entrepôt » sur la carte et valide. Le premier est offert.",
                     _ =>
                         "Ouvre l'onglet « Village », fais glisser « Puits » sur la carte et valide (5 bois, 10 pierres) : l'eau est nécessaire à la vie. Sans puits, les evtador meurent au bout de quelques jours."
@@ -1222,23 +1222,23 @@ namespace PribeVio.Game
 
             return step switch
             {
-                TutorialStep.PaintPlaza =>
+                TutorialStep.Path =>
                     "Continue le tour : touche le coin doré qui palpite, le sentier va tout droit jusqu'à lui. Puis le suivant, jusqu'à revenir au premier coin. La place de la fête, au milieu, reste libre : ni sentier, ni bâtiment.",
-                TutorialStep.Tent =>
+                TutorialStep.BuilderHut =>
                     "Les bâtisseurs construisent. Une fois finie, la cabane reprend les 2 bâtisseurs de l'Arbre.",
                 TutorialStep.Huts =>
                     $"Pose-les toutes : il en faut {target}. Les bâtisseurs les montent une à une. Chaque petite maison finie ajoute sa place au nombre après le « / », à côté des evtador en haut.",
                 TutorialStep.Campfire =>
                     "Les bâtisseurs montent le feu de camp. Une fois fini, regarde le soir venu : les evtador libres s'y retrouvent pour la veillée. Pendant ce temps, les lucioles de l'Arbre rassemblent du savoir : avec lui, touche l'Arbre de vie pour rechercher de nouveaux bâtiments.",
-                TutorialStep.HutsCouples =>
+                TutorialStep.DoubleHuts =>
                     "Les bâtisseurs montent les maisons doubles. Chacune ajoute 2 places au nombre après le « / ». Petite maison (1 place), maison double (2), grande hutte (jusqu'à 6) : choisis selon la taille des foyers.",
                 TutorialStep.Woodcutter =>
                     "Une fois le bûcheron construit, touche-le pour ouvrir sa fiche. Touche « + » pour y envoyer un mimo sans emploi (il en faut 2). Touche « Zone » pour voir où il coupe, puis ajuste ou valide la zone : il ne travaille qu'autour de son bâtiment.",
-                TutorialStep.Forager =>
+                TutorialStep.Gatherer =>
                     "Une fois la cueillette construite, touche-la pour ouvrir sa fiche, puis « + » deux fois pour y envoyer 2 evtador. « Zone » montre les buissons où il cueille : ajuste ou valide la zone.",
                 TutorialStep.Well =>
                     "Les bâtisseurs creusent le puits avec le bois et la pierre récoltés. Une fois fini, le village a de l'eau.",
-                TutorialStep.StorageBuild =>
+                TutorialStep.Warehouse =>
                     "Les bâtisseurs montent l'entrepôt. Une fois fini, touche-le : envoie-lui un employé avec le « + » du haut, puis choisis ses 6 types (baies, bois, pierre…) avec ceux du dessous. C'est lui qui vide les cabanes pleines vers l'entrepôt : c'est la réserve de l'hiver.",
                 _ =>
                     "Plus personne n'est sans emploi : touche la cabane des bâtisseurs, retire un bâtisseur avec la croix, puis touche la mine de pierre pour ouvrir sa fiche et « + ». « Zone » montre les rochers qu'il taille."
@@ -1252,9 +1252,9 @@ namespace PribeVio.Game
             {
                 case AgeRequirementKind.Research:
                     return $"Recherche : {ResearchName(requirement.Research)}";
-                case AgeRequirementKind.BuildingDone:
+                case AgeRequirementKind.Building:
                     return $"{Name(requirement.Building.Id)} terminé{(requirement.Building.Id == "mine" ? "e" : "")}";
-                case AgeRequirementKind.Trips:
+                case AgeRequirementKind.BalloonTrips:
                     return $"Voyages de montgolfière  ·  {requirement.Current}/{requirement.Required}";
                 default:
                     return $"Evtador  ·  {requirement.Current}/{requirement.Required}";
@@ -1343,40 +1343,40 @@ namespace PribeVio.Game
 
                     return "Chantier posé : " + Name(e.SubjectName);
 
-                case SimulationEventType.ConstructionCompleted:
+                case SimulationEventType.BuildingCompleted:
                     return "Construction terminée : " + Name(e.SubjectName);
 
-                case SimulationEventType.ChildBorn:
+                case SimulationEventType.MimoBorn:
                     return $"L'Arbre de vie a offert un bébé : {e.SubjectName} !";
 
-                case SimulationEventType.ChildIndependent:
+                case SimulationEventType.ChildGrewUp:
                     return $"{e.SubjectName} est maintenant adulte.";
 
                 case SimulationEventType.MigrantsArrived:
                     return e.Count <= 1 ? "Un migrant arrive au village." : $"{e.Count} migrants arrivent au village.";
 
-                case SimulationEventType.MimoLeft:
+                case SimulationEventType.MimoDeparted:
                     return $"{e.SubjectName} était malheureux depuis trop longtemps : départ du village.";
 
-                case SimulationEventType.MimoLeftBored:
+                case SimulationEventType.LeftOutOfBoredom:
                     return $"{e.SubjectName} s'ennuyait depuis trop longtemps : départ pour chercher sa place ailleurs.";
 
-                case SimulationEventType.FoodRunningLow:
+                case SimulationEventType.FoodShortage:
                     return "Les réserves de nourriture sont vides !";
 
-                case SimulationEventType.FriendshipFormed:
+                case SimulationEventType.BecameFriends:
                     return $"{e.SubjectName} et {e.OtherName} sont devenus amis.";
 
-                case SimulationEventType.CoupleFormed:
+                case SimulationEventType.BecameCouple:
                     return $"{e.SubjectName} et {e.OtherName} forment un couple !";
 
                 case SimulationEventType.JoinedHousehold:
                     return $"{e.SubjectName} rejoint un foyer de {e.Count} evtador.";
 
-                case SimulationEventType.PoleFestival:
+                case SimulationEventType.FestivalStarted:
                     return $"Fête de l'Arbre de vie : {e.Count} evtador viennent danser !";
 
-                case SimulationEventType.PoleFestivalEnded:
+                case SimulationEventType.FestivalEnded:
                     if (e.Count == 0)
                     {
                         return "Fin de la fête. L'Arbre n'a pas donné d'enfant cette fois.";
@@ -1386,22 +1386,22 @@ namespace PribeVio.Game
                         ? "Fin de la fête : l'Arbre a donné un enfant !"
                         : $"Fin de la fête : l'Arbre a donné {e.Count} enfants !";
 
-                case SimulationEventType.PoleDepartureDecided:
+                case SimulationEventType.HeartSent:
                     return $"{e.SubjectName} envoie un cœur doré à l'Arbre.";
 
-                case SimulationEventType.PoleDeparted:
+                case SimulationEventType.JoinedTree:
                     return $"{e.SubjectName} rejoint l'Arbre de vie, dans une lumière dorée.";
 
-                case SimulationEventType.CemeteryVigil:
+                case SimulationEventType.MourningStarted:
                     return $"Temps de respect pour {e.SubjectName} : tout le village se recueille au pied de l'Arbre.";
 
-                case SimulationEventType.TreesPlantedInMemory:
+                case SimulationEventType.MemorialTrees:
                     return $"En souvenir de {e.SubjectName}, {e.Count} arbre{(e.Count > 1 ? "s" : "")} {(e.Count > 1 ? "poussent" : "pousse")} près des bûcherons.";
 
-                case SimulationEventType.CemeteryHomecoming:
+                case SimulationEventType.MourningEnded:
                     return "Fin du recueillement : chacun rentre chez soi ôter son chapeau noir, puis reprend sa vie.";
 
-                case SimulationEventType.BuildingRemoved:
+                case SimulationEventType.BuildingDemolished:
                     if (e.SubjectName == "starter_crate")
                     {
                         return "Une caisse de départ est vide : elle disparaît.";
@@ -1414,13 +1414,13 @@ namespace PribeVio.Game
 
                     return "Bâtiment rasé : " + Name(e.SubjectName);
 
-                case SimulationEventType.TutorialMilestone:
+                case SimulationEventType.TutorialStepDone:
                     return $"Tutoriel : {TutorialStepTitle((TutorialStep)e.Count)}, c'est fait !";
 
                 case SimulationEventType.TutorialCompleted:
                     return "Tutoriel terminé : le village est lancé. À toi de jouer !";
 
-                case SimulationEventType.SeasonChanged:
+                case SimulationEventType.SeasonStarted:
                     return (Season)e.Count switch
                     {
                         Season.Spring => "Le printemps est là : la nature repousse.",
@@ -1429,26 +1429,26 @@ namespace PribeVio.Game
                         _ => "L'hiver est là : la nature dort. Gardez les evtador au chaud et nourris."
                     };
 
-                case SimulationEventType.WinterApproaching:
+                case SimulationEventType.WinterSoon:
                     return e.Count > 1
                         ? $"L'hiver arrive dans {e.Count} jours : les réserves sont-elles prêtes ?"
                         : "L'hiver arrive demain : les réserves sont-elles prêtes ?";
 
-                case SimulationEventType.MimoLeftHungry:
+                case SimulationEventType.LeftOutOfHunger:
                     return e.Count > 1
                         ? $"{e.SubjectName} avait faim depuis trop longtemps : son foyer part chercher à manger ailleurs ({e.Count} evtador)."
                         : $"{e.SubjectName} avait faim depuis trop longtemps : départ pour chercher à manger ailleurs.";
 
-                case SimulationEventType.FieldFrozen:
+                case SimulationEventType.CropsFrozen:
                     return e.Count <= 0
                         ? "Le gel a détruit des champs qui poussaient encore : sème plus tôt au printemps."
                         : $"Le gel a détruit ce qui restait dans les champs d'une ferme : {e.Count} légumes perdus. Récolte plus tôt l'an prochain !";
 
-                case SimulationEventType.HelpTutorial:
+                case SimulationEventType.TutorialHelp:
                     return (TutorialHelpKind)e.Count switch
                     {
-                        TutorialHelpKind.TileClearing => "Ooh, des migrants viennent vous apporter leur aide !",
-                        TutorialHelpKind.HutClearing => "La communauté vous fournit son aide : une caisse tombe du ciel près de l'Arbre de vie.",
+                        TutorialHelpKind.Migrants => "Ooh, des migrants viennent vous apporter leur aide !",
+                        TutorialHelpKind.Crate => "La communauté vous fournit son aide : une caisse tombe du ciel près de l'Arbre de vie.",
                         _ => "Des migrants arrivent avec une caisse de ressources pour vous aider !"
                     };
 
@@ -1484,31 +1484,31 @@ namespace PribeVio.Game
                         ? "Le village entre dans l'âge Avancé ! Les evtador dansent autour de l'Arbre de vie, sous le regard de l'observatoire."
                         : "Le village entre dans l'âge moderne ! Les evtador dansent autour de l'Arbre de vie ; les bâtisseurs vont paver les chemins et rénover les maisons.";
 
-                case SimulationEventType.HousingRenovated:
+                case SimulationEventType.BuildingRenovated:
                     return $"Rénovation terminée : {Name(e.SubjectName)}, à la mode de l'âge moderne.";
 
-                case SimulationEventType.MimoDiedOfThirst:
+                case SimulationEventType.DiedOfThirst:
                     return $"{e.SubjectName} n'avait plus d'eau depuis {e.Count} jours. Il faut un puits au village !";
 
-                case SimulationEventType.ArtistJoined:
+                case SimulationEventType.BecameArtist:
                     return e.Count == 1
                         ? "À force d'ennui, " + e.SubjectName + " a taillé une flûte : le village a un nouveau barde !"
                         : "À force d'ennui, " + e.SubjectName + " a pris des pinceaux : le village a un nouveau peintre !";
 
-                case SimulationEventType.PoleNoBirth:
+                case SimulationEventType.NoBirth:
                     switch ((NoBirthReason)e.Count)
                     {
                         case NoBirthReason.NoRoom:
                             return "L'Arbre n'a pas pu confier d'enfant : il ne reste pas de place au village pour lui quand il sera grand. Construis des maisons pour loger les evtador et accueillir des enfants.";
                         case NoBirthReason.Unhappy:
                             return $"L'Arbre attend un village plus heureux pour donner un enfant (humeur moyenne {e.OtherId} %, il faut 70 %). Maisons, repas variés et amis y aident.";
-                        case NoBirthReason.NoChild:
+                        case NoBirthReason.NoCouple:
                             return "L'Arbre confie les enfants aux couples, et aucun n'est encore formé : laisse aux evtador le temps de se lier, en vivant et travaillant ensemble.";
                         default:
                             return "Les couples n'ont pas encore de maison : construis-leur une maison pour qu'ils accueillent un enfant.";
                     }
 
-                case SimulationEventType.CrateOpened:
+                case SimulationEventType.TeamGiftReceived:
                     return $"Cadeau de l'équipe PribeVio : {e.Count} {Unit(e.SubjectName, e.Count)}"
                         + (e.OtherId == 1
                             ? ", dans une caisse cadeau devant l'Arbre de vie."

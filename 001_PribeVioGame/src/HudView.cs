@@ -343,12 +343,12 @@ namespace PribeVio.Game
         {
             // Births and knowledge changes are not written to the journal. Births still light the
             // week hearts through CountAlerts.
-            if (e.Type == SimulationEventType.Birth || e.Type == SimulationEventType.KnowledgeChanged) return;
+            if (e.Type == SimulationEventType.MimoBorn || e.Type == SimulationEventType.KnowledgeChanged) return;
             AddToJournal(e.Tick, GameTexts.Describe(e, _game.Village.Definitions, _game.Village.Settings));
-            // Only the TreeAwakened event goes on to add the life rules to the journal and show
+            // Only the TutorialCompleted event goes on to add the life rules to the journal and show
             // them in a dialog with no choices. The dialog appears only if a DialogView sits on
             // the same GameObject.
-            if (e.Type != SimulationEventType.TreeAwakened) return;
+            if (e.Type != SimulationEventType.TutorialCompleted) return;
 
             var rules = GameTexts.LifeRules(_game.Village);
             AddToJournal(e.Tick, rules);
@@ -1302,8 +1302,8 @@ namespace PribeVio.Game
                 if (mimo.Happiness < 0.35f) unhappy++;
                 if (mimo.Satiety < 0.3f) hungry++;
                 if (mimo.AgeDays >= olderThan) elders++;
-                if (mimo.Art == ArtKind.Bard) minstrels++;
-                if (mimo.Art == ArtKind.Painter) painters++;
+                if (mimo.Art == ArtKind.Flute) minstrels++;
+                if (mimo.Art == ArtKind.Painting) painters++;
                 totalAge += mimo.AgeDays;
                 percent += mimo.Happiness;
                 totalSatiety += mimo.Satiety;
@@ -1332,7 +1332,7 @@ namespace PribeVio.Game
                 var jobHolders = 0;
                 for (var j = 0; j < buildings.Count; j++)
                     if (ReferenceEquals(buildings[j].Def, def)) jobHolders += buildings[j].Workers.Count;
-                if (def.JobCategory == JobCategory.Builder)
+                if (def.JobCategory == JobCategory.Builders)
                 {
                     villageBuildings += jobHolders;
                     // Unique builder buildings are counted separately as builders for the Tree of

@@ -73,7 +73,7 @@ namespace PribeVio.Game
                 Building home = mimo.Home;
                 // A villager resting at its own entry tile is counted toward the roof bubble
                 // instead of drawing its own.
-                if (mimo.Activity == MimoActivity.Resting && home != null && mimo.HasArrived
+                if (mimo.Activity == MimoActivity.Sleeping && home != null && mimo.HasArrived
                     && mimo.Tile == home.EntryTile)
                 {
                     // The first hungry resident of a house records it in _houses, so each house

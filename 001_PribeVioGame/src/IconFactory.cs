@@ -70,9 +70,9 @@ namespace PribeVio.Game
             if (research.AdvancesAge) return "bronze";
             if (research.Skill == ResearchSkill.StoneTools) return StoneToolsSkill;
             if (research.Skill == ResearchSkill.Tales) return TalesSkill;
-            if (research.Skill == ResearchSkill.Pairing) return MimoPair;
+            if (research.Skill == ResearchSkill.MutualAid) return MimoPair;
             if (research.Skill == ResearchSkill.Wheel) return WheelSkill;
-            if (research.Skill == ResearchSkill.Ox) return OxenSkill;
+            if (research.Skill == ResearchSkill.Oxen) return OxenSkill;
             // A herd unlock shows its first product's resource icon rather than the building's own
             // id.
             if (research.Unlocks.Length > 0 && research.Unlocks[0].Herd != null

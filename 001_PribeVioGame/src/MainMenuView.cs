@@ -104,7 +104,7 @@ namespace PribeVio.Game
             new Color(0.79f, 0.64f, 1f)
         };
 
-        private static readonly BiomeType[] Biomes = { BiomeType.Plains, BiomeType.Forest, BiomeType.Mountains };
+        private static readonly BiomeType[] Biomes = { BiomeType.Plain, BiomeType.Forest, BiomeType.Mountain };
 
         private static readonly string[] BiomeNames =
             { "Plaine", "Forêt", "Montagne" };
@@ -1588,7 +1588,7 @@ namespace PribeVio.Game
             }
             else
             {
-                Texture2D icon = icons != null ? icons.Get(key) : null;
+                Texture2D icon = icons != null && key != null ? icons.Get(key) : null;
                 if (icon != null) GUI.DrawTexture(rect, icon, ScaleMode.ScaleToFit);
             }
             GUI.color = was;

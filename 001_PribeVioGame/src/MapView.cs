@@ -380,12 +380,12 @@ namespace PribeVio.Game
                 {
                     var p = new GridPos(x, y);
                     var kind = map.GetPathKind(p);
-                    if (kind == PathKind.Paved)
+                    if (kind == PathKind.Stone)
                     {
                         AddPaving(map, p);
                         continue;
                     }
-                    if (kind != PathKind.Path) continue;
+                    if (kind != PathKind.Dirt) continue;
                     // A thin dirt slab, 0.03 high, centred 0.015 above the ground so it rests on
                     // the surface.
                     list.Add(OnTile(p, 0.015f, Quaternion.identity, new Vector3(1f, 0.03f, 1f)));
@@ -445,7 +445,7 @@ namespace PribeVio.Game
             if (east) _curbs.PerChunk[0].Add(OnTileAt(p, 0.465f, 0.0375f, 0f, Quaternion.identity, new Vector3(0.070f, 0.075f, 1f)));
         }
 
-        private static bool IsPaved(WorldMap map, GridPos p) => map.InBounds(p) && map.GetPathKind(p) == PathKind.Paved;
+        private static bool IsPaved(WorldMap map, GridPos p) => map.InBounds(p) && map.GetPathKind(p) == PathKind.Stone;
 
         /// <summary>Matrice posée sur la face de la parcelle, avec un décalage local par rapport à son centre.</summary>
         private static Matrix4x4 OnTileAt(GridPos p, float dx, float y, float dz, Quaternion rotation, Vector3 scale)
@@ -855,7 +855,7 @@ namespace PribeVio.Game
             // With no decor models, plains flowers are skipped as well, even if they exist.
             if (_decorVariants.Count == 0) return;
             var map = _game.Village.Map;
-            bool plains = _game.Village.Biome == BiomeKind.Plains && _plainsFlowerVariants.Count > 0;
+            bool plains = _game.Village.Biome == BiomeType.Plain && _plainsFlowerVariants.Count > 0;
             for (int y = 0; y < map.Height; y++)
                 for (int x = 0; x < map.Width; x++)
                 {

@@ -230,9 +230,9 @@ namespace PribeVio.Game
                 var trade = trades[i];
                 float rowY = i * RowHeight;
                 Fill(new UnityEngine.Rect(0f, rowY + RowHeight - 1f, area.width - 20f, 1f), Line);
-                if (trade.Kind == TradeKind.Parcel)
+                if (trade.Kind == TradeKind.ParcelOut)
                     DrawAmount(0f, rowY, "j'envoie", trade.Give.Id, trade.GiveAmount);
-                else if (trade.Kind == TradeKind.IncomingParcel)
+                else if (trade.Kind == TradeKind.ParcelIn)
                     DrawAmount(0f, rowY, "je reçois", trade.Want.Id, trade.WantAmount);
                 else
                 {
@@ -241,10 +241,10 @@ namespace PribeVio.Game
                 }
 
                 GUI.Label(new UnityEngine.Rect(460f, rowY, area.width - 640f, RowHeight), StateText(village, trade), _small);
-                // Only my own offers still waiting in the Offering state can be withdrawn. Once
+                // Only my own offers still waiting in the Offered state can be withdrawn. Once
                 // accepted or in flight they have no button.
-                if (trade.Kind == TradeKind.Offer && trade.IsMyOffer
-                    && trade.State == TradeState.Offering
+                if (trade.Kind == TradeKind.Trade && trade.IsMyOffer
+                    && trade.State == TradeState.Offered
                     && GUI.Button(new UnityEngine.Rect(area.width - 150f, rowY + 5f, 126f, 34f), "Retirer", _button))
                     _sync?.Withdraw(trade);
             }
@@ -259,9 +259,9 @@ namespace PribeVio.Game
             // The plural depends on the unrounded days. So 0.5 days reads "1 jour" and 1.2 days
             // reads "2 jours".
             string left = $"{UnityEngine.Mathf.CeilToInt(days)} jour{(days > 1f ? "s" : "")}";
-            if (trade.Kind == TradeKind.IncomingParcel)
+            if (trade.Kind == TradeKind.ParcelIn)
             {
-                if (trade.State == TradeState.Returning)
+                if (trade.State == TradeState.Landing)
                     return $"Le colis de {trade.Partner} est là : on le décharge ({trade.Picked:0}/{trade.WantAmount:0}).";
                 // At 0 days the parcel has arrived but is not unloading yet. The text says it is
                 // waiting for a free trading post.
@@ -269,21 +269,21 @@ namespace PribeVio.Game
                     ? "Colis de " + trade.Partner + " : il arrive dans " + left + "."
                     : "Colis de " + trade.Partner + " : au-dessus du village, il attend un comptoir libre.";
             }
-            if (trade.Kind == TradeKind.Parcel)
+            if (trade.Kind == TradeKind.ParcelOut)
             {
                 switch (trade.State)
                 {
-                    case TradeState.Offering:
+                    case TradeState.Offered:
                         // A destination starting with "@" is a friend's player name, as set in
                         // DrawVillages, so the parcel is called a gift.
                         return (trade.Destination.StartsWith("@") ? "Cadeau" : "Colis") + " pour " + trade.Partner + " : en attente du serveur.";
-                    case TradeState.Queued:
+                    case TradeState.AwaitingPad:
                         return "Colis pour " + trade.Partner + " : la montgolfière attend son tour.";
                     case TradeState.Loading:
                         return $"Colis pour {trade.Partner} : le marchand charge la montgolfière ({trade.Carried:0}/{trade.GiveAmount:0}).";
-                    case TradeState.Going:
+                    case TradeState.Away:
                         return "En route vers " + trade.Partner + " : retour à vide dans " + left + ".";
-                    case TradeState.Returning:
+                    case TradeState.Landing:
                         return "De retour : elle se pose.";
                     default:
                         return string.Empty;
@@ -291,20 +291,20 @@ namespace PribeVio.Game
             }
             switch (trade.State)
             {
-                case TradeState.Offering:
+                case TradeState.Offered:
                     // A ServerId of 0 means the offer has not been published to the server yet.
                     return trade.ServerId != 0
                         ? "Publiée : en attente d'un village intéressé."
                         : "Pas encore publiée (en attente du réseau).";
-                case TradeState.Accepted:
+                case TradeState.Accepting:
                     return "Acceptée chez " + trade.Partner + " : en attente de l'accord du serveur.";
-                case TradeState.Queued:
+                case TradeState.AwaitingPad:
                     return "Accord avec " + trade.Partner + " : la montgolfière attend son tour (une seule par comptoir).";
                 case TradeState.Loading:
                     return $"Accord avec {trade.Partner} : le marchand charge la montgolfière ({trade.Carried:0}/{trade.GiveAmount:0}).";
-                case TradeState.Going:
+                case TradeState.Away:
                     return $"En vol vers {trade.Partner} : retour dans {left}.";
-                case TradeState.Returning:
+                case TradeState.Landing:
                     return $"De retour : on décharge ({trade.Picked:0}/{trade.WantAmount:0}).";
                 default:
                     return string.Empty;
@@ -584,12 +584,12 @@ namespace PribeVio.Game
             switch (result)
             {
                 case TradeResult.NoTradingPost: return "Il faut un comptoir avec son marchand.";
-                case TradeResult.TradeLevelTooLow: return "Trop d'échanges en attente pour ce niveau de comptoir.";
+                case TradeResult.TooManyOffers: return "Trop d'échanges en attente pour ce niveau de comptoir.";
                 case TradeResult.NotEnough: return "Pas assez dans les stockages.";
-                case TradeResult.LotTooBig: return "Trop lourd pour une montgolfière de ce niveau.";
-                case TradeResult.BadQuantity: return "Une quantité entière, au moins 1.";
+                case TradeResult.TooMuch: return "Trop lourd pour une montgolfière de ce niveau.";
+                case TradeResult.InvalidAmount: return "Une quantité entière, au moins 1.";
                 case TradeResult.SameResource: return "Choisis deux ressources différentes.";
-                case TradeResult.AlreadyAccepted: return "Déjà accepté.";
+                case TradeResult.WrongState: return "Déjà accepté.";
                 case TradeResult.UnknownVillage: return "Choisis un de tes villages, ou écris le nom d'un ami.";
                 default: return "Impossible pour l'instant.";
             }

@@ -317,7 +317,7 @@ namespace PribeVio.Game
             // Two marks: the level below which it tires, and the level it must come back to.
             Fill(new Rect(bar.x + bar.width * settings.TiredBelowEnergy - 1f, bar.y - 2f, 2f, bar.height + 4f), Ink);
             Fill(new Rect(bar.x + bar.width * settings.RestedFromEnergy - 1f, bar.y - 2f, 2f, bar.height + 4f), new Color(Ink.r, Ink.g, Ink.b, 0.45f));
-            var resting = _mimo.Activity == MimoActivity.Sleep ? "  dort" : "";
+            var resting = _mimo.Activity == MimoActivity.Sleeping ? "  dort" : "";
             GUILayout.Label($" {Mathf.RoundToInt(fill * 100f)} %{resting}", _line);
             GUILayout.EndHorizontal();
         }
@@ -339,7 +339,7 @@ namespace PribeVio.Game
                 // out of 100.
                 var points = Mathf.RoundToInt((boosts ? factor.Contribution : factor.Shortfall) * 100f);
                 var text = boosts ? GameTexts.MoodBoost(factor.Kind) : GameTexts.MoodDrag(factor.Kind);
-                if (boosts && factor.Kind == MoodFactorKind.SufficientHappyHome && _mimo.HasWarmHome) text = "Sa maison, bien chaude";
+                if (boosts && factor.Kind == MoodFactorKind.Home && _mimo.HasWarmHome) text = "Sa maison, bien chaude";
                 GUILayout.Label($"{text} {(boosts ? "+" : "−")}{points}", _factor);
             }
             GUI.contentColor = previous;

@@ -154,7 +154,7 @@ namespace PribeVio.Game
             // Dallage : la case de départ compte aussi si elle n'est pas encore
             // en pierre. On s'arrête à la première case de trop plutôt que de
             // refuser tout le segment.
-            var remaining = Kind == PathKind.PavedStone
+            var remaining = Kind == PathKind.Stone
                 ? _village.PavableTiles - (IsNewPaving(Anchor) ? 1 : 0)
                 : int.MaxValue;
 
@@ -195,9 +195,9 @@ namespace PribeVio.Game
         /// </summary>
         private bool IsNewPaving(GridPos p)
         {
-            return Kind == PathKind.PavedStone
+            return Kind == PathKind.Stone
                 && _village.Map.InBounds(p)
-                && _village.Map.GetPathKind(p) != PathKind.PavedStone
+                && _village.Map.GetPathKind(p) != PathKind.Stone
                 && !_village.TryGetBuilding(_village.Map.GetBuildingId(p), out _);
         }
 
@@ -224,6 +224,34 @@ namespace PribeVio.Game
                 // the loop would never reach to.
                 if (step == to) break;
                 step = step.Offset(sx, sy);
+            }
+        }
+
+        public void Render()
+        {
+            if (HasAnchor)
+            {
+                // The candidates are rebuilt when the map changes, so no tile built over since is
+                // offered.
+                if (_candidatesVersion != _village.MapVersion)
+                {
+                    RefreshCandidates();
+                }
+
+                if (_candidateMatrices.Count > 0)
+                {
+                    Graphics.RenderMeshInstanced(in _candidateParams, _mesh, 0, _candidateMatrices);
+                }
+
+                // The dark rim, a little wider, then the anchor tile over it.
+                Graphics.RenderMesh(in _rimParams, _mesh, 0, Marker(Anchor, 0.08f, 1.05f));
+                Graphics.RenderMesh(in _anchorParams, _mesh, 0, Marker(Anchor, 0.08f));
+            }
+
+            if (HasGuide)
+            {
+                Graphics.RenderMesh(in _haloParams, _mesh, 0, Marker(GuideCorner, 0.06f, 1.25f));
+                Graphics.RenderMesh(in _guideParams, _mesh, 0, Marker(GuideCorner, 0.1f, 0.6f));
             }
         }
 

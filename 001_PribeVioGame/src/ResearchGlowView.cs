@@ -37,7 +37,7 @@ namespace PribeVio.Game {
             // Events replayed while catching up raise no bursts or dialogs.
             if (_game.IsCatchingUp) return;
             if (e.Type == SimulationEventType.ResearchCompleted) { Burst(28, 2.2f); _festival.PulseTree(1f); }
-            else if (e.Type == SimulationEventType.AgeReached) CelebrateAge();
+            else if (e.Type == SimulationEventType.AgeAdvanced) CelebrateAge();
         }
 
         void CelebrateAge() {

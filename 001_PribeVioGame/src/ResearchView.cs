@@ -370,8 +370,8 @@ namespace PribeVio.Game
             }
             return research.Skill switch
             {
-                ResearchSkill.Industry => Theme("Industrie"),
-                ResearchSkill.Style => Theme("Confort"),
+                ResearchSkill.StoneTools => Theme("Industrie"),
+                ResearchSkill.Tales => Theme("Confort"),
                 _ => Theme("Village")
             };
         }
@@ -1077,9 +1077,9 @@ namespace PribeVio.Game
             }
             if (atGate)
                 DrawAgeRequirements(village);
-            // Started doubles as "could start", so any other result is a blocking reason worth
+            // Ok doubles as "could start", so any other result is a blocking reason worth
             // showing.
-            if (!done && !live && why != ResearchResult.Started)
+            if (!done && !live && why != ResearchResult.Ok)
                 GUILayout.Label("<color=#c0392b>" + GameTexts.ResearchBlocked(village, research, why) + "</color>", _text);
             if (_note != null)
                 GUILayout.Label(_note, _small);
@@ -1109,7 +1109,7 @@ namespace PribeVio.Game
             }
             else if (!done && !live)
             {
-                bool possible = why == ResearchResult.Started;
+                bool possible = why == ResearchResult.Ok;
                 GUI.enabled = possible;
                 GUI.backgroundColor = possible ? MainButton : normal;
                 if (GUI.Button(buttonRect, "Rechercher", possible ? _mainButton : _button))
@@ -1118,7 +1118,7 @@ namespace PribeVio.Game
                     // from before the start.
                     bool first = village.Tutorial.IsActive && research.Id == "preservation";
                     ResearchResult result = village.TryStartResearch(research);
-                    if (result == ResearchResult.Started)
+                    if (result == ResearchResult.Ok)
                     {
                         _game.SaveNow();
                         if (first) ExplainFirstResearch(research);

@@ -83,7 +83,7 @@ namespace PribeVio.Game
 
         private GameObject CreateMarker(ReservedSite site)
         {
-            var root = new GameObject(site.Kind == SiteKind.StoneQuarry ? "Emplacement de mine de pierre" : "Emplacement de mine de minerai");
+            var root = new GameObject(site.Kind == SiteKind.Stone ? "Emplacement de mine de pierre" : "Emplacement de mine de minerai");
             root.transform.SetParent(transform, false);
             var theme = _game.Theme;
             var wood = theme.TreeTrunk != null ? theme.TreeTrunk : theme.House;
@@ -95,7 +95,7 @@ namespace PribeVio.Game
             var bottom = site.Origin.Y + inset;
             var right = site.Origin.X + site.Size - inset;
             var top = site.Origin.Y + site.Size - inset;
-            var flag = site.Kind == SiteKind.StoneQuarry ? StoneFlag : OreFlag;
+            var flag = site.Kind == SiteKind.Stone ? StoneFlag : OreFlag;
 
             Stake(root.transform, wood, cloth, flag, new Vector3(left, 0f, bottom));
             Stake(root.transform, wood, cloth, flag, new Vector3(right, 0f, bottom));
@@ -117,11 +117,11 @@ namespace PribeVio.Game
 
         private void Stake(Transform parent, Material wood, Material cloth, Color flag, Vector3 flat)
         {
-            var pole = PrimitiveMeshes.Spawn(parent, PrimitiveType.Cylinder, wood);
+            var pole = PrimitiveMeshes.Spawn(parent, PrimitiveType.Cylinder, wood, Vector3.zero, Vector3.one);
             // Unity's cylinder is 2 units tall at scale 1, so a y scale of 0.28 makes a 0.56 pole,
             // and centring it at 0.28 stands it on the ground.
             Place(pole, flat + new Vector3(0f, 0.28f, 0f), new Vector3(0.06f, 0.28f, 0.06f), null);
-            var fanion = PrimitiveMeshes.Spawn(parent, PrimitiveType.Cube, cloth);
+            var fanion = PrimitiveMeshes.Spawn(parent, PrimitiveType.Cube, cloth, Vector3.zero, Vector3.one);
             // The pennant sits 0.09 to the side of the pole near its top; only the pennant carries
             // the site colour.
             Place(fanion, flat + new Vector3(0.09f, 0.48f, 0f), new Vector3(0.16f, 0.1f, 0.015f), flag);
@@ -129,7 +129,7 @@ namespace PribeVio.Game
 
         private void Band(Transform parent, Material material, Vector3 flat, Vector3 scale)
         {
-            var band = PrimitiveMeshes.Spawn(parent, PrimitiveType.Cube, material);
+            var band = PrimitiveMeshes.Spawn(parent, PrimitiveType.Cube, material, Vector3.zero, Vector3.one);
             Place(band, flat, scale, Frame);
         }
 

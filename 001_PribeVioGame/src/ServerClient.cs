@@ -233,7 +233,7 @@ namespace PribeVio.Game
         public static IEnumerator SendGift(string token, string slot, GiftClaim claim, Action<Response> done)
         {
             // Enum names, never memory order: 0 savoir / 1 ressource.
-            bool savoir = claim.Kind == GiftPrizeKind.MimoKnowledge;
+            bool savoir = claim.Kind == GiftPrizeKind.Knowledge;
             var body = new GiftBody
             {
                 id = claim.Id,

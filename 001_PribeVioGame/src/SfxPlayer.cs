@@ -544,22 +544,22 @@ namespace PribeVio.Game
             switch (e.Type)
             {
                 case SimulationEventType.BuildingPlaced: Play(Place); break;
-                case SimulationEventType.ConstructionFinished: PlayAtBuilding("Termine", e.SubjectId, alwaysHeard: true); break;
+                case SimulationEventType.BuildingCompleted: PlayAtBuilding("Termine", e.SubjectId, alwaysHeard: true); break;
                 case SimulationEventType.BuildingUpgraded: PlayAtBuilding("Amelioration", e.SubjectId, alwaysHeard: true); break;
                 case SimulationEventType.BuildingDemolished: Play("Demolition"); break;
-                case SimulationEventType.PathLaid: PlayAtBuilding("Chemin", e.SubjectId, false); break;
+                case SimulationEventType.PathBuilt: PlayAtBuilding("Chemin", e.SubjectId, false); break;
                 case SimulationEventType.ResearchCompleted: Play("RechercheFinie"); break;
-                case SimulationEventType.NewEra: Play("NouvelAge"); break;
-                case SimulationEventType.ChildBorn: Play("Naissance"); break;
-                case SimulationEventType.FestivalHeld: Play("Fete"); break;
-                case SimulationEventType.Romance: Play("Coeur"); break;
-                case SimulationEventType.Friendship: Play("Amitie"); break;
-                case SimulationEventType.Courtship: Play("Couple"); break;
-                case SimulationEventType.TreeOfLifeCompleted: Play("ArbreDeVie"); break;
-                case SimulationEventType.SeasonChanged: Play("Saison"); break;
-                case SimulationEventType.WinterApproaching: Play("HiverProche"); break;
-                case SimulationEventType.Starvation: Play("Disette"); break;
-                case SimulationEventType.Freeze: Play("Gel"); break;
+                case SimulationEventType.AgeAdvanced: Play("NouvelAge"); break;
+                case SimulationEventType.MimoBorn: Play("Naissance"); break;
+                case SimulationEventType.FestivalStarted: Play("Fete"); break;
+                case SimulationEventType.HeartSent: Play("Coeur"); break;
+                case SimulationEventType.BecameFriends: Play("Amitie"); break;
+                case SimulationEventType.BecameCouple: Play("Couple"); break;
+                case SimulationEventType.TutorialCompleted: Play("ArbreDeVie"); break;
+                case SimulationEventType.SeasonStarted: Play("Saison"); break;
+                case SimulationEventType.WinterSoon: Play("HiverProche"); break;
+                case SimulationEventType.FoodShortage: Play("Disette"); break;
+                case SimulationEventType.CropsFrozen: Play("Gel"); break;
             }
         }
 

@@ -309,7 +309,7 @@ namespace PribeVio.Game
             // Every other building returns before the village is queried.
             if (building.Def.HousingCapacity <= 0 || !building.Def.IsUpgradable
                 || building.IsUnderConstruction || building.IsUpgrading) return false;
-            return _game.Village.CanUpgradeStorage(building) == StorageUpgradeResult.Success;
+            return _game.Village.CanUpgradeStorage(building) == StorageUpgradeResult.Ok;
         }
 
         // Flèche d'élévation qui rebondit doucement au-dessus du label du bâtiment.
@@ -345,7 +345,7 @@ namespace PribeVio.Game
 
         // Une ferme à champs, avec des champs, mais sans eau : même alerte.
         internal static bool NeedsWell(Building building) =>
-            building.Def.Farm != null && building.FarmKind == FarmKind.Field
+            building.Def.Farm != null && building.FarmKind == FarmKind.Crops
             && building.Fields.Count > 0 && !building.HasWater;
 
         // Icône d'avertissement à pulsation lente, générée au premier usage.

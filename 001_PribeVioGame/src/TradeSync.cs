@@ -78,7 +78,7 @@ namespace PribeVio.Game
             // while the loop is suspended between requests.
             foreach (TradeShipment trade in new System.Collections.Generic.List<TradeShipment>(village.Trades))
             {
-                if (trade.Kind == TradeKind.Parcel && trade.State == TradeState.Offering)
+                if (trade.Kind == TradeKind.ParcelOut && trade.State == TradeState.Offered)
                 {
                     Response response = null;
                     // A destination starting with "@" names a player rather than a village; the
@@ -94,7 +94,7 @@ namespace PribeVio.Game
                         amount = trade.GiveAmount
                     }), r => response = r);
                     // Status 0 means the server was not reached; the round stops and the trade
-                    // stays Offering, so it is sent again on a later round.
+                    // stays Offered, so it is sent again on a later round.
                     if (response.Status == 0)
                     {
                         Problem = "Pas de réseau : le colis partira plus tard.";
@@ -122,7 +122,7 @@ namespace PribeVio.Game
 
                 // Only offers the server does not know yet (ServerId 0) are posted; once an id is
                 // stored the offer is not posted again.
-                if (trade.Kind == TradeKind.Donation && trade.IsMyOffer && trade.State == TradeState.Offering && trade.ServerId == 0L)
+                if (trade.Kind == TradeKind.Trade && trade.IsMyOffer && trade.State == TradeState.Offered && trade.ServerId == 0L)
                 {
                     Response response = null;
                     yield return Post("/api/villages/" + slot + "/trade/offers", token, UnityEngine.JsonUtility.ToJson(new OfferBody
@@ -150,7 +150,7 @@ namespace PribeVio.Game
 
                 // What remains to send is someone else's offer that this village agreed to take;
                 // it is accepted on the server by its server id.
-                if (trade.IsMyOffer || trade.State != TradeState.Agreed) { continue; }
+                if (trade.IsMyOffer || trade.State != TradeState.Accepting) { continue; }
 
                 Response take = null;
                 yield return Post("/api/villages/" + slot + "/trade/offers/" + trade.ServerId + "/accept", token, null, r => take = r);
@@ -184,7 +184,7 @@ namespace PribeVio.Game
                             {
                                 if (!village.Definitions.TryGetResource(incoming.resource, out ResourceDef teamResource)
                                     || village.Actions.ReceiveTeamGift(incoming.id,
-                                        teamResource, Mathf.RoundToInt(incoming.amount)) != TradeResult.Added)
+                                        teamResource, Mathf.RoundToInt(incoming.amount)) != TradeResult.Ok)
                                 {
                                     // A resource this build does not know, or a gift that was not
                                     // added, is not marked received, so the server offers it again
@@ -205,7 +205,7 @@ namespace PribeVio.Game
                             string from = incoming.gift ? incoming.fromName + " (cadeau)" : incoming.fromName;
                             TradeShipment created = null;
                             if (village.Actions.ReceiveParcel(incoming.id, from, landed,
-                                Mathf.RoundToInt(incoming.amount), ref created) != TradeResult.Added)
+                                Mathf.RoundToInt(incoming.amount), ref created) != TradeResult.Ok)
                             {
                                 continue;
                             }
@@ -243,9 +243,9 @@ namespace PribeVio.Game
             {
                 // Only this village's own offers already known to the server can be settled from
                 // the market's "mine" list.
-                if (mine.Kind != TradeKind.Donation || !mine.IsMyOffer || mine.State != TradeState.Offering || mine.ServerId == 0L) { continue; }
+                if (mine.Kind != TradeKind.Trade || !mine.IsMyOffer || mine.State != TradeState.Offered || mine.ServerId == 0L) { continue; }
                 OfferReply offer = Find(Market.mine, mine.ServerId);
-                // An offer missing from the list is left Offering rather than guessed at.
+                // An offer missing from the list is left Offered rather than guessed at.
                 if (offer == null) { continue; }
                 if (offer.status == "accepted")
                 {

@@ -213,7 +213,7 @@ namespace PribeVio.Game
                 return;
             }
 
-            if (simulationEvent.Type != SimulationEventType.TutorialStepChanged
+            if (simulationEvent.Type != SimulationEventType.TutorialStepDone
                 || _game.IsCatchingUp || _game.IsShowcase || IsShowing)
             {
                 return;
@@ -228,13 +228,13 @@ namespace PribeVio.Game
             TutorialStep step = tutorial.CurrentStep;
             // The tips open only while their step is current and not yet done, so replaying a step
             // change does not show them again.
-            if (step == TutorialStep.OpenHomes && !tutorial.IsDone(step))
+            if (step == TutorialStep.DoubleHuts && !tutorial.IsDone(step))
             {
                 OpenTip(HomesTip(), null);
                 return;
             }
 
-            if (step == TutorialStep.OpenKnowledge && !tutorial.IsDone(step))
+            if (step == TutorialStep.Warehouse && !tutorial.IsDone(step))
             {
                 OpenTip(KnowledgeTip(), OpenPreservation);
             }
@@ -716,7 +716,7 @@ namespace PribeVio.Game
                 new Page
                 {
                     Title = "Construire",
-                    Text = (GameSettings.BuildBar == BuildBarStyle.Cards ? "En bas, tout ce que tu peux construire, rangé par onglets. " : GameSettings.BuildBar == BuildBarStyle.Column ? "Touche « Construire » : à gauche, tout ce que tu peux construire, rangé par catégories. " : "Touche « Construire », en bas : tout ce que tu peux construire, rangé par onglets. ") + "Fais glisser un bâtiment sur la carte, là où tu veux le poser, puis valide avec la coche verte. Les bâtiments grisés se débloquent plus tard.",
+                    Text = (GameSettings.BuildBar == BuildBarStyle.Classic ? "En bas, tout ce que tu peux construire, rangé par onglets. " : GameSettings.BuildBar == BuildBarStyle.Column ? "Touche « Construire » : à gauche, tout ce que tu peux construire, rangé par catégories. " : "Touche « Construire », en bas : tout ce que tu peux construire, rangé par onglets. ") + "Fais glisser un bâtiment sur la carte, là où tu veux le poser, puis valide avec la coche verte. Les bâtiments grisés se débloquent plus tard.",
                     Focus = Focus.BuildBar
                 },
                 new Page

@@ -160,7 +160,7 @@ namespace PribeVio.Game
             int working = 0;
             IReadOnlyList<Mimo> workers = building.Workers;
             for (int i = 0; i < workers.Count; i++)
-                if (workers[i].Action == MimoAction.Working && workers[i].TargetNode == null)
+                if (workers[i].Action == MimoAction.Harvesting && workers[i].TargetNode == null)
                     working++;
             return working;
         }

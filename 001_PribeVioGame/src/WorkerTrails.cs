@@ -200,7 +200,7 @@ namespace PribeVio.Game
             trip.MapVersion = _village.MapVersion;
             // Roads are weighted in the search, so the trail follows the roads a worker would
             // prefer.
-            trip.HasPath = _pathfinder.TryFindPath(building.EntryTile, stand, trip.Path, roadsWeighted: true);
+            trip.HasPath = _pathfinder.TryFindPath(building.EntryTile, stand, trip.Path, preferPaths: true);
         }
 
         private void AddTrail(Trip trip, float phase)
@@ -297,7 +297,7 @@ namespace PribeVio.Game
                 route.From = building.EntryTile;
                 route.To = warehouse.EntryTile;
                 route.MapVersion = _village.MapVersion;
-                route.HasPath = _pathfinder.TryFindPath(route.From, route.To, route.Path, roadsWeighted: true);
+                route.HasPath = _pathfinder.TryFindPath(route.From, route.To, route.Path, preferPaths: true);
             }
 
             for (var i = _routes.Count - 1; i >= 0; i--)

@@ -120,4 +120,10 @@ namespace PribeVio.Game
             return true;
         }
     }
+
+    public static class WorldShapes
+    {
+        // Instance cap of one Graphics.RenderMeshInstanced call.
+        public const int MaxBatch = 1023;
+    }
 }

@@ -471,7 +471,7 @@ namespace PribeVio.Simulation
             float gap = Mood.Target - mimo.Happiness;
             // A gap within 0.02 either way reads as steady, so small drift does not flip the
             // arrow.
-            Trend = gap > 0.02f ? MoodTrend.Rising : gap < -0.02f ? MoodTrend.Falling : MoodTrend.Steady;
+            Trend = gap > 0.02f ? MoodTrend.Rising : gap < -0.02f ? MoodTrend.Falling : MoodTrend.Stable;
         }
 
         public Mimo Mimo { get; }

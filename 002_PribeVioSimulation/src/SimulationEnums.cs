@@ -49,6 +49,7 @@ namespace PribeVio.Simulation
         CropsFrozen, DiedOfThirst, PathBuilt, ResearchStarted, ResearchCompleted,
         AgeAdvanced, BuildingRenovated, MemorialTrees,
         TradeDelivered, TeamGiftReceived,
+        KnowledgeChanged, // kept out of the journal by the game
     }
     /// <summary>
     /// Declaration order is the order advice is told to the player, so placing a member decides

@@ -19,5 +19,6 @@ namespace PribeVio.Simulation
     public enum TutorialStep
     {
         BuilderHut, Huts, Woodcutter, Gatherer, Quarry, Well, Path, DoubleHuts, Campfire, Warehouse,
+        Housing, // not in Order: no building to wait for, so the game adds no night note
     }
 }

@@ -45,7 +45,7 @@ namespace PribeVio.Simulation
 		/// <summary>De quoi l'envoi parle: un échange, un cadeau offert ou une reprise de cadeau.</summary>
 		public TradeKind Kind { get; internal set; }
 		/// <summary>Un colis (cadeau offert ou reprise de cadeau) plutôt qu'un échange.</summary>
-		public bool IsParcel => Kind != TradeKind.Offer;
+		public bool IsParcel => Kind != TradeKind.Trade;
 		/// <summary>Le village l'autre bout: la tribu qui reçoit le cadeau ou dont il est repris.</summary>
 		public string Partner { get; internal set; } = string.Empty;
 		/// <summary>L'air de chargement qui le porte (v0.25), -1 tant qu'il n'en est pas posé un.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PribeVio.Simulation.Data;
+using PribeVio.Simulation.World;
 
 namespace PribeVio.Simulation {
 
@@ -241,8 +242,8 @@ namespace PribeVio.Simulation {
             // call.
             if (!delivered && arrived == 0) return;
             LastHelpTick = now; ShortageSinceTick = -1;
-            TutorialHelpKind kind = delivered && arrived > 0 ? TutorialHelpKind.Both
-                : delivered ? TutorialHelpKind.CrateOnly : TutorialHelpKind.MigrantsOnly;
+            TutorialHelpKind kind = delivered && arrived > 0 ? TutorialHelpKind.MigrantsWithCrate
+                : delivered ? TutorialHelpKind.Crate : TutorialHelpKind.Migrants;
             _village.Events.Add(new SimulationEvent(now, SimulationEventType.TutorialHelp, arrived, null, (int)kind));
         }
 

@@ -46,6 +46,131 @@ namespace PribeVio.Simulation
             return null;
         }
 
+        public int ResearchedCount { get { return _researchedCount; } }
+
+        /// <summary>The research in progress, or null.</summary>
+        public ResearchDef CurrentResearch { get { return _currentResearch; } }
+
+        public bool IsResearched(ResearchDef research)
+        {
+            return research != null && Researched[research.Index];
+        }
+
+        /// <summary>False for an id the definitions do not know.</summary>
+        public bool IsResearched(string researchId)
+        {
+            ResearchDef research;
+            return Definitions.TryGetResearch(researchId, out research) && Researched[research.Index];
+        }
+
+        public bool HasPrerequisites(ResearchDef research)
+        {
+            for (int i = 0; i < research.Required.Length; i++)
+            {
+                if (!Researched[research.Required[i].Index])
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// A building opened by one of the prerequisites that is not finished yet, or null; only
+        /// while <see cref="SimulationSettings.ResearchNeedsBuildings"/> is on.
+        /// </summary>
+        public BuildingDef MissingRequiredBuilding(ResearchDef research)
+        {
+            if (!Settings.ResearchNeedsBuildings)
+            {
+                return null;
+            }
+
+            for (int i = 0; i < research.Required.Length; i++)
+            {
+                BuildingDef[] unlocks = research.Required[i].Unlocks;
+                for (int j = 0; j < unlocks.Length; j++)
+                {
+                    if (IsRequiredToProgress(unlocks[j]) && !HasCompleted(unlocks[j]))
+                    {
+                        return unlocks[j];
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>Whether the research rule waits for this building: fields, paths and crates are not waited for.</summary>
+        public static bool IsRequiredToProgress(BuildingDef def)
+        {
+            return def.IsPlayerBuildable;
+        }
+
+        /// <summary>The knowledge price, raised by a share of the base for every research done.</summary>
+        public float ResearchKnowledgeCost(ResearchDef research)
+        {
+            return research.KnowledgeCost * (1f + Settings.ResearchCostIncreasePerDone * _researchedCount);
+        }
+
+        /// <summary>Game minutes a research takes: its own hours, the age's days, or days by stage.</summary>
+        public long ResearchDurationTicks(ResearchDef research)
+        {
+            float days = research.AdvancesAge ? Settings.ResearchDaysAge
+                : Settings.ResearchDaysFirstStage + Settings.ResearchDaysPerStage * (research.Stage - 1);
+            float minutes = research.DurationHours > 0f ? research.DurationHours * 60f : days * 1440f;
+            return System.Math.Max(1L, (long)System.Math.Round(minutes));
+        }
+
+        /// <summary>The first research of the suggested order that is not done and can be started.</summary>
+        public ResearchDef SuggestedResearch
+        {
+            get
+            {
+                IReadOnlyList<ResearchDef> order = Definitions.SuggestedResearchOrder;
+                for (int i = 0; i < order.Count; i++)
+                {
+                    if (!Researched[order[i].Index] && HasPrerequisites(order[i]))
+                    {
+                        return order[i];
+                    }
+                }
+
+                return null;
+            }
+        }
+
+        public bool HasSkill(ResearchSkill skill)
+        {
+            switch (skill)
+            {
+                case ResearchSkill.StoneTools: return _hasStoneTools;
+                case ResearchSkill.Tales: return _hasTales;
+                case ResearchSkill.Wheel: return _hasWheel;
+                case ResearchSkill.Oxen: return _hasOxen;
+                case ResearchSkill.MutualAid: return _hasMutualAid;
+                default: return true;
+            }
+        }
+
+        public bool IsUnlockedByResearch(BuildingDef def)
+        {
+            return Settings.UnlockAllBuildings || def.UnlockResearch == null || Researched[def.UnlockResearch.Index];
+        }
+
+        /// <summary>Whether the village may place this building: its research and its level.</summary>
+        public bool IsUnlockedByLevel(BuildingDef def)
+        {
+            return IsUnlockedByResearch(def) && Level >= def.UnlockLevel;
+        }
+
+        /// <summary>As <see cref="IsUnlockedByLevel"/>, and offered by the tutorial's current step.</summary>
+        public bool IsUnlocked(BuildingDef def)
+        {
+            return IsUnlockedByLevel(def) && Tutorial.IsUnlocked(def);
+        }
+
         public ResearchResult CanStartResearch(ResearchDef research)
         {
             if (research == null)
@@ -185,6 +310,11 @@ namespace PribeVio.Simulation
             // The village thinks at the same pace whenever it is watched.
             get { return Settings.KnowledgeSecondsPerPointPlaying; }
         }
+
+        /// <summary>Knowledge points ready to spend.</summary>
+        public float Knowledge { get { return _knowledge; } }
+        public float KnowledgeToday { get; private set; }
+        public float KnowledgeYesterday { get; private set; }
 
         internal void AddKnowledge(float amount)
         {
@@ -415,7 +545,7 @@ namespace PribeVio.Simulation
             }
 
             // A modern village's roads are stone.
-            PathDef stone = PathDef(PathKind.Stone);
+            BuildingDef stone = PathDef(PathKind.Stone);
             // With no stone path defined, the buildings are still renovated but the paths stay
             // dirt, and MapVersion is not bumped.
             if (stone == null)
@@ -431,7 +561,7 @@ namespace PribeVio.Simulation
                     // A building's own tile keeps its floor; the path is drawn where there is ground.
                     if (Map.GetPathKind(pos) == PathKind.Dirt && Map.GetBuildingId(pos) == -1)
                     {
-                        Building path = Build(stone, pos);
+                        Building path = Build(stone, pos, underConstruction: true);
                         if (path != null)
                         {
                             // The age brings the work, not the bill.
@@ -583,6 +713,14 @@ namespace PribeVio.Simulation
             KnowledgeYesterday = yesterday;
         }
 
+        /// <summary>The village's age: 1, 2 once modern, 3 once advanced.</summary>
+        public int Age { get { return _age; } }
+
+        /// <summary>The level in age.0 form, as saves and offerings record it.</summary>
+        public LevelNumber Level { get { return new LevelNumber(_age, 0); } }
+
+        public string VillageLevel { get { return Level.ToString(); } }
+
         /// <summary>Sets the village's age as a saved game had it.</summary>
         internal void RestoreAge(int age)
         {
@@ -600,6 +738,15 @@ namespace PribeVio.Simulation
         /// <summary>What the current research has had done so far, and what it needs.</summary>
         internal long ResearchTicksDone { get { return _researchTicksDone; } }
         internal long ResearchDuration { get { return _researchDuration; } }
+
+        /// <summary>Game minutes the current research still needs; 0 when idle.</summary>
+        public long ResearchTicksLeft { get { return _researchDuration - _researchTicksDone; } }
+
+        /// <summary>How far the current research is, 0 to 1; 0 when idle.</summary>
+        public float ResearchProgress
+        {
+            get { return _researchDuration > 0 ? (float)_researchTicksDone / _researchDuration : 0f; }
+        }
 
         // A per-villager personal value in [-1, 1], derived from the hash rather than random
         // numbers, so a personality stays the same every time it is read.

@@ -12,6 +12,7 @@ public sealed partial class Village
     public string Name { get; set; } = "Village des evtador";
     public SettingsOverrides Rules { get; internal set; } = new();
     internal LevelNumber LegacyLevel { get; private set; } = LevelNumber.Start;
+    internal void RestoreLegacyLevel(LevelNumber level) { LegacyLevel = level; }
     public Relationships Relationships { get; } = new();
     public SimulationEventLog Events { get; } = new();
     public Festival Festival { get; } = new();
@@ -44,6 +45,32 @@ public sealed partial class Village
         // therefore each report the same spare, and the caller has to take from only one of them
         // before asking again.
         return Math.Min(available, WarehouseSpare(resource));
+    }
+
+    /// <summary>What the village can take of a resource: every store's unreserved stock, warehouses only above the winter reserve.</summary>
+    public float AvailableInStorages(ResourceDef resource)
+    {
+        // The warehouses are counted once through WarehouseSpare, since each Usable caps at the village-wide spare.
+        float total = WarehouseSpare(resource);
+        for (int i = 0; i < _storages.Count; i++)
+        {
+            if (!IsWarehouseStorage(_storages[i])) total += _storages[i].Available(resource);
+        }
+        return total;
+    }
+
+    /// <summary>Everything held of a resource, reserved and winter stock included.</summary>
+    public float StockedInStorages(ResourceDef resource) => Stockpile.Get(resource);
+
+    /// <summary>Takes up to <paramref name="amount"/> of the usable stock; returns what was taken.</summary>
+    internal float TakeFromStorages(ResourceDef resource, float amount)
+    {
+        float taken = 0f;
+        for (int i = 0; i < _storages.Count && amount - taken > Epsilon; i++)
+        {
+            taken += _storages[i].Take(resource, Math.Min(amount - taken, Usable(_storages[i], resource)));
+        }
+        return taken;
     }
 
     internal bool HasUsableMeal(Storage storage)
@@ -253,6 +280,9 @@ public sealed partial class Village
     private long _lastKnowledgeGiftTick = -1;
 
     private readonly List<Offering> _pendingOfferings = new();
+    /// <summary>Offerings made and not yet reported to the server.</summary>
+    public IReadOnlyList<Offering> PendingOfferings => _pendingOfferings;
+    internal List<Offering> PendingOfferingList => _pendingOfferings;
     private readonly List<Building> _monuments = new();
     private readonly List<Building> _amenities = new();
     private readonly List<SeasonReport> _pastSeasons = new(4);

@@ -64,7 +64,7 @@ public sealed partial class Village
             throw new InvalidOperationException("La clairière centrale ne peut pas accueillir le centre du village.");
         }
 
-        village.Center = village.Build(woodCircle, origin, completed: false);
+        village.Center = village.Build(woodCircle, origin, underConstruction: false);
 
 
         // Crates are placed only after Center is set, because PlaceStarterCrate searches around
@@ -86,9 +86,9 @@ public sealed partial class Village
         village.Events.Add(new SimulationEvent(
             village.Clock.Tick,
             SimulationEventType.MigrantsArrived,
-            actorId: -1,
+            subjectId: -1,
             null,
-            value: settings.StartingEvtador));
+            count: settings.StartingEvtador));
 
         // Le décompte précise qui vient, alors il faut leurs noms dès la première seconde.
         village.StartSeasonReport();
@@ -163,7 +163,7 @@ public sealed partial class Village
             throw new InvalidOperationException("La clairière centrale ne peut pas accueillir le centre du village.");
         }
 
-        village.Center = village.Build(woodCircle, origin, completed: false);
+        village.Center = village.Build(woodCircle, origin, underConstruction: false);
 
         // Chaque localisation posée sur la place, côté dégagé laissé libre pour les fêtes.
         var offset = Math.Max(settings.RondeMinRadius, mimoCount * settings.RondeSpacing / (2 * MathF.PI))
@@ -182,12 +182,12 @@ public sealed partial class Village
 
             // A building with no legal spot within 6 tiles of its target is skipped silently, so
             // the showcase can show fewer buildings than requested.
-            if (!village.TryFindPlacement(buildings[index], target, searchRadius: 6, false, out var placed))
+            if (!village.TryFindPlacement(buildings[index], target, maxRadius: 6, false, out var placed))
             {
                 continue;
             }
 
-            village.Build(definitions.Building(buildings[index]), placed, completed: false);
+            village.Build(definitions.Building(buildings[index]), placed, underConstruction: false);
         }
 
         for (var index = 0; index < mimoCount; index++)
@@ -933,7 +933,7 @@ public sealed partial class Village
         }
 
         // Plots are built already completed and always 1×1, tied to their farm.
-        plot = Build(PlotDef(farm)!, tile, completed: true, width: 1, height: 1, farm: farm);
+        plot = Build(PlotDef(farm)!, tile, underConstruction: false, width: 1, height: 1, farm: farm);
         return PlacementResult.Ok;
     }
 
@@ -1166,7 +1166,7 @@ public sealed partial class Village
         var crateDef = Definitions.Building(crateId ?? Settings.StarterCrateBuildingId);
 
         // This needs Center to be set, so it throws when called before the centre is built.
-        if (!TryFindPlacement(crateDef.Id, Center!.EntryTile, searchRadius: 8, false, out var crateOrigin))
+        if (!TryFindPlacement(crateDef.Id, Center!.EntryTile, maxRadius: 8, false, out var crateOrigin))
         {
             return null;
         }
@@ -1180,7 +1180,7 @@ public sealed partial class Village
             capacity += contents[index].Amount;
         }
 
-        var crate = Build(crateDef, crateOrigin, completed: false);
+        var crate = Build(crateDef, crateOrigin, underConstruction: false);
         // Storage is attached only after Build, and it is added to _storages so the crate is
         // counted among the village stores.
         crate.Storage = new Storage(crate, Definitions, capacity);
@@ -1202,6 +1202,6 @@ public sealed partial class Village
 
     public PlacementResult TryPlace(string buildingId, GridPos origin, bool rotated, out Building? building)
     {
-        return TryPlace(buildingId, origin, rotated, colorGroup: -1, out building);
+        return TryPlace(buildingId, origin, rotated, side: -1, out building);
     }
 }

@@ -61,7 +61,7 @@ namespace PribeVio.Simulation
 
         // --- Paths ------------------------------------------------------------------------------------
 
-        public PlacementResult TryPlacePath(GridPos p) => TryPlacePath(p, PathKind.Laid);
+        public PlacementResult TryPlacePath(GridPos p) => TryPlacePath(p, DrawnPathKind);
 
         public PlacementResult TryPlacePath(GridPos p, PathKind kind)
             => PlacePath(p, kind, apply: true, out _);
@@ -754,6 +754,21 @@ namespace PribeVio.Simulation
         /// <summary>Hands goods back to the village.</summary>
         internal void StoreReturned(ResourceDef resource, float amount, GridPos from)
             => StoreNearest(resource, amount, from);
+
+        /// <summary>Room for a resource in the stores that take it, the ones <see cref="AddToStorages"/> fills.</summary>
+        internal float FreeInStorages(ResourceDef resource)
+        {
+            float free = 0f;
+            for (int i = 0; i < _storages.Count; i++)
+            {
+                if (_storages[i].TakesBack(resource)) free += _storages[i].FreeFor(resource);
+            }
+            return free;
+        }
+
+        /// <summary>Puts goods in the stores nearest the centre; what finds no room is lost.</summary>
+        internal void AddToStorages(ResourceDef resource, float amount)
+            => StoreNearest(resource, amount, Center.EntryTile);
 
         private void StoreNearest(ResourceDef resource, float amount, GridPos from)
         {

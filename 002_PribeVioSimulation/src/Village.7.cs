@@ -41,6 +41,70 @@ namespace PribeVio.Simulation
             return building.Specialty == null ? Produces(building.Def, resource) : building.Specialty == resource;
         }
 
+        /// <summary>Fills <paramref name="into"/> with every resource this building produces; returns the count.</summary>
+        public int ProducedResources(Building building, List<ResourceDef> into)
+        {
+            into.Clear();
+            IReadOnlyList<ResourceDef> resources = Definitions.Resources;
+            for (int i = 0; i < resources.Count; i++)
+            {
+                if (Produces(building, resources[i]))
+                {
+                    into.Add(resources[i]);
+                }
+            }
+
+            return into.Count;
+        }
+
+        internal bool[] PausedProductionArray => _pausedProduction;
+
+        /// <summary>Whether the player stopped making this resource, village-wide.</summary>
+        public bool IsProductionPaused(ResourceDef resource)
+        {
+            return _pausedProduction != null && resource != null && resource.Index < _pausedProduction.Length
+                && _pausedProduction[resource.Index];
+        }
+
+        public void SetProductionPaused(ResourceDef resource, bool paused)
+        {
+            if (_pausedProduction == null)
+            {
+                _pausedProduction = new bool[Definitions.Resources.Count];
+            }
+
+            _pausedProduction[resource.Index] = paused;
+        }
+
+        /// <summary>True when the building produces something and every resource it produces is paused.</summary>
+        public bool IsPausedByPlayer(Building building)
+        {
+            if (ProducedResources(building, _producedScratch) == 0)
+            {
+                return false;
+            }
+
+            for (int i = 0; i < _producedScratch.Count; i++)
+            {
+                if (!IsProductionPaused(_producedScratch[i]))
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>Pauses or resumes every resource the building produces.</summary>
+        public void SetPausedByPlayer(Building building, bool paused)
+        {
+            ProducedResources(building, _producedScratch);
+            for (int i = 0; i < _producedScratch.Count; i++)
+            {
+                SetProductionPaused(_producedScratch[i], paused);
+            }
+        }
+
         /// <summary>
         /// Ce que ce bâtiment a semé — sa culture si elle est à jour, sinon la culture que son champ défriche.
         /// </summary>
@@ -539,8 +603,8 @@ namespace PribeVio.Simulation
         internal Mimo AddMimo(int ageDays)
         {
             string name = MimoNameGenerator.Next(Random, _namesInUse);
-            // Ages below childhood start as babies; the auto job flag is set only for adults.
-            LifeStage stage = ageDays < Settings.ChildhoodDays ? LifeStage.Baby : LifeStage.Adult;
+            // Ages below childhood start as children; the auto job flag is set only for adults.
+            LifeStage stage = ageDays < Settings.ChildhoodDays ? LifeStage.Child : LifeStage.Adult;
             var mimo = new Mimo(_nextMimoId++, name, ageDays, stage)
             {
                 NextTile = SpotNearCenter(_nextMimoId - 1),
@@ -551,7 +615,7 @@ namespace PribeVio.Simulation
             // Le don artistique se décide à la naissance par un hachage de l'identifiant, pas aux dés.
             if (HashChance(mimo.Id, 0, 0x4E414953u) < Settings.ArtistBirthChance)
             {
-                mimo.Art = HashChance(mimo.Id, 1, 0x4E414953u) < 0.5f ? ArtKind.Scholar : ArtKind.Artist;
+                mimo.Art = HashChance(mimo.Id, 1, 0x4E414953u) < 0.5f ? ArtKind.Flute : ArtKind.Painting;
             }
 
             Relationships.Register(mimo);

@@ -89,6 +89,19 @@ namespace PribeVio.Simulation
 
 		#region Chantier
 
+		/// <summary>Gives every store the capacity its level has in the current definitions; crates keep theirs.</summary>
+		internal void ApplyStorageCapacities()
+		{
+			for (int i = 0; i < _buildings.Count; i++)
+			{
+				Building building = _buildings[i];
+				Storage storage = building.AnyStorage;
+				if (storage == null || building.Def.IsStarterCrate) continue;
+				if (storage.IsTyped) storage.ApplyLevel(building.Level);
+				else storage.Capacity = building.Def.StorageCapacityAt(building.Level);
+			}
+		}
+
 		internal void CompleteConstruction(Building building)
 		{
 			// An upgrade is handled first and returns early, so the construction-only steps below

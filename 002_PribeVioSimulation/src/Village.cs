@@ -37,7 +37,7 @@ public sealed partial class Village
     private NodeDef _treeDef;
     private bool _treeDefKnown;
 
-    private bool[] _pausedProduction; // BuildingDef.Index → stopped; most villages have none
+    private bool[] _pausedProduction; // ResourceDef.Index → stopped; most villages have none
 
     private float _knowledge;
     private bool[] _researched;
@@ -926,7 +926,7 @@ public sealed partial class Village
             Building building = summary.Buildings[i];
             // Demolition comes after the whole tile pass, so the scan's building lookups see the
             // map unchanged.
-            if (TryDemolish(building) != DemolishResult.Demolished)
+            if (TryDemolish(building) != DemolishResult.Ok)
             {
                 summary.Buildings.RemoveAt(i);
                 summary.Refused.Insert(0, building);

@@ -78,7 +78,7 @@ namespace UnityPlayer
             var bootstrap = game.AddComponent<GameBootstrap>();
             var theme = ScriptableObject.CreateInstance<VillageTheme>();
             foreach (var field in typeof(VillageTheme).GetFields().Where(f => f.FieldType == typeof(Material)))
-                field.SetValue(theme, new Material((Shader)null) { name = field.Name });
+                field.SetValue(theme, new Material((Material)null) { name = field.Name });
             typeof(GameBootstrap).GetField("_theme", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(bootstrap, theme);
             game.SetActive(true);
         }

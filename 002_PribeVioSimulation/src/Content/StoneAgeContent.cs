@@ -94,7 +94,7 @@ public static class StoneAgeContent
             {
                 StorageCapacity = WarehouseCapacityPerType,
                 MaxLevel = 1,
-                StorageTiers = new[] { new StorageTier(2, 2, WarehouseTypeSlots, WarehouseCapacityPerType) },
+                StorageTiers = new[] { new StorageTier(2, 2, WarehouseTypeSlots, WarehouseCapacityPerType, 1f) },
                 StoredResourceIds = WarehouseIds, JobSlots = WarehouseJobSlots,
                 IsHaulerBase = true, FirstIsFree = true, ConstructionMinutes = 1080
             })
@@ -476,7 +476,7 @@ public static class StoneAgeContent
     /// The stall count sets the job slots and the number of storage slots, and each stall holds 15
     /// units. Markets only store the resources in MarketIds.
     /// </summary>
-    private static BuildingDef Market(string id, int stalls, int minutes, params ResourceAmount[] cost) => new BuildingDef(id, 3, 2, cost) { JobSlots = stalls, IsMarket = true, StorageCapacity = MarketStockPerStall, MaxLevel = 1, StorageTiers = new[] { new StorageTier(3, 2, stalls, MarketStockPerStall) }, StoredResourceIds = MarketIds, ConstructionMinutes = minutes };
+    private static BuildingDef Market(string id, int stalls, int minutes, params ResourceAmount[] cost) => new BuildingDef(id, 3, 2, cost) { JobSlots = stalls, IsMarket = true, StorageCapacity = MarketStockPerStall, MaxLevel = 1, StorageTiers = new[] { new StorageTier(3, 2, stalls, MarketStockPerStall, 1f) }, StoredResourceIds = MarketIds, ConstructionMinutes = minutes };
 
     /// <summary>
     /// Returns the four factors in the order spring, summer, autumn, winter.

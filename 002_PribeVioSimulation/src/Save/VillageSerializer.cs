@@ -586,10 +586,10 @@ namespace PribeVio.Simulation.Save
                 string destination = version >= 61 ? r.ReadString() : string.Empty;
                 float picked = version >= 62 ? r.ReadSingle() : 0;
                 float carried = version >= 62 ? r.ReadSingle() : 0;
-                // A Ship trade may have no give resource, and a Balloon trade no want resource.
+                // A ParcelIn trade may have no give resource, and a ParcelOut trade no want resource.
                 // The -1 lower bounds below allow exactly those two cases.
-                bool kindKnown = kindIndex != (int)TradeKind.Ship;
-                bool destinationKnown = kindIndex != (int)TradeKind.Balloon;
+                bool kindKnown = kindIndex != (int)TradeKind.ParcelIn;
+                bool destinationKnown = kindIndex != (int)TradeKind.ParcelOut;
                 // Resource indexes refer to the saved table; state goes from 0 to 7 and kind from
                 // 0 to 2. The "!(x >= 0)" tests also reject NaN.
                 if (giveIndex < (kindKnown ? 0 : -1) || giveIndex >= saved.Resources.Length || wantIndex < (destinationKnown ? 0 : -1) || wantIndex >= saved.Resources.Length
@@ -1023,7 +1023,7 @@ namespace PribeVio.Simulation.Save
                 village.RestoreHiddenGift(id, tile, triggerId, tick);
             }
             count = r.ReadCount();
-            for (int i = 0; i < count; i++) village.RestoreGiftTrigger(r.ReadString());
+            for (int i = 0; i < count; i++) village.NoteGiftTrigger(r.ReadString());
             count = r.ReadCount();
             for (int i = 0; i < count; i++)
             {
@@ -1035,7 +1035,7 @@ namespace PribeVio.Simulation.Save
                 long tick = r.ReadInt64();
                 bool inCrate = r.ReadBoolean();
                 // The kind byte is unsigned, so only the upper bound needs checking.
-                if (kindIndex > (byte)GiftPrizeKind.ResourceGift || !(amount >= 0)) throw new SaveFormatException("Sauvegarde abîmée : gain de cadeau impossible.");
+                if (kindIndex > (byte)GiftPrizeKind.Resource || !(amount >= 0)) throw new SaveFormatException("Sauvegarde abîmée : gain de cadeau impossible.");
                 // A resource the game no longer knows keeps its identifier instead of breaking the reading.
                 ResourceDef resource;
                 // Takes the identifier from the definition if the resource is known; otherwise it
@@ -2127,7 +2127,7 @@ namespace PribeVio.Simulation.Save
                 // The delivery share is read only for buildings under construction, matching
                 // WriteBuildings.
                 Building restored = building
-                    ? new Building(id, def, pos, r.ReadSingle(), scaffolding: false)
+                    ? new Building(id, def, pos, r.ReadSingle(), modern: false)
                     : new Building(id, def, pos);
                 restored.WorkFactor = village.ConstructionWorkFactor(def);
                 restored.Width = width;

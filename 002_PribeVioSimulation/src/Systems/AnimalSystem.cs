@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using PribeVio.Simulation.Core;
 using PribeVio.Simulation.World;
 

@@ -102,7 +102,7 @@ internal static class ArtSystem
 
             // The split is even: a hash below one half gives painting, anything else music.
             mimo.Art = village.HashChance(mimo.Id, day, 0x4B494E44u) < 0.5f
-                ? ArtKind.Painting : ArtKind.Music;
+                ? ArtKind.Painting : ArtKind.Flute;
             village.Events.Add(new SimulationEvent(village.Clock.Tick,
                 SimulationEventType.BecameArtist, mimo.Id, mimo.Name, (int)mimo.Art));
         }

@@ -173,7 +173,7 @@ internal static class CampfireSystem
             // ReSharper disable once ComplexConditionExpression
             if (mimo.CarriedAmount > Epsilon)
             {
-                ConstructionSystem.DeliverLoad(village, mimo, fromStorage: false);
+                ConstructionSystem.DeliverLoad(village, mimo, toSites: false);
                 continue;
             }
 
@@ -181,7 +181,7 @@ internal static class CampfireSystem
             if (mimo.IsBored)
             {
                 ConstructionSystem.TryResupply(village, mimo,
-                    village.Settings.CarryCapacity, storageOnly: true);
+                    village.Settings.CarryCapacity, campfiresOnly: true);
             }
         }
     }

@@ -76,7 +76,7 @@ internal static class DailySystem
         if (day > 0 && settings.DayOfSeason(day) == 0)
         {
             village.CloseSeasonReport();
-            village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.SeasonStarted, amount: (int)settings.SeasonOf(day)));
+            village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.SeasonStarted, count: (int)settings.SeasonOf(day)));
         }
 
         // The warning fires once, a set number of days before winter begins.
@@ -86,7 +86,7 @@ internal static class DailySystem
         // or less never fires.
         if (untilWinter > 0 && untilWinter == settings.WinterWarningDays)
         {
-            village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.WinterSoon, amount: untilWinter));
+            village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.WinterSoon, count: untilWinter));
         }
     }
 
@@ -258,7 +258,7 @@ internal static class DailySystem
 
         Terrain terrain = map.GetTerrain(p);
 
-        if (terrain != Terrain.Empty && terrain != Terrain.Forest)
+        if (terrain != Terrain.Grass && terrain != Terrain.Forest)
         {
             return false;
         }
@@ -491,7 +491,7 @@ internal static class DailySystem
                 village.AssignmentsDirty = true;
 
                 village.Events.Add(new SimulationEvent(
-                    village.Clock.Tick, SimulationEventType.ChildGrewUp, mimo.Id, mimo.Name, amount: 1));
+                    village.Clock.Tick, SimulationEventType.ChildGrewUp, mimo.Id, mimo.Name, count: 1));
             }
         }
     }
@@ -523,7 +523,7 @@ internal static class DailySystem
 
             village.RemoveMimo(mimo);
             village.Events.Add(new SimulationEvent(
-                village.Clock.Tick, SimulationEventType.LeftOutOfBoredom, mimo.Id, mimo.Name, amount: 1));
+                village.Clock.Tick, SimulationEventType.LeftOutOfBoredom, mimo.Id, mimo.Name, count: 1));
         }
     }
 
@@ -585,7 +585,7 @@ internal static class DailySystem
             }
 
             village.Events.Add(new SimulationEvent(
-                village.Clock.Tick, SimulationEventType.LeftOutOfHunger, mimo.Id, mimo.Name, amount: leaving.Count - before));
+                village.Clock.Tick, SimulationEventType.LeftOutOfHunger, mimo.Id, mimo.Name, count: leaving.Count - before));
         }
 
         // Removal waits until every hungry adult has been gathered, so the counting loops above
@@ -634,7 +634,7 @@ internal static class DailySystem
             }
 
             village.Events.Add(new SimulationEvent(
-                village.Clock.Tick, SimulationEventType.DiedOfThirst, mimo.Id, mimo.Name, amount: mimo.ThirstyDays));
+                village.Clock.Tick, SimulationEventType.DiedOfThirst, mimo.Id, mimo.Name, count: mimo.ThirstyDays));
 
             // Here the event is added before the removal-like call, which is the reverse of the
             // departure methods.
@@ -665,7 +665,7 @@ internal static class DailySystem
 
             village.RemoveMimo(mimo);
             village.Events.Add(new SimulationEvent(
-                village.Clock.Tick, SimulationEventType.MimoDeparted, mimo.Id, mimo.Name, amount: 1));
+                village.Clock.Tick, SimulationEventType.MimoDeparted, mimo.Id, mimo.Name, count: 1));
             // Only unhappy departures are counted here. Bored and hungry departures do not call
             // CountDeparture.
             village.CountDeparture();
@@ -762,7 +762,7 @@ internal static class DailySystem
 
         village.BondNewcomers(count);
         village.Events.Add(new SimulationEvent(
-            village.Clock.Tick, SimulationEventType.MigrantsArrived, amount: count));
+            village.Clock.Tick, SimulationEventType.MigrantsArrived, count: count));
         village.CountArrivals(count);
     }
 }

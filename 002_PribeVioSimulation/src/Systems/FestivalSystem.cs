@@ -86,7 +86,7 @@ internal static class FestivalSystem
         }
 
         village.Events.Add(new SimulationEvent(
-            village.Clock.Tick, SimulationEventType.FestivalStarted, amount: evtador.Count));
+            village.Clock.Tick, SimulationEventType.FestivalStarted, count: evtador.Count));
     }
 
     /// <summary>
@@ -217,8 +217,8 @@ internal static class FestivalSystem
                 SimulationEventType.HeartSent,
                 mimo.Id,
                 mimo.Name,
-                amount: 1,
-                otherAmount: -1,
+                count: 1,
+                otherId: -1,
                 otherName: null,
                 householdId: household.Id));
         }
@@ -247,7 +247,7 @@ internal static class FestivalSystem
         int births = Births(village);
 
         festival.LastBirths = births;
-        village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.FestivalEnded, amount: births));
+        village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.FestivalEnded, count: births));
 
         // The no-birth explanation is only raised for an inhabited village. The second amount is
         // average happiness as a whole percent.
@@ -256,8 +256,8 @@ internal static class FestivalSystem
             village.Events.Add(new SimulationEvent(
                 village.Clock.Tick,
                 SimulationEventType.NoBirth,
-                amount: (int)WhyNoBirth(village),
-                otherAmount: (int)MathF.Round(village.AverageHappiness * 100f)));
+                count: (int)WhyNoBirth(village),
+                otherId: (int)MathF.Round(village.AverageHappiness * 100f)));
         }
     }
 
@@ -462,7 +462,7 @@ internal static class FestivalSystem
             }
         }
 
-        village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.MimoBorn, child.Id, child.Name, amount: 1));
+        village.Events.Add(new SimulationEvent(village.Clock.Tick, SimulationEventType.MimoBorn, child.Id, child.Name, count: 1));
         village.CountBirth();
     }
 
@@ -495,7 +495,7 @@ internal static class FestivalSystem
         }
 
         village.Events.Add(new SimulationEvent(
-            village.Clock.Tick, SimulationEventType.MimoBorn, child.Id, child.Name, amount: 1, otherAmount: -1, otherName: null, householdId: household.Id));
+            village.Clock.Tick, SimulationEventType.MimoBorn, child.Id, child.Name, count: 1, otherId: -1, otherName: null, householdId: household.Id));
 
         village.CountBirth();
     }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using PribeVio.Simulation.Core;
 
 namespace PribeVio.Simulation.World;

@@ -1,3 +1,4 @@
+using System;
 using PribeVio.Simulation.Core;
 using PribeVio.Simulation.Data;
 

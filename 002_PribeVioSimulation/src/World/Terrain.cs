@@ -1,14 +1,5 @@
 namespace PribeVio.Simulation.World;
 
-public enum Terrain : byte
-{
-    Grass,
-    Forest,
-    Water,
-    // Outside the planet's disc. Always treated as blocked.
-    Void,
-}
-
 public static class TerrainExtensions
 {
     /// <summary>
