@@ -203,10 +203,10 @@ namespace PribeVio.Game
             GUILayout.Label(Rhythm(village), _line);
 
             {
-                // A 1x1 rect at the end of the content; its bottom on the Layout pass gives the
+                // A 1x1 rect at the end of the content; its bottom on the Repaint pass (Layout only hands out a dummy rect) gives the
                 // next frame's height, which is why _contentHeight starts at an estimate.
                 var endRect = GUILayoutUtility.GetRect(1f, 1f);
-                if (Event.current.type == EventType.Layout) _contentHeight = endRect.yMax;
+                if (Event.current.type == EventType.Repaint) _contentHeight = endRect.yMax;
             }
             if (needsScroll) GUILayout.EndScrollView();
 

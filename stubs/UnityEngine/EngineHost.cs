@@ -49,7 +49,7 @@ namespace UnityEngine
     /// <summary>The host's side of the player loop: the player program sets it up and runs frames.</summary>
     public static class EngineHost
     {
-        internal static readonly HashSet<GameObject> gameObjects = new HashSet<GameObject>();
+        internal static readonly HashSet<GameObject> gameObjects = new HashSet<GameObject>(ReferenceEqualityComparer.Instance);
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static bool sceneLoadRequested;
         private static readonly List<Coroutine> Coroutines = new List<Coroutine>();
@@ -97,7 +97,7 @@ namespace UnityEngine
             var guis = new List<(object Owner, Action OnGui)>();
             foreach (MonoBehaviour b in behaviours)
                 if (b.started && b.isOn && Message(b.GetType(), "OnGUI") is MethodInfo onGui)
-                    guis.Add((b, () => Invoke(b, onGui, null)));
+                    guis.Add((b, () => onGui.Invoke(b, null)));
             GuiHost.RunFrame(guis);
 
             StepCoroutines(true);

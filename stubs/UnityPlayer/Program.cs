@@ -140,6 +140,7 @@ namespace UnityPlayer
                         if (camera == null || words.Length != 2) return Fail("tile: no main camera, or not X Y");
                         Vector3 world = WorldSpace.TileCenter(new GridPos(int.Parse(words[0]), int.Parse(words[1])));
                         Vector3 screen = camera.WorldToScreenPoint(world);
+                        if (screen.z <= 0f) return Fail("tile: the tile is behind the camera");
                         Click(new Vector2(screen.x, Screen.height - screen.y));
                         break;
                     case "quit":
