@@ -9,12 +9,12 @@ namespace PribeVio.Tests
     public class PlayerTests
     {
         // A closed port on this machine: the game's server calls fail at once and it carries on offline.
-        private const string Offline = "--pref server.url=http://127.0.0.1:9";
+        // "-essai" lets several copies of the game run side by side (SingleInstance).
+        private const string Offline = "-essai --pref server.url=http://127.0.0.1:9";
 
         internal static (int Code, string Screen) RunPlayer(string data, string script, string prefs = Offline)
         {
-            var start = new ProcessStartInfo("dotnet",
-                $"\"{Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll")}\" --data \"{data}\" {prefs}")
+            var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "UnityPlayer"), $"--data \"{data}\" {prefs}")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
