@@ -1053,6 +1053,7 @@ namespace PribeVio.Game
                     return "Emplacement libre";
                 case PlacementResult.OutOfBounds:
                     return "Hors de la carte";
+                case PlacementResult.BlockedTerrain:
                 case PlacementResult.NotBuildable:
                     return "Impossible sur l'eau ou la roche";
                 case PlacementResult.BlockedByNode:

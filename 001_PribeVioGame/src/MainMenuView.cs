@@ -982,8 +982,10 @@ namespace PribeVio.Game
             _scroll = Vector2.zero;
             _page = Page.News;
             // After deletion the device has no player. The player page opens at once, and the
-            // village list is rebuilt from the emptied device.
+            // village list is rebuilt from the emptied device. OpenAccount clears the status, so
+            // the message is shown again in the player page.
             OpenAccount();
+            ShowStatus(message, false);
             RefreshSlots();
         }
 

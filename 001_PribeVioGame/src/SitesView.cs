@@ -119,11 +119,13 @@ namespace PribeVio.Game
             Rect rect = new Rect(left, bottom - count * RowHeight - 8f, width, count * RowHeight + 8f);
             UiBlocker.Register(rect);
 
+            // Top is known from Layout on; drawing shows only on Repaint.
+            bool paint = Event.current.type == EventType.Repaint;
             if (place)
             {
                 Top = rect.y;
-                Fill(rect, Back);
             }
+            if (paint) Fill(rect, Back);
 
             // Rows stack upward: row 0 is the lowest, just above the bottom edge, and each later
             // row sits RowHeight higher.
@@ -139,9 +141,9 @@ namespace PribeVio.Game
                 {
                     Show(site.Site);
                 }
-                // Outside Layout, only the click handling runs; y still has to step so the button
+                // Outside Repaint, only the click handling runs; y still has to step so the button
                 // rectangles line up with the drawn rows.
-                if (!place)
+                if (!paint)
                 {
                     y -= RowHeight;
                     continue;

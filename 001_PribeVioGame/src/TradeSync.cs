@@ -73,6 +73,8 @@ namespace PribeVio.Game
         private IEnumerator Run(string slot, Village village, bool parcelsOnly)
         {
             _running = true;
+            // Cleared here, not at the end: a parcel refused below keeps its message for this period.
+            Problem = null;
             string token = PlayerProfile.Token;
             // Iterates over a copy because ConfirmTrade and CancelTrade may change village.Trades
             // while the loop is suspended between requests.
@@ -221,7 +223,6 @@ namespace PribeVio.Game
 
             if (parcelsOnly)
             {
-                Problem = null;
                 _running = false;
                 yield break;
             }
@@ -235,10 +236,7 @@ namespace PribeVio.Game
                 yield break;
             }
 
-            // Problem is cleared only after the market is read; an earlier network error in this
-            // round has already ended the round.
             Market = UnityEngine.JsonUtility.FromJson<MarketReply>(market.Text);
-            Problem = null;
             foreach (TradeShipment mine in new System.Collections.Generic.List<TradeShipment>(village.Trades))
             {
                 // Only this village's own offers already known to the server can be settled from

@@ -76,9 +76,10 @@ namespace PribeVio.Game
         {
             if (slot == null || !slot.Exists) return;
             var fileTime = slot.LastWriteUtc;
-            // A job for the same slot and the same file time is kept and reused instead of being
-            // restarted.
-            if (_job != null && _job.Slot.Id == slot.Id && _job.FileTimeUtc == fileTime) return;
+            // A job for the same slot is kept and reused unless a newer file was written since. An
+            // older time only means the job set a damaged main file aside; restarting would lose
+            // its notice.
+            if (_job != null && _job.Slot.Id == slot.Id && _job.FileTimeUtc >= fileTime) return;
             Discard();
             var job = new Job { Slot = slot, FileTimeUtc = fileTime, TicksPerSecond = ticksPerSecond };
             job.Thread = new Thread(() => Run(job)) { IsBackground = true, Name = "Réveil du village" };
@@ -91,7 +92,7 @@ namespace PribeVio.Game
         {
             var job = _job;
             return job != null && slot != null && job.Slot.Id == slot.Id
-                   && job.FileTimeUtc == slot.LastWriteUtc && (job.CaughtUp || job.Finished);
+                   && job.FileTimeUtc >= slot.LastWriteUtc && (job.CaughtUp || job.Finished);
         }
         public static Woken Take(SaveSlot slot, double ticksPerSecond)
         {

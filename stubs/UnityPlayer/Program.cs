@@ -145,7 +145,9 @@ namespace UnityPlayer
                         Click(new Vector2(screen.x, Screen.height - screen.y));
                         break;
                     case "quit":
-                        EngineHost.Quit();
+                        // A refused quit (wantsToQuit) keeps the game running until it calls Application.Quit itself.
+                        if (!EngineHost.Quit())
+                            while (!EngineHost.QuitRequested) Frame();
                         return 0;
                     default:
                         return Fail("unknown command: " + line);
