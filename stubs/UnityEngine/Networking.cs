@@ -128,14 +128,24 @@ namespace UnityEngine.Networking
         }
     }
 
-    /// <summary>Done once the request's task has finished; the coroutine scheduler resumes on isDone.</summary>
+    /// <summary>
+    /// Done once the request's task has finished. Headless frames run far faster than real time, so the
+    /// first read of isDone waits for the answer: a local server answers within a frame in Unity too.
+    /// </summary>
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         readonly Task _task;
 
         internal UnityWebRequestAsyncOperation(Task task) => _task = task;
 
-        protected internal override bool IsDoneCore => _task.IsCompleted;
+        protected internal override bool IsDoneCore
+        {
+            get
+            {
+                ((IAsyncResult)_task).AsyncWaitHandle.WaitOne();
+                return true;
+            }
+        }
     }
 
     public class DownloadHandler : IDisposable

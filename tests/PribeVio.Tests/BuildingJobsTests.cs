@@ -72,6 +72,26 @@ namespace PribeVio.Tests
             Assert.DoesNotMatch(@"(?m)^button .*\] Construire$", pages[^1]);
         }
 
+        // F1/F2 rule in a new village: the tutorial offers only its step's building, "all buildings unlocked" or not;
+        // the next step opens once the current one is done (here the path round the festival ground).
+        [Fact]
+        public void TutorialOffersOnlyTheBuildingOfItsStep()
+        {
+            var village = Village.CreateNew(StoneAgeContent.Create(), new SimulationSettings { UnlockAllBuildings = true }, new MapSettings { Seed = 1 }, null);
+            BuildingDef gatherer = village.Definitions.Building("gatherer_hut");
+            Assert.False(village.IsUnlocked(gatherer));
+
+            Assert.True(village.FestivalRing(out GridPos min, out GridPos max));
+            for (int i = 0; i <= max.X - min.X; i++)
+                foreach (var tile in new[] { min.Offset(i, 0), min.Offset(0, i), max.Offset(-i, 0), max.Offset(0, -i) })
+                    village.TryPlacePath(tile);
+            village.Tutorial.Update();
+
+            Assert.Equal(TutorialStep.Gatherer, village.Tutorial.CurrentStep);
+            Assert.True(village.IsUnlocked(gatherer));
+            Assert.False(village.IsUnlocked(village.Definitions.Building("woodcutter")));
+        }
+
         // F2: "Construire" on the card, a tap on the map moves the ghost, the green check lays the site.
         [Fact]
         public void ConfirmedGhostBecomesAConstructionSite()

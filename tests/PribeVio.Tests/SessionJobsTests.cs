@@ -23,6 +23,9 @@ namespace PribeVio.Tests
         private const string Pause = "click 1150 42\n", Normal = "click 1194 42\n", Fast = "click 1238 42\n";
 
         /// <summary>A village saved into the data folder as the game left it at <paramref name="savedAt"/>.</summary>
+        // A save time a little ahead: the game counts no absence, however long a loaded machine takes to start it.
+        private static DateTime JustNow => DateTime.UtcNow.AddMinutes(5);
+
         private static void SaveVillage(string data, DateTime savedAt, Action<Village> prepare = null)
         {
             Village village = Village.CreateNew(StoneAgeContent.Create(), new SimulationSettings(), new MapSettings { Seed = 7 });
@@ -57,7 +60,7 @@ namespace PribeVio.Tests
         public void ThePauseMenuStopsTheClockSavesAndLeadsBackToTheTitle()
         {
             string data = PlayerTests.NewDataFolder();
-            SaveVillage(data, DateTime.UtcNow);
+            SaveVillage(data, JustNow);
 
             var (_, screen) = PlayerTests.RunPlayer(data, Continue + "key escape\nwait 10\nclick Sauvegarder\nframes 2\nscreen\n"
                 + "click Reprendre\nwait 10\nkey escape\nclick Quitter\nframes 10\nscreen\nquit\n");
@@ -73,7 +76,7 @@ namespace PribeVio.Tests
         public void TheSpeedButtonsRunTheClockThreeTimesFasterOrStopIt()
         {
             string data = PlayerTests.NewDataFolder();
-            SaveVillage(data, DateTime.UtcNow);
+            SaveVillage(data, JustNow);
 
             PlayerTests.RunPlayer(data, Continue + TopBar + Fast + "wait 10\n" + Pause + "wait 10\nquit\n");
 
@@ -88,7 +91,7 @@ namespace PribeVio.Tests
         {
             string data = PlayerTests.NewDataFolder();
             // Out of the tutorial, the eldest reaches its lifespan: at the death hour it joins the tree.
-            SaveVillage(data, DateTime.UtcNow, village =>
+            SaveVillage(data, JustNow, village =>
             {
                 village.Tutorial.IsActive = false;
                 village.Evtador[0].AgeDays = village.LifespanOf(village.Evtador[0]);
@@ -107,7 +110,7 @@ namespace PribeVio.Tests
         public void SkippingTheNightRunsTheVillageToDawnInTwoSeconds()
         {
             string data = PlayerTests.NewDataFolder();
-            SaveVillage(data, DateTime.UtcNow, village => TickUntil(village, () => village.Clock.HourOfDay >= 22f));
+            SaveVillage(data, JustNow, village => TickUntil(village, () => village.Clock.HourOfDay >= 22f));
 
             var (_, screen) = PlayerTests.RunPlayer(data, Continue + TopBar + "click Passer la nuit\nframes 10\nscreen\nwait 2\nscreen\nquit\n");
 
@@ -125,7 +128,7 @@ namespace PribeVio.Tests
             string data = PlayerTests.NewDataFolder();
             // Every step but the campfire and the warehouse is done: a finished campfire ends its step at
             // the first tick, and the warehouse step tells of knowledge, then opens the tree on "preservation".
-            SaveVillage(data, DateTime.UtcNow, village =>
+            SaveVillage(data, JustNow, village =>
             {
                 village.Tutorial.DoneMask = (1 << Tutorial.StepCount) - 1 & ~(1 << (int)TutorialStep.Campfire) & ~(1 << (int)TutorialStep.Warehouse);
                 Assert.True(village.TryFindPlacement("campfire", village.Center.Origin, 20, out GridPos spot));
@@ -184,7 +187,7 @@ namespace PribeVio.Tests
         public void KeysAndADragOnTheMapMoveTurnAndTiltTheView()
         {
             string data = PlayerTests.NewDataFolder();
-            SaveVillage(data, DateTime.UtcNow);
+            SaveVillage(data, JustNow);
             // Each tap holds a key for one frame (1/60 s): E turns 90°/s, T tilts 40°/s, D moves right.
             string keys = string.Concat(Enumerable.Repeat("key e\nkey t\nkey d\n", 10));
 
@@ -202,7 +205,7 @@ namespace PribeVio.Tests
         public void ASavedViewOffLimitsIsBroughtBackAndADragFromAPanelMovesNothing()
         {
             string data = PlayerTests.NewDataFolder();
-            SaveVillage(data, DateTime.UtcNow);
+            SaveVillage(data, JustNow);
 
             // The drag starts on the "Premiers pas" panel.
             PlayerTests.RunPlayer(data, Continue + "drag 150 200 450 250\nquit\n", Offline + " --pref camera.essai=-50;-50;30;500;95");
@@ -216,7 +219,7 @@ namespace PribeVio.Tests
         public void TheMinimapPointsTheViewOpensTheSeasonsAndBringsItHome()
         {
             string data = PlayerTests.NewDataFolder();
-            SaveVillage(data, DateTime.UtcNow);
+            SaveVillage(data, JustNow);
 
             // The map of the minimap spans about 64-128 x 572-636; the ring around it opens the seasons.
             var (_, screen) = PlayerTests.RunPlayer(data, Continue + "click 80 575\nclick 140 604\nframes 3\nscreen\nquit\n");
@@ -236,7 +239,7 @@ namespace PribeVio.Tests
         {
             string data = PlayerTests.NewDataFolder();
             GridPos spot = default;
-            SaveVillage(data, DateTime.UtcNow, village =>
+            SaveVillage(data, JustNow, village =>
             {
                 Assert.True(village.TryFindPlacement("hut_single", village.Center.Origin.Offset(15, 15), 20, out spot));
                 village.TryPlace("hut_single", spot, out _);
@@ -286,7 +289,7 @@ namespace PribeVio.Tests
         {
             string data = PlayerTests.NewDataFolder();
             GridPos a = default, b = default;
-            SaveVillage(data, DateTime.UtcNow, village => Assert.True(village.FestivalRing(out a, out b)));
+            SaveVillage(data, JustNow, village => Assert.True(village.FestivalRing(out a, out b)));
             // The path tool, then each golden corner in turn and back to the first.
             string corners = string.Concat(new[] { 0, 1, 2, 3, 0 }.Select(i =>
             {
@@ -308,7 +311,7 @@ namespace PribeVio.Tests
         private static string VillageBeforeTheFestival()
         {
             string data = PlayerTests.NewDataFolder();
-            SaveVillage(data, DateTime.UtcNow, village =>
+            SaveVillage(data, JustNow, village =>
             {
                 long start = village.Settings.NextFestivalStartTick(village.Clock.Tick);
                 TickUntil(village, () => village.Clock.Tick >= start - 3);
