@@ -22,10 +22,10 @@ namespace PribeVio.Tests
         private const string TopBar = "frames 200\n";
         private const string Pause = "click 1150 42\n", Normal = "click 1194 42\n", Fast = "click 1238 42\n";
 
-        /// <summary>A village saved into the data folder as the game left it at <paramref name="savedAt"/>.</summary>
         // A save time a little ahead: the game counts no absence, however long a loaded machine takes to start it.
         private static DateTime JustNow => DateTime.UtcNow.AddMinutes(5);
 
+        /// <summary>A village saved into the data folder as the game left it at <paramref name="savedAt"/>.</summary>
         private static void SaveVillage(string data, DateTime savedAt, Action<Village> prepare = null)
         {
             Village village = Village.CreateNew(StoneAgeContent.Create(), new SimulationSettings(), new MapSettings { Seed = 7 });
