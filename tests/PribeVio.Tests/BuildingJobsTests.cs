@@ -29,12 +29,7 @@ namespace PribeVio.Tests
             village.Tutorial.DoneMask = 1023;
             village.IsPaused = true;
             setup(village);
-            string data = PlayerTests.NewDataFolder();
-            string slot = Path.Combine(data, "villages", "essai");
-            Directory.CreateDirectory(slot);
-            using (var file = File.Create(Path.Combine(slot, "village.evtador")))
-                VillageSerializer.Save(village, file);
-            return data;
+            return PlayerTests.SaveAsOnlyVillage(village);
         }
 
         private static Building Build(Village village, string id, int x, int y)
@@ -48,13 +43,7 @@ namespace PribeVio.Tests
 
         private static string Play(string data, string script) => PlayerTests.RunPlayer(data, Load + script + "screen\nquit\n").Screen;
 
-        private static Village Saved(string data)
-        {
-            using (var file = File.OpenRead(Path.Combine(data, "villages", "essai", "village.evtador")))
-                return VillageSerializer.Load(file, StoneAgeContent.Create(), new SimulationSettings());
-        }
-
-        private static Building SavedBuilding(string data, string id) => Saved(data).Buildings.Single(b => b.Def.Id == id);
+        private static Building SavedBuilding(string data, string id) => PlayerTests.Saved(data).Buildings.Single(b => b.Def.Id == id);
 
         // Each "screen" prints one page; the day line opens each of them.
         private static string[] Pages(string screen) => screen.Split("label     [0,659");
@@ -115,7 +104,7 @@ namespace PribeVio.Tests
 
             Assert.Contains("Trop près de l'Arbre de vie", pages[^2]);
             Assert.Contains("Impossible sur l'eau ou la roche", pages[^1]);
-            Assert.DoesNotContain(Saved(data).Buildings, b => b.Def.Id == "gatherer_hut");
+            Assert.DoesNotContain(PlayerTests.Saved(data).Buildings, b => b.Def.Id == "gatherer_hut");
         }
 
         // F3: the path tool, a start tile, then a tile in line: the segment becomes path sites.
@@ -126,7 +115,7 @@ namespace PribeVio.Tests
 
             Play(data, "click 1047 615\nframes 3\ntile 59 59\nframes 3\ntile 69 59\nframes 3\nclick Terminer\nframes 3\n");
 
-            Village village = Saved(data);
+            Village village = PlayerTests.Saved(data);
             for (int x = 59; x <= 69; x++)
                 Assert.Equal("path", village.Buildings.Single(b => b.Origin == new GridPos(x, 59)).Def.Id);
         }
@@ -153,7 +142,7 @@ namespace PribeVio.Tests
 
             Assert.Contains("Partira : 6 arbres.", pages[^2]);
             Assert.Contains("Rasé : 6 arbres.", pages[^1]);
-            WorldMap map = Saved(data).Map;
+            WorldMap map = PlayerTests.Saved(data).Map;
             for (int y = 61; y <= 63; y++)
                 for (int x = 71; x <= 73; x++)
                     Assert.Null(map.GetNode(new GridPos(x, y)));
@@ -290,7 +279,7 @@ namespace PribeVio.Tests
                 + "click 189 42\nframes 5\nclick 1037 189\nframes 5\n");
 
             Assert.Contains("] En pause : ses travailleurs sont prêtés", screen);
-            Village village = Saved(data);
+            Village village = PlayerTests.Saved(data);
             Assert.False(village.IsProductionPaused(village.Definitions.Resource("berries")));
             Assert.True(village.IsProductionPaused(village.Definitions.Resource("mushrooms")));
         }

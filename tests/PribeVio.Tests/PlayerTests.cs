@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using PribeVio.Simulation;
+using PribeVio.Simulation.Content;
+using PribeVio.Simulation.Save;
 using Xunit;
 
 namespace PribeVio.Tests
@@ -28,6 +31,24 @@ namespace PribeVio.Tests
             Assert.True(player.WaitForExit(120_000), "the player did not stop");
             Assert.True(player.ExitCode == 0, error.Result);
             return (player.ExitCode, output);
+        }
+
+        /// <summary>Saves the village as the only slot of a new data folder, and returns the folder.</summary>
+        internal static string SaveAsOnlyVillage(Village village)
+        {
+            string data = NewDataFolder();
+            string slot = Path.Combine(data, "villages", "essai");
+            Directory.CreateDirectory(slot);
+            using (var file = File.Create(Path.Combine(slot, "village.evtador")))
+                VillageSerializer.Save(village, file);
+            return data;
+        }
+
+        /// <summary>The village of <see cref="SaveAsOnlyVillage"/>'s slot, as the game last saved it.</summary>
+        internal static Village Saved(string data)
+        {
+            using (var file = File.OpenRead(Path.Combine(data, "villages", "essai", "village.evtador")))
+                return VillageSerializer.Load(file, StoneAgeContent.Create(), new SimulationSettings());
         }
 
         internal static string NewDataFolder()

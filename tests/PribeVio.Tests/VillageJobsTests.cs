@@ -22,12 +22,7 @@ namespace PribeVio.Tests
             village.Name = "Essai";
             village.Tutorial.IsActive = false;
             setup(village);
-            string data = PlayerTests.NewDataFolder();
-            string slot = Path.Combine(data, "villages", "essai");
-            Directory.CreateDirectory(slot);
-            using (var file = File.Create(Path.Combine(slot, "village.evtador")))
-                VillageSerializer.Save(village, file);
-            return data;
+            return PlayerTests.SaveAsOnlyVillage(village);
         }
 
         private static Building Build(Village village, string id, bool finish = true)
@@ -39,12 +34,6 @@ namespace PribeVio.Tests
         }
 
         private static string Play(string data, string script) => PlayerTests.RunPlayer(data, Load + script + "screen\nquit\n").Screen;
-
-        private static Village Saved(string data)
-        {
-            using (var file = File.OpenRead(Path.Combine(data, "villages", "essai", "village.evtador")))
-                return VillageSerializer.Load(file, StoneAgeContent.Create(), new SimulationSettings());
-        }
 
         private static string Tile(Building building) => $"tile {building.Origin.X} {building.Origin.Y}\nframes 5\n";
 
@@ -99,7 +88,7 @@ namespace PribeVio.Tests
             Assert.Contains("1 mimo sans emploi", screen);
             Assert.Matches(@"\[270,348 180x22\] Bûcheron\n.*1 / 2 postes", screen);
             Assert.Matches(@"\[270,394 180x22\] Cabane de cueillette\n.*1 / 2 postes", screen);
-            Village saved = Saved(data);
+            Village saved = PlayerTests.Saved(data);
             Assert.True(saved.AutoAssignNewEvtador);
             Assert.True(saved.JobPriority(saved.Definitions.Building("woodcutter")) < saved.JobPriority(saved.Definitions.Building("gatherer_hut")));
         }
@@ -146,7 +135,7 @@ namespace PribeVio.Tests
             Assert.Contains("La journée des evtador", screen);
             Assert.Contains("Travail 6 h – 20 h (14 h)", screen);
             Assert.Contains("Repos 23 h – 4 h (5 h)", screen);
-            Assert.Equal(4f, Saved(data).NightShortening);
+            Assert.Equal(4f, PlayerTests.Saved(data).NightShortening);
         }
 
         // G5: the journal's alert boxes count who is unemployed or homeless; a box opens the villagers panel.
@@ -175,7 +164,7 @@ namespace PribeVio.Tests
 
             Assert.Contains("L'arbre du savoir", screen);
             Assert.Contains("En cours : 0 %, encore 3 h", screen);
-            Village saved = Saved(data);
+            Village saved = PlayerTests.Saved(data);
             Assert.Equal("preservation", saved.CurrentResearch.Id);
             Assert.Contains("Les evtador se mettent à chercher : Stockage & Conservation.", File.ReadAllText(Path.Combine(data, "villages", "essai", "journal.txt")));
         }
@@ -191,7 +180,7 @@ namespace PribeVio.Tests
             Assert.Contains("Outils taillés", screen);
             Assert.Contains("Il faut encore 15 points de savoir", screen);
             Assert.Contains("(off) Rechercher", screen);
-            Assert.Null(Saved(data).CurrentResearch);
+            Assert.Null(PlayerTests.Saved(data).CurrentResearch);
         }
 
         // 30 evtador and the age research done (bronze: the mine, the smelter and the stone circle are its key buildings).
@@ -212,7 +201,7 @@ namespace PribeVio.Tests
             string screen = Play(data, "frames 100\nclick 640 400\nframes 30\n");
 
             Assert.Contains("L'âge moderne !", screen);
-            Assert.Equal(2, Saved(data).Age);
+            Assert.Equal(2, PlayerTests.Saved(data).Age);
         }
 
         // H2 check: a key building missing, the card lists it and the tap does not advance; "Plus tard" folds it to a banner.
@@ -226,7 +215,7 @@ namespace PribeVio.Tests
             string[] pages = screen.Split("label     [0,659");
             Assert.Contains("· Four de fonte terminé | · Cercle de pierres terminé", pages[0] + pages[1]);
             Assert.Contains("est terminée. Touche ici pour voir ce qui manque.", pages[2]);
-            Assert.Equal(1, Saved(data).Age);
+            Assert.Equal(1, PlayerTests.Saved(data).Age);
         }
 
         // H3: hovering the knowledge chip shows the points and today's gain; a point comes every 1 min 30 of play.
@@ -269,7 +258,7 @@ namespace PribeVio.Tests
             Assert.Contains("Stockage", screen);
             Assert.Contains("label     [622,232 42x32] 5 %", screen);
             Assert.Contains("label     [734,232 42x32] 0 %", screen);
-            Village saved = Saved(data);
+            Village saved = PlayerTests.Saved(data);
             Assert.Equal(5, saved.WinterShare(saved.Definitions.Resource("wood"), Season.Spring));
             Assert.Equal(0, saved.WinterShare(saved.Definitions.Resource("wood"), Season.Summer));
         }
