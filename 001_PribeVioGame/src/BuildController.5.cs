@@ -288,6 +288,8 @@ namespace PribeVio.Game
 				if (GUILayout.Button("Annuler", _sheetButton, GUILayout.Height(TabHeight)))
 					_confirmRaze = null;
 			}
+			else if (canRaze && GUILayout.Button("Raser", _sheetDanger, GUILayout.Height(TabHeight)))
+				_confirmRaze = _inspected;
 			else if (_zoneTool != null && _inspected.HasZone && !_inspected.IsUnderConstruction &&
 				GUILayout.Button("Zone", _sheetButton, GUILayout.Height(TabHeight)))
 			{

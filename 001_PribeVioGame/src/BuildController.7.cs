@@ -298,9 +298,9 @@ namespace PribeVio.Game
             _confirmRaze = null;
             DemolishResult result = _game.Village.TryDemolish(building);
             // A failed demolition keeps the sheet open with the reason. A success closes it and
-            // moves the message to the demolish note.
+            // moves the message to the demolish note, which the raze tool's panel shows.
             _inspectNote = result == DemolishResult.Ok ? null : DemolishMessage(result, building);
-            if (result == DemolishResult.Ok) { _inspected = null; _demolishNote = DemolishMessage(result, building); }
+            if (result == DemolishResult.Ok) { SetDemolishing(true); _demolishNote = DemolishMessage(result, building); }
         }
 
         void DrawNameLinks(IReadOnlyList<Mimo> evtador, float width)

@@ -172,6 +172,19 @@ namespace PribeVio.Tests
             Assert.DoesNotContain("Travailleurs", pages[^1]);
         }
 
+        // F5: "Raser" on the sheet asks again; "Raser pour de bon" removes the building.
+        [Fact]
+        public void SheetRazesItsBuildingAfterAConfirmation()
+        {
+            string data = SaveVillage(v => Build(v, "gatherer_hut", 62, 53));
+
+            string[] pages = Pages(Play(data, "tile 63 54\nframes 5\nclick Raser\nframes 3\nscreen\nclick Raser pour de bon\nframes 5\n"));
+
+            Assert.Matches(@"(?m)^button .*\] Annuler$", pages[^2]);
+            Assert.Contains("Rasé : Cabane de cueillette.", pages[^1]);
+            Assert.DoesNotContain(PlayerTests.Saved(data).Buildings, b => b.Def.Id == "gatherer_hut");
+        }
+
         // F7: "Zone", "Effacer" and a drag over the map take tiles off; "Zone par défaut" gives them back.
         [Fact]
         public void ZoneToolErasesAndResetsTiles()
