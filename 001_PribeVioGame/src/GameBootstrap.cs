@@ -797,7 +797,9 @@ namespace PribeVio.Game
 
         private void OnApplicationQuit()
         {
-            SaveNow();
+            // The account's quit path has already saved and uploaded; a new save would no longer
+            // match the upload.
+            if (!_readyToQuit) SaveNow();
         }
 
         private void ResumeSpeed()
@@ -846,8 +848,11 @@ namespace PribeVio.Game
         public void ReturnToTitle(MainMenuView.Page page = MainMenuView.Page.News)
         {
             GameSession.PendingTitlePage = page;
-            SaveNow();
+            // The pause menu's pause is cleared before saving, as in OpenMenu, so the save keeps
+            // the player's own speed.
+            IsPaused = false;
             ResumeSpeed();
+            SaveNow();
             CloudSync.Instance.Leave(_slot);
             GameSession.TitleScreenDone = false;
             UnityEngine.SceneManagement.SceneManager.LoadScene(

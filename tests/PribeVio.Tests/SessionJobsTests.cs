@@ -69,7 +69,10 @@ namespace PribeVio.Tests
             Assert.Contains("Lac Bleu est sauvegardé.", screen);
             Assert.Matches(@"(?m)^button .*\] Nouveau village$", screen);
             // 7 h, then 2 s and 10 s at speed 1 (an hour); the 10 s under the menu count for nothing.
-            Assert.InRange(LoadVillage(data).Clock.HourOfDay, 8f, 8.5f);
+            Village saved = LoadVillage(data);
+            Assert.InRange(saved.Clock.HourOfDay, 8f, 8.5f);
+            // The menu's own pause is not saved: the village comes back running.
+            Assert.False(saved.IsPaused);
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using PribeVio.Game;
 using PribeVio.Simulation;
 using PribeVio.Simulation.Content;
 using PribeVio.Simulation.Core;
+using PribeVio.Simulation.Save;
 using PribeVio.Simulation.World;
 using Xunit;
 
@@ -177,6 +178,8 @@ namespace PribeVio.Tests
             Assert.Equal(slot.Id, village.GetProperty("slot").GetString());
             Assert.Equal("", village.GetProperty("lockedBy").GetString());
             Assert.True(village.GetProperty("tick").GetInt64() > 420, "the played village was not uploaded");
+            // Nothing is saved after the upload: the local file is the server's copy.
+            Assert.Equal(village.GetProperty("etag").GetString(), SaveSync.ComputeETag(File.ReadAllBytes(slot.MainPath)));
         }
 
         [Fact]
