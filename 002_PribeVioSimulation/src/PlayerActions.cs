@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using PribeVio.Simulation.Core;
 using PribeVio.Simulation.Data;
 using PribeVio.Simulation.Replays;
 using PribeVio.Simulation.World;
@@ -24,11 +25,227 @@ namespace PribeVio.Simulation
         /// <summary>The recording in progress; null when none.</summary>
         public ReplayRecorder Recorder { get; internal set; }
 
+        public PlacementResult Place(string buildingId, GridPos origin, Facing facing, out Building building)
+        {
+            building = null;
+            if (IsReadOnly) return PlacementResult.Replaying;
+            PlacementResult result = _village.TryPlace(buildingId, origin, facing, out building);
+            if (result == PlacementResult.Ok)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.Place, id: buildingId, a: origin, value: (int)facing));
+            return result;
+        }
+
+        public PlacementResult PlacePath(GridPos p, PathKind kind)
+        {
+            if (IsReadOnly) return PlacementResult.Replaying;
+            PlacementResult result = _village.TryPlacePath(p, kind);
+            if (result == PlacementResult.Ok)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.PlacePath, a: p, value: (int)kind));
+            return result;
+        }
+
+        public bool RemovePath(GridPos p)
+        {
+            if (IsReadOnly || !_village.TryRemovePath(p)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.RemovePath, a: p));
+            return true;
+        }
+
+        public DemolishResult Demolish(Building building)
+        {
+            if (IsReadOnly) return DemolishResult.Replaying;
+            DemolishResult result = _village.TryDemolish(building);
+            if (result == DemolishResult.Ok)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.Demolish, building.Id));
+            return result;
+        }
+
+        public void ClearArea(GridPos a, GridPos b, ClearSummary summary)
+        {
+            if (IsReadOnly) return;
+            _village.ClearArea(a, b, summary);
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.ClearArea, a: a, b: b));
+        }
+
+        public Mimo AssignWorker(Building building)
+        {
+            Mimo mimo = IsReadOnly ? null : _village.AssignWorker(building);
+            if (mimo != null) Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.AssignWorker, building.Id));
+            return mimo;
+        }
+
+        public bool UnassignWorker(Mimo mimo)
+        {
+            if (IsReadOnly || !_village.UnassignWorker(mimo)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.UnassignWorker, mimo.Id));
+            return true;
+        }
+
+        /// <summary>Recorded with the add flag in Value.</summary>
+        public int PaintZone(Building building, GridPos corner1, GridPos corner2, bool add)
+        {
+            int painted = IsReadOnly ? 0 : _village.TryPaintZoneRect(building, corner1, corner2, add);
+            if (painted > 0)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.PaintZone, building.Id, a: corner1, b: corner2, value: add ? 1 : 0));
+            return painted;
+        }
+
+        public bool AddZoneTile(Building building, GridPos p)
+        {
+            if (IsReadOnly || !_village.TryAddZoneTile(building, p)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.AddZoneTile, building.Id, a: p));
+            return true;
+        }
+
+        public bool RemoveZoneTile(Building building, GridPos p)
+        {
+            if (IsReadOnly || !_village.TryRemoveZoneTile(building, p)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.RemoveZoneTile, building.Id, a: p));
+            return true;
+        }
+
+        public bool ResetZone(Building building)
+        {
+            if (IsReadOnly || !_village.ResetZone(building)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.ResetZone, building.Id));
+            return true;
+        }
+
+        public bool SetSpecialty(Building building, ResourceDef resource)
+        {
+            if (IsReadOnly || !_village.TrySetSpecialty(building, resource)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.SetSpecialty, building.Id, resource?.Id));
+            return true;
+        }
+
+        /// <summary>Recorded with the slot in Value.</summary>
+        public StorageTypeResult SetStorageType(Building building, int slot, ResourceDef resource)
+        {
+            if (IsReadOnly) return StorageTypeResult.Replaying;
+            StorageTypeResult result = _village.TrySetStorageType(building, slot, resource);
+            if (result == StorageTypeResult.Ok)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.SetStorageType, building.Id, resource?.Id, value: slot));
+            return result;
+        }
+
+        public StorageUpgradeResult UpgradeStorage(Building building)
+        {
+            if (IsReadOnly) return StorageUpgradeResult.Replaying;
+            StorageUpgradeResult result = _village.TryUpgradeStorage(building);
+            if (result == StorageUpgradeResult.Ok)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.UpgradeStorage, building.Id));
+            return result;
+        }
+
+        public PlacementResult AddPlot(Building farm, GridPos tile, out Building plot)
+        {
+            plot = null;
+            if (IsReadOnly) return PlacementResult.Replaying;
+            PlacementResult result = _village.TryAddPlot(farm, tile, out plot);
+            if (result == PlacementResult.Ok)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.AddPlot, farm.Id, a: tile));
+            return result;
+        }
+
+        public bool SetFarmKind(Building farm, FarmKind kind)
+        {
+            if (IsReadOnly || !_village.TrySetFarmKind(farm, kind)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.SetFarmKind, farm.Id, value: (int)kind));
+            return true;
+        }
+
+        public ResearchResult StartResearch(ResearchDef research)
+        {
+            if (IsReadOnly) return ResearchResult.Replaying;
+            ResearchResult result = _village.TryStartResearch(research);
+            if (result == ResearchResult.Ok)
+                Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.StartResearch, id: research.Id));
+            return result;
+        }
+
         public bool AdvanceAge()
         {
             if (IsReadOnly || !_village.TryAdvanceAge()) return false;
             Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.AdvanceAge));
             return true;
+        }
+
+        public void SetProductionPaused(ResourceDef resource, bool paused)
+        {
+            if (IsReadOnly) return;
+            _village.SetProductionPaused(resource, paused);
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.SetProductionPaused, id: resource.Id, value: paused ? 1 : 0));
+        }
+
+        /// <summary>Recorded with the season in A.X and the percent in Value.</summary>
+        public void SetWinterShare(ResourceDef resource, Season season, int percent)
+        {
+            if (IsReadOnly) return;
+            _village.SetWinterShare(resource, season, percent);
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.SetWinterShare, id: resource.Id,
+                a: new GridPos((int)season, 0), value: percent));
+        }
+
+        public bool RaiseJobPriority(BuildingDef def)
+        {
+            if (IsReadOnly || !_village.RaiseJobPriority(def)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.RaiseJobPriority, id: def.Id));
+            return true;
+        }
+
+        public bool LowerJobPriority(BuildingDef def)
+        {
+            if (IsReadOnly || !_village.LowerJobPriority(def)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.LowerJobPriority, id: def.Id));
+            return true;
+        }
+
+        public Mimo AssignWorkerTo(BuildingDef def)
+        {
+            Mimo mimo = IsReadOnly ? null : _village.AssignWorkerTo(def);
+            if (mimo != null) Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.AssignWorkerTo, id: def.Id));
+            return mimo;
+        }
+
+        public bool UnassignWorkerFrom(BuildingDef def)
+        {
+            if (IsReadOnly || !_village.UnassignWorkerFrom(def)) return false;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.UnassignWorkerFrom, id: def.Id));
+            return true;
+        }
+
+        public void SetAutoAssign(bool on)
+        {
+            if (IsReadOnly) return;
+            _village.AutoAssignNewEvtador = on;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.SetAutoAssign, value: on ? 1 : 0));
+        }
+
+        /// <summary>Recorded as the bits of the float in Value.</summary>
+        public void SetNightShortening(float shortening)
+        {
+            if (IsReadOnly) return;
+            _village.NightShortening = shortening;
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.SetNightShortening, value: BitConverter.SingleToInt32Bits(shortening)));
+        }
+
+        /// <summary>Recorded with the wheel's text in Id.</summary>
+        public GiftClaim OpenGift(HiddenGift gift, GiftWheel wheel)
+        {
+            GiftClaim claim = IsReadOnly ? null : _village.OpenGift(gift, wheel);
+            if (claim != null) Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.OpenGift, gift.Id, wheel.ToString()));
+            return claim;
+        }
+
+        /// <summary>Recorded as the bits of the seconds (low half in A.X, high half in A.Y), the away flag in Value.</summary>
+        public float GainKnowledgeFromTime(double realSeconds, bool away)
+        {
+            if (IsReadOnly) return 0f;
+            float gained = _village.GainKnowledgeFromTime(realSeconds, away);
+            long bits = BitConverter.DoubleToInt64Bits(realSeconds);
+            Record(new PlayerAction(_village.Clock.Tick, PlayerActionKind.GainKnowledgeFromTime,
+                a: new GridPos((int)bits, (int)(bits >> 32)), value: away ? 1 : 0));
+            return gained;
         }
 
         public bool SetFarmCrop(Building farm, ResourceDef crop)

@@ -59,17 +59,10 @@ namespace PribeVio.Tests
             Run(simulation, 30);
 
             Assert.True(village.TryFindPlacement("woodcutter", village.Map.Center, 20, out GridPos spot));
-            Assert.Equal(PlacementResult.Ok, village.TryPlace("woodcutter", spot, Facing.South, out _));
-            recorder.Record(new PlayerAction(village.Clock.Tick, PlayerActionKind.Place, id: "woodcutter", a: spot, value: (int)Facing.South));
-
+            Assert.Equal(PlacementResult.Ok, village.Actions.Place("woodcutter", spot, Facing.South, out _));
             ResearchDef carpentry = village.Definitions.Research("carpentry");
-            double seconds = village.ResearchKnowledgeCost(carpentry) * village.KnowledgeSecondsPerPoint;
-            long bits = BitConverter.DoubleToInt64Bits(seconds);
-            village.GainKnowledgeFromTime(seconds, false);
-            recorder.Record(new PlayerAction(village.Clock.Tick, PlayerActionKind.GainKnowledgeFromTime,
-                a: new GridPos((int)bits, (int)(bits >> 32))));
-            Assert.Equal(ResearchResult.Ok, village.TryStartResearch(carpentry));
-            recorder.Record(new PlayerAction(village.Clock.Tick, PlayerActionKind.StartResearch, id: "carpentry"));
+            village.Actions.GainKnowledgeFromTime(village.ResearchKnowledgeCost(carpentry) * village.KnowledgeSecondsPerPoint, false);
+            Assert.Equal(ResearchResult.Ok, village.Actions.StartResearch(carpentry));
 
             Run(simulation, 1500);
             Replay replay = recorder.Finish();
@@ -132,14 +125,17 @@ namespace PribeVio.Tests
         }
 
         [Fact]
-        public void ReadOnlyVillageRefusesActionsAndRecording()
+        public void ReplayedVillageRefusesActionsAndRecording()
         {
-            Village village = Found();
-            village.Actions.IsReadOnly = true;
+            Village recorded = Found();
+            Replay replay = ReplayRecorder.Start(recorded, null, 0).Finish();
+            Village village = new ReplayPlayer(replay, StoneAgeContent.Create()).Village;
+            Assert.True(village.TryFindPlacement("woodcutter", village.Map.Center, 20, out GridPos spot));
 
+            Assert.Equal(PlacementResult.Replaying, village.Actions.Place("woodcutter", spot, Facing.South, out _));
+            Assert.DoesNotContain(village.Buildings, b => b.Def.Id == "woodcutter");
             Assert.Equal(TradeResult.ReadOnly, village.Actions.ReceiveTeamGift(5, village.Definitions.Resource("wood"), 10));
             Assert.False(village.HasTeamGift(5));
-            Assert.False(village.Actions.AdvanceAge());
             Assert.Throws<InvalidOperationException>(() => ReplayRecorder.Start(village, null, 0));
         }
     }
