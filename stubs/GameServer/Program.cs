@@ -1,5 +1,5 @@
 // Stand-in for the game's server: an in-memory minimal API answering the routes the game calls
-// (ServerClient, CloudSync, TradeSync; shared/JOBS.md §15), for local play and tests. Not the real server.
+// (ServerClient, CloudSync, TradeSync), for local play and tests. Not the real server.
 // dotnet run --project stubs/GameServer -- --urls http://127.0.0.1:5080
 using System;
 using System.IO;

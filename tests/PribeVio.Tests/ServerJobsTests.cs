@@ -19,7 +19,7 @@ using Xunit;
 
 namespace PribeVio.Tests
 {
-    /// <summary>Hidden gifts, trade between players, cloud saves and reports (JOBS.md §10-12), with the server stand-in.</summary>
+    /// <summary>Hidden gifts, trade between players, cloud saves and reports, with the server stand-in.</summary>
     public class ServerJobsTests : IClassFixture<GameServerFixture>
     {
         private const string Offline = "-essai --pref server.url=http://127.0.0.1:9";
@@ -382,7 +382,8 @@ namespace PribeVio.Tests
             Village village = Load(slot);
             Assert.Equal((1, 1), (village.PendingOfferings.Count, village.PendingGiftClaims.Count));
 
-            PlayerTests.RunPlayer(data, Continue + "quit\n", _server.Prefs);
+            // Sent after a save, they leave the saved list at the next save (here the quit's).
+            PlayerTests.RunPlayer(data, Continue + "key escape\nclick Sauvegarder\n" + Settle + "click Reprendre\nquit\n", _server.Prefs);
             village = Load(slot);
             Assert.Equal((0, 0), (village.PendingOfferings.Count, village.PendingGiftClaims.Count));
         }

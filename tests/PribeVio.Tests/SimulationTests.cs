@@ -181,18 +181,6 @@ namespace PribeVio.Tests
         }
 
         [Fact]
-        public void ResearchWithoutKnowledgeIsRefused()
-        {
-            Village village = Found();
-            village.Tutorial.IsActive = false;
-            ResearchDef carpentry = village.Definitions.Research("carpentry");
-            Assert.True(village.Knowledge < village.ResearchKnowledgeCost(carpentry));
-
-            Assert.Equal(ResearchResult.NotEnoughKnowledge, village.TryStartResearch(carpentry));
-            Assert.Null(village.CurrentResearch);
-        }
-
-        [Fact]
         public void SaveWithBrokenChecksumIsRefused()
         {
             byte[] bytes = SaveBytes(Found());

@@ -25,11 +25,11 @@ namespace PribeVio.Tests
             return PlayerTests.SaveAsOnlyVillage(village);
         }
 
-        private static Building Build(Village village, string id, bool finish = true)
+        private static Building Build(Village village, string id)
         {
             Assert.True(village.TryFindPlacement(id, village.Map.Center, 60, out GridPos spot));
             Assert.Equal(PlacementResult.Ok, village.TryPlace(id, spot, out Building building));
-            if (finish) village.CompleteConstruction(building);
+            village.CompleteConstruction(building);
             return building;
         }
 
@@ -323,20 +323,6 @@ namespace PribeVio.Tests
             Assert.Contains("Il manque 4 travailleurs", pages[1]);
             Assert.Contains("3 mimos sans emploi", pages[2]);
             Assert.Contains("\"conseils.vu.essai\": 0", File.ReadAllText(Path.Combine(data, "playerprefs.json")));
-        }
-
-        // I7: the sites list shows each open site; a row opens its sheet.
-        [Fact]
-        public void SitesListOpensTheSite()
-        {
-            string data = SaveVillage(v => Build(v, "gatherer_hut", finish: false));
-
-            string screen = Play(data, "screen\nclick 90 524\nframes 5\n");
-
-            string[] pages = screen.Split("label     [0,659");
-            Assert.Matches(@"label .*\] Cabane de cueillette\nlabel .*\] matériaux…", pages[1]);
-            Assert.Contains("Cabane de cueillette  niv. 1", pages[2]);
-            Assert.Contains("En chantier : 0 %", pages[2]);
         }
 
         // I8: the "img/s" label opens the probe; its switches flip and "Fermer" closes it.

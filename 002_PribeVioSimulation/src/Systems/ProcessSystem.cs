@@ -934,14 +934,14 @@ namespace PribeVio.Simulation.Systems
                 // cannot spare the shortfall once the site reserve is held back.
                 if (workshop.InputStock < craft.InputAmount - Epsilon
                     && workshop.InputIncoming <= Epsilon
-                    && village.AvailableInStorages(craft.Input) - KeepForSites(village, craft.Input) < craft.InputAmount - workshop.InputStock - Epsilon)
+                    && AvailableInVillage(village, craft.Input) - KeepForSites(village, craft.Input) < craft.InputAmount - workshop.InputStock - Epsilon)
                 {
                     return false;
                 }
             }
             if (craft.Fuel != null && workshop.FuelStock < craft.FuelAmount - Epsilon
                 && workshop.FuelStockIncoming <= Epsilon
-                && village.AvailableInStorages(craft.Fuel) - KeepForSites(village, craft.Fuel) < craft.FuelAmount - workshop.FuelStock - Epsilon)
+                && AvailableInVillage(village, craft.Fuel) - KeepForSites(village, craft.Fuel) < craft.FuelAmount - workshop.FuelStock - Epsilon)
             {
                 return false;
             }
@@ -958,12 +958,24 @@ namespace PribeVio.Simulation.Systems
             return village.Settings.CraftKeepInputInVillage;
         }
 
+        // The total usable amount of a resource across every storage in the village.
+        private static float AvailableInVillage(Village village, ResourceDef resource)
+        {
+            float total = 0f;
+            IReadOnlyList<Storage> storages = village.Storages;
+            for (int i = 0; i < storages.Count; i++)
+            {
+                total += village.Usable(storages[i], resource);
+            }
+            return total;
+        }
+
         // The nearest storage that can spare "amount", or null when holding back "keep" would leave too little in the village.
         private static Building NearestStorageWith(Village village, ResourceDef resource, float amount, Mimo mimo, float keep)
         {
             // The reserve is checked against the village total, while each store is then only
             // required to hold the amount itself.
-            if (keep > 0f && village.AvailableInStorages(resource) - keep < amount - Epsilon)
+            if (keep > 0f && AvailableInVillage(village, resource) - keep < amount - Epsilon)
             {
                 return null;
             }

@@ -1,5 +1,19 @@
 namespace PribeVio.Simulation.World;
 
+/// <summary>
+/// Stored as a byte, so adding a member must keep the existing values unchanged.
+/// </summary>
+public enum Terrain : byte
+{
+    Grass,
+    Forest,
+    Rock,
+    Water,
+    // Outside the planet's disc. Always treated as blocked.
+    Void,
+    // extensible later (sand, mountain...)
+}
+
 public static class TerrainExtensions
 {
     /// <summary>
