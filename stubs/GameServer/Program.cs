@@ -1,6 +1,6 @@
 // Stand-in for the game's server: an in-memory minimal API answering the routes the game calls
 // (ServerClient, CloudSync, TradeSync), for local play and tests. Not the real server.
-// dotnet run --project stubs/GameServer -- --urls http://127.0.0.1:5080
+// dotnet run --project stubs/GameServer -- --urls http://127.0.0.1:5080 [--content DIR]
 using System;
 using System.IO;
 using System.Linq;
@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Logging;
 using PribeVio.GameServer;
 
@@ -310,9 +311,21 @@ app.MapPost("/api/villages/{slot}/parcels/{id:long}/receive", (HttpContext c, st
     return Results.NoContent();
 }));
 
-// ---- public documents: none here, so the game keeps its own rules, gifts, sounds and version ----
+// ---- public documents: the operator's files under --content DIR (rules, gifts, sounds, updates); without it
+// none, so the game keeps its own ----
 
-foreach (string path in new[] { "/api/game-settings", "/api/gifts", "/api/bruitages", "/downloads/windows/latest.json" })
-    app.MapGet(path, () => Results.NotFound());
+if (app.Configuration["content"] is string content)
+{
+    var files = new PhysicalFileProvider(Path.GetFullPath(content));
+    // A path without an extension is the document of that name plus ".json": /api/bruitages is a document and
+    // also the folder of /api/bruitages/sons/.
+    app.Use((c, next) =>
+    {
+        if (!Path.HasExtension(c.Request.Path.Value) && files.GetFileInfo(c.Request.Path.Value + ".json").Exists)
+            c.Request.Path += ".json";
+        return next(c);
+    });
+    app.UseStaticFiles(new StaticFileOptions { FileProvider = files, ServeUnknownFileTypes = true });
+}
 
 app.Run();

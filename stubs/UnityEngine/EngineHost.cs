@@ -63,6 +63,8 @@ namespace UnityEngine
 
         public static void SetDataPath(string dir) => Application.DataPath = dir;
 
+        public static void SetEditor() => Application.isEditor = true;
+
         public static void SetScreen(int width, int height) => Screen.SetResolution(width, height, Screen.fullScreenMode);
 
         public static void SetSceneLoader(Action loadScene) => _sceneLoader = loadScene;

@@ -34,7 +34,8 @@ namespace UnityEngine
 
         public static string persistentDataPath => DataPath;
         public static bool isMobilePlatform => false;
-        public static bool isEditor => false;
+        /// <summary>The editor is the other host the game names; EngineHost.SetEditor makes the player stand for it.</summary>
+        public static bool isEditor { get; internal set; }
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version => "1.0.0";
         public static int targetFrameRate { get; set; } = -1;

@@ -31,11 +31,12 @@ namespace UnityPlayer
                     if (eq <= 0) return Fail("--pref wants key=value: " + pref);
                     prefs.Add((pref.Substring(0, eq), pref.Substring(eq + 1)));
                 }
+                else if (args[i] == "--editor") EngineHost.SetEditor();
                 else if (args[i].StartsWith("-") && !args[i].StartsWith("--")) continue; // a Unity-style flag the game reads itself
                 else if (script == null) script = args[i];
                 else return Fail("unknown argument: " + args[i]);
             }
-            if (data == null) return Fail("usage: UnityPlayer --data DIR [--pref key=value ...] [SCRIPT]");
+            if (data == null) return Fail("usage: UnityPlayer --data DIR [--editor] [--pref key=value ...] [SCRIPT]");
 
             Directory.CreateDirectory(data);
             EngineHost.SetDataPath(Path.GetFullPath(data));

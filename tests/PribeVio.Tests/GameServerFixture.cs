@@ -15,6 +15,9 @@ namespace PribeVio.Tests
 
         public string Url { get; }
 
+        /// <summary>The server's content folder (<c>--content</c>), empty at the start: the documents a test puts up.</summary>
+        public string Content { get; } = PlayerTests.NewDataFolder();
+
         /// <summary>The player's preferences that point the game at this server.</summary>
         public string Prefs => "-essai --pref server.url=" + Url;
 
@@ -25,7 +28,7 @@ namespace PribeVio.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Url = "http://127.0.0.1:" + port;
-            _server = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "PribeVio.GameServer"), "--urls " + Url)
+            _server = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "PribeVio.GameServer"), $"--urls {Url} --content \"{Content}\"")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

@@ -1,13 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 using PribeVio.Game;
 using PribeVio.Simulation;
 using PribeVio.Simulation.Content;
@@ -165,6 +162,22 @@ namespace PribeVio.Tests
             Assert.False(GameUpdater.IsNewer("nouvelle", "1.0.0"));
         }
 
+        // A3: in the editor with "update.check" on, a newer version on the server is offered; its download is
+        // checked against the sha256 the server gave.
+        [Fact]
+        public void AnUpdateIsOfferedAndADamagedDownloadRefused()
+        {
+            PutUp("downloads/windows/PribeVio-9.9.9.exe", new byte[] { 1, 2, 3 });
+            PutUp("downloads/windows/latest.json", Encoding.UTF8.GetBytes("{\"version\":\"9.9.9\",\"file\":\"PribeVio-9.9.9.exe\",\"sha256\":\"" + new string('0', 64) + "\"}"));
+
+            // The offer takes the first place of the title's buttons (its caption is a label over a blank button).
+            var (_, screen) = PlayerTests.RunPlayer(PlayerTests.NewDataFolder(), "frames 10\n" + Net + "screen\nclick 198 220\n" + Net + "screen\nquit\n",
+                "--editor --pref update.check=1 " + _server.Prefs);
+
+            Assert.Contains("] La version 9.9.9 est prête", screen);
+            Assert.Contains("] Le fichier téléchargé est abîmé : réessaie.", screen);
+        }
+
         [Fact]
         public void QuittingAVillageUploadsItAndGivesItsLockBack()
         {
@@ -308,40 +321,23 @@ namespace PribeVio.Tests
             Assert.InRange(Prefs(data, "floats").GetProperty("volume.music").GetSingle(), 0.2f, 0.3f);
         }
 
-        [Fact]
-        public async Task ServerSoundsAreDownloadedAndKeptButNeverOutsideTheirFolder()
+        /// <summary>Puts a document up on the server stand-in, as the operator would, under its path.</summary>
+        private void PutUp(string path, byte[] bytes)
         {
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
-            port.Stop();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            // Serves the sound settings and one sound; every other route is 404.
-            Task serving = Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = await listener.GetContextAsync(); }
-                    catch (HttpListenerException) { return; }
-                    catch (ObjectDisposedException) { return; }
-                    string path = context.Request.Url.AbsolutePath;
-                    byte[] body = path == "/api/bruitages"
-                        ? Encoding.UTF8.GetBytes("{\"revision\":4,\"evenements\":{\"Clic\":{\"sons\":[\"Interface/clic.wav\"]}},"
-                            + "\"telechargements\":{\"Interface/clic.wav\":\"h1\",\"../clic.wav\":\"h2\"}}")
-                        : path == "/api/bruitages/sons/Interface/clic.wav" ? new byte[] { 1, 2, 3 } : null;
-                    context.Response.StatusCode = body == null ? 404 : 200;
-                    if (body != null) context.Response.OutputStream.Write(body);
-                    context.Response.Close();
-                }
-            });
+            string file = Path.Combine(_server.Content, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, bytes);
+        }
+
+        [Fact]
+        public void ServerSoundsAreDownloadedAndKeptButNeverOutsideTheirFolder()
+        {
+            PutUp("api/bruitages.json", Encoding.UTF8.GetBytes("{\"revision\":4,\"evenements\":{\"Clic\":{\"sons\":[\"Interface/clic.wav\"]}},"
+                + "\"telechargements\":{\"Interface/clic.wav\":\"h1\",\"../clic.wav\":\"h2\"}}"));
+            PutUp("api/bruitages/sons/Interface/clic.wav", new byte[] { 1, 2, 3 });
             string data = PlayerTests.NewDataFolder();
 
-            PlayerTests.RunPlayer(data, "frames 10\n" + Net + "quit\n", "-essai --pref server.url=" + url.TrimEnd('/'));
-            listener.Stop();
-            await serving;
+            PlayerTests.RunPlayer(data, "frames 10\n" + Net + "quit\n", _server.Prefs);
 
             string sounds = Path.Combine(data, "bruitages");
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(sounds, "sons", "Interface", "h1-clic.wav")));
