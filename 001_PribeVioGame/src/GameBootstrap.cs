@@ -848,10 +848,9 @@ namespace PribeVio.Game
         public void ReturnToTitle(MainMenuView.Page page = MainMenuView.Page.News)
         {
             GameSession.PendingTitlePage = page;
-            // The pause menu's pause is cleared before saving, as in OpenMenu, so the save keeps
+            // The pause menu's pause is lifted before saving, as in OpenMenu, so the save keeps
             // the player's own speed.
-            IsPaused = false;
-            ResumeSpeed();
+            ClosePauseMenu();
             SaveNow();
             CloudSync.Instance.Leave(_slot);
             GameSession.TitleScreenDone = false;
