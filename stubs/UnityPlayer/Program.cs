@@ -127,6 +127,11 @@ namespace UnityPlayer
                         if (p.Length != 4) return Fail("drag wants X1 Y1 X2 Y2");
                         Drag(new Vector2(p[0], p[1]), new Vector2(p[2], p[3]));
                         break;
+                    case "wheel":
+                        float[] w = words.Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                        if (w.Length != 3) return Fail("wheel wants X Y N");
+                        Wheel(new Vector2(w[0], w[1]), w[2]);
+                        break;
                     case "key":
                         EngineHost.PressKey(rest);
                         GuiHost.QueueKey(rest);
@@ -180,6 +185,16 @@ namespace UnityPlayer
                 Frame();
             }
             Release(to);
+        }
+
+        /// <summary>N wheel notches at a GUI point, one frame: N > 0 turns towards the player (IMGUI scrolls down;
+        /// the Input System's scroll y is the opposite sign, so it zooms out).</summary>
+        private static void Wheel(Vector2 gui, float notches)
+        {
+            EngineHost.SetMousePosition(ToScreen(gui));
+            GuiHost.QueueScroll(gui, new Vector2(0f, notches));
+            EngineHost.AddScroll(new Vector2(0f, -notches));
+            Frame();
         }
 
         private static void Press(Vector2 gui)

@@ -194,12 +194,13 @@ namespace PribeVio.Tests
             // Each tap holds a key for one frame (1/60 s): E turns 90°/s, T tilts 40°/s, D moves right.
             string keys = string.Concat(Enumerable.Repeat("key e\nkey t\nkey d\n", 10));
 
-            PlayerTests.RunPlayer(data, Continue + keys + "drag 640 300 540 300\nquit\n");
+            // A wheel notch away from the player brings the view 10 % closer.
+            PlayerTests.RunPlayer(data, Continue + keys + "drag 640 300 540 300\nwheel 640 400 -1\nquit\n");
 
             float[] view = Camera(data);
             Assert.Equal(60f, view[2], 2);
             Assert.Equal(50f + 400f / 60f, view[4], 2);
-            Assert.Equal(26f, view[3]);
+            Assert.Equal(23.4f, view[3], 2);
             Assert.NotEqual(64.5f, view[0]);
             Assert.NotEqual(64.5f, view[1]);
         }
