@@ -123,14 +123,20 @@ namespace PribeVio.Game
                 if (m.Id == _cloudMimo)
                 {
                     shown = m;
+                    continue;
                 }
-                // Reservoir pick: the k-th qualifying mimo replaces the candidate with chance 1/k,
-                // so each of them is equally likely in one pass without a list.
+                // Reservoir pick: the k-th qualifying mimo other than the holder replaces the
+                // candidate with chance 1/k, so each of them is equally likely in one pass without
+                // a list.
                 count++;
                 if (Random.value * count < 1f)
                 {
                     candidate = m;
                 }
+            }
+            if (candidate == null)
+            {
+                candidate = shown;
             }
 
             // One cloud at a time, and a bored mimo is under a cloud for a while and
