@@ -90,9 +90,9 @@ namespace PribeVio.Game
 
         private void Begin(int mimoId)
         {
-            // Index is the spirit's place in the queue for staggering; End renumbers it when an
+            // Index is the spirit's place in the queue for staggering; it keeps that place when an
             // earlier spirit leaves.
-            Spirit spirit = new Spirit { Index = _spirits.Count };
+            Spirit spirit = new Spirit { Index = _spirits.Count == 0 ? 0 : _spirits[_spirits.Count - 1].Index + 1 };
 
             // With no bust to capture, the heart starts on the orbit circle east of the tree.
             if (_evtador.TryCaptureBust(mimoId, _game.Theme.Spirit,
@@ -318,8 +318,7 @@ namespace PribeVio.Game
             Destroy(spirit.GoldHeart.gameObject);
 
             _spirits.Remove(spirit);
-            // Renumbering pulls later spirits' stagger earlier once one ends.
-            for (int i = 0; i < _spirits.Count; i++) _spirits[i].Index = i;
+            // Later spirits keep their Index, so their stagger does not shift once one ends.
         }
 
         private void GuideCamera(float dt)
