@@ -1921,6 +1921,8 @@ namespace PribeVio.Game
                         _game.PrepareVillage(slot);
                         yield return null;
                     }
+                    _waitingShot = null;
+                    _waitingSlot = null;
                 }
 
                 _busy = false;
