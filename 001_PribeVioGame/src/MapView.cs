@@ -201,7 +201,7 @@ namespace PribeVio.Game
             }
             // Runs every frame so animal steps are interpolated smoothly between simulation ticks.
             PlaceAnimals();
-            if (DrawDecor) Draw();
+            Draw();
         }
 
         private void Draw()
@@ -213,7 +213,7 @@ namespace PribeVio.Game
             GeometryUtility.CalculateFrustumPlanes(_camera, _frustum);
             var camPos = _camera.transform.position;
             // Grass, flowers and pebbles are hidden once snow covers at least half of the ground.
-            bool withGround = _season == null || _season.SnowCover < 0.5f;
+            bool withGround = DrawDecor && (_season == null || _season.SnowCover < 0.5f);
             int level = GameSettings.DetailLevel;
             // DetailLevel indexes the three-entry distance tables, so it must be 0, 1 or 2.
             float nearLimit = DetailDistances[level], decorLimit = DecorDistances[level];
