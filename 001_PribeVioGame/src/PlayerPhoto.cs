@@ -296,8 +296,9 @@ namespace PribeVio.Game
             {
                 // This code reads response.Ok directly, so the callback has to set it before the
                 // request's enumerator ends.
-                yield return ServerClient.SetAvatar(token, Avatar, r => response = r);
-                if (response.Ok)
+                string sent = Avatar;
+                yield return ServerClient.SetAvatar(token, sent, r => response = r);
+                if (response.Ok && Avatar == sent)
                 {
                     PlayerPrefs.DeleteKey(AvatarPendingKey);
                     PlayerPrefs.Save();
