@@ -90,7 +90,7 @@ namespace PribeVio.Game
         }
 
         // What a GameObject primitive measures when scale alone has been applied.
-        private static Vector3 ExpectedSize(PrimitiveType type) => type is PrimitiveType.Capsule or PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
+        private static Vector3 ExpectedSize(PrimitiveType type) => type is PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : type is PrimitiveType.Capsule or PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
 
         // Rescales a builtin mesh to the expected size and centres it on its origin.
         private static Mesh Normalized(Mesh source, Vector3 expectedSize)
