@@ -96,12 +96,16 @@ namespace PribeVio.Game
         {
             var safe = SafeArea; float s = Scale;
             var screenRect = new Rect(guiRect.x * s + safe.x, guiRect.y * s + safe.y, guiRect.width * s, guiRect.height * s);
+            if (!Fresh) return false;
             for (int i = 0; i < Rects.Count; i++) if (Rects[i].Overlaps(screenRect)) return true;
             return false;
         }
+        // Rectangles count only while drawn in the current or the previous frame.
+        private static bool Fresh => _frame >= Time.frameCount - 1;
         private static bool In(List<Rect> list, Vector2 screenPosition)
         {
             // Flips y to count from the top, matching the stored rectangles.
+            if (!Fresh) return false;
             var p = new Vector2(screenPosition.x, Screen.height - screenPosition.y);
             for (int i = 0; i < list.Count; i++) if (list[i].Contains(p)) return true;
             return false;
