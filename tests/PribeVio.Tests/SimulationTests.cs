@@ -66,6 +66,26 @@ namespace PribeVio.Tests
             Assert.Equal(1, village.Age);
         }
 
+        // The school has more seats than there are children: each child still goes once a day.
+        [Fact]
+        public void SchoolTakesEachChildOnceADay()
+        {
+            var rules = new SettingsOverrides();
+            rules.Set("UnlockAllBuildings", "true");
+            Village village = Found(rules);
+            Assert.True(village.TryFindPlacement("school", village.Map.Center, 20, out GridPos spot));
+            Assert.Equal(PlacementResult.Ok, village.TryPlace("school", spot, out Building school));
+            village.CompleteConstruction(school);
+            village.ChangeWorkplace(village.Evtador[0], school);
+            // Two founders taken back to childhood fill two of the teacher's eight seats.
+            Mimo[] children = { village.Evtador[1], village.Evtador[2] };
+            foreach (Mimo child in children) child.Stage = LifeStage.Child;
+
+            Run(new VillageSimulation(village), TicksPerDay);
+
+            Assert.All(children, child => Assert.Equal(1, child.SchoolDays));
+        }
+
         [Fact]
         public void PlacedBuildingIsFinishedByBuilders()
         {

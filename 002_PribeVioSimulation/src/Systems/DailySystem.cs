@@ -695,6 +695,7 @@ internal static class DailySystem
 
         IReadOnlyList<Mimo> evtador = village.Evtador;
         int attended = 0;
+        List<Mimo> served = new List<Mimo>();
 
         // Children with the fewest school days first.
         for (int stage = 0; attended < pupils && stage <= settings.SchoolDaysToEducate * 4; stage++)
@@ -708,11 +709,16 @@ internal static class DailySystem
                     continue;
                 }
 
-                // Setting the count to stage+1 means a child served at this stage does not match
-                // the next stage in the same run, so each child attends at most once a day.
-                mimo.SchoolDays = stage + 1;
+                // The count is raised only after all stages have run, so a child served at this
+                // stage does not match the next stage in the same run, and attends at most once a day.
+                served.Add(mimo);
                 attended++;
             }
+        }
+
+        for (int i = 0; i < served.Count; i++)
+        {
+            served[i].SchoolDays++;
         }
 
         if (attended > 0)
