@@ -151,9 +151,18 @@ internal static class FestivalSystem
             mimo.DanceAngle = angle;
         }
 
-        // The Center fallback can be null when the Mimo has no branch. RondeTile reads center
-        // without a check.
-        mimo.DanceTile = RondeTile(village, branch?.Place ?? village.Center, mimo.DanceAngle, radius);
+        // The Center fallback can be null when the Mimo has no branch. Without a place to
+        // gather around, the Mimo takes no part in the dance.
+        Building? place = branch?.Place ?? village.Center;
+
+        if (place == null)
+        {
+            mimo.DanceSlot = -1;
+            mimo.IsDancing = false;
+            return;
+        }
+
+        mimo.DanceTile = RondeTile(village, place, mimo.DanceAngle, radius);
         mimo.IsDancing = false;
         // Multiplying by 0.37 staggers the starting heart progress, so dancers do not all send
         // hearts on the same tick. For example, slot 3 starts at 0.11.
