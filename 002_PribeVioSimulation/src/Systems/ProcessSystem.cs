@@ -1031,7 +1031,7 @@ namespace PribeVio.Simulation.Systems
         // Drops the current task. What is carried stays with the character.
         private static void StopTask(Mimo mimo)
         {
-            // The pickup reservation is not released here, and carried goods stay with the
+            // ReleaseBuilderTask releases the pickup reservation; carried goods stay with the
             // character for the next Choose to handle.
             Village.ReleaseBuilderTask(mimo);
             mimo.DepositPlace = null;
