@@ -233,9 +233,9 @@ namespace PribeVio.Simulation.Systems
         /// </summary>
         private static Building DepositPlace(Village village, Mimo mimo, Building workplace, ResourceDef resource)
         {
-            // The workplace is used until its storage is full, even when full for this resource
-            // only.
-            if (!workplace.Storage.IsFull)
+            // The workplace is used while its storage has room for this resource, or any room
+            // when no resource is known yet.
+            if (resource != null ? workplace.Storage.FreeFor(resource) > Epsilon : !workplace.Storage.IsFull)
             {
                 return workplace;
             }
