@@ -19,9 +19,9 @@ namespace PribeVio.Game
     /// The protocol lives in <see cref="ServerClient"/> and the per-device
     /// triplicate is decided by <see cref="SaveSync"/>; this only moves the
     /// bytes and asks the player when they matter. Without an account every
-    /// method is a no-op and the game behaves exactly like Add.4.
+    /// method is a no-op and the game keeps its saves on this device only.
     ///
-    /// Locks (Add.7, design § 3.4, § 8) start at opening and are refreshed on
+    /// Locks start at opening and are refreshed on
     /// a heartbeat; the lock always goes before the save, so what the server
     /// holds has an owner.
     /// </remarks>
@@ -55,7 +55,7 @@ namespace PribeVio.Game
         private readonly Dictionary<string, KeyValuePair<byte[], string>> _serverCopies =
             new Dictionary<string, KeyValuePair<byte[], string>>();
 
-        // Villages another device now holds the lock on (design § 8):
+        // Villages another device now holds the lock on:
         // uploads stop for them and are not retried this session.
         private readonly HashSet<string> _lost = new HashSet<string>();
 
@@ -107,10 +107,10 @@ namespace PribeVio.Game
         /// <summary>Something changed -- involuntarily: the village list may call for a repaint.</summary>
         public event Action Changed;
 
-        /// <summary>This device was left the lock of a village it was playing (design § 8).</summary>
+        /// <summary>This device was left the lock of a village it was playing.</summary>
         public event Action<string> LockLost;
 
-        /// <summary>One line of news to the player, e.g. a full free village (design § 6).</summary>
+        /// <summary>One line of news to the player, e.g. a full free village.</summary>
         public event Action<string> Notice;
 
         /// <summary>The device a village is locked to, or null when it is free or nobody asked.</summary>
@@ -276,8 +276,8 @@ namespace PribeVio.Game
                 yield return SyncOne(token, player, slot);
             }
 
-            // Telemetry sent on a previous exit, while the server was down
-            // (design § 10), goes out with this first contact.
+            // Telemetry sent on a previous exit, while the server was down,
+            // goes out with this first contact.
             yield return GameLog.Flush(token);
         }
 
@@ -332,7 +332,7 @@ namespace PribeVio.Game
                 case SyncAction.RenameLocal:
                 {
                     // The local copy goes on under a new name, beside the
-                    // server's version in the old folder (design § 8).
+                    // server's version in the old folder.
                     var renamed = SaveFiles.Rename(slot);
                     yield return Upload(token, player, renamed, bytes, null, null);
                     yield return Download(token, player, slot, null);
@@ -416,7 +416,7 @@ namespace PribeVio.Game
                     // because nothing will be synced for this village.
                     if (!TryReadSummary(online.Bytes, out _, out var skip))
                     {
-                        // Never onto the disk (rule 5 of § 8): the lock is dropped
+                        // Never onto the disk: the lock is dropped
                         // and this copy is played where it stands.
                         Release(slot.Id);
                         done(new OpenResult { Outcome = Outcome.Refused, Slot = slot, Message = skip });
@@ -535,7 +535,7 @@ namespace PribeVio.Game
 
         /// <summary>
         /// The lock is about to run out: take it back and restore the village
-        /// if the server forgot it (design § 8). Overlapping calls coalesce.
+        /// if the server forgot it. Overlapping calls coalesce.
         /// </summary>
         public void Heartbeat(SaveSlot slot)
         {
@@ -590,19 +590,19 @@ namespace PribeVio.Game
                 {
                     Lose(slot, locked.Error.LockedBy);
                 }
-                // Offline is not a thing here: no lock, no upload (§ 8 rule 1).
+                // Offline is not a thing here: no lock, no upload.
                 yield break;
             }
             yield return UploadIfChanged(slot);
 
             // While this device keeps the village open, its own telemetry
-            // reaches the server on every save (design § 10).
+            // reaches the server on every save.
             yield return GameLog.Flush(PlayerProfile.Token);
         }
 
         /// <summary>
         /// Tells the server about offerings made offline, so they reach the
-        /// hub that listens to this village's mailbox (Add.7, design § 10).
+        /// hub that listens to this village's mailbox.
         /// Each one left the village's pending list only once it was accepted.
         /// </summary>
         public void SendOfferings(SaveSlot slot, Village village)
@@ -654,7 +654,7 @@ namespace PribeVio.Game
 
         /// <summary>
         /// Tells the server about gifts accepted offline, so they reach the
-        /// house that owns this village (Add.7, design § 7 and § 10). Each one
+        /// house that owns this village. Each one
         /// left the pending list only once it was accepted.
         /// </summary>
         public void SendGifts(SaveSlot slot, Village village)
@@ -760,7 +760,7 @@ namespace PribeVio.Game
         /// <summary>
         /// Removes a village everywhere after the confirmation dialog: the
         /// folder on this device and its twin on the server. Offline, the
-        /// folder becomes a graveyard entry (design § 6) and the server copy
+        /// folder becomes a graveyard entry and the server copy
         /// waits for the village to be counted again. <paramref name="done"/>
         /// gets null when the village is gone, or a line for the player when
         /// it is not: it is locked elsewhere right now and nothing was deleted.
@@ -840,7 +840,7 @@ namespace PribeVio.Game
             if (response.Ok || response.Error.IsOffline)
             {
                 // Offline: the save waited, the lock stays on this device and
-                // the upload is checked again on the next save (design § 8).
+                // the upload is checked again on the next save.
                 yield break;
             }
             if (response.Error.IsLocked)
@@ -850,8 +850,8 @@ namespace PribeVio.Game
             else if (response.Status == 412 && !IsSame(response.ETag, bytes))
             {
                 // The server asserts a play the timer did not notice: this
-                // device holds no lock, so it stops and is told at once
-                // (design § 8). When the server's copy is already this file,
+                // device holds no lock, so it stops and is told at once.
+                // When the server's copy is already this file,
                 // Upload adopted the tag and there is nothing to say.
                 _uploadStopped.Add(slot.Id);
                 Notice?.Invoke("Ce village a aussi avancé sur un autre appareil : il reste sur celui-ci pour l'instant, et tu choisiras quelle version garder en le rouvrant.");
@@ -908,7 +908,7 @@ namespace PribeVio.Game
                 }
                 else
                 {
-                    Problem = skip; // never onto the disk (rule 5)
+                    Problem = skip; // never onto the disk
                 }
             }
             // done runs whether or not the copy was written. A refused copy shows up only through
@@ -918,7 +918,7 @@ namespace PribeVio.Game
 
         /// <summary>
         /// Reads a server copy's summary before it may be written to the
-        /// device folder (design § 8 rule 5); the reason says why not, to the
+        /// device folder; the reason says why not, to the
         /// player. The read covers the copy's seal and recomputes the total.
         /// </summary>
         private static bool TryReadSummary(byte[] bytes, out SaveSummary summary, out string problem)

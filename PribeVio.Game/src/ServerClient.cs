@@ -107,7 +107,7 @@ namespace PribeVio.Game
             => Call("GET", "/api/players/me/photo", token, null, null, null, knownETag, TransferTimeoutSeconds, done);
 
         /// <summary>The portrait the sprite pipeline extracted from the photo
-        /// (§22.8.2) so every client shows the same face.</summary>
+        /// so every client shows the same face.</summary>
         public static IEnumerator UploadPortrait(string token, byte[] png, Action<Response> done)
             => Call("PUT", "/api/players/me/portrait", token, png, "image/png", null, null, TimeoutSeconds, done);
 
@@ -164,7 +164,7 @@ namespace PribeVio.Game
         }
 
         /// <summary>
-        /// Deletes the village for good (§22.6.8). ifMatch guards with the ETag
+        /// Deletes the village for good. ifMatch guards with the ETag
         /// the caller last saw; null deletes unconditionally.
         /// </summary>
         public static IEnumerator DeleteVillage(string token, string slot, string ifMatch, Action<Response> done)
@@ -183,7 +183,7 @@ namespace PribeVio.Game
         public static IEnumerator UnlockVillage(string token, string slot, Action<Response> done)
             => Call("DELETE", "/api/villages/" + slot + "/lock", token, null, null, null, null, TimeoutSeconds, done);
 
-        /// <summary>Posts one offering to the server-side record (§22.13).
+        /// <summary>Posts one offering to the server-side record.
         /// Fire and forget at the call site: the local save already carries
         /// the offering. done always receives the response; callers test
         /// Response.Status == 204 so a duplicate 200 (already recorded)
@@ -225,7 +225,7 @@ namespace PribeVio.Game
                 null, null, TimeoutSeconds, done);
         }
 
-        /// <summary>Posts one gift claim (§22.9.6) — same fire-and-forget
+        /// <summary>Posts one gift claim — same fire-and-forget
         /// contract as offerings. A duplicate 200 (same idempotency id)
         /// reports Ok but leaves the sync fallback silent (callers test
         /// Response.Status == 204), so a retry after a lost reply doesn't
@@ -273,7 +273,7 @@ namespace PribeVio.Game
             public GameLog.Entry[] entries;
         }
 
-        /// <summary>Posts a burst of log entries (§22.11). Fire and forget at
+        /// <summary>Posts a burst of log entries. Fire and forget at
         /// the call site: logs never block or abort the game.</summary>
         public static IEnumerator SendLogs(string token, GameLog.Entry[] entries, Action<Response> done)
         {
@@ -294,12 +294,12 @@ namespace PribeVio.Game
             /// <summary>HTTP status; 0 when the server couldn't be reached.</summary>
             public long Status;
             public string Message;
-            /// <summary>Lock holder name when Status is 423, else null (NET-2.2.1).</summary>
+            /// <summary>Lock holder name when Status is 423, else null.</summary>
             public string LockedBy;
             public DateTime? LockedSinceUtc;
-            /// <summary>The server is unreachable: today's silent-fallback condition (NET-4.2).</summary>
+            /// <summary>The server is unreachable: today's silent-fallback condition.</summary>
             public bool IsOffline => Status == 0;
-            /// <summary>Another player actively holds the file (§22.8.1).</summary>
+            /// <summary>Another player actively holds the file.</summary>
             public bool IsLocked => Status == 423;
         }
 

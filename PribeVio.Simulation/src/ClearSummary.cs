@@ -11,13 +11,13 @@ namespace PribeVio.Simulation
 	{
 		public readonly List<Building> Buildings = new List<Building>();
 		/// <summary>
-		/// Les maisons épargnées (dégagement v0.23): construites ou intactes (intact défini
+		/// Les maisons épargnées (dégagement): construites ou intactes (intact défini
 		/// côté Game.cs), ni effacées ni décomptées en minerai.
 		/// </summary>
 		public readonly List<Building> Refused = new List<Building>();
 		/// <summary>
-		/// Les arbres (et roseaux) abattus par type: 5 branches chacun, le râtelier les conserve
-		/// (v0.23). Nombre par nom d'affichage, le message natif distingue arbres et roseaux.
+		/// Les arbres (et roseaux) abattus par type: 5 branches chacun, le râtelier les conserve.
+		/// Nombre par nom d'affichage, le message natif distingue arbres et roseaux.
 		/// </summary>
 		public readonly Dictionary<string, int> Nature = new Dictionary<string, int>();
 		public int Paths;

@@ -23,7 +23,7 @@ namespace PribeVio.Simulation
 		public int Buildings { get; }
 		public int Workers { get; }
 		/// <summary>
-		/// Affectés présents mais prêtés à la tribu (v0.21): le rendu est absorbé par les
+		/// Affectés présents mais prêtés à la tribu: le rendu est absorbé par les
 		/// habitants du bâtiment, l'affecté travaille pour le village le temps du prêt. Le clic
 		/// sur la fiche ramène l'affecté.
 		/// </summary>

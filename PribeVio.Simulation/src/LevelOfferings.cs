@@ -43,8 +43,8 @@ namespace PribeVio.Simulation
 		public string Id { get; }
 		public LevelNumber Level { get; }
 		/// <summary>
-		/// La recherche est financee avant les ressources du niveau pour ce prix-la
-		/// (v0.23): etre moderne vaut deux stades, le savoir passe le premier.
+		/// La recherche est financee avant les ressources du niveau pour ce prix-la:
+		/// etre moderne vaut deux stades, le savoir passe le premier.
 		/// </summary>
 		public string ResearchId { get; }
 		public long Tick { get; }

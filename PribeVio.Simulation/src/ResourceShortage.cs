@@ -6,7 +6,7 @@ using PribeVio.Simulation.World;
 namespace PribeVio.Simulation
 {
 	/// <summary>
-	/// Ce qui monte trop lentement pour des jours et des jours (v0.17), avec son point de
+	/// Ce qui monte trop lentement pour des jours et des jours, avec son point de
 	/// détresse du module Besoins comme le reste du rapport d'état; `Resource` vaut null
 	/// pour la faim.
 	/// </summary>

@@ -9,7 +9,7 @@ namespace PribeVio.Simulation
 	/// <summary>
 	/// Un chargement dans les airs entre deux villages selon [[specs/villages-echange|Villages et échange]]:
 	/// une offre échangée, une ambassade qui entre ou qui part avec ses cadeaux, un
-	/// cadeau offert (v0.22) ou la reprise du cadeau d'une ambassade refoulée. Il vit
+	/// cadeau offert ou la reprise du cadeau d'une ambassade refoulée. Il vit
 	/// posé dans son aire jusqu'à son retrait et, physisme, il les trois à l'écran.
 	/// </summary>
 	public sealed class TradeShipment
@@ -36,7 +36,7 @@ namespace PribeVio.Simulation
 		public TradeState State { get; internal set; }
 		public long StateTick { get; internal set; }
 		/// <summary>
-		/// Le tick d'aller du retour en cours (v0.26): il ne démarre qu'à l'arrivée du
+		/// Le tick d'aller du retour en cours: il ne démarre qu'à l'arrivée du
 		/// chargement, pour que la ruée du leurre laisse le temps à la vraie tribu d'entendre
 		/// et d'agir (le marchand n'entend que le partenaire du dialogue). 0 tant que le
 		/// retour reste à quai.
@@ -48,7 +48,7 @@ namespace PribeVio.Simulation
 		public bool IsParcel => Kind != TradeKind.Trade;
 		/// <summary>Le village l'autre bout: la tribu qui reçoit le cadeau ou dont il est repris.</summary>
 		public string Partner { get; internal set; } = string.Empty;
-		/// <summary>L'air de chargement qui le porte (v0.25), -1 tant qu'il n'en est pas posé un.</summary>
+		/// <summary>L'air de chargement qui le porte, -1 tant qu'il n'en est pas posé un.</summary>
 		public int PadId { get; internal set; } = -1;
 		/// <summary>
 		/// Picked and Carried are amounts tracked separately from GiveAmount and WantAmount.

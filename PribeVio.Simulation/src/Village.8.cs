@@ -56,7 +56,7 @@ namespace PribeVio.Simulation
 		/// </summary>
 		internal Building NearestSameTypeStorage(Building full, GridPos from)
 		{
-			// Le seuil de même type (v0.20): un lieu nouveau démarre vide, il paraîtrait
+			// Le seuil de même type: un lieu nouveau démarre vide, il paraîtrait
 			// plus proche que le tas des anciens pleins et aspirerait tout le surplus.
 			Building best = null;
 			// Only other, non-full storages of the same def qualify, and only when the gap between
@@ -226,7 +226,7 @@ namespace PribeVio.Simulation
 						mimo.ConstructionSite.RemoveIncoming(index, mimo.TaskAmount);
 					}
 				}
-				// Un réapprovisionnement réservé au lieu de destination (v0.20): l'annuler
+				// Un réapprovisionnement réservé au lieu de destination: l'annuler
 				// libère la place pour les convois.
 				Building deposit = mimo.DepositPlace;
 				// The deposit correction only applies when the task was not a construction
@@ -360,7 +360,7 @@ namespace PribeVio.Simulation
 					}
 				}
 			}
-			// Plan incliné (v0.21): on peut poser sur une colline douce, les natures gênantes
+			// Plan incliné: on peut poser sur une colline douce, les natures gênantes
 			// sont aplanies pendant le test comme pour les autres. A l'aplanissement de poser
 			// la programmer à la tuile seulement, comme les autres natures aplanies.
 			bool planedSite = def.PathKind == PathKind.None && !def.IsGround;
@@ -399,7 +399,7 @@ namespace PribeVio.Simulation
 		}
 
 		/// <summary>
-		/// Une nature qu'un bâtiment rase à sa pose (v0.23): encombrante, qu'on peut dégager
+		/// Une nature qu'un bâtiment rase à sa pose: encombrante, qu'on peut dégager
 		/// et qui ne se renouvelle pas sans fin.
 		/// </summary>
 		public static bool ClearedByBuilding(NodeDef def)
@@ -409,7 +409,7 @@ namespace PribeVio.Simulation
 		}
 
 		/// <summary>
-		/// Les natures un bâtiment rasera posé là (v0.23), dans la même constitution que la
+		/// Les natures un bâtiment rasera posé là, dans la même constitution que la
 		/// pose réelle: même overlay, même axe, même rotation.
 		/// </summary>
 		public int CountClearedByBuilding(BuildingDef def, GridPos origin, Facing facing)
@@ -698,7 +698,7 @@ namespace PribeVio.Simulation
 					{
 						Map.SetPath(p, false);
 					}
-					// Un bâtiment rase les natures encombrantes de son emplacement (v0.23);
+					// Un bâtiment rase les natures encombrantes de son emplacement;
 					// les rochers (inépuisables) sont épargnés.
 					if (def.PathKind == PathKind.None && !def.IsGround)
 					{

@@ -65,7 +65,7 @@ namespace PribeVio.Simulation
 			village.Tutorial.Update();
 			if (clock.IsStartOfHour)
 			{
-				// Une décision du tuteur à la fois (v0.20): entre deux heures c'est
+				// Une décision du tuteur à la fois: entre deux heures c'est
 				// le tir de la minute qui choisit l'étape à faire.
 				village.Tutorial.Help();
 			}
@@ -90,7 +90,7 @@ namespace PribeVio.Simulation
 		}
 
 		/// <summary>
-		/// Rattrape le temps réel écoulé, dans les limites de la sauvegarde (v0.21).
+		/// Rattrape le temps réel écoulé, dans les limites de la sauvegarde.
 		/// </summary>
 		public long CatchUp(long elapsedTicks)
 		{

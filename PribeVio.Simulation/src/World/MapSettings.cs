@@ -16,7 +16,7 @@ namespace PribeVio.Simulation.World
 		public float MinReachableShare { get; set; } = 0.5f;
 		public int MinConnectedPocket { get; set; } = 12;
 		/// <summary>
-		/// Les natures du centre bannies de l'île ronde (v0.21).
+		/// Les natures du centre bannies de l'île ronde.
 		/// </summary>
 		public int ValleyRadius { get; set; } = 20;
 
