@@ -297,7 +297,6 @@ namespace PribeVio.Game
                 filterMode = FilterMode.Bilinear
             };
 
-            Texture2D t = texture;
             Color[] pixels = new Color[Size * Size];
             // Width of one texel in UV units. Every shape distance is compared against it.
             float pixel = 1f / Size;
@@ -336,10 +335,10 @@ namespace PribeVio.Game
                 }
             }
 
-            t.SetPixels(pixels);
+            texture.SetPixels(pixels);
             // No mipmaps are generated, so the texture has only its full-size level.
-            t.Apply(false);
-            return t;
+            texture.Apply(false);
+            return texture;
         }
 
         // Distance (negative a l'interieur) d'un point a une forme.

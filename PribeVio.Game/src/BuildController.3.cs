@@ -595,11 +595,10 @@ namespace PribeVio.Game {
             // The tools are pushed to the bottom of the column, but always at least 10 below the
             // last tab row.
             tabY = UnityEngine.Mathf.Max(tabY + 10f, bar.yMax - 4f - toolRows * cell - (toolRows - 1) * Gap);
-            float toolCell = cell;
             FillRect(new UnityEngine.Rect(bar.x + 10f, tabY - 5f, bar.width - TapMaxDistance, 1f),
                 new UnityEngine.Color(Cream.r, Cream.g, Cream.b, 0.35f));
             for (int i = 0; i < Tools.Length; i++) {
-                var rect = new UnityEngine.Rect(left + (i % 2) * (toolCell + Gap), tabY + (i / 2) * (toolCell + Gap), toolCell, toolCell);
+                var rect = new UnityEngine.Rect(left + (i % 2) * (cell + Gap), tabY + (i / 2) * (cell + Gap), cell, cell);
                 DrawTool(Tools[i], rect);
                 if (_guidePath && Tools[i] == Tool.DrawPath) DrawGuide(rect);
             }

@@ -186,8 +186,7 @@ namespace PribeVio.Game
 						_sheetSmall);
 				}
 			}
-			bool jobsShown = hasJobs;
-			if (jobsShown) DrawJobs(inner);
+			if (hasJobs) DrawJobs(inner);
 			if (typedStorage)
 			{
 				// A production building's stock, with what its recipe reads.
@@ -265,8 +264,6 @@ namespace PribeVio.Game
 			{
 				GUILayout.Label(OutOfRoomText(_inspected), _sheetText);
 			}
-			// jobsShown is a copy of hasJobs, so this branch never draws.
-			if (hasJobs && !jobsShown) DrawJobs(inner);
 			if (_inspectNote != null) GUILayout.Label(_inspectNote, _sheetSmall);
 			// A 1x1 rect placed after all content; on Repaint its yMax is the real content height,
 			// which sizes the sheet on later frames. Layout events report no final positions, so

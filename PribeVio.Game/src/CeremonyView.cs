@@ -340,8 +340,7 @@ namespace PribeVio.Game
                 float away = Smooth(Mathf.InverseLerp(AppearEnd, DriftEnd, q));
                 Vector3 onOrbit = TreeFlat(0f)
                     + new Vector3(Mathf.Cos(spirit.StartAngle), 0f, Mathf.Sin(spirit.StartAngle)) * OrbitStartRadius;
-                Vector3 framed = Vector3.Lerp(spirit.StartFlat, Vector3.Lerp(onOrbit, TreeFlat(0f), 0.5f), away);
-                want = framed;
+                want = Vector3.Lerp(spirit.StartFlat, Vector3.Lerp(onOrbit, TreeFlat(0f), 0.5f), away);
             }
             else
             {

@@ -444,7 +444,7 @@ namespace PribeVio.Game
                     yield return Upload(token, player, renamed, bytes, null, null);
                     // The server copy takes the old folder only when it can be read. Otherwise the
                     // old folder is left as it was, and the player continues in the renamed copy.
-                    if (TryReadSummary(online.Bytes, out var serverSummary, out _))
+                    if (TryReadSummary(online.Bytes, out _, out _))
                     {
                         slot.Write(online.Bytes);
                         slot.SetCommonETag(player, online.ETag);

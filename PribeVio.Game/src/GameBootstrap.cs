@@ -308,12 +308,11 @@ namespace PribeVio.Game
                 if (_placeStarterBuildings)
                 {
                     var spot = default(GridPos);
-                    var placed = default(Building);
                     foreach (string buildingId in StarterBuildings)
                     {
                         if (Village.TryFindPlacement(buildingId, Village.Map.Center, 20, out spot))
                         {
-                            Village.TryPlace(buildingId, spot, out placed);
+                            Village.TryPlace(buildingId, spot, out _);
                         }
                     }
                 }

@@ -115,7 +115,7 @@ namespace PribeVio.Game
             _openedAt = Time.unscaledTime;
             // La roue commence un demi-lot plus loin pour que la flèche soit
             // déjà au milieu d'un lot, sans qu'un tic ne sorte au premier rendu.
-            _angle = -180f / ((IReadOnlyCollection<GiftPrize>)_wheel.Prizes).Count;
+            _angle = -180f / _wheel.Prizes.Count;
             // _lastSegment is seeded here so that Tick does not fire a click on its first call.
             _lastSegment = SegmentAtPointer(_angle);
             _confetti.Clear();
@@ -126,9 +126,9 @@ namespace PribeVio.Game
             Popups.Open(this);
             // The wheel textures depend only on the number of prizes, so they are rebuilt only
             // when that number changes.
-            if (_texturesFor != ((IReadOnlyCollection<GiftPrize>)_wheel.Prizes).Count)
+            if (_texturesFor != _wheel.Prizes.Count)
             {
-                BuildWheelTextures(((IReadOnlyCollection<GiftPrize>)_wheel.Prizes).Count);
+                BuildWheelTextures(_wheel.Prizes.Count);
             }
         }
 
@@ -269,7 +269,7 @@ namespace PribeVio.Game
                 return;
             }
 
-            var count = ((IReadOnlyCollection<GiftPrize>)_wheel.Prizes).Count;
+            var count = _wheel.Prizes.Count;
             var segment = 360f / count;
             var jitter = Random.Range(-0.32f, 0.32f) * segment;
             // Prize i covers [i*segment, (i+1)*segment) measured against the wheel angle, so the
@@ -332,7 +332,7 @@ namespace PribeVio.Game
         // Numéro du lot sous la flèche pour un angle de roue donné.
         private int SegmentAtPointer(float angle)
         {
-            var count = ((IReadOnlyCollection<GiftPrize>)_wheel.Prizes).Count;
+            var count = _wheel.Prizes.Count;
             // Repeat keeps the value in [0, 360). The final modulo covers float rounding that
             // would otherwise give exactly count.
             return Mathf.FloorToInt(Mathf.Repeat(-angle, 360f) / (360f / count)) % count;
@@ -450,7 +450,7 @@ namespace PribeVio.Game
             GUI.DrawTexture(discRect, _wheelTexture);
             if (_state == State.Won)
             {
-                var segment = 360f / ((IReadOnlyCollection<GiftPrize>)_wheel.Prizes).Count;
+                var segment = 360f / _wheel.Prizes.Count;
                 // The wedge texture is centred on angle 0, so it is turned to the middle of the
                 // won prize, then turned back to the wheel angle for DrawPrizes.
                 Rotate(baseMatrix, _angle + (_claim.PrizeIndex + 0.5f) * segment, _center);
@@ -563,7 +563,7 @@ namespace PribeVio.Game
         private void DrawPrizes()
         {
             var wheelMatrix = GUI.matrix;
-            var count = ((IReadOnlyCollection<GiftPrize>)_wheel.Prizes).Count;
+            var count = _wheel.Prizes.Count;
             var segment = 360f / count;
             var symbol = Mathf.Clamp(_radius * 0.26f, 26f, 60f);
             _amount.fontSize = Mathf.RoundToInt(Mathf.Clamp(_radius * 0.13f, 14f, 30f));
@@ -776,11 +776,10 @@ namespace PribeVio.Game
             {
                 var radius = (y + 1f) * 0.5f;
                 var width = Mathf.Lerp(0.02f, 0.62f, Mathf.Clamp01((radius - 0.05f) / 0.6f));
-                var column = x;
                 var head = (radius - 0.68f) / 0.3f;
-                var coneEdge = column * column / 0.4f + head * head <= 1f && radius > 0.45f;
+                var coneEdge = x * x / 0.4f + head * head <= 1f && radius > 0.45f;
                 if (!((radius >= 0.05f && (Mathf.Abs(x) <= width && radius <= 0.7f) || coneEdge))) return Clear;
-                if ((Mathf.Abs(x) > width - 0.1f && radius <= 0.7f) || (coneEdge && column * column / 0.4f + head * head > 0.72f) || radius < 0.1f) return Ink;
+                if ((Mathf.Abs(x) > width - 0.1f && radius <= 0.7f) || (coneEdge && x * x / 0.4f + head * head > 0.72f) || radius < 0.1f) return Ink;
                 var color = Color.Lerp(new Color(0.95f, 0.25f, 0.25f), new Color(0.7f, 0.08f, 0.12f), x + 0.6f);
                 if (x < -0.1f && x > -0.3f && radius > 0.5f && radius < 0.85f) color = Color.Lerp(color, Color.white, 0.45f);
                 return color;

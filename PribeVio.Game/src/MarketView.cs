@@ -371,7 +371,7 @@ namespace PribeVio.Game
             var giveResource = _give != null ? village.Definitions.Resource(_give) : null;
             var wantResource = _want != null ? village.Definitions.Resource(_want) : null;
             var check = giveResource == null || wantResource == null
-                ? TradeResult.SameResource : village.CanTrade(giveResource, (float)_giveAmount, wantResource, (float)_wantAmount);
+                ? TradeResult.SameResource : village.CanTrade(giveResource, _giveAmount, wantResource, _wantAmount);
             GUI.enabled = check == TradeResult.Ok;
             if (GUI.Button(new UnityEngine.Rect(area.xMax - 180f, y, 170f, 38f), "Proposer", _button))
             {
@@ -486,7 +486,7 @@ namespace PribeVio.Game
 
             var parcelResource = _parcel != null ? village.Definitions.Resource(_parcel) : null;
             var check = parcelResource == null
-                ? TradeResult.SameResource : village.CanSendParcel(parcelResource, (float)_parcelAmount);
+                ? TradeResult.SameResource : village.CanSendParcel(parcelResource, _parcelAmount);
             // Sending also needs a destination: a listed village, or a friend's name that is not
             // empty.
             GUI.enabled = check == TradeResult.Ok && _destination != null;

@@ -679,7 +679,7 @@ namespace PribeVio.Game
                     // The half-width grows by half a pixel per row: it is about 16 at the top row
                     // of 32 and a point at the bottom, so the tip points down on screen.
                     float side = Mathf.Clamp01(half - Mathf.Abs(x + 0.5f - size * 0.5f) + 0.5f);
-                    pixels[y * size + x] = (Color32)new Color(1f, 1f, 1f, side);
+                    pixels[y * size + x] = new Color(1f, 1f, 1f, side);
                 }
             }
 
@@ -705,7 +705,7 @@ namespace PribeVio.Game
                     // Alpha is full up to a radius of center - 1, then fades over one pixel. At
                     // size 32 the edge is at 15.5.
                     float alpha = Mathf.Clamp01(center - dist);
-                    pixels[y * size + x] = (Color32)new Color(1f, 1f, 1f, alpha);
+                    pixels[y * size + x] = new Color(1f, 1f, 1f, alpha);
                 }
             }
 

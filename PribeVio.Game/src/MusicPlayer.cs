@@ -192,7 +192,7 @@ namespace PribeVio.Game
             var index = Random.Range(0, playlist.Count);
             // With more than one clip, the last clip played is skipped by taking the next index,
             // wrapping to 0 at the end.
-            if (playlist.Count > 1 && (Object)playlist[index] == (Object)_lastClip)
+            if (playlist.Count > 1 && playlist[index] == _lastClip)
             {
                 index = (index + 1) % playlist.Count;
             }
@@ -204,7 +204,7 @@ namespace PribeVio.Game
             // Reset even when no clip is found, so the idle branch draws a fresh silence instead
             // of retrying every frame.
             _nextTrackAt = -1f;
-            if ((Object)clip == null)
+            if (clip == null)
             {
                 return;
             }

@@ -183,8 +183,7 @@ namespace PribeVio.Game
                     }
 
                     _candidates.Add(p);
-                    var marker = Marker(p, .06f);
-                    _candidateMatrices.Add(marker);
+                    _candidateMatrices.Add(Marker(p, .06f));
                 }
             }
         }

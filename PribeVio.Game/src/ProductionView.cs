@@ -238,15 +238,13 @@ namespace PribeVio.Game
                 _material = _resource;
             }
 
-            IList<ResourceDef> lines = _shown;
-
             // The panel takes the height the table needs; the graphs go below it when there
             // is room for them.
             float doneHeight = bottom - top;
             // Without a bottom reserve the graphs are always shown; otherwise only when, after the
             // title, the text, every line at full height and the graph title, at least 70 px
             // remain for the graph.
-            bool wantChart = ReserveBottom <= 0f || doneHeight - 74f - 76f - lines.Count * RowHeight - 34f >= 70f;
+            bool wantChart = ReserveBottom <= 0f || doneHeight - 74f - 76f - _shown.Count * RowHeight - 34f >= 70f;
             float extra = wantChart ? 104f : 0f; // the graph: legend + day graph + hours graph.
 
             // Lines are 30 high, compressed down to 24 when there are many; beyond that the
@@ -254,12 +252,12 @@ namespace PribeVio.Game
             float available = doneHeight - 74f - 76f - extra; // free height below the title row and above the rest.
             // Shares the free height between the lines, kept between 24 and 30 px; Max(1, …) keeps
             // the division defined.
-            float panelRowHeight = Mathf.Clamp(available / Mathf.Max(1, lines.Count), MinRowHeight, RowHeight);
+            float panelRowHeight = Mathf.Clamp(available / Mathf.Max(1, _shown.Count), MinRowHeight, RowHeight);
             // The rows area shows at least three lines.
-            float maxPanel = Mathf.Min(lines.Count * panelRowHeight, Mathf.Max(available, 3f * panelRowHeight)); // rows height.
+            float maxPanel = Mathf.Min(_shown.Count * panelRowHeight, Mathf.Max(available, 3f * panelRowHeight)); // rows height.
             // The half-pixel margin keeps rounding from showing a scroll bar when the lines fit
             // exactly.
-            bool scrollable = lines.Count * panelRowHeight > maxPanel + 0.5f;
+            bool scrollable = _shown.Count * panelRowHeight > maxPanel + 0.5f;
 
             float contentHeight = 74f + maxPanel + 76f;               // title, header, panel and text.
             float chartHeight = Mathf.Clamp(doneHeight - contentHeight - 34f, MinChartHeight, MaxChartHeight); // it takes the height left.
@@ -349,16 +347,16 @@ namespace PribeVio.Game
                 // Lets the rows be scrolled by dragging as well as with the bar.
                 _rowsScroll = _rowsDrag.Apply(rowsArea, _rowsScroll);
                 _rowsScroll = GUI.BeginScrollView(rowsArea, _rowsScroll,
-                    new Rect(0f, 0f, rowsWidth, lines.Count * panelRowHeight), false, true);
+                    new Rect(0f, 0f, rowsWidth, _shown.Count * panelRowHeight), false, true);
             }
             else
             {
                 GUI.BeginGroup(rowsArea);
             }
 
-            for (int r = 0; r < lines.Count; r++)
+            for (int r = 0; r < _shown.Count; r++)
             {
-                ResourceDef resource = lines[r];
+                ResourceDef resource = _shown[r];
                 Rect row = new Rect(0f, r * panelRowHeight, rowsWidth, panelRowHeight);
                 bool paused = village.IsProductionPaused(resource);
                 if (resource == _resource)

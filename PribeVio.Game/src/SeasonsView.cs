@@ -228,13 +228,12 @@ namespace PribeVio.Game
             y += 30f;
             // Season is used as a column index 0–3, in the same order as the season loops below.
             int current = (int)village.Season;
-            float stop = NameWidth;
             // The current-season highlight spans the header, every food row and the total row.
-            Fill(new Rect(stop + current * SeasonWidth, y, SeasonWidth, (_foods.Count + 2) * RowHeight), CurrentSeason);
+            Fill(new Rect(NameWidth + current * SeasonWidth, y, SeasonWidth, (_foods.Count + 2) * RowHeight), CurrentSeason);
 
             for (int season = 0; season < 4; season++)
-                GUI.Label(new Rect(stop + season * SeasonWidth, y, SeasonWidth, RowHeight), "<b>" + GameTexts.SeasonName((Season)season) + "</b>", _cell);
-            float reserveX = stop + 4 * SeasonWidth;
+                GUI.Label(new Rect(NameWidth + season * SeasonWidth, y, SeasonWidth, RowHeight), "<b>" + GameTexts.SeasonName((Season)season) + "</b>", _cell);
+            float reserveX = NameWidth + 4 * SeasonWidth;
             GUI.Label(new Rect(reserveX, y, ReserveWidth, RowHeight), "<b>Réserve hiv.</b>", _cell);
             y += RowHeight;
             float reserveTotal = 0f;
@@ -245,7 +244,7 @@ namespace PribeVio.Game
                     GUI.DrawTexture(new Rect(0f, y + 2f, 22f, 22f), icon);
                 GUI.Label(new Rect(28f, y, NameWidth - 28f, RowHeight), GameTexts.Name(_foods[i].Id), _text);
                 for (int season = 0; season < 4; season++)
-                    GUI.Label(new Rect(stop + season * SeasonWidth, y, SeasonWidth, RowHeight), Number(_estimates[i][season]), _cell);
+                    GUI.Label(new Rect(NameWidth + season * SeasonWidth, y, SeasonWidth, RowHeight), Number(_estimates[i][season]), _cell);
                 // Food already put aside for winter, summed into the total of the reserve column.
                 float reserved = village.WinterReserve(_foods[i]);
                 reserveTotal += reserved;
@@ -255,7 +254,7 @@ namespace PribeVio.Game
 
             GUI.Label(new Rect(0f, y, NameWidth, RowHeight), "<b>Repas en tout</b>", _text);
             for (int season = 0; season < 4; season++)
-                GUI.Label(new Rect(stop + season * SeasonWidth, y, SeasonWidth, RowHeight), "<b>" + Number(_nutrition[season] * Meals) + "</b>", _cell);
+                GUI.Label(new Rect(NameWidth + season * SeasonWidth, y, SeasonWidth, RowHeight), "<b>" + Number(_nutrition[season] * Meals) + "</b>", _cell);
             // A total under 0.5 would round to 0, so a dash is shown instead, as in Reserve.
             GUI.Label(new Rect(reserveX, y, ReserveWidth, RowHeight), reserveTotal >= 0.5f ? "<b>" + Reserve(reserveTotal) + "</b>" : "–", _cell);
             y += RowHeight;
@@ -275,8 +274,7 @@ namespace PribeVio.Game
             GUI.Label(new Rect(0f, y, width, 24f), "Le bois pour chauffer les maisons, par nuit", _heading);
             y += 30f;
             int current = (int)village.Season;
-            float stop = NameWidth;
-            Fill(new Rect(stop + current * SeasonWidth, y, SeasonWidth, RowHeight), CurrentSeason);
+            Fill(new Rect(NameWidth + current * SeasonWidth, y, SeasonWidth, RowHeight), CurrentSeason);
             Texture2D icon = _icons.Get(Wood);
             if (icon != null)
                 GUI.DrawTexture(new Rect(0f, y + 2f, 22f, 22f), icon);
@@ -287,10 +285,10 @@ namespace PribeVio.Game
                 // Index 3 is winter. Heating burns only in winter, so the other seasons always
                 // show 0.
                 bool winterColumn = season == 3;
-                GUI.Label(new Rect(stop + season * SeasonWidth, y, SeasonWidth, RowHeight),
+                GUI.Label(new Rect(NameWidth + season * SeasonWidth, y, SeasonWidth, RowHeight),
                     winterColumn ? "<b>" + Number(perNight) + "</b>" : "0", _cell);
             }
-            GUI.Label(new Rect(stop + 4 * SeasonWidth, y, ReserveWidth, RowHeight),
+            GUI.Label(new Rect(NameWidth + 4 * SeasonWidth, y, ReserveWidth, RowHeight),
                 Reserve(village.WinterReserve(village.Definitions.Resource(Wood))), _cell);
             // The 30 step is the row, and OnGUI reserves RowHeight + 4 for it.
             y += 30f;

@@ -209,8 +209,7 @@ namespace PribeVio.Game
                 bool shown = selected || !far;
                 if (shown && CanRiseNow(building))
                 {
-                    Vector3 bottom = _camera.WorldToScreenPoint(WorldSpace.FootprintCenter(building, 1.4f));
-                    if (bottom.z > 0f) DrawUpgradeArrow(UiBlocker.ScreenToGui(bottom));
+                    if (topScreen.z > 0f) DrawUpgradeArrow(UiBlocker.ScreenToGui(topScreen));
                 }
 
                 Storage storage = building.Storage;

@@ -215,8 +215,7 @@ namespace PribeVio.Game
 
                         // Reached both for a new parcel and for one already held locally, so a
                         // receipt lost on an earlier round is re-sent; the answer is ignored.
-                        Response received = null;
-                        yield return Post("/api/villages/" + slot + "/parcels/" + incoming.id + "/receive", token, null, r => received = r);
+                        yield return Post("/api/villages/" + slot + "/parcels/" + incoming.id + "/receive", token, null, _ => { });
                     }
                 }
             }

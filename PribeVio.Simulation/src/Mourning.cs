@@ -61,11 +61,10 @@ namespace PribeVio.Simulation
                 radius = ringRadius;
                 return true;
             }
-            float ignored;
             // The inner crowd size is the total minus the circle count. With 12 mourners and 8 on
             // the circle, slot 10 is inner place 2 of 4. The angle from this call is dropped
             // because the stored dance angle is used.
-            Festival.InnerPlace(mimo.DanceSlot - circleCount, (branch?.Count ?? MournerCount) - circleCount, branch?.InnerMinRadius ?? InnerMinRadius, ringRadius, 0, out ignored, out radius);
+            Festival.InnerPlace(mimo.DanceSlot - circleCount, (branch?.Count ?? MournerCount) - circleCount, branch?.InnerMinRadius ?? InnerMinRadius, ringRadius, 0, out _, out radius);
             return true;
         }
     }

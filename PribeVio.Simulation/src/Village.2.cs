@@ -209,8 +209,7 @@ namespace PribeVio.Simulation
                 return ResearchResult.NotEnoughKnowledge;
             }
 
-            float missing;
-            if (MissingResearchResource(research, out missing) != null)
+            if (MissingResearchResource(research, out _) != null)
             {
                 return ResearchResult.MissingMaterials;
             }
@@ -1401,11 +1400,8 @@ namespace PribeVio.Simulation
             for (int r = 0; r < resources.Count; r++)
             {
                 ResourceDef resource = resources[r];
-                int scored;
-                // Both averages write their sample count to the same variable, and that count is
-                // not read again here.
-                float made = Production.AveragePerDay(resource, days, out scored);
-                float spent = Production.AverageUsedPerDay(resource, days, out scored);
+                float made = Production.AveragePerDay(resource, days, out _);
+                float spent = Production.AverageUsedPerDay(resource, days, out _);
                 float stock = Stockpile.Get(resource);
 
                 if (resource.IsFood)

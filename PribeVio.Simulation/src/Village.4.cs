@@ -793,5 +793,5 @@ public sealed partial class Village
         }
     }
 
-    public static Village CreateNew(GameDefinitions definitions, SimulationSettings settings, MapSettings mapSettings) { return CreateNew(definitions, settings, mapSettings, (SettingsOverrides?)null); }
+    public static Village CreateNew(GameDefinitions definitions, SimulationSettings settings, MapSettings mapSettings) { return CreateNew(definitions, settings, mapSettings, null); }
 }

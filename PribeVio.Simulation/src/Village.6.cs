@@ -858,7 +858,7 @@ namespace PribeVio.Simulation
             {
                 Resource = resource,
                 PerDay = Production.AveragePerDay(resource, averageDays, out int daysAveraged),
-                UsedPerDay = Production.AverageUsedPerDay(resource, averageDays, out int daysUsed),
+                UsedPerDay = Production.AverageUsedPerDay(resource, averageDays, out _),
                 DaysAveraged = daysAveraged,
                 InStock = Stockpile.Get(resource)
             };

@@ -323,8 +323,7 @@ public sealed partial class Village
             stocked += StockedInStorages(coal) * Settings.CharcoalHeatingWood;
         }
 
-        int upkeepFor;
-        float burning = Production.AveragePerDay(wood, 7, out upkeepFor);
+        float burning = Production.AveragePerDay(wood, 7, out _);
         float surplus = need - burning;
         // Surplus is the nightly need less the wood still coming in. When it is at or below
         // ShortageMinimumLossPerDay the store never runs out, which also avoids dividing by zero
@@ -634,8 +633,8 @@ public sealed partial class Village
 
     private float BalanceOf(ResourceDef resource, int averageDays)
     {
-        float perDay = Production.AveragePerDay(resource, averageDays, out int observed);
-        float usedPerDay = Production.AverageUsedPerDay(resource, averageDays, out observed);
+        float perDay = Production.AveragePerDay(resource, averageDays, out _);
+        float usedPerDay = Production.AverageUsedPerDay(resource, averageDays, out _);
         return perDay - usedPerDay;
     }
 

@@ -35,8 +35,6 @@ namespace PribeVio.Simulation.Systems
         {
             if (mimo.Activity != MimoActivity.Performing) mimo.HasArtSpot = false;
 
-            SimulationSettings settings = village.Settings;
-
             // A gathering outranks everything, bedtime included; only a meal interrupts it.
             // Once the mourning is over, mourners head home.
             Mourning mourning = village.Mourning;

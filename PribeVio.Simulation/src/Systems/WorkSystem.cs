@@ -50,7 +50,6 @@ namespace PribeVio.Simulation.Systems
 
         private static void Step(Village village, Mimo mimo, Building workplace)
         {
-            _ = workplace.Storage;
             switch (mimo.WorkStep)
             {
                 case WorkStep.None:

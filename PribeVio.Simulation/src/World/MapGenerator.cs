@@ -783,9 +783,8 @@ public static class MapGenerator
         int startIndex = map.IndexOf(map.Center);
         // If the centre is unwalkable, nothing counts as reachable and no site can be placed.
         if (!map.TerrainAt(startIndex).IsWalkable()) return reachable;
-        var stack = new System.Collections.Generic.List<int>();
-        stack.Add(startIndex);
-        var cells = stack;
+        var cells = new System.Collections.Generic.List<int>();
+        cells.Add(startIndex);
         reachable[startIndex] = true;
         for (int i = 0; i < cells.Count; i++)
         {

@@ -95,7 +95,6 @@ public sealed class ResourceNode
 
         float taken = Math.Min(requested, Amount);
         Amount -= taken;
-        IdleDays = 0;
 
         return taken;
     }
