@@ -357,7 +357,7 @@ namespace PribeVio.Game
             ReservedSite site = village.NearestFreeSite(_selected.ReservedSite.Value, center);
             // A reserved site farther than three tiles from the footprint's middle, in Chebyshev
             // distance, leaves the origin untouched, so the player can still place elsewhere.
-            if (site == null || site.Center.ChebyshevDistance(center) > 3) { return origin; }
+            if (site == null || site.Center.ChebyshevDistance(center) > SiteSnapDistance) { return origin; }
 
             // Clamping keeps the whole footprint inside the square site; the clamp assumes the
             // footprint is no larger than the site.
@@ -433,7 +433,7 @@ namespace PribeVio.Game
                 if (!touch.ended || UiBlocker.Contains(touch.startScreenPosition) || touch.startTime < _sceneStart) { return false; }
 
                 // A tap lasts at most 0.4 seconds and moves no more than TapMaxDistance.
-                bool isQuick = Time.realtimeSinceStartupAsDouble - touch.startTime <= 0.4f;
+                bool isQuick = Time.realtimeSinceStartupAsDouble - touch.startTime <= TapMaxDuration;
                 bool hasStayed = Vector2.Distance(touch.startScreenPosition, touch.screenPosition) <= TapMaxDistance;
                 screenPosition = touch.screenPosition;
                 return isQuick && hasStayed;
@@ -455,7 +455,7 @@ namespace PribeVio.Game
 
             _mousePressed = false;
             screenPosition = mouse.position.ReadValue();
-            return Time.unscaledTime - _mousePressTime <= 0.4f && Vector2.Distance(_mousePressPosition, screenPosition) <= TapMaxDistance;
+            return Time.unscaledTime - _mousePressTime <= TapMaxDuration && Vector2.Distance(_mousePressPosition, screenPosition) <= TapMaxDistance;
         }
 
         private bool TryScreenToTile(Vector2 screenPosition, out GridPos tile)

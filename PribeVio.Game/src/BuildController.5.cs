@@ -548,10 +548,10 @@ namespace PribeVio.Game
 		{
 			Village village = _game.Village;
 			// Below level 5 the balloon is still being put together: no market yet.
-			if (def.IsTradingPost && _inspected.Level < 5)
+			if (def.IsTradingPost && _inspected.Level < Village.BalloonReadyLevel)
 			{
 				GUILayout.Label("<b>La montgolfière se monte</b> : étape " +
-					_inspected.Level + "/" + 5 +
+					_inspected.Level + "/" + Village.BalloonReadyLevel +
 					" (" + GameTexts.TradingPostStage(_inspected.Level).ToLowerInvariant() +
 					" faite). Le marché s'ouvre quand elle est prête à l'envol, après " +
 					"l'allumage.", _sheetText);

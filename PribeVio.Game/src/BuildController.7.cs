@@ -106,7 +106,7 @@ namespace PribeVio.Game
                 if (resource != current && resource != reserved && !village.IsResourceUnlocked(resource)) continue;
                 // At most five buttons per row. The × button counts toward the first row, so that
                 // row holds it plus four resources.
-                if (shown == 5)
+                if (shown == StorageTypesPerRow)
                 {
                     GUILayout.FlexibleSpace();
                     GUILayout.EndHorizontal();

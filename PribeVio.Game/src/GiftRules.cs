@@ -66,10 +66,10 @@ namespace PribeVio.Game
             {
                 Enabled = reply.enabled,
                 From = Date(reply.from), To = Date(reply.to),
-                MaxHidden = Mathf.Clamp(reply.maxHidden, 1, 3),
+                MaxHidden = Mathf.Clamp(reply.maxHidden, 1, GiftPlan.MaxCount),
                 RandomEveryDays = Mathf.Max(0, reply.randomEveryDays),
                 KnowledgeCooldownDays = Mathf.Max(0, reply.knowledgeCooldownDays),
-                LongSessionHours = Mathf.Clamp(reply.longSessionHours, 0, 48),
+                LongSessionHours = Mathf.Clamp(reply.longSessionHours, 0, GiftPlan.MaxLongSessionHours),
                 Wheel = wheel,
             };
             if (reply.dates != null)

@@ -214,9 +214,9 @@ namespace PribeVio.Game
 
         private GUIStyle _footer, _footerRight, _buttonText, _statusText, _faceName, _hintCenter, _link;
 
-        private float _buttonHeight = 54f;
+        private float _buttonHeight = ButtonHeight;
 
-        private float _buttonGap = 12f;
+        private float _buttonGap = ButtonGap;
 
         private bool _accountOpen;
 
@@ -398,7 +398,7 @@ namespace PribeVio.Game
 
             GUILayout.Label("Ton nom", _heading);
             GUILayout.BeginHorizontal();
-            _nameField = GUILayout.TextField(_nameField, 20, _field, GUILayout.Width(FieldWidth(150f)), GUILayout.Height(46f));
+            _nameField = GUILayout.TextField(_nameField, PlayerProfile.MaxLength, _field, GUILayout.Width(FieldWidth(150f)), GUILayout.Height(46f));
             string draft = PlayerProfile.Normalize(_nameField);
             // The button is greyed out when the name is invalid (Normalize gives null), when it is
             // unchanged, or while a sync is running.
@@ -410,7 +410,7 @@ namespace PribeVio.Game
             }
             GUI.enabled = true;
             GUILayout.EndHorizontal();
-            GUILayout.Label(string.Format("{0} à {1} caractères : lettres, chiffres, espaces et - _ . '", 2, 20), _hint);
+            GUILayout.Label(string.Format("{0} à {1} caractères : lettres, chiffres, espaces et - _ . '", PlayerProfile.MinLength, PlayerProfile.MaxLength), _hint);
 
             DrawHatColors();
 
@@ -897,7 +897,7 @@ namespace PribeVio.Game
             // The field is prefilled with the profile name when empty. Clearing the field
             // therefore brings the current name back on the next frame.
             if (_nameField.Length == 0) _nameField = PlayerProfile.Name;
-            _nameField = GUILayout.TextField(_nameField, 20, _field, GUILayout.Width(FieldWidth(150f)), GUILayout.Height(46f));
+            _nameField = GUILayout.TextField(_nameField, PlayerProfile.MaxLength, _field, GUILayout.Width(FieldWidth(150f)), GUILayout.Height(46f));
             string draft = PlayerProfile.Normalize(_nameField);
             GUI.enabled = draft != null && draft != PlayerProfile.Name && !_syncing;
             if (GUILayout.Button("Changer", _smallButton, GUILayout.Width(150f), GUILayout.Height(46f)))

@@ -418,7 +418,7 @@ namespace PribeVio.Game
                     var pos = new GridPos(x, y);
                     Color32 color;
                     int buildingId = map.GetBuildingId(pos);
-                    if (buildingId != -1)
+                    if (buildingId != WorldMap.None)
                     {
                         // A building whose id cannot be resolved falls back to the ordinary
                         // building colour.

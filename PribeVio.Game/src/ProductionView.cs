@@ -244,7 +244,7 @@ namespace PribeVio.Game
             // Without a bottom reserve the graphs are always shown; otherwise only when, after the
             // title, the text, every line at full height and the graph title, at least 70 px
             // remain for the graph.
-            bool wantChart = ReserveBottom <= 0f || doneHeight - 74f - 76f - _shown.Count * RowHeight - 34f >= 70f;
+            bool wantChart = ReserveBottom <= 0f || doneHeight - 74f - 76f - _shown.Count * RowHeight - 34f >= MinChartHeight;
             float extra = wantChart ? 104f : 0f; // the graph: legend + day graph + hours graph.
 
             // Lines are 30 high, compressed down to 24 when there are many; beyond that the

@@ -346,7 +346,7 @@ namespace PribeVio.Game
         /// <summary>Pausing the game turns the sounds down.</summary>
         private float WorldVolume()
         {
-            return _game.IsPaused ? 0.5f : 1f;
+            return _game.IsPaused ? PausedVolume : 1f;
         }
 
         /// <summary>

@@ -94,7 +94,7 @@ namespace PribeVio.Game
                 }
                 _zs.Add(new Z
                 {
-                    Origin = WorldSpace.FootprintCenter(house, 1f) + new Vector3(Random.Range(-0.15f, 0.15f), 0f, Random.Range(-0.15f, 0.15f)),
+                    Origin = WorldSpace.FootprintCenter(house, RoofHeight) + new Vector3(Random.Range(-0.15f, 0.15f), 0f, Random.Range(-0.15f, 0.15f)),
                     Sway = Random.Range(0f, Mathf.PI * 2f),
                     Capital = Random.value < 0.4f,
                 });

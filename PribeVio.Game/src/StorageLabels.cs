@@ -199,7 +199,7 @@ namespace PribeVio.Game
                 Building building = buildings[i];
                 if (building.Def.IsGround) continue;
 
-                Vector3 topScreen = _camera.WorldToScreenPoint(WorldSpace.FootprintCenter(building, 1.4f));
+                Vector3 topScreen = _camera.WorldToScreenPoint(WorldSpace.FootprintCenter(building, LabelHeight));
                 // A building whose top projects under a UI panel is skipped entirely, including
                 // its alert and upgrade arrow. The z check ignores points behind the camera, whose
                 // x and y are meaningless.
@@ -227,7 +227,7 @@ namespace PribeVio.Game
 
                 // Starter crates are low, so their label sits closer to the ground than the 1.4
                 // used for other buildings.
-                float height = building.Def.IsStarterCrate ? 0.9f : 1.4f;
+                float height = building.Def.IsStarterCrate ? CrateLabelHeight : LabelHeight;
                 Vector3 screen = _camera.WorldToScreenPoint(WorldSpace.FootprintCenter(building, height));
                 // The point is behind the camera, so no label is drawn.
                 if (screen.z <= 0f) continue;
@@ -239,7 +239,7 @@ namespace PribeVio.Game
                 bool stacked = fill || progress;
                 // The alert sits below the centre: 16 px of label half-height plus the 30 px icon,
                 // with the icon's bottom edge anchored there.
-                if (housingAlert) DrawOutOfRoom(new Vector2(center.x, center.y + 16 + 30));
+                if (housingAlert) DrawOutOfRoom(new Vector2(center.x, center.y + 16 + AlertSize));
 
                 // Les cases de travail remontent au-dessus de la pile.
                 float aside = stacked ? center.y - 30f : center.y;
@@ -297,7 +297,7 @@ namespace PribeVio.Game
         {
             // Ceiling division: 4 slots need 2 rows. Each extra row sits 25 px higher, which is
             // the slot size of 22 plus a gap of 3.
-            int rows = (building.Def.JobSlotsAt(building.Level) + 3 - 1) / 3;
+            int rows = (building.Def.JobSlotsAt(building.Level) + PerRow - 1) / PerRow;
             return centerY - 11 - (rows - 1) * 25;
         }
 
@@ -507,12 +507,11 @@ namespace PribeVio.Game
 
             // Trois cases par rangée, centrées ; les rangées suivantes montent
             // au-dessus de la première.
-            const float size = 22f;
             // For example, with 5 slots there are 3 columns and 2 rows. The bottom row is centred
             // on 3 cells and the top row on 2.
-            int columns = Mathf.Min(slots, 3);
-            int rows = (slots + 3 - 1) / 3;
-            float width = columns * size + (columns - 1) * 3f;
+            int columns = Mathf.Min(slots, PerRow);
+            int rows = (slots + PerRow - 1) / PerRow;
+            float width = columns * SlotSize + (columns - 1) * SlotGap;
             float left = center.x - width * 0.5f;
             float bottom = center.y - 11f;
             float top = bottom - (rows - 1) * 25f;
@@ -520,7 +519,7 @@ namespace PribeVio.Game
 
             // One hit area covers the whole slot grid. Tapping any slot inspects the building, not
             // the worker.
-            Rect hit = new Rect(left - 2f, top - 2f, width + 4f, rows * size + (rows - 1) * 3f + 4f);
+            Rect hit = new Rect(left - 2f, top - 2f, width + 4f, rows * SlotSize + (rows - 1) * SlotGap + 4f);
             // If any part of the grid would be hidden, the whole grid is dropped, so no partial
             // rows are drawn.
             if (Hidden(hit)) return;
@@ -529,10 +528,10 @@ namespace PribeVio.Game
             UiBlocker.RegisterWorldLabel(hit);
             for (int i = 0; i < slots; i++)
             {
-                int row = i / 3;
-                int rowColumns = Mathf.Min(3, slots - row * 3);
-                float rowLeft = center.x - (rowColumns * size + (rowColumns - 1) * 3f) * 0.5f;
-                var rect = new Rect(rowLeft + i % 3 * 25f, bottom - row * 25f, size, size);
+                int row = i / PerRow;
+                int rowColumns = Mathf.Min(PerRow, slots - row * PerRow);
+                float rowLeft = center.x - (rowColumns * SlotSize + (rowColumns - 1) * SlotGap) * 0.5f;
+                var rect = new Rect(rowLeft + i % PerRow * 25f, bottom - row * 25f, SlotSize, SlotSize);
                 // Slots fill in a fixed order: own workers first, then lent-out workers, then
                 // empty slots.
                 Mimo mimo = i < workers.Count ? workers[i]
@@ -563,7 +562,7 @@ namespace PribeVio.Game
 
         private static void DrawBar(Vector2 center, float fraction, Color fill)
         {
-            Rect back = new Rect(center.x - 35, center.y, 70, 8);
+            Rect back = new Rect(center.x - BarWidth * 0.5f, center.y, BarWidth, BarHeight);
             if (Hidden(back)) return;
             Fill(back, BarBack);
             // The fraction is clamped, so values outside 0..1 draw an empty or full bar instead of
@@ -609,24 +608,24 @@ namespace PribeVio.Game
 
             int count = _shownTypes.Count;
             float cell = 54;
-            int rows = (count + 3 - 1) / 3;
-            int columns = Mathf.Min(count, 3);
-            float width = columns * cell + (columns - 1) * 4f;
+            int rows = (count + PerRow - 1) / PerRow;
+            int columns = Mathf.Min(count, PerRow);
+            float width = columns * cell + (columns - 1) * TypeGap;
             // Nothing is drawn when no type is shown. The whole block is dropped if any of it
             // would be hidden.
-            if (count == 0 || Hidden(new Rect(center.x - width * 0.5f, center.y - 12, width, rows * 24f + (rows - 1) * 4))) return;
+            if (count == 0 || Hidden(new Rect(center.x - width * 0.5f, center.y - 12, width, rows * TypeSquare + (rows - 1) * TypeGap))) return;
 
             Color previous = GUI.contentColor;
             for (int i = 0; i < count; i++)
             {
                 int slot = _shownTypes[i];
-                int row = i / 3;
-                int rowColumns = Mathf.Min(3, count - row * 3);
-                float rowLeft = center.x - (rowColumns * cell + (rowColumns - 1) * 4f) * 0.5f;
-                float left = rowLeft + i % 3 * (cell + 4);
+                int row = i / PerRow;
+                int rowColumns = Mathf.Min(PerRow, count - row * PerRow);
+                float rowLeft = center.x - (rowColumns * cell + (rowColumns - 1) * TypeGap) * 0.5f;
+                float left = rowLeft + i % PerRow * (cell + TypeGap);
                 float rowTop = center.y - 12 + row * 28;
                 ResourceDef type = storage.TypeAt(slot);
-                var rect = new Rect(left, rowTop, cell, 24);
+                var rect = new Rect(left, rowTop, cell, TypeSquare);
                 GUI.Box(rect, GUIContent.none, _style);
                 if (storage.IsDraining(slot))
                     Fill(new Rect(rect.x + 1, rect.y + 1, rect.width - 2, rect.height - 2), DrainingCell);
@@ -640,7 +639,7 @@ namespace PribeVio.Game
                 {
                     float amount = storage.Get(type);
                     GUI.contentColor = amount >= storage.CapacityPerType - 0.001f ? FullColor : Color.white;
-                    GUI.Label(new Rect(left + 24, rowTop, 30, 24), amount.ToString("0"), _count);
+                    GUI.Label(new Rect(left + TypeSquare, rowTop, TypeCount, TypeSquare), amount.ToString("0"), _count);
                     GUI.contentColor = previous;
                 }
             }

@@ -75,7 +75,7 @@ namespace PribeVio.Game
 
             // One hour is 60 clock ticks, so a snapshot is written on the first update of each new
             // hour.
-            long hour = village.Clock.Tick / 60L;
+            long hour = village.Clock.Tick / PribeVio.Simulation.Core.GameClock.TicksPerHour;
             if (hour == _lastHour) { return; }
             _lastHour = hour;
 

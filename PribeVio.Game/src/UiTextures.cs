@@ -49,9 +49,9 @@ namespace PribeVio.Game
                     // edges, so the teeth have soft sides.
                     float tooth = Mathf.Clamp01((0.25f - Mathf.Abs(t - .5f)) * 12 + 0.5f);
                     float outer = Mathf.Lerp(.34f, .47f, tooth);
-                    // The second factor cuts out the inner hole of radius 0.14; multiplying by 64
+                    // The second factor cuts out the inner hole of radius 0.14; multiplying by Size
                     // makes each edge fade over about one pixel.
-                    float alpha = Mathf.Clamp01((outer - r) * 64) * Mathf.Clamp01((r - .14f) * 64);
+                    float alpha = Mathf.Clamp01((outer - r) * Size) * Mathf.Clamp01((r - .14f) * Size);
                     return new Color(1, 1, 1, alpha);
                 });
                 return _gear;
@@ -72,7 +72,7 @@ namespace PribeVio.Game
                 {
                     // Deux barres verticales épaisses : la pause.
                     float m = Mathf.Min(Mathf.Abs(u - .36f), Mathf.Abs(u - .64f));
-                    return new Color(1, 1, 1, Mathf.Clamp01((0.08f - m) * 64) * Mathf.Clamp01((0.28f - d) * 64));
+                    return new Color(1, 1, 1, Mathf.Clamp01((0.08f - m) * Size) * Mathf.Clamp01((0.28f - d) * Size));
                 }
                 // A single chevron gets a width of 0.46, nudged 0.04 to the right; two or three
                 // share 0.76, e.g. three get 0.253 each.
@@ -82,7 +82,7 @@ namespace PribeVio.Game
                 if (x < 0 || x > unit * arrows) return Clear;
                 float t = Mathf.Repeat(x, unit) / unit;
                 // Chaque chevron pointe vers la droite.
-                float alpha = Mathf.Clamp01((.30f * (1 - t) - d) * 64) * Mathf.Clamp01(x * 64);
+                float alpha = Mathf.Clamp01((.30f * (1 - t) - d) * Size) * Mathf.Clamp01(x * Size);
                 return new Color(1, 1, 1, alpha);
             });
         }
@@ -95,7 +95,7 @@ namespace PribeVio.Game
             {
                 // This radius matches CornerRadius and fits the 64-pixel texture, so buttons can
                 // be drawn as 9-slices with 20-pixel borders.
-                float r = 20f, cell = 64f, half = (cell - 2 * r) * .5f;
+                float r = CornerRadius, cell = Size, half = (cell - 2 * r) * .5f;
                 float x = Mathf.Abs(u * cell - cell * .5f) - half;
                 float y = Mathf.Abs(v * cell - cell * .5f) - half;
                 float d = new Vector2(Mathf.Max(x, 0), Mathf.Max(y, 0)).magnitude
@@ -156,11 +156,11 @@ namespace PribeVio.Game
             float a = Mathf.Repeat(Mathf.Atan2(y, x) + Mathf.PI / 6, Mathf.PI / 3) - Mathf.PI / 6;
             // Distance à l'axe du bras le plus proche.
             float wing = Mathf.Abs(Mathf.Sin(a)) * r;
-            float alpha = Mathf.Clamp01((0.045f - wing) * 64 * 0.5f);
+            float alpha = Mathf.Clamp01((0.045f - wing) * Size * 0.5f);
             float along = Mathf.Cos(a) * r;
             if (along > .2f && along < .36f) // une branche oblique sur chaque bras
-                alpha = Mathf.Max(alpha, Mathf.Clamp01((0.035f - Mathf.Abs(wing - (along - .2f) * .9f)) * 64 * 0.5f));
-            alpha = Mathf.Max(alpha, Mathf.Clamp01((0.07f - r) * 64 * 0.5f)); // le point central
+                alpha = Mathf.Max(alpha, Mathf.Clamp01((0.035f - Mathf.Abs(wing - (along - .2f) * .9f)) * Size * 0.5f));
+            alpha = Mathf.Max(alpha, Mathf.Clamp01((0.07f - r) * Size * 0.5f)); // le point central
             return new Color(1, 1, 1, alpha);
         });
         /// <summary>Un chevron unique, pointe en haut ou en bas.</summary>
@@ -176,8 +176,8 @@ namespace PribeVio.Game
                 // Half-width shrinks from 0.36 at the base to 0 at the tip, making a filled
                 // triangle.
                 float line = Mathf.Lerp(.36f, 0f, Mathf.InverseLerp(.2f, .8f, p));
-                float alpha = Mathf.Clamp01((line - Mathf.Abs(u - .5f)) * 64 * 0.5f)
-                              * Mathf.Clamp01((p - .2f) * 64) * Mathf.Clamp01((.8f - p) * 64);
+                float alpha = Mathf.Clamp01((line - Mathf.Abs(u - .5f)) * Size * 0.5f)
+                              * Mathf.Clamp01((p - .2f) * Size) * Mathf.Clamp01((.8f - p) * Size);
                 return new Color(1, 1, 1, alpha);
             });
         }
@@ -216,7 +216,7 @@ namespace PribeVio.Game
             // Projection onto the segment, clamped to 0..1, so a point beyond either end measures
             // its distance to the nearest endpoint.
             float t = Mathf.Clamp01(Vector2.Dot(p - a, b) / b.sqrMagnitude);
-            return Mathf.Clamp01((0.09f - Vector2.Distance(p, a + b * t)) * 64 * .5f);
+            return Mathf.Clamp01((0.09f - Vector2.Distance(p, a + b * t)) * Size * .5f);
         }
         /// <summary>Un chapeau pointu vu de face : un bord ovale et une calotte qui
         /// s'affine vers le haut.</summary>

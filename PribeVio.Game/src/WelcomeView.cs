@@ -160,7 +160,7 @@ namespace PribeVio.Game
                 float height = 22f + _titleStyle.CalcHeight(new GUIContent(page.Title), content)
                     + 6f + _textStyle.CalcHeight(new GUIContent(page.Text), content)
                     + 12f + (page.AskName ? 58f : 0f)
-                    + (page.AskHand ? 84f : 0f) + 44f;
+                    + (page.AskHand ? 84f : 0f) + ButtonHeight;
                 _wideHeight = Mathf.Max(_wideHeight, height);
             }
 

@@ -387,8 +387,8 @@ namespace PribeVio.Game
         {
             // Batches are capped at 1023 instances per call; 2500 matrices draw as 1023, 1023 and
             // 454.
-            for (var i = 0; i < matrices.Count; i += 1023)
-                Graphics.RenderMeshInstanced(renderParams, _mesh, 0, matrices, Mathf.Min(1023, matrices.Count - i), i);
+            for (var i = 0; i < matrices.Count; i += WorldShapes.MaxBatch)
+                Graphics.RenderMeshInstanced(renderParams, _mesh, 0, matrices, Mathf.Min(WorldShapes.MaxBatch, matrices.Count - i), i);
         }
     }
 }

@@ -156,8 +156,8 @@ namespace PribeVio.Simulation
         {
             // One tick is one game minute, so 1440 ticks make a day and 60 make an hour. For
             // example, 1500 ticks give "1 jour et 1 h".
-            long days = ticks / 1440L;
-            long hours = (ticks % 1440L) / 60L;
+            long days = ticks / Core.GameClock.TicksPerDay;
+            long hours = (ticks % Core.GameClock.TicksPerDay) / Core.GameClock.TicksPerHour;
             if (days == 0)
             {
                 // With no full day, anything under two hours (0 to 119 ticks) reads "1 heure".

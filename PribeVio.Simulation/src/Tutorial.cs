@@ -95,7 +95,7 @@ namespace PribeVio.Simulation {
             return "well";
         }
         public static int Target(TutorialStep step) {
-            switch (step) { case TutorialStep.BuilderHut: return 2; case TutorialStep.Huts: return 3; case TutorialStep.DoubleHuts: return 2; case TutorialStep.Woodcutter: return 2; case TutorialStep.Gatherer: return 2; case TutorialStep.Path: return 4; default: return 1; }
+            switch (step) { case TutorialStep.BuilderHut: return 2; case TutorialStep.Huts: return 3; case TutorialStep.DoubleHuts: return 2; case TutorialStep.Woodcutter: return 2; case TutorialStep.Gatherer: return 2; case TutorialStep.Path: return PathTarget; default: return 1; }
         }
 
         /// <summary>Current progress toward a step's target (for the journal).</summary>

@@ -558,7 +558,7 @@ namespace PribeVio.Simulation
                 {
                     GridPos pos = new GridPos(x, y);
                     // A building's own tile keeps its floor; the path is drawn where there is ground.
-                    if (Map.GetPathKind(pos) == PathKind.Dirt && Map.GetBuildingId(pos) == -1)
+                    if (Map.GetPathKind(pos) == PathKind.Dirt && Map.GetBuildingId(pos) == WorldMap.None)
                     {
                         Building path = Build(stone, pos, underConstruction: true);
                         if (path != null)
@@ -920,7 +920,7 @@ namespace PribeVio.Simulation
         {
             // Keeps the past and free reports at four between them, so that closing a season
             // always finds a report to reuse.
-            while (_pastSeasons.Count + _freeReports.Count < 4)
+            while (_pastSeasons.Count + _freeReports.Count < SeasonReportsKept)
             {
                 _freeReports.Add(NewReport());
             }
@@ -961,7 +961,7 @@ namespace PribeVio.Simulation
             // Once four seasons are filed, the oldest report object is taken out and filled again.
             // Before that, one is taken from the free pool, which StartSeasonReport has kept
             // topped up.
-            if (_pastSeasons.Count >= 4)
+            if (_pastSeasons.Count >= SeasonReportsKept)
             {
                 filed = _pastSeasons[0];
                 _pastSeasons.RemoveAt(0);
@@ -1054,7 +1054,7 @@ namespace PribeVio.Simulation
             _freeReports.Clear();
             // Refills the free pool so the four-report rule holds again after a load, whatever
             // number of past seasons was saved.
-            while (_pastSeasons.Count + _freeReports.Count < 4)
+            while (_pastSeasons.Count + _freeReports.Count < SeasonReportsKept)
             {
                 _freeReports.Add(NewReport());
             }
@@ -1184,7 +1184,7 @@ namespace PribeVio.Simulation
 
             // Half of the working hours are counted as harvesting time. Example: work from 8 to 18
             // gives 300 minutes.
-            float taken = (Settings.WorkEndHour - Settings.WorkStartHour) * 60f * 0.5f;
+            float taken = (Settings.WorkEndHour - Settings.WorkStartHour) * 60f * HarvestTimeShare;
             float able = building.Workers.Count * taken / minutes;
             // Hands limit the yield. When the workers can take less than the zone supplies, the
             // harvest is scaled down by able over supply, and it never goes above the full supply.
@@ -1280,7 +1280,7 @@ namespace PribeVio.Simulation
 
                 // Compares summer, autumn and winter against spring. Differences of 0.001 or less
                 // are treated as equal.
-                for (int season = 1; season < 4; season++)
+                for (int season = 1; season < SimulationSettings.SeasonCount; season++)
                 {
                     if (System.Math.Abs(node.SeasonFactor((Season)season)
                         - node.SeasonFactor(Season.Spring)) > 0.001f)
@@ -1347,7 +1347,7 @@ namespace PribeVio.Simulation
                 return perDay;
             }
 
-            float minutes = (Settings.WorkEndHour - Settings.WorkStartHour) * 60f * 0.5f;
+            float minutes = (Settings.WorkEndHour - Settings.WorkStartHour) * 60f * HarvestTimeShare;
             // Every field and pen takes an equal share of the farm's hands. The max with 1 guards
             // against dividing by zero.
             int tendable = System.Math.Max(1, fields.Count + pens.Count);

@@ -703,7 +703,7 @@ namespace PribeVio.Simulation
                 Partner = from ?? string.Empty,
                 State = TradeState.Away,
                 StateTick = Clock.Tick,
-                ReturnTick = Clock.Tick + (long)Math.Round(days * 1440f),
+                ReturnTick = Clock.Tick + (long)Math.Round(days * GameClock.TicksPerDay),
             };
             _trades.Add(trade);
             return TradeResult.Ok;
@@ -849,7 +849,7 @@ namespace PribeVio.Simulation
                         // Return time uses the current trade level, with a minimum of level 1 even
                         // if the post has lost its workers.
                         float days = TradeReturnDays(Math.Max(1, TradeLevel)) * (Season == Season.Winter ? Settings.TradeWinterDelayFactor : 1f);
-                        trade.ReturnTick = now + (long)Math.Round(days * 1440f);
+                        trade.ReturnTick = now + (long)Math.Round(days * GameClock.TicksPerDay);
                         break;
 
                     case TradeState.Away:

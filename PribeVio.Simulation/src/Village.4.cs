@@ -520,7 +520,7 @@ public sealed partial class Village
         {
             int bored = 0;
             // An idle adult counts as bored from a boredom of 0.3 upwards.
-            for (int i = 0; i < _evtador.Count; i++) if (IsUnemployed(_evtador[i]) && _evtador[i].Boredom >= 0.3f) bored++;
+            for (int i = 0; i < _evtador.Count; i++) if (IsUnemployed(_evtador[i]) && _evtador[i].Boredom >= Mimo.BoredThreshold) bored++;
             return bored;
         }
     }

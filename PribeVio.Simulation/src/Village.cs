@@ -804,7 +804,7 @@ public sealed partial class Village
         set
         {
             // Clamped to 0 to 4. An unchanged value returns before any copy is made.
-            float clamped = value < 0f ? 0f : value > 4f ? 4f : value;
+            float clamped = value < 0f ? 0f : value > SimulationSettings.MaxNightShortening ? SimulationSettings.MaxNightShortening : value;
             if (clamped == Settings.NightShortening)
             {
                 return;   // unchanged: nothing to copy

@@ -431,7 +431,7 @@ public static class StoneAgeContent
             .Add(new BuildingDef(Buildings.StorytellerCircle, 2, 2, Cost(Resources.Wood, 8f), Cost(Resources.Stone, 12f)) { JobSlots = 1, TellsStories = true, ConstructionMinutes = 120 })
             .Add(new BuildingDef(Buildings.WattleHouse, 2, 2, Cost(Resources.Wood, 16f), Cost(Resources.Stone, 10f)) { HousingCapacity = 4, WarmInWinter = true, ConstructionMinutes = 180 })
             .Add(new BuildingDef(Buildings.Smokehouse, 3, 2, Cost(Resources.Wood, 10f), Cost(Resources.Stone, 4f)) { StockColumns = 1, JobSlots = 1, StorageCapacity = SmallStorage, ConstructionMinutes = 150,
-                Craft = new CraftSpec(Resources.Meat, 2f, Resources.SmokedMeat, 2f, 180) })
+                Craft = new CraftSpec(Resources.Meat, 2f, Resources.SmokedMeat, 2f, GoodsCraftMinutes) })
             .Add(new BuildingDef(Buildings.StoneCircle, 3, 3, Cost(Resources.Stone, 60f), Cost(Resources.Wood, 10f)) { BeautyRadius = 12, ConstructionMinutes = StoneUpgradeMinutes, HostsGatherings = true })
             .Add(new BuildingDef(Buildings.Smelter, 3, 2, Cost(Resources.Stone, 30f), Cost(Resources.Pottery, 6f)) { StockColumns = 1, JobSlots = 1, StorageCapacity = SmallStorage, ConstructionMinutes = StoneUpgradeMinutes,
                 Craft = new CraftSpec(Resources.Ore, 3, Resources.Bronze, 1, StoneMinutes) { FuelResourceId = Resources.Charcoal, FuelAmount = 1f } })

@@ -207,7 +207,7 @@ namespace PribeVio.Simulation.Data
                     return "« " + Label(id) + " » : la quantité doit être entre 0 (exclu) et 10000.";
                 if (regrowth < 0f || regrowth > 1000f)
                     return "« " + Label(id) + " » : la repousse doit être entre 0 et 1000.";
-                if (harvest < 1 || harvest > 1440)
+                if (harvest < 1 || harvest > GameClock.TicksPerDay)
                     return "« " + Label(id) + " » : le temps de récolte doit être entre 1 et 1440 minutes.";
 
                 // The id keeps its slot, so the row order stays that of Defaults.

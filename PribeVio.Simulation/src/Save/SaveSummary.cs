@@ -31,13 +31,13 @@ namespace PribeVio.Simulation.Save
         public long Tick { get; }
 
         /// <summary>The number of whole in-game days elapsed.</summary>
-        public int Day => (int)(Tick / 1440);
+        public int Day => (int)(Tick / Core.GameClock.TicksPerDay);
 
         /// <summary>
         /// Tick 3000 gives 1560 minutes left over, which is 26 hours past the day start before the
         /// modulo; the result is 120 minutes in, so 2.0 hours.
         /// </summary>
-        public float HourOfDay => (int)(Tick % 1440) / 60f;
+        public float HourOfDay => (int)(Tick % Core.GameClock.TicksPerDay) / 60f;
 
         public int Population { get; }
 

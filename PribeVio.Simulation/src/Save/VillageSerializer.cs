@@ -1268,7 +1268,7 @@ namespace PribeVio.Simulation.Save
                 // Production of today and of the last measured days.
                 w.Write(building.ProducedToday);
                 WriteInt(w, building.MeasuredDays);
-                for (int day = 0; day < 3; day++) { w.Write(building.ProducedOnDay(day)); WriteInt(w, building.WorkersOnDay(day)); }
+                for (int day = 0; day < Building.ProductionDaysKept; day++) { w.Write(building.ProducedOnDay(day)); WriteInt(w, building.WorkersOnDay(day)); }
                 WriteInt(w, (int)building.CropPhase);
                 w.Write(building.FieldWork);
                 WriteInt(w, building.GrowthDays);
@@ -1853,14 +1853,14 @@ namespace PribeVio.Simulation.Save
             var rules = new SettingsOverrides { Version = r.ReadInt() };
             int count = r.ReadCount();
             // At most 512 rules and a non-negative rules version.
-            if (rules.Version < 0 || count > 512) throw new SaveFormatException("Sauvegarde abîmée : règles du village impossibles.");
+            if (rules.Version < 0 || count > SettingsOverrides.MaxCount) throw new SaveFormatException("Sauvegarde abîmée : règles du village impossibles.");
             string previous = null;
             for (int i = 0; i < count; i++)
             {
                 string key = r.ReadString(), value = r.ReadString();
                 // Keys must be in strictly increasing ordinal order. This rejects duplicates and
                 // any order other than the one written.
-                if (key.Length == 0 || key.Length > 1024 || value.Length > 1024 || (previous != null && string.CompareOrdinal(previous, key) >= 0))
+                if (key.Length == 0 || key.Length > SettingsOverrides.MaxTextLength || value.Length > SettingsOverrides.MaxTextLength || (previous != null && string.CompareOrdinal(previous, key) >= 0))
                     throw new SaveFormatException("Sauvegarde abîmée : règles du village impossibles.");
                 rules.Set(key, value);
                 previous = key;
@@ -2228,9 +2228,9 @@ namespace PribeVio.Simulation.Save
                 {
                     restored.ProducedToday = ReadNonNegative(r, "production du jour");
                     int days = r.ReadInt();
-                    if (days < 0 || days > 3) throw new SaveFormatException("Sauvegarde abîmée : jours de production mesurés.");
+                    if (days < 0 || days > Building.ProductionDaysKept) throw new SaveFormatException("Sauvegarde abîmée : jours de production mesurés.");
                     restored.MeasuredDays = days;
-                    for (int day = 0; day < 3; day++)
+                    for (int day = 0; day < Building.ProductionDaysKept; day++)
                     {
                         float produced = ReadNonNegative(r, "production d'un jour");
                         int workers = r.ReadInt();
@@ -2609,7 +2609,7 @@ namespace PribeVio.Simulation.Save
                     mimo.CampfireWasLit = r.ReadBoolean();
                     // 24 campfire seats. A campfire must be a campfire building, and enjoyment
                     // goes from 0 to 1.
-                    if (mimo.CampfireSeat < 0 || mimo.CampfireSeat >= 24
+                    if (mimo.CampfireSeat < 0 || mimo.CampfireSeat >= CampfireSpec.SeatLimit
                         || mimo.Campfire != null && mimo.Campfire.Def.Campfire == null
                         || float.IsNaN(mimo.CampfireEnjoyment) || mimo.CampfireEnjoyment < 0f || mimo.CampfireEnjoyment > 1f)
                         throw new SaveFormatException($"Sauvegarde abîmée : veillée impossible pour le mimo {id}.");

@@ -146,7 +146,7 @@ namespace PribeVio.Simulation.Systems
                     Household household = households[h];
                     // A household is full at four members, and the new member must already be
                     // close to everyone in it.
-                    if (household.Members.Count >= 4 || !IsCloseToAll(village, single, household))
+                    if (household.Members.Count >= Household.MaxMembers || !IsCloseToAll(village, single, household))
                     {
                         continue;
                     }
