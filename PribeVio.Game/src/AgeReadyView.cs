@@ -200,22 +200,22 @@ namespace PribeVio.Game
             // An invisible button across the whole card makes any tap on it count, not just taps
             // on the colored area.
             bool activate = GUI.Button(card, GUIContent.none, GUIStyle.none);
-            float top2 = card.y + pad;
+            float rowY = card.y + pad;
             _title.normal.textColor = edge;
-            GUI.Label(new Rect(card.x + 24f, top2, inner, headingHeight), heading, _title);
-            top2 += headingHeight + 4f;
-            GUI.Label(new Rect(card.x + 24f, top2, inner, narrativeHeight), narrative, _text);
-            top2 += narrativeHeight;
+            GUI.Label(new Rect(card.x + 24f, rowY, inner, headingHeight), heading, _title);
+            rowY += headingHeight + 4f;
+            GUI.Label(new Rect(card.x + 24f, rowY, inner, narrativeHeight), narrative, _text);
+            rowY += narrativeHeight;
             if (missing != null)
             {
                 // The missing list is indented 16 pixels more than the narrative, which is why its
                 // height was measured on inner - 16.
-                GUI.Label(new Rect(card.x + 40f, top2 + 4f, inner - 16f, missingHeight), missing, _text);
-                top2 += missingHeight;
+                GUI.Label(new Rect(card.x + 40f, rowY + 4f, inner - 16f, missingHeight), missing, _text);
+                rowY += missingHeight;
             }
 
-            top2 += gap;
-            Rect go = new Rect(card.x + 24f, top2, inner, buttonHeight);
+            rowY += gap;
+            Rect go = new Rect(card.x + 24f, rowY, inner, buttonHeight);
             if (paint)
             {
                 Fill(go, ready ? GoEdge : LookEdge);

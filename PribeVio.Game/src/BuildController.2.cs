@@ -146,8 +146,8 @@ namespace PribeVio.Game
         private void Rotate()
         {
             // turning by hand : leave the automatic facing
-            float ctr_x = _ghostOrigin.X + GhostWidth  * 0.5f;
-            float ctr_y = _ghostOrigin.Y + GhostHeight * 0.5f;
+            float centerX = _ghostOrigin.X + GhostWidth  * 0.5f;
+            float centerY = _ghostOrigin.Y + GhostHeight * 0.5f;
             // Facing has four values cycled with a mask: 3 (the last) plus one gives 4, and 4 & 3
             // wraps back to 0, so four turns come back to the start.
             _facing       = (Facing)(((int)_facing + 1) & 3);
@@ -157,7 +157,7 @@ namespace PribeVio.Game
             // The middle is taken before the turn and the origin rebuilt from it with the turned
             // footprint: a 2 × 4 ghost at (10, 10) has its middle at (11, 12); turned to 4 × 2 it
             // becomes origin (9, 11), so it spins in place instead of swinging about its corner.
-            _ghostOrigin  = new GridPos(Mathf.RoundToInt(ctr_x - GhostWidth * 0.5f), Mathf.RoundToInt(ctr_y - GhostHeight * 0.5f));
+            _ghostOrigin  = new GridPos(Mathf.RoundToInt(centerX - GhostWidth * 0.5f), Mathf.RoundToInt(centerY - GhostHeight * 0.5f));
         }
 
         /// <summary>Faces the ghost the way the village finds best for its spot.</summary>
@@ -192,8 +192,8 @@ namespace PribeVio.Game
             if (_ghostModel == null)
             {
                 // no model to stand on : the mass stands clear of the ground instead
-                Vector3 c0 = center + new Vector3(0f, 0.3f, 0f);
-                _ghost.SetPositionAndRotation(WorldSpace.Bend(c0), WorldSpace.Tilt(c0));
+                Vector3 raised = center + new Vector3(0f, 0.3f, 0f);
+                _ghost.SetPositionAndRotation(WorldSpace.Bend(raised), WorldSpace.Tilt(raised));
                 _ghost.localScale = new Vector3(GhostWidth, 0.6f, GhostHeight);
                 return;
             }
@@ -333,9 +333,9 @@ namespace PribeVio.Game
 
             // The search for a buildable spot reaches ten tiles from the aimed one; on failure the
             // ghost is still shown centred there, in the invalid colour.
-            if (_game.Village.TryFindPlacement(_selected.Id, tile, 10, out GridPos origin2))
+            if (_game.Village.TryFindPlacement(_selected.Id, tile, 10, out GridPos foundOrigin))
             {
-                _ghostOrigin = origin2;
+                _ghostOrigin = foundOrigin;
             }
             else
             {

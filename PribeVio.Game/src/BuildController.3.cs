@@ -144,9 +144,9 @@ namespace PribeVio.Game {
             }
             string building = PribeVio.Simulation.Tutorial.BuildingOf(step);
             int count = 0;
-            var cells = village.Buildings;
-            for (int i = 0; i < cells.Count; i++)
-                if (cells[i].Def.Id == building) count++;
+            var buildings = village.Buildings;
+            for (int i = 0; i < buildings.Count; i++)
+                if (buildings[i].Def.Id == building) count++;
             // Until enough buildings of the step's kind are placed, the guide points at the item
             // in the build list. It points at nothing while that item is already the one selected.
             if (count < village.Tutorial.ToPlace(step)) {
@@ -154,10 +154,10 @@ namespace PribeVio.Game {
                 return;
             }
             if (!PribeVio.Simulation.Tutorial.CountsBuildings(step)) {
-                for (int i = 0; i < cells.Count; i++)
-                    if (cells[i].Def.Id == building && !cells[i].IsUnderConstruction
-                        && cells[i].Workers.Count < cells[i].Def.JobSlotsAt(cells[i].Level)) {
-                        _guideBuilding = cells[i];
+                for (int i = 0; i < buildings.Count; i++)
+                    if (buildings[i].Def.Id == building && !buildings[i].IsUnderConstruction
+                        && buildings[i].Workers.Count < buildings[i].Def.JobSlotsAt(buildings[i].Level)) {
+                        _guideBuilding = buildings[i];
                         // Brought into view once per building, and only while no
                         // building is open for inspection.
                         if (!ReferenceEquals(_keptBuilding, _guideBuilding) && _inspected == null
@@ -179,12 +179,12 @@ namespace PribeVio.Game {
                 || village.Tutorial.CurrentStep != PribeVio.Simulation.TutorialStep.Path
                 || !village.FestivalRing(out a, out b) || _game.CameraRig == null) return;
             _ringFocused = true;
-            UnityEngine.Vector3 te = WorldSpace.FlatTileCenter(a, 0f), oppTe = WorldSpace.FlatTileCenter(b, 0f);
+            UnityEngine.Vector3 cornerA = WorldSpace.FlatTileCenter(a, 0f), cornerB = WorldSpace.FlatTileCenter(b, 0f);
             // The larger of the two spans, plus one so the outermost tiles fit, gives the distance
             // scale. Corners 4 tiles apart in x and 2 in z give an extent of 5.
-            float extent = UnityEngine.Mathf.Max(UnityEngine.Mathf.Abs(oppTe.x - te.x),
-                UnityEngine.Mathf.Abs(oppTe.z - te.z)) + 1f;
-            _game.CameraRig.Focus((te + oppTe) * 0.5f, extent * RingFocusDistance);
+            float extent = UnityEngine.Mathf.Max(UnityEngine.Mathf.Abs(cornerB.x - cornerA.x),
+                UnityEngine.Mathf.Abs(cornerB.z - cornerA.z)) + 1f;
+            _game.CameraRig.Focus((cornerA + cornerB) * 0.5f, extent * RingFocusDistance);
         }
 
         // The corner to head for next: the start of the first side not yet laid,
@@ -210,21 +210,21 @@ namespace PribeVio.Game {
                 var anchor = _pathDrawer.Anchor;
                 for (int i = 0; i < 4; i++) {
                     if (village.IsFestivalRingSideDone(i)) continue;
-                    var fa = PribeVio.Simulation.Village.FestivalRingCorner(a, b, i);
+                    var sideStart = PribeVio.Simulation.Village.FestivalRingCorner(a, b, i);
                     // Corner i + 1 is the end of side i. For the fourth side this asks
                     // FestivalRingCorner for index 4.
-                    var fb = PribeVio.Simulation.Village.FestivalRingCorner(a, b, i + 1);
+                    var sideEnd = PribeVio.Simulation.Village.FestivalRingCorner(a, b, i + 1);
                     // A side counts as holding the anchor when the anchor is inside its bounding
                     // box but is not its end corner. The guide then points on to that end corner.
                     // An anchor sitting exactly on a side's end corner sends the guide back to
                     // that side's start instead, unless a later open side holds the anchor
                     // properly.
-                    if (anchor != fb && OnSegment(anchor, fa, fb)) {
-                        corner = fb;
+                    if (anchor != sideEnd && OnSegment(anchor, sideStart, sideEnd)) {
+                        corner = sideEnd;
                         break;
                     }
-                    if (anchor == fb)
-                        corner = fa;
+                    if (anchor == sideEnd)
+                        corner = sideStart;
                 }
             }
             _pathDrawer.GuideCorner = corner;
@@ -258,10 +258,10 @@ namespace PribeVio.Game {
             var area = UnityEngine.Rect.MinMaxRect(
                 UnityEngine.Mathf.Max(TutorialView.PanelRect.xMax, BottomBar.IsColumnOpen ? 138f : 0f) + FingerOffset,
                 114f, w - FingerOffset, h - BottomBar.ReservedHeight - FingerOffset);
-            var passage = UiBlocker.ScreenToGui(screen);
+            var guiPoint = UiBlocker.ScreenToGui(screen);
             // A positive z means the point is in front of the camera. Without that check, a point
             // behind it could project into the area.
-            if (screen.z > 0f && area.Contains(passage) && !UiBlocker.ContainsPanel(screen)) return true;
+            if (screen.z > 0f && area.Contains(guiPoint) && !UiBlocker.ContainsPanel(screen)) return true;
             var anchor = area.center;
             UnityEngine.Vector3 held;
             // The ground point currently under the area's centre is found. The rig then moves by
@@ -422,15 +422,15 @@ namespace PribeVio.Game {
                     _tab = i;
                 var icon = _tabs[i].Icon != null ? _icons.Get(_tabs[i].Icon) : null;
                 var text = _tabStyle.CalcSize(new UnityEngine.GUIContent(_tabs[i].Name));
-                float marker = text.x + (icon != null ? 28f : 0f);
-                float x = rect.center.x - marker * 0.5f;
+                float contentWidth = text.x + (icon != null ? 28f : 0f);
+                float x = rect.center.x - contentWidth * 0.5f;
                 var saved = UnityEngine.GUI.color;
                 if (!UnityEngine.GUI.enabled) UnityEngine.GUI.color = new UnityEngine.Color(1, 1, 1, 0.4f);
                 if (icon != null)
                     UnityEngine.GUI.DrawTexture(new UnityEngine.Rect(x, rect.y + 2f, 26f, 26f), icon);
-                UnityEngine.GUI.Label(new UnityEngine.Rect(x + marker - text.x, rect.y, text.x, rect.height),
+                UnityEngine.GUI.Label(new UnityEngine.Rect(x + contentWidth - text.x, rect.y, text.x, rect.height),
                     _tabs[i].Name, carries ? _tabChosen : _tabStyle);
-                if (chosen) FillRect(new UnityEngine.Rect(x, rect.yMax - 2f, marker, 2f), Gold);
+                if (chosen) FillRect(new UnityEngine.Rect(x, rect.yMax - 2f, contentWidth, 2f), Gold);
                 UnityEngine.GUI.color = saved;
                 UnityEngine.GUI.enabled = true;
                 // The guided tab is highlighted only while another tab is in front.
@@ -560,7 +560,7 @@ namespace PribeVio.Game {
                     (bar.height - 8f - 10f - Gap * tabRows) / (tabRows + 1)));
             float left = bar.center.x - cell - Gap * 0.5f;
             float tabY = bar.y + 4f;
-            var guideTabRect = UnityEngine.Rect.zero;
+            var openTabRect = UnityEngine.Rect.zero;
             for (int i = 0; i < _tabs.Length; i++) {
                 var rect = new UnityEngine.Rect(left + (i % 2) * (cell + Gap), tabY + (i / 2) * (cell + Gap), cell, cell);
                 bool chosen = _drawerTab == i;
@@ -587,7 +587,7 @@ namespace PribeVio.Game {
                 else
                     UnityEngine.GUI.Label(rect, _tabs[i].Name, _itemName);
                 UnityEngine.GUI.color = saved;
-                if (chosen) guideTabRect = rect;
+                if (chosen) openTabRect = rect;
                 if (i == guideTab && !chosen) DrawGuide(rect);
             }
             tabY += tabRows * (cell + Gap);
@@ -616,7 +616,7 @@ namespace PribeVio.Game {
             float rowW = UnityEngine.Mathf.Min(naturalW, UnityEngine.Mathf.Max(296f, room));
             // Centred on the open tab and kept between the top margin and the bottom bar. When
             // those bounds cross, the top margin wins.
-            float rowY = UnityEngine.Mathf.Clamp(guideTabRect.center.y - rowH * 0.5f,
+            float rowY = UnityEngine.Mathf.Clamp(openTabRect.center.y - rowH * 0.5f,
                 ItemWidth, height - BottomBar.ReservedHeight - rowH - 8f);
             var drawer = new UnityEngine.Rect(rowX, rowY, rowW, rowH);
             UiBlocker.Register(drawer);

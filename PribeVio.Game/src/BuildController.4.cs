@@ -130,7 +130,7 @@ namespace PribeVio.Game
         {
             const float panelWidth = 320f;
             string text;
-            var reclaimWarning = false;
+            var hasSomethingToRaze = false;
             // A note set elsewhere takes the place of the default first-corner hint, but only
             // until the first corner is placed.
             if (!_clearer.HasAnchor)
@@ -139,12 +139,12 @@ namespace PribeVio.Game
                     + "restent. Plus aucun arbre n'y repoussera.</size>";
             else
             {
-                var touch = GameTexts.ClearSummary(_clearer.Summary);
+                var summary = GameTexts.ClearSummary(_clearer.Summary);
                 // A null summary means the area holds nothing to clear. In that case the confirm
                 // button below stays greyed out.
-                reclaimWarning = touch != null;
+                hasSomethingToRaze = summary != null;
                 text = "Touche l'autre coin (encore, pour l'ajuster).\n"
-                    + (reclaimWarning ? "<b>Partira :</b> " + touch + "." : "Rien à raser dans cette zone.")
+                    + (hasSomethingToRaze ? "<b>Partira :</b> " + summary + "." : "Rien à raser dans cette zone.")
                     + (_clearer.Summary.Kept > 0
                         ? "\n<size=12>Les gros rochers, l'Arbre de vie et les caisses de départ restent.</size>"
                         : "");
@@ -170,7 +170,7 @@ namespace PribeVio.Game
             GUILayout.BeginHorizontal();
             if (_clearer.HasAnchor)
             {
-                GUI.enabled = reclaimWarning;
+                GUI.enabled = hasSomethingToRaze;
                 if (GUILayout.Button("Raser", _sheetButton, GUILayout.Height(32f))) ConfirmClear();
                 // GUI.enabled is global state. It must be reset, or "Recommencer" and "Terminer"
                 // would be disabled too.
@@ -347,10 +347,10 @@ namespace PribeVio.Game
             {
                 // The anchor is just past the ghost's right edge, half-way along its depth,
                 // slightly above the ground.
-                var corner = new Vector3(_ghostOrigin.X + GhostWidth + 0.4f, 0.4f, _ghostOrigin.Y + GhostHeight * 0.5f);
+                var anchor = new Vector3(_ghostOrigin.X + GhostWidth + 0.4f, 0.4f, _ghostOrigin.Y + GhostHeight * 0.5f);
                 var camera = _camera != null ? _camera : Camera.main;
                 if (camera == null) return;
-                var screen = camera.WorldToScreenPoint(WorldSpace.Bend(corner));
+                var screen = camera.WorldToScreenPoint(WorldSpace.Bend(anchor));
                 // A point behind the camera has z ≤ 0 and would project mirrored, so no buttons
                 // are drawn then.
                 if (screen.z <= 0f) return;

@@ -19,15 +19,15 @@ namespace PribeVio.Game
 			// The Center's sheet also shows the village knowledge.
 			bool atCenter = _inspected == _game.Village.Center;
 			// Fields and herds shown on the building's own sheet.
-			bool canMarkSeeds = !_inspected.IsUnderConstruction &&
+			bool showsFarming = !_inspected.IsUnderConstruction &&
 				(def.Farm != null || def.Crop != null || def.Herd != null);
 			bool isCampfire = _inspected.IsCampfire;
 			bool isHunt = !_inspected.IsUnderConstruction && def.Id == "hunting_lodge";
-			bool canPickStorage = !_inspected.IsUnderConstruction && def.Farm == null &&
+			bool showsSeasons = !_inspected.IsUnderConstruction && def.Farm == null &&
 				def.HarvestNodeIds.Length > 0 && _game.Village.HarvestVariesWithSeasons(def);
-			Storage seedStorage =
+			Storage typedStorage =
 				_inspected.AnyStorage != null && _inspected.AnyStorage.IsTyped ? _inspected.AnyStorage : null;
-			bool typedStorage = seedStorage == null && _inspected.Storage != null &&
+			bool showsProductionStock = typedStorage == null && _inspected.Storage != null &&
 				def.StockResources.Length > 0;
 			bool outsideBuilders = !_game.Village.IsSiteInBuilderRange(_inspected);
 			// First-frame height estimate, summed from the sections this building will show. For
@@ -46,13 +46,13 @@ namespace PribeVio.Game
 				(_inspected.IsOutOfRoom ? 80f : 0f) +
 				(hasJobs && _game.Village.IsPausedByPlayer(_inspected) ? 44f : 0f) +
 				(atCenter ? 210f : 0f) +
-				(canMarkSeeds ? 150f : 0f) +
-				(canPickStorage ? 90f : 0f) +
+				(showsFarming ? 150f : 0f) +
+				(showsSeasons ? 90f : 0f) +
 				(isHunt ? 130f : 0f) +
 				(isCampfire ? 100f : 0f) +
-				(typedStorage ? 70f + def.StockResources.Length * 46f +
+				(showsProductionStock ? 70f + def.StockResources.Length * 46f +
 					(def.Craft != null ? 60f : 0f) : 0f) +
-				(seedStorage != null ? seedStorage.TypeSlotCount * 46f + 100f +
+				(typedStorage != null ? typedStorage.TypeSlotCount * 46f + 100f +
 					(_typeSlotOpen >= 0 ? 150f : 0f) : 0f);
 			// Once a repaint has measured this building's content, that measured height replaces
 			// the estimate above. The estimate only sizes the first frame, and a wrong term there
@@ -161,24 +161,24 @@ namespace PribeVio.Game
 				}
 				// In winter every inhabited house burns wood, or a market's
 				// charcoal first.
-				Village heating = _game.Village;
-				float burnPerNight = heating.HeatingWoodFor(_inspected);
+				Village village = _game.Village;
+				float burnPerNight = village.HeatingWoodFor(_inspected);
 				if (residents.Count > 0)
 				{
 					GUILayout.Label("<b>Chauffage l'hiver</b> : " +
 						burnPerNight.ToString("0.#") +
 						" bois par nuit (vêtements et torchis compris). Elle brûle " +
 						"d'abord le charbon de bois d'un marché (1 charbon pour " +
-						heating.Settings.CharcoalHeatingWood.ToString("0.#") +
+						village.Settings.CharcoalHeatingWood.ToString("0.#") +
 						" bois), puis du bois, au marché ou à l'entrepôt. Le charbon " +
 						"des entrepôts reste aux fours.",
 						_sheetSmall);
 				}
-				if (heating.Season == Season.Winter && residents.Count > 0)
+				if (village.Season == Season.Winter && residents.Count > 0)
 				{
 					// The house counts as heated only if the heating mark matches today's day
 					// number.
-					GUILayout.Label(_inspected.HeatedDay == heating.Clock.Day
+					GUILayout.Label(_inspected.HeatedDay == village.Clock.Day
 						? "<b>Chauffée</b> cette nuit."
 						: "<color=#c0392b><b>Pas chauffée</b></color> : il manquait du bois, " +
 							"ou du charbon au marché (" + burnPerNight.ToString("0.#") +
@@ -187,14 +187,14 @@ namespace PribeVio.Game
 				}
 			}
 			if (hasJobs) DrawJobs(inner);
-			if (typedStorage)
+			if (showsProductionStock)
 			{
 				// A production building's stock, with what its recipe reads.
 				DrawProductionStock(inner);
 			}
-			else if (_inspected.Storage != null && seedStorage == null)
+			else if (_inspected.Storage != null && typedStorage == null)
 				GUILayout.Label(StockText(_inspected.Storage), _sheetText);
-			if (seedStorage != null) DrawStorageTypes(seedStorage, inner);
+			if (typedStorage != null) DrawStorageTypes(typedStorage, inner);
 			if (!_inspected.IsUnderConstruction &&
 				(def.TeachesChildren || def.Amenity != Amenity.None))
 			{
@@ -205,7 +205,7 @@ namespace PribeVio.Game
 			{
 				DrawTrade(def, inner);
 			}
-			if (seedStorage != null && !def.IsMarket && !_inspected.IsUnderConstruction &&
+			if (typedStorage != null && !def.IsMarket && !_inspected.IsUnderConstruction &&
 				_game.StoragePanel != null)
 			{
 				GUILayout.Label(
@@ -254,10 +254,10 @@ namespace PribeVio.Game
 								" à la fois ; la recherche « La roue » leur donnera une charrette."),
 					_sheetSmall);
 			}
-			if (canMarkSeeds) DrawFarming();
+			if (showsFarming) DrawFarming();
 			if (isCampfire) DrawCampfire();
 			if (canSpecialize) DrawSpecialty();
-			if (canPickStorage) DrawSeasons();
+			if (showsSeasons) DrawSeasons();
 			if (isHunt) DrawHuntingRules();
 			if (canUpgrade) DrawUpgrade();
 			if (_inspected.IsOutOfRoom && !_inspected.IsUnderConstruction)

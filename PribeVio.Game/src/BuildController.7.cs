@@ -311,10 +311,10 @@ namespace PribeVio.Game
             for (int i = 0; i < evtador.Count; i++)
             {
                 GUIContent content = new GUIContent(evtador[i].Name);
-                float width2 = _nameLink.CalcSize(content).x + 6f;
+                float nameWidth = _nameLink.CalcSize(content).x + 6f;
                 // A new line starts only if the current line already has a name, so a name wider
                 // than the row still gets a line to itself rather than looping.
-                if (line > 0f && line + width2 > width)
+                if (line > 0f && line + nameWidth > width)
                 {
                     GUILayout.FlexibleSpace();
                     GUILayout.EndHorizontal();
@@ -324,7 +324,7 @@ namespace PribeVio.Game
                 // The mimo sheet is opened later through _mimoToOpen rather than during this
                 // button handling.
                 if (GUILayout.Button(content, _nameLink)) _mimoToOpen = evtador[i];
-                line += width2;
+                line += nameWidth;
             }
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
@@ -472,16 +472,16 @@ namespace PribeVio.Game
         {
             // A starter crate shows only what remains, without any capacity.
             StringBuilder builder = new StringBuilder(storage.Building.Def.IsStarterCrate ? "Reste" : string.Format("Stock {0:0}/{1:0}", storage.Total, storage.Capacity));
-            // The flag is false until the first entry is written. The first entry gets " : " after
+            // wroteAny is false until the first entry is written. The first entry gets " : " after
             // the header, and later entries get ", ".
-            bool first = false;
+            bool wroteAny = false;
             foreach (ResourceDef resource in _game.Village.Definitions.Resources)
             {
                 float amount = storage.Get(resource);
                 // Amounts under 0.5 are skipped, since they would print as 0 with this format.
                 if (amount < 0.5f) continue;
-                builder.Append(first ? ", " : " : ").Append(GameTexts.Name(resource.Id)).Append(' ').Append(amount.ToString("0"));
-                first = true;
+                builder.Append(wroteAny ? ", " : " : ").Append(GameTexts.Name(resource.Id)).Append(' ').Append(amount.ToString("0"));
+                wroteAny = true;
             }
             return builder.ToString();
         }

@@ -328,10 +328,10 @@ namespace PribeVio.Game
             {
                 // Wheat adds 1000 and flax 2000. Ripe adds 100, and growing adds 10–15. For
                 // example, wheat growing at step 3 gives 1013.
-                int wheat = IsWheat(building) ? 1000 : IsFlax(building) ? 2000 : 0;
+                int cropKind = IsWheat(building) ? 1000 : IsFlax(building) ? 2000 : 0;
                 int growth = building.CropPhase == CropPhase.Ripe ? 100
                     : building.CropPhase == CropPhase.Growing ? 10 + GrowthStep(building) : 0;
-                return wheat + growth;
+                return cropKind + growth;
             }
             // A level above the first, and the modern look, swap the model.
             int tier = building.Level > 1 && building.Def.Campfire == null ? 1000 * building.Level : 0;
@@ -462,7 +462,7 @@ namespace PribeVio.Game
             bool ripe = field.CropPhase == CropPhase.Ripe;
             float growth = ripe ? 1f : GrowthStep(field) / (float)(GrowthSteps - 1);
             float height = ripe ? 0.46f : 0.08f + 0.34f * growth;
-            Material heightMaterial = FieldMaterial(flax ? FlaxGreen
+            Material stalkMaterial = FieldMaterial(flax ? FlaxGreen
                 : ripe ? WheatGold : Color.Lerp(WheatGreen, WheatGold, growth * 0.6f));
             Material headMaterial = FieldMaterial(flax ? FlaxFlower : WheatEar);
             for (int row = 0; row < 4; row++)
@@ -476,7 +476,7 @@ namespace PribeVio.Game
                     float lean = (Noise.Hash01(field.Id, row * 6 + col, 113u) - 0.5f) * 14f;
                     Quaternion tilt = Quaternion.Euler(lean, 0f, -lean * 0.6f);
                     Vector3 at = new(x, 0.05f, z);
-                    PrimitiveMeshes.Spawn(root, PrimitiveType.Cube, heightMaterial,
+                    PrimitiveMeshes.Spawn(root, PrimitiveType.Cube, stalkMaterial,
                         at + tilt * new Vector3(0f, height * 0.5f, 0f), new Vector3(0.025f, height, 0.025f), tilt);
                     // Heads appear from growth above 0.7, which is step 4 of 5 and after.
                     if (ripe || growth > 0.7f)
@@ -503,9 +503,9 @@ namespace PribeVio.Game
             {
                 // Only the tile beside the origin is checked on each side, so pens larger than one
                 // tile join only through that tile.
-                GridPos offset = new GridPos(pen.Origin.X + SideX[side], pen.Origin.Y + SideY[side]);
-                if (village.Map.InBounds(offset)
-                    && village.TryGetBuilding(village.Map.GetBuildingId(offset), out Building other)
+                GridPos neighbour = new GridPos(pen.Origin.X + SideX[side], pen.Origin.Y + SideY[side]);
+                if (village.Map.InBounds(neighbour)
+                    && village.TryGetBuilding(village.Map.GetBuildingId(neighbour), out Building other)
                     && !ReferenceEquals(other, pen)
                     && other.Def.Herd != null
                     && ReferenceEquals(other.Farm, pen.Farm))
@@ -714,8 +714,8 @@ namespace PribeVio.Game
             Transform t = root.transform;
             float sizeX = building.Width;
             float sizeZ = building.Height;
-            Vector3 chests = Vector3.zero;
-            // Stock yards draw the model only over the wall footprint. `chests` is that part's
+            Vector3 modelOffset = Vector3.zero;
+            // Stock yards draw the model only over the wall footprint. `modelOffset` is that part's
             // offset from the whole footprint's centre.
             if (building.StockCellCount > 0)
             {
@@ -723,7 +723,7 @@ namespace PribeVio.Game
                 GridPos wallOrigin = default;
                 int width = 0, height = 0;
                 building.GetModelFootprint(out wallOrigin, out width, out height);
-                chests = new Vector3(wallOrigin.X + width * 0.5f, 0f, wallOrigin.Y + height * 0.5f)
+                modelOffset = new Vector3(wallOrigin.X + width * 0.5f, 0f, wallOrigin.Y + height * 0.5f)
                     - WorldSpace.FlatFootprintCenter(building);
                 sizeX = width;
                 sizeZ = height;
@@ -735,7 +735,7 @@ namespace PribeVio.Game
             if (HasCrates(building.Def))
             {
                 // Crates stand around the entry: the model shrinks and steps back behind them.
-                chests = -EntryFacing(building) * CrateModelBack;
+                modelOffset = -EntryFacing(building) * CrateModelBack;
                 modelFill = CrateModelFill;
                 CreateCrates(building, t);
             }
@@ -792,7 +792,7 @@ namespace PribeVio.Game
                 {
                     // The float sizes are whole tile counts here, taken from Width/Height or the
                     // wall footprint, so the cast loses nothing.
-                    CreateModel(building, entry, t, chests, (int)sizeX, (int)sizeZ, modelFill);
+                    CreateModel(building, entry, t, modelOffset, (int)sizeX, (int)sizeZ, modelFill);
                 }
             }
             else if (building.Def.Id == "gift_crate")
@@ -851,8 +851,8 @@ namespace PribeVio.Game
                 // Primitive models are turned to face the entry as seen from their shifted centre.
                 Transform primitives = new GameObject("Formes").transform;
                 primitives.SetParent(t, false);
-                primitives.localPosition = chests;
-                primitives.localRotation = Quaternion.LookRotation(EntryFacing(building, chests));
+                primitives.localPosition = modelOffset;
+                primitives.localRotation = Quaternion.LookRotation(EntryFacing(building, modelOffset));
                 SimpleBuildingModels.Build(building.Def.Id, primitives, theme, FieldMaterial, sizeX, sizeZ);
             }
             else if (building.Def.HousingCapacity > 0)
@@ -868,11 +868,11 @@ namespace PribeVio.Game
             else
             {
                 PrimitiveMeshes.Spawn(root.transform, PrimitiveType.Cube, theme.Workplace,
-                    chests + new Vector3(0f, 0.25f, 0f), new Vector3(sizeX * 0.8f, 0.5f, sizeZ * 0.8f));
+                    modelOffset + new Vector3(0f, 0.25f, 0f), new Vector3(sizeX * 0.8f, 0.5f, sizeZ * 0.8f));
                 PrimitiveMeshes.Spawn(root.transform, PrimitiveType.Cube, theme.Roof,
-                    chests + new Vector3(0f, 0.6f, 0f), new Vector3(sizeX * 0.88f, 0.2f, sizeZ * 0.88f));
+                    modelOffset + new Vector3(0f, 0.6f, 0f), new Vector3(sizeX * 0.88f, 0.2f, sizeZ * 0.88f));
                 PrimitiveMeshes.Spawn(root.transform, PrimitiveType.Sphere, SignMaterial(building.Def.Id),
-                    chests + new Vector3(0f, 1.0f, 0f), new Vector3(0.4f, 0.4f, 0.4f));
+                    modelOffset + new Vector3(0f, 1.0f, 0f), new Vector3(0.4f, 0.4f, 0.4f));
             }
             return root;
         }
@@ -900,15 +900,14 @@ namespace PribeVio.Game
         private void CreatePen(Building pen, Transform root)
         {
             VillageTheme theme = _game.Theme;
-            // The corners are scaled by 0.5 below, so these are the full width and depth despite
-            // the names.
-            float halfX = pen.Width;
-            float halfZ = pen.Height;
+            // The corners are scaled by 0.5 below, so these are the full width and depth.
+            float sizeX = pen.Width;
+            float sizeZ = pen.Height;
             Vector3 post = new Vector3(0.08f, 0.2f, 0.08f);
             Vector3[] corners =
             {
-                new Vector3(-halfX, 0f, -halfZ), new Vector3(halfX, 0f, -halfZ),
-                new Vector3(halfX, 0f, halfZ), new Vector3(-halfX, 0f, halfZ)
+                new Vector3(-sizeX, 0f, -sizeZ), new Vector3(sizeX, 0f, -sizeZ),
+                new Vector3(sizeX, 0f, sizeZ), new Vector3(-sizeX, 0f, sizeZ)
             };
             // A side joined to a pen of the same farm gets no fence, so joined pens read as one
             // enclosure.
@@ -1414,17 +1413,17 @@ namespace PribeVio.Game
             Vector3 across = Vector3.Cross(Vector3.up, sideDirection);
             // The prop's corner lies at the front on one side, inset by half the prop so the prop
             // fits in the footprint.
-            Vector3 inland = center
+            Vector3 propCorner = center
                 + sideDirection * (Mathf.Abs(Vector3.Dot(sideDirection, extent)) - entry.PropSize * 0.5f)
                 + across * (Mathf.Abs(Vector3.Dot(across, extent)) - entry.PropSize * 0.5f);
-            Vector3 offsetDirection = (center - inland).normalized;
+            Vector3 offsetDirection = (center - propCorner).normalized;
             // The model shrinks to 78% and moves away from the prop by 0.35 of the prop size.
             Vector3 push = offsetDirection * entry.PropSize * 0.35f;
 
             Place(Instantiate(entry.Model, root).transform, rotation,
                 footprint * 0.78f, center + push, entry.Scale);
             Place(Instantiate(entry.Prop, root).transform, rotation,
-                new Vector2(entry.PropSize, entry.PropSize), inland);
+                new Vector2(entry.PropSize, entry.PropSize), propCorner);
         }
 
         // For the site preview: the building's model, turned to where its entry faces.
@@ -1442,12 +1441,12 @@ namespace PribeVio.Game
             Vector3 outward = opening == Facing.North ? Vector3.back : opening == Facing.East ? Vector3.right
                 : opening == Facing.South ? Vector3.forward : Vector3.left;
             Quaternion rotation = Quaternion.LookRotation(outward) * Quaternion.Euler(0f, entry.ExtraRotation, 0f);
-            Vector3 chests = Vector3.zero;
+            Vector3 modelOffset = Vector3.zero;
             if (def.StockColumns > 0)
             {
                 // The stock columns stand beside the model: it moves over and its footprint
                 // loses their width.
-                chests = -Vector3.Cross(Vector3.up, -outward) * (def.StockColumns * 0.5f);
+                modelOffset = -Vector3.Cross(Vector3.up, -outward) * (def.StockColumns * 0.5f);
                 if (width > depth)
                 {
                     width -= def.StockColumns;
@@ -1459,7 +1458,7 @@ namespace PribeVio.Game
             }
             else if (def.StockBehind)
             {
-                chests = outward * 0.5f;
+                modelOffset = outward * 0.5f;
                 if (Mathf.Abs(outward.z) > 0.5f)
                 {
                     depth -= 1;
@@ -1473,22 +1472,22 @@ namespace PribeVio.Game
             if (HasCrates(def))
             {
                 footprint *= CrateModelFill;
-                chests = -outward * CrateModelBack;
+                modelOffset = -outward * CrateModelBack;
             }
             if (entry.Prop == null)
             {
-                Place(Instantiate(entry.Model, preview.transform).transform, rotation, footprint, chests, entry.Scale);
+                Place(Instantiate(entry.Model, preview.transform).transform, rotation, footprint, modelOffset, entry.Scale);
                 return preview;
             }
 
             Vector3 extent = new Vector3(width, 0f, depth) * 0.5f;
             Vector3 across = Vector3.Cross(Vector3.up, outward);
-            Vector3 corner = chests
+            Vector3 corner = modelOffset
                 + outward * (Mathf.Abs(Vector3.Dot(outward, extent)) - entry.PropSize * 0.5f)
                 + across * (Mathf.Abs(Vector3.Dot(across, extent)) - entry.PropSize * 0.5f);
-            Vector3 push = (chests - corner).normalized * entry.PropSize * 0.35f;
+            Vector3 push = (modelOffset - corner).normalized * entry.PropSize * 0.35f;
             Place(Instantiate(entry.Model, preview.transform).transform, rotation,
-                footprint * 0.78f, chests + push, entry.Scale);
+                footprint * 0.78f, modelOffset + push, entry.Scale);
             Place(Instantiate(entry.Prop, preview.transform).transform, rotation,
                 new Vector2(entry.PropSize, entry.PropSize), corner);
             return preview;

@@ -414,12 +414,12 @@ namespace PribeVio.Game
                 case SyncAction.Download:
                     // An unreadable server copy is never written. The lock taken above is dropped,
                     // because nothing will be synced for this village.
-                    if (!TryReadSummary(online.Bytes, out _, out var skip))
+                    if (!TryReadSummary(online.Bytes, out _, out var reason))
                     {
                         // Never onto the disk: the lock is dropped
                         // and this copy is played where it stands.
                         Release(slot.Id);
-                        done(new OpenResult { Outcome = Outcome.Refused, Slot = slot, Message = skip });
+                        done(new OpenResult { Outcome = Outcome.Refused, Slot = slot, Message = reason });
                         yield break;
                     }
                     slot.Write(online.Bytes);
@@ -900,7 +900,7 @@ namespace PribeVio.Game
             yield return ServerClient.DownloadVillage(token, slot.Id, null, r => response = r);
             if (response.Ok)
             {
-                if (TryReadSummary(response.Bytes, out _, out var skip))
+                if (TryReadSummary(response.Bytes, out _, out var reason))
                 {
                     slot.Write(response.Bytes);
                     slot.SetCommonETag(player, string.IsNullOrEmpty(response.ETag)
@@ -908,7 +908,7 @@ namespace PribeVio.Game
                 }
                 else
                 {
-                    Problem = skip; // never onto the disk
+                    Problem = reason; // never onto the disk
                 }
             }
             // done runs whether or not the copy was written. A refused copy shows up only through

@@ -276,10 +276,10 @@ namespace PribeVio.Game
 
                 walker.Root.SetPositionAndRotation(WorldSpace.Bend(walker.Flat),
                     WorldSpace.Tilt(walker.Flat) * walker.Facing);
-                float child = walker.IsChild ? 0.65f : 1f;
+                float childScale = walker.IsChild ? 0.65f : 1f;
                 // Smoothstep shrinks the leaver to nothing as Fade goes from 0 to 1; children keep
                 // their 0.65 scale along the way.
-                walker.Root.localScale = Vector3.one * child * (1f - Smooth(Mathf.Clamp01(leaver.Fade)));
+                walker.Root.localScale = Vector3.one * childScale * (1f - Smooth(Mathf.Clamp01(leaver.Fade)));
 
                 if (leaver.Bundle != null)
                 {

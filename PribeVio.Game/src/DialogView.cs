@@ -84,11 +84,11 @@ namespace PribeVio.Game
 
             // Un long récit a son ascenseur : le panneau, les choix et le titre
             // restent à leur place.
-            float choices = 96f + _choices.Length * 62f + 14f;
+            float chromeHeight = 96f + _choices.Length * 62f + 14f;
             // The text gets whatever height is left; if there's less than it needs, it scrolls.
-            float viewHeight = Mathf.Min(textHeight, height - 32f - choices);
+            float viewHeight = Mathf.Min(textHeight, height - 32f - chromeHeight);
             bool scrolls = viewHeight < textHeight;
-            float panelHeight = choices + viewHeight;
+            float panelHeight = chromeHeight + viewHeight;
 
             Rect panel = new Rect((width - panelWidth) * 0.5f, Mathf.Max(16f, (height - panelHeight) * 0.5f),
                 panelWidth, panelHeight);

@@ -93,8 +93,8 @@ namespace PribeVio.Game
             switch (e.Type)
             {
                 case SimulationEventType.HeartSent:
-                    if (_evtador.TryGetPosition(e.SubjectId, out var newMimo))
-                        Launch(newMimo + Vector3.up * 0.8f, tree, 0.38f, true);
+                    if (_evtador.TryGetPosition(e.SubjectId, out var position))
+                        Launch(position + Vector3.up * 0.8f, tree, 0.38f, true);
                     break;
 
                 case SimulationEventType.FestivalEnded:

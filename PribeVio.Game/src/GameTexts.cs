@@ -156,9 +156,9 @@ namespace PribeVio.Game
                     "Savoir-faire : les travailleurs d'un bâtiment en pause, d'une ferme de cultures l'hiver ou de bâtisseurs sans chantier vont aider aux postes libres, " +
                     "par priorité des emplois (case jaune), et reviennent dès qu'il reprend.",
                 ResearchSkill.Tales =>
-                    $"Savoir-faire : les histoires gardent la bonne humeur de tout le village (+{Mathf(settings.HappinessTalesWeight * 100f)} % de bonheur).",
+                    $"Savoir-faire : les histoires gardent la bonne humeur de tout le village (+{Number(settings.HappinessTalesWeight * 100f)} % de bonheur).",
                 ResearchSkill.StoneTools =>
-                    $"Savoir-faire : +{Mathf(settings.StoneToolsHarvestBonus * 100f)} % de récolte du bois et de la pierre.",
+                    $"Savoir-faire : +{Number(settings.StoneToolsHarvestBonus * 100f)} % de récolte du bois et de la pierre.",
                 _ => null,
             };
         }
@@ -393,7 +393,7 @@ namespace PribeVio.Game
         }
 
         /// <summary>A number as written in French: one decimal at most, with a comma.</summary>
-        private static string Mathf(float value)
+        private static string Number(float value)
         {
             return value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture).Replace('.', ',');
         }
@@ -1457,7 +1457,7 @@ namespace PribeVio.Game
                     return $"Agrandissement terminé : {Name(e.SubjectName)}, niveau {e.Count}.";
 
                 case SimulationEventType.ResearchStarted:
-                    bool offered = definitions.TryGetResearch(e.SubjectName, out ResearchDef flow) && flow.Cost.Length > 0;
+                    bool offered = definitions.TryGetResearch(e.SubjectName, out ResearchDef research) && research.Cost.Length > 0;
                     return $"Les evtador se mettent à chercher : {ResearchName(e.SubjectName)}." + (offered ? " Ce qui a été offert monte vers les étoiles." : "");
 
                 case SimulationEventType.ResearchCompleted:

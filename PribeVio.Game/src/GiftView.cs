@@ -532,10 +532,10 @@ namespace PribeVio.Game
         private static void Part(Transform parent, PrimitiveType type, Material material, Vector3 position,
                                  Vector3 scale, Quaternion? rotation = null)
         {
-            var ce = PrimitiveMeshes.Spawn(parent, type, material, position, scale,
+            var meshRenderer = PrimitiveMeshes.Spawn(parent, type, material, position, scale,
                     rotation).GetComponent<MeshRenderer>();
             // Spheres and parts without a material cast no shadow; the other cubes do.
-            ce.shadowCastingMode = type == PrimitiveType.Sphere || material == null
+            meshRenderer.shadowCastingMode = type == PrimitiveType.Sphere || material == null
                 ? UnityEngine.Rendering.ShadowCastingMode.Off
                 : UnityEngine.Rendering.ShadowCastingMode.On;
             // The glint is matched by its object name, so renaming it in CreateBox would bring its
@@ -543,8 +543,8 @@ namespace PribeVio.Game
             if (parent.name == "Étincelle")
             {
                 // Ni ombre portée, ni ombre reçue.
-                ce.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                ce.receiveShadows = false;
+                meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                meshRenderer.receiveShadows = false;
             }
         }
     }

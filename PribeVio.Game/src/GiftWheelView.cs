@@ -11,7 +11,7 @@ namespace PribeVio.Game
     // lâcher, avant que la roue ne tourne ; la roue s'arrête ensuite dessus.
     public sealed class GiftWheelView : MonoBehaviour
     {
-        private const int WheelTexture = 512;
+        private const int WheelTextureSize = 512;
         private const float MinLaunchSpeed = 240f;
         private const float MinSpinSeconds = 4.5f;
         private const float MaxSpinSeconds = 8.5f;
@@ -509,13 +509,13 @@ namespace PribeVio.Game
                     : "Pose le doigt sur la roue, fais-la glisser d'un geste vif, puis lâche-la.";
             // The shared subtitle colour is changed only for this label and restored right after,
             // so other texts keep their colour.
-            var pulse = _subtitle.normal.textColor;
+            var previousColor = _subtitle.normal.textColor;
             if (_state == State.Waiting)
             {
                 _subtitle.normal.textColor = Color.Lerp(MenuStyles.Cream, MenuStyles.Sun, 0.5f + 0.5f * Mathf.Sin(time * 3f));
             }
             Outlined(new Rect(20f, y, width - 40f, 30f), text, _subtitle, 1.5f);
-            _subtitle.normal.textColor = pulse;
+            _subtitle.normal.textColor = previousColor;
 
             if (_noKnowledgeNote != null)
             {
@@ -688,7 +688,7 @@ namespace PribeVio.Game
             _texturesFor = count;
             var segment = 360f / count;
 
-            _wheelTexture = Draw(WheelTexture, (x, y) =>
+            _wheelTexture = Draw(WheelTextureSize, (x, y) =>
             {
                 var radius = Mathf.Sqrt(x * x + y * y);
                 const float edge = 1f / 256f;
@@ -708,8 +708,8 @@ namespace PribeVio.Game
                 // the pointer angle, so segment i matches prize i.
                 var angle = Mathf.Repeat(Mathf.Atan2(x, y) * Mathf.Rad2Deg, 360f);
                 var segmentIndex = Mathf.FloorToInt(angle / segment) % count;
-                var across2 = angle - segmentIndex * segment;
-                var toBoundary = Mathf.Min(across2, segment - across2) * Mathf.Deg2Rad * radius;
+                var angleInSegment = angle - segmentIndex * segment;
+                var toBoundary = Mathf.Min(angleInSegment, segment - angleInSegment) * Mathf.Deg2Rad * radius;
                 var color = Palette[segmentIndex % Palette.Length];
                 // Quand le dernier lot retomberait sur la couleur du premier,
                 // il prend une autre couleur.

@@ -320,10 +320,10 @@ namespace PribeVio.Game
                 // when that birth falls in the current week. For example, on weekday 4 a child
                 // aged 2 days was born on weekday 2. A negative result means it was born in an
                 // earlier week, so it is skipped.
-                var daysAgo = today - mimo.AgeDays;
+                var birthWeekday = today - mimo.AgeDays;
                 // Only children count, so an adult born this week would not light a heart. The
                 // array is indexed by weekday, and DrawWeek reads it the same way.
-                if (mimo.Stage == LifeStage.Child && daysAgo >= 0 && daysAgo < 7) _birthDays[daysAgo] = true;
+                if (mimo.Stage == LifeStage.Child && birthWeekday >= 0 && birthWeekday < 7) _birthDays[birthWeekday] = true;
             }
 
             // The shortages are filled into a reused list. DrawAlerts and HasUrgent read this list
@@ -1020,9 +1020,9 @@ namespace PribeVio.Game
             {
                 var thirsty = _game.Village.DyingOfThirst(out var thirstDays);
                 // With no one dying of thirst yet, the countdown shown is the full delay plus one
-                // day. The name with the trailing underscore keeps it apart from the count.
-                var thirsty_ = thirsty > 0 ? thirstDays : _game.Village.Settings.ThirstDaysBeforeDeath + 1;
-                y = DrawWarning(x, width, y, "Attention : pas de puits ! Sans eau, les evtador rejoindront l'Arbre dans " + Days(thirsty_) +
+                // day.
+                var thirstDaysLeft = thirsty > 0 ? thirstDays : _game.Village.Settings.ThirstDaysBeforeDeath + 1;
+                y = DrawWarning(x, width, y, "Attention : pas de puits ! Sans eau, les evtador rejoindront l'Arbre dans " + Days(thirstDaysLeft) +
                                              ". Pose un puits (« Village », 5 bois et 10 pierres).");
             }
 
@@ -1284,7 +1284,7 @@ namespace PribeVio.Game
             var elders = 0;
             var painters = 0;
             var minstrels = 0;
-            var percent = 0f;
+            var totalHappiness = 0f;
             var totalSatiety = 0f;
             var totalEnergy = 0f;
             var totalAge = 0f;
@@ -1305,7 +1305,7 @@ namespace PribeVio.Game
                 if (mimo.Art == ArtKind.Flute) minstrels++;
                 if (mimo.Art == ArtKind.Painting) painters++;
                 totalAge += mimo.AgeDays;
-                percent += mimo.Happiness;
+                totalHappiness += mimo.Happiness;
                 totalSatiety += mimo.Satiety;
                 totalEnergy += mimo.Energy;
                 totalFriends += mimo.FriendCount;
@@ -1318,8 +1318,8 @@ namespace PribeVio.Game
             for (var i = 0; i < village.Households.Count; i++)
                 if (village.Households[i].IsActive) households++;
             var gatherers = 0;
-            var villageBuildings = 0;
-            var ministers = 0;
+            var villageBuilders = 0;
+            var treeBuilders = 0;
             _jobs.Length = 0;
             var buildings = village.Buildings;
             var buildingDefs = village.Definitions.Buildings;
@@ -1334,10 +1334,10 @@ namespace PribeVio.Game
                     if (ReferenceEquals(buildings[j].Def, def)) jobHolders += buildings[j].Workers.Count;
                 if (def.JobCategory == JobCategory.Builders)
                 {
-                    villageBuildings += jobHolders;
+                    villageBuilders += jobHolders;
                     // Unique builder buildings are counted separately as builders for the Tree of
                     // Life.
-                    if (def.IsUnique) ministers += jobHolders;
+                    if (def.IsUnique) treeBuilders += jobHolders;
                 }
                 else
                 {
@@ -1352,7 +1352,7 @@ namespace PribeVio.Game
             var statsHeight = 260f + (compact ? 78f : 0f);
             // The right column's height mirrors the rows drawn there: four rows of 26 make the
             // base 104, plus the optional jobs text, the builders note and the hint.
-            var workplacesHeight = 104f + (_jobs.Length > 0 ? JobsHeight(PanelWidth) : 0f) + (villageBuildings > 0 ? 18f : 0f) + (unemployed == 0 && adults > 0 ? ChangeJobHeight(PanelWidth) : 0f);
+            var workplacesHeight = 104f + (_jobs.Length > 0 ? JobsHeight(PanelWidth) : 0f) + (villageBuilders > 0 ? 18f : 0f) + (unemployed == 0 && adults > 0 ? ChangeJobHeight(PanelWidth) : 0f);
             var needed = 44f + Mathf.Max(statsHeight, workplacesHeight) + 12f + PopulationChartHeight;
             // The bottom reserve is the larger of the build toolbar and corner space, and the
             // welcome view's reserve.
@@ -1386,7 +1386,7 @@ namespace PribeVio.Game
             {
                 // In the compact bar the averages also appear here, because the bar strip may have
                 // dropped its percentages. This makes statsHeight 78 taller.
-                Gauge(left, ref top, "Humeur", percent / count, null);
+                Gauge(left, ref top, "Humeur", totalHappiness / count, null);
                 Gauge(left, ref top, "Satiété", totalSatiety / count, null);
                 Gauge(left, ref top, "Énergie", totalEnergy / count, null);
                 top += 6f;
@@ -1417,10 +1417,10 @@ namespace PribeVio.Game
                 top += jobsHeight;
             }
 
-            Row(right, ref top, "Bât. du village", $"{villageBuildings}");
-            if (villageBuildings > 0)
+            Row(right, ref top, "Bât. du village", $"{villageBuilders}");
+            if (villageBuilders > 0)
             {
-                GUI.Label(new Rect(right.x + 24f, top - 2f, right.width - 36f, 20f), ministers > 0 ? $"bâtisseurs, dont {ministers} pour l'Arbre de vie" : "bâtisseurs", _small);
+                GUI.Label(new Rect(right.x + 24f, top - 2f, right.width - 36f, 20f), treeBuilders > 0 ? $"bâtisseurs, dont {treeBuilders} pour l'Arbre de vie" : "bâtisseurs", _small);
                 top += 18f;
             }
 

@@ -441,14 +441,14 @@ namespace PribeVio.Game
             // shrinks as one piece.
             const float s = 0.75f;
             const float y = 0.08f;
-            var vl = new Vector3(0f, y, 0f);
-            Part(m, PrimitiveType.Cylinder, _theme.Stone, vl + s * new Vector3(0, 0.18f, 0), s * new Vector3(0.62f, 0.18f, 0.62f));
-            Part(m, PrimitiveType.Cylinder, _theme.Water, vl + s * new Vector3(0, 0.365f, 0), s * new Vector3(0.48f, 0.01f, 0.48f));
-            Part(m, PrimitiveType.Cube, _theme.TreeTrunk, vl + s * new Vector3(-0.30f, 0.50f, 0), s * new Vector3(0.06f, 0.65f, 0.06f));
-            Part(m, PrimitiveType.Cube, _theme.TreeTrunk, vl + s * new Vector3(0.30f, 0.50f, 0), s * new Vector3(0.06f, 0.65f, 0.06f));
-            Part(m, PrimitiveType.Cylinder, _theme.TreeTrunk, vl + s * new Vector3(0f, 0.70f, 0), s * new Vector3(0.05f, 0.30f, 0.05f), Quaternion.Euler(0f, 0f, 90f));
-            Part(m, PrimitiveType.Cube, _theme.Roof, vl + s * new Vector3(-0.17f, 0.90f, 0f), s * new Vector3(0.40f, 0.04f, 0.70f), Quaternion.Euler(0f, 0f, 35f));
-            Part(m, PrimitiveType.Cube, _theme.Roof, vl + s * new Vector3(0.17f, 0.90f, 0f), s * new Vector3(0.40f, 0.04f, 0.70f), Quaternion.Euler(0f, 0f, -35f));
+            var raise = new Vector3(0f, y, 0f);
+            Part(m, PrimitiveType.Cylinder, _theme.Stone, raise + s * new Vector3(0, 0.18f, 0), s * new Vector3(0.62f, 0.18f, 0.62f));
+            Part(m, PrimitiveType.Cylinder, _theme.Water, raise + s * new Vector3(0, 0.365f, 0), s * new Vector3(0.48f, 0.01f, 0.48f));
+            Part(m, PrimitiveType.Cube, _theme.TreeTrunk, raise + s * new Vector3(-0.30f, 0.50f, 0), s * new Vector3(0.06f, 0.65f, 0.06f));
+            Part(m, PrimitiveType.Cube, _theme.TreeTrunk, raise + s * new Vector3(0.30f, 0.50f, 0), s * new Vector3(0.06f, 0.65f, 0.06f));
+            Part(m, PrimitiveType.Cylinder, _theme.TreeTrunk, raise + s * new Vector3(0f, 0.70f, 0), s * new Vector3(0.05f, 0.30f, 0.05f), Quaternion.Euler(0f, 0f, 90f));
+            Part(m, PrimitiveType.Cube, _theme.Roof, raise + s * new Vector3(-0.17f, 0.90f, 0f), s * new Vector3(0.40f, 0.04f, 0.70f), Quaternion.Euler(0f, 0f, 35f));
+            Part(m, PrimitiveType.Cube, _theme.Roof, raise + s * new Vector3(0.17f, 0.90f, 0f), s * new Vector3(0.40f, 0.04f, 0.70f), Quaternion.Euler(0f, 0f, -35f));
         }
 
         void BuildCutStone(Transform m)

@@ -306,9 +306,9 @@ namespace PribeVio.Game
 
             int samples;
             float actual = village.Production.AveragePerDay(product, AverageDays, out samples);
-            float afternoonSun = village.EstimatedDailyOutput(line.Def, line.Workers);
+            float bestPerDay = village.EstimatedDailyOutput(line.Def, line.Workers);
             string mine = samples > 0 ? "village : " + Number(actual) + " /jour" : "village : pas encore de mesure";
-            string potential = afternoonSun > 0f ? "au mieux : " + Number(afternoonSun) + " /jour" :
+            string potential = bestPerDay > 0f ? "au mieux : " + Number(bestPerDay) + " /jour" :
                 (line.Def.Farm != null ? "selon ses cases et la saison" : "");
             // Several products replace the "at best" line with each secondary product's measured
             // average; "-" means no samples yet.

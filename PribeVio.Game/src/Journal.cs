@@ -67,9 +67,9 @@ namespace PribeVio.Game
                 foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
                 {
                     // Lines with no tab, a tab in first place, or a non-numeric day are skipped.
-                    int ring = line.IndexOf('\t');
-                    if (ring > 0 && int.TryParse(line.Substring(0, ring), out int day))
-                        _entries.Add(new Entry { Day = day, Text = line.Substring(ring + 1) });
+                    int tab = line.IndexOf('\t');
+                    if (tab > 0 && int.TryParse(line.Substring(0, tab), out int day))
+                        _entries.Add(new Entry { Day = day, Text = line.Substring(tab + 1) });
                 }
             }
             catch (IOException)

@@ -1009,9 +1009,9 @@ namespace PribeVio.Game
             EndSection();
 
             BeginSection("La frontière des bâtisseurs sur la mini-carte");
-            bool frontier = Choice(!GameSettings.BuilderFrontierOnMap, "Affichée", "Masquée");
+            bool frontierHidden = Choice(!GameSettings.BuilderFrontierOnMap, "Affichée", "Masquée");
             // The same negation as for advice: the first button means "shown".
-            if (frontier == GameSettings.BuilderFrontierOnMap) GameSettings.BuilderFrontierOnMap = !frontier;
+            if (frontierHidden == GameSettings.BuilderFrontierOnMap) GameSettings.BuilderFrontierOnMap = !frontierHidden;
             GUILayout.Label("Une ligne dorée autour de la zone où les bâtisseurs peuvent aller ; au-delà, la carte est voilée.", _hint);
             EndSection();
 
@@ -1320,10 +1320,10 @@ namespace PribeVio.Game
             if (low) scale = Mathf.Min(scale, 0.72f);
 
             // Recentré après réduction.
-            Matrix4x4 base0 = GUI.matrix;
+            Matrix4x4 baseMatrix = GUI.matrix;
             // Scaling happens around x=0, so the matrix shifts by half the lost width to keep the
             // title centred.
-            if (scale < 1f) GUI.matrix = base0 * Matrix4x4.TRS(new Vector3(width * 0.5f * (1f - scale), 0f, 0f), Quaternion.identity, new Vector3(scale, scale, 1f));
+            if (scale < 1f) GUI.matrix = baseMatrix * Matrix4x4.TRS(new Vector3(width * 0.5f * (1f - scale), 0f, 0f), Quaternion.identity, new Vector3(scale, scale, 1f));
 
             float left = (width - total) * 0.5f;
             float size = low ? 20f : 26f;
@@ -1363,7 +1363,7 @@ namespace PribeVio.Game
 
             GUI.contentColor = was;
 
-            GUI.matrix = base0;
+            GUI.matrix = baseMatrix;
 
             // On low screens the title is scaled, so the tagline follows the scaled bottom. On
             // tall screens the fixed value is kept even when the title was narrowed.

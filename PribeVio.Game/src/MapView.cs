@@ -741,22 +741,22 @@ namespace PribeVio.Game
                         for (int b = 0; b < _blood.Length; b++) _blood[b].PerChunk[chunk].Add(blood * _blood[b].Local);
                     }
                 }
-                var carcasseMatrix = Matrix4x4.TRS(WorldSpace.Bend(place), WorldSpace.Tilt(place) * pose, Vector3.one * scale);
+                var animalMatrix = Matrix4x4.TRS(WorldSpace.Bend(place), WorldSpace.Tilt(place) * pose, Vector3.one * scale);
                 float pick = (node.Variant + 0.5f) / 3f;
                 if (ghost > 0f)
                 {
                     // Fade 0.5 gives level 2. A fade of exactly 1 would give 5, so it is clamped
                     // to the last level, 4.
-                    var toggle = Mathf.Min(GhostLevels - 1, (int)(ghost * GhostLevels));
+                    var ghostLevel = Mathf.Min(GhostLevels - 1, (int)(ghost * GhostLevels));
                     // Ghosts replace the carcass entirely. The live model is not drawn while the
                     // ghost fades.
-                    Add(_ghostNear![toggle], pick, carcasseMatrix, chunk, false);
-                    Add(_ghostFar![toggle], pick, carcasseMatrix, chunk, false);
+                    Add(_ghostNear![ghostLevel], pick, animalMatrix, chunk, false);
+                    Add(_ghostFar![ghostLevel], pick, animalMatrix, chunk, false);
                 }
                 else
                 {
-                    Add(visual.Near, pick, carcasseMatrix, chunk, false);
-                    Add(visual.Far, pick, carcasseMatrix, chunk, false);
+                    Add(visual.Near, pick, animalMatrix, chunk, false);
+                    Add(visual.Far, pick, animalMatrix, chunk, false);
                 }
             }
         }
@@ -811,8 +811,8 @@ namespace PribeVio.Game
                     if (withMap.Params[i].material != null && withMap.Params[i].material.name.IndexOf("Flower", System.StringComparison.OrdinalIgnoreCase) >= 0) slot = i;
                 // The palette cell that each model's own texture already shows. Only "Flower_3"
                 // and "Flower_4" are shifted to other colours.
-                int model4 = model.name.StartsWith("Flower_3") ? 2 : model.name.StartsWith("Flower_4") ? 4 : -1;
-                if (slot < 0 || model4 < 0)
+                int ownCell = model.name.StartsWith("Flower_3") ? 2 : model.name.StartsWith("Flower_4") ? 4 : -1;
+                if (slot < 0 || ownCell < 0)
                 {
                     _decorDrawables.Add(withMap);
                     _plainsFlowerVariants.Add(new[] { withMap });
@@ -824,7 +824,7 @@ namespace PribeVio.Game
                     var material = new Material(withMap.Params[slot].material) { name = $"Fleur {model.name} {c}" };
                     // Moving the UVs from the model's own cell to the target cell. Flower_3 (cell
                     // 2) to cell 0 shifts by (-0.28, 0.30).
-                    var shift = FlowerCenters[coloris] - FlowerCenters[model4];
+                    var shift = FlowerCenters[coloris] - FlowerCenters[ownCell];
                     if (material.HasProperty("_BaseMap"))
                         material.SetTextureOffset("_BaseMap", material.GetTextureOffset("_BaseMap") + shift);
                     if (material.HasProperty("_MainTex"))

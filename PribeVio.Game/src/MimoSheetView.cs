@@ -171,11 +171,11 @@ namespace PribeVio.Game
             if (_mimo.HungryDays > 0 && _mimo.IsAdult)
             {
                 // Shows at least one day even when the count has reached or passed the limit.
-                var daysBeforeNeed = Mathf.Max(1, village.Settings.HungryDaysBeforeDeparture - _mimo.HungryDays);
+                var daysBeforeLeaving = Mathf.Max(1, village.Settings.HungryDaysBeforeDeparture - _mimo.HungryDays);
                 var before = GUI.contentColor;
                 GUI.contentColor = Bad;
                 GUILayout.Label($"A faim depuis {_mimo.HungryDays} {(_mimo.HungryDays > 1 ? "nuits" : "nuit")} : partira avec son " +
-                                $"foyer dans {daysBeforeNeed} {(daysBeforeNeed > 1 ? "jours" : "jour")}", _factor);
+                                $"foyer dans {daysBeforeLeaving} {(daysBeforeLeaving > 1 ? "jours" : "jour")}", _factor);
                 // Restores the color so the following labels are drawn normally.
                 GUI.contentColor = before;
             }

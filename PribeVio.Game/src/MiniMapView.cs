@@ -326,7 +326,7 @@ namespace PribeVio.Game
 
             // Screen y of the ring's inner edge at the top, less 2 units. Both triangles are
             // placed from it before the rotation is applied.
-            float outer = pivot.y - SeasonInner * _k - 2f;
+            float ringInnerTop = pivot.y - SeasonInner * _k - 2f;
 
             // L'index, couleur de la saison en cours : un triangle plein, cerclé de sombre.
             Color color = GUI.color;
@@ -334,11 +334,11 @@ namespace PribeVio.Game
             // The dark 22-unit triangle lies under the 15-unit coloured one. Both are centered on
             // the pivot's x, which leaves a dark rim of about 3.5 units, and the dark tip reaches
             // the ring's inner edge.
-            GUI.DrawTexture(new Rect(pivot.x - 11f * _k, outer - 20f * _k, LabelHeight * _k, LabelHeight * _k), _arrowTexture);
+            GUI.DrawTexture(new Rect(pivot.x - 11f * _k, ringInnerTop - 20f * _k, LabelHeight * _k, LabelHeight * _k), _arrowTexture);
             // The season is cast to an index, so Season values must stay 0 to 3 in spring, summer,
             // autumn, winter order.
             GUI.color = SeasonColors[(int)village.Season];
-            GUI.DrawTexture(new Rect(pivot.x - 7.5f * _k, outer - 17f * _k, 15f * _k, 15f * _k), _arrowTexture);
+            GUI.DrawTexture(new Rect(pivot.x - 7.5f * _k, ringInnerTop - 17f * _k, 15f * _k, 15f * _k), _arrowTexture);
             GUI.color = color;
             GUI.matrix = previous;
 

@@ -87,11 +87,11 @@ namespace PribeVio.Game
             {
                 // Le jour et la nuit se confondent dans la même
                 // playlist : changer d'heure ne coupe pas le morceau.
-                var wasDayOrNight = IsDayOrNight(_mood) && IsDayOrNight(mood);
+                var bothDayOrNight = IsDayOrNight(_mood) && IsDayOrNight(mood);
                 // The mood is updated even when the track keeps playing, so a later festival or
                 // winter change is compared against the real hour.
                 _mood = mood;
-                if (!wasDayOrNight)
+                if (!bothDayOrNight)
                 {
                     SwitchTo(PickClip(mood));
                 }

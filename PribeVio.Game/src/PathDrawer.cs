@@ -213,16 +213,16 @@ namespace PribeVio.Game
         {
             var sx = Math.Sign(to.X - from.X);
             var sy = Math.Sign(to.Y - from.Y);
-            var step = from;
+            var tile = from;
             while (true)
             {
                 // The result is ignored; the tiles come from the candidate list and were already
                 // checked against the same rule.
-                _village.TryPlacePath(step, Kind);
+                _village.TryPlacePath(tile, Kind);
                 // Stopping on equality relies on from and to sharing a row or column, otherwise
                 // the loop would never reach to.
-                if (step == to) break;
-                step = step.Offset(sx, sy);
+                if (tile == to) break;
+                tile = tile.Offset(sx, sy);
             }
         }
 

@@ -720,10 +720,10 @@ namespace PribeVio.Game
                 * Matrix4x4.Translate(pivot)
                 * Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, tilt ? HatTilt : 0f))
                 * Matrix4x4.Translate(-pivot);
-            Color saved2 = GUI.color;
+            Color savedColor = GUI.color;
             GUI.color = MimoView.HatColorAt(HatColorIndex());
             GUI.DrawTexture(hat, HatTexture);
-            GUI.color = saved2;
+            GUI.color = savedColor;
             GUI.matrix = saved;
         }
         private static Texture2D HatTexture

@@ -31,8 +31,8 @@ namespace PribeVio.Game
         private static Mesh Rounded(string name, float stretch)
         {
             // A capsule doubles the middle ring, giving one extra row of vertices.
-            var caps = stretch > 0f ? Rings + 2 : Rings + 1;
-            var vertices = new Vector3[caps * (Segments + 1)];
+            var rowCount = stretch > 0f ? Rings + 2 : Rings + 1;
+            var vertices = new Vector3[rowCount * (Segments + 1)];
             var normals = new Vector3[vertices.Length];
             var uvs = new Vector2[vertices.Length];
             var row = 0;
@@ -54,14 +54,14 @@ namespace PribeVio.Game
                         vertices[index] = new Vector3(unit.x * 0.5f, unit.y * 0.5f + offset, unit.z * 0.5f);
                         // The texture's V coordinate runs 1 to 0 from the top row to the bottom
                         // row, counting the doubled ring.
-                        uvs[index] = new Vector2((float)seg / Segments, 1f - (float)row / (caps - 1));
+                        uvs[index] = new Vector2((float)seg / Segments, 1f - (float)row / (rowCount - 1));
                     }
                     row++;
                 }
             }
 
             var triangles = new List<int>();
-            for (var ring = 0; ring < caps - 1; ring++)
+            for (var ring = 0; ring < rowCount - 1; ring++)
             {
                 for (var seg = 0; seg < Segments; seg++)
                 {
@@ -75,7 +75,7 @@ namespace PribeVio.Game
                     {
                         triangles.Add(a); triangles.Add(b); triangles.Add(d);
                     }
-                    if (ring != caps - 2)
+                    if (ring != rowCount - 2)
                     {
                         triangles.Add(a); triangles.Add(d); triangles.Add(c);
                     }

@@ -240,27 +240,27 @@ namespace PribeVio.Game
 
             // The panel takes the height the table needs; the graphs go below it when there
             // is room for them.
-            float doneHeight = bottom - top;
+            float freeHeight = bottom - top;
             // Without a bottom reserve the graphs are always shown; otherwise only when, after the
             // title, the text, every line at full height and the graph title, at least 70 px
             // remain for the graph.
-            bool wantChart = ReserveBottom <= 0f || doneHeight - 74f - 76f - _shown.Count * RowHeight - 34f >= MinChartHeight;
+            bool wantChart = ReserveBottom <= 0f || freeHeight - 74f - 76f - _shown.Count * RowHeight - 34f >= MinChartHeight;
             float extra = wantChart ? 104f : 0f; // the graph: legend + day graph + hours graph.
 
             // Lines are 30 high, compressed down to 24 when there are many; beyond that the
             // rows scroll.
-            float available = doneHeight - 74f - 76f - extra; // free height below the title row and above the rest.
+            float available = freeHeight - 74f - 76f - extra; // free height below the title row and above the rest.
             // Shares the free height between the lines, kept between 24 and 30 px; Max(1, …) keeps
             // the division defined.
             float panelRowHeight = Mathf.Clamp(available / Mathf.Max(1, _shown.Count), MinRowHeight, RowHeight);
             // The rows area shows at least three lines.
-            float maxPanel = Mathf.Min(_shown.Count * panelRowHeight, Mathf.Max(available, 3f * panelRowHeight)); // rows height.
+            float rowsHeight = Mathf.Min(_shown.Count * panelRowHeight, Mathf.Max(available, 3f * panelRowHeight));
             // The half-pixel margin keeps rounding from showing a scroll bar when the lines fit
             // exactly.
-            bool scrollable = _shown.Count * panelRowHeight > maxPanel + 0.5f;
+            bool scrollable = _shown.Count * panelRowHeight > rowsHeight + 0.5f;
 
-            float contentHeight = 74f + maxPanel + 76f;               // title, header, panel and text.
-            float chartHeight = Mathf.Clamp(doneHeight - contentHeight - 34f, MinChartHeight, MaxChartHeight); // it takes the height left.
+            float contentHeight = 74f + rowsHeight + 76f;               // title, header, panel and text.
+            float chartHeight = Mathf.Clamp(freeHeight - contentHeight - 34f, MinChartHeight, MaxChartHeight); // it takes the height left.
             float panelHeight = wantChart ? contentHeight + 34f + chartHeight : contentHeight;
 
             // Centered in the free space, but never above the top bar.
@@ -294,7 +294,7 @@ namespace PribeVio.Game
             }
 
             // The snowflake button: the seasons panel.
-            Color drawn = GUI.backgroundColor;
+            Color previousBackground = GUI.backgroundColor;
             GUI.backgroundColor = SnowButton;
             Rect snow = new Rect(card.xMax - 88f, y - 2f, 34f, 34f);
             // The seasons panel replaces this one; with no seasons panel the click does nothing.
@@ -304,12 +304,12 @@ namespace PribeVio.Game
                 _game.Seasons.Open();
             }
 
-            GUI.backgroundColor = drawn;
+            GUI.backgroundColor = previousBackground;
             GUI.DrawTexture(new Rect(snow.x + 5f, snow.y + 5f, 24f, 24f), UiTextures.Snowflake);
 
             // The page button of the warehouse icon: the stack of all the storages, by material.
-            Rect nextButton = new Rect(card.xMax - 130f, y - 2f, 34f, 34f);
-            if (GUI.Button(nextButton, GUIContent.none, _button) && _game.StoragePanel != null)
+            Rect storageButton = new Rect(card.xMax - 130f, y - 2f, 34f, 34f);
+            if (GUI.Button(storageButton, GUIContent.none, _button) && _game.StoragePanel != null)
             {
                 IsOpen = false;
                 _game.StoragePanel.Open();
@@ -318,11 +318,11 @@ namespace PribeVio.Game
             Texture2D warehouse = _icons.Get("warehouse");
             if (warehouse != null)
             {
-                GUI.DrawTexture(new Rect(nextButton.x + 3f, nextButton.y + 3f, 28f, 28f), warehouse);
+                GUI.DrawTexture(new Rect(storageButton.x + 3f, storageButton.y + 3f, 28f, 28f), warehouse);
             }
             else
             {
-                GUI.Label(nextButton, "E", _title);
+                GUI.Label(storageButton, "E", _title);
             }
 
             y += 40f;
@@ -338,7 +338,7 @@ namespace PribeVio.Game
             y += MinRowHeight;
 
             // Lines of the table — in a slim scroll bar when there are too many to show.
-            Rect rowsArea = new Rect(x - 6f, y, 860f, maxPanel);
+            Rect rowsArea = new Rect(x - 6f, y, 860f, rowsHeight);
             // Leaves 20 px for the vertical scroll bar so that the pause buttons are not hidden
             // under it.
             float rowsWidth = scrollable ? rowsArea.width - 20f : rowsArea.width;
@@ -372,14 +372,14 @@ namespace PribeVio.Game
                 // harvest the resource.
                 Rect pause = new Rect(rowsWidth - Columns[7] + 4f, r * panelRowHeight + 2f,
                     Columns[7] - 10f, panelRowHeight - 4f);
-                Color drawn2 = GUI.backgroundColor;
+                Color backgroundBeforePause = GUI.backgroundColor;
                 GUI.backgroundColor = paused ? PlayButton : PauseButton;
                 if (GUI.Button(pause, GUIContent.none, _button))
                 {
                     village.SetProductionPaused(resource, !paused);
                 }
 
-                GUI.backgroundColor = drawn2;
+                GUI.backgroundColor = backgroundBeforePause;
                 float glyph = Mathf.Min(pause.width, pause.height) - 6f;
                 GUI.DrawTexture(new Rect(pause.center.x - glyph * 0.5f, pause.center.y - glyph * 0.5f,
                     glyph, glyph), UiTextures.Speed(paused ? 1 : 0));
@@ -405,7 +405,7 @@ namespace PribeVio.Game
                 GUI.EndGroup();
             }
 
-            y += maxPanel;
+            y += rowsHeight;
 
             GUI.Label(new Rect(x, y + 2f, 848f, 72f),
                 "Par jour : <color=#2f7a35>+ récolté</color>, <color=#a8402e>- utilisé</color> (sorti des stockages : repas, chantiers), moyenne des 7 derniers jours "
@@ -423,13 +423,13 @@ namespace PribeVio.Game
 
             // Graphs of the chosen resource: day by day, and hour by hour.
             string name = GameTexts.Name(_resource.Id);
-            float gw = 416f;
-            GUI.Label(new Rect(x, y, gw, 20f), name + " : jour par jour", _header);
-            DrawLegend(x + gw, y);
-            GUI.Label(new Rect(x + gw + 16f, y, gw, 20f), name + " : récolte heure par heure (24 h)", _header);
+            float graphWidth = 416f;
+            GUI.Label(new Rect(x, y, graphWidth, 20f), name + " : jour par jour", _header);
+            DrawLegend(x + graphWidth, y);
+            GUI.Label(new Rect(x + graphWidth + 16f, y, graphWidth, 20f), name + " : récolte heure par heure (24 h)", _header);
             y += 22f;
-            DrawDays(village.Production, new Rect(x, y, gw, chartHeight));
-            DrawHours(village.Production, new Rect(x + gw + 16f, y, gw, chartHeight));
+            DrawDays(village.Production, new Rect(x, y, graphWidth, chartHeight));
+            DrawHours(village.Production, new Rect(x + graphWidth + 16f, y, graphWidth, chartHeight));
         }
 
         private void DrawRow(ResourceProduction line, float x, float y, float rowHeight)

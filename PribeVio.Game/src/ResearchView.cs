@@ -530,11 +530,11 @@ namespace PribeVio.Game
             float end = panel.xMax - 106f;
             if (current != null)
             {
-                float left2 = visuals + 320f;
-                float width = Mathf.Max(80f, end - 14f - left2);
-                GUI.Label(new Rect(left2, y - labelY, width, 20f),
+                float progressLeft = visuals + 320f;
+                float width = Mathf.Max(80f, end - 14f - progressLeft);
+                GUI.Label(new Rect(progressLeft, y - labelY, width, 20f),
                     "En cours : <b>" + GameTexts.ResearchName(current) + "</b>, encore " + GameTexts.Duration(village.ResearchTicksLeft), _small);
-                ProgressBar(new Rect(left2, y + 20f, width, 8f), village.ResearchProgress);
+                ProgressBar(new Rect(progressLeft, y + 20f, width, 8f), village.ResearchProgress);
             }
 
             if (Popups.CloseButton(new Rect(panel.xMax - 46f, y - 2f, 34f, 34f))) IsOpen = false;
@@ -688,15 +688,15 @@ namespace PribeVio.Game
             }
             // Last frame's positions are rebuilt from delta, so the zoom follows the change in
             // finger spread since the previous frame.
-            Vector2 before = first.screenPosition - first.delta;
-            Vector2 beforeSecond = second.screenPosition - second.delta;
-            float distance = Vector2.Distance(before, beforeSecond);
+            Vector2 firstBefore = first.screenPosition - first.delta;
+            Vector2 secondBefore = second.screenPosition - second.delta;
+            float previousSpread = Vector2.Distance(firstBefore, secondBefore);
             float spread = Vector2.Distance(first.screenPosition, second.screenPosition);
             Vector2 centre = UiBlocker.ScreenToGui((first.screenPosition + second.screenPosition) * 0.5f);
-            Vector2 previous = UiBlocker.ScreenToGui((before + beforeSecond) * 0.5f);
+            Vector2 previous = UiBlocker.ScreenToGui((firstBefore + secondBefore) * 0.5f);
             // Very close fingers are skipped to avoid dividing by a near-zero spread. Spreading
             // from 100 to 120 px multiplies the zoom by 1.2, still within the bounds.
-            if (distance > 1f && spread > 1f) ZoomAt(_zoom * spread / distance, centre);
+            if (previousSpread > 1f && spread > 1f) ZoomAt(_zoom * spread / previousSpread, centre);
             // Le milieu des deux doigts glisse aussi l'arbre.
             _scroll -= centre - previous;
             ClampScroll();
@@ -1069,8 +1069,8 @@ namespace PribeVio.Game
                 string[] names = new string[research.Required.Length];
                 for (int i = 0; i < names.Length; i++)
                 {
-                    bool needed = village.IsResearched(research.Required[i]);
-                    names[i] = needed ? "<color=#2e7d32>" + GameTexts.ResearchName(research.Required[i]) + " (faite)</color>"
+                    bool researched = village.IsResearched(research.Required[i]);
+                    names[i] = researched ? "<color=#2e7d32>" + GameTexts.ResearchName(research.Required[i]) + " (faite)</color>"
                         : "<color=#c0392b>" + GameTexts.ResearchName(research.Required[i]) + "</color>";
                 }
                 GUILayout.Label("<b>Demande</b>  " + string.Join(", ", names), _text);
@@ -1136,9 +1136,9 @@ namespace PribeVio.Game
         private void ExplainFirstResearch(ResearchDef research)
         {
             Village village = _game.Village;
-            List<string> available = new List<string>();
-            foreach (ResourceAmount cost in research.Cost) available.Add(GameTexts.Amount(cost.ResourceId, Mathf.RoundToInt(cost.Amount)));
-            string prices = string.Join(" et ", available);
+            List<string> costs = new List<string>();
+            foreach (ResourceAmount cost in research.Cost) costs.Add(GameTexts.Amount(cost.ResourceId, Mathf.RoundToInt(cost.Amount)));
+            string prices = string.Join(" et ", costs);
             _game.Dialog?.Show("Ta première recherche",
                 "« " + GameTexts.ResearchName(research) + " » est lancée !\n\n"
                 + "Une recherche coûte des <b>points de savoir</b>, que les lucioles de l'Arbre de vie t'offrent régulièrement, même jeu fermé. Elle demande souvent aussi des <b>ressources</b>, offertes à l'Arbre : ici "

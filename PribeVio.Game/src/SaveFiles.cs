@@ -411,8 +411,8 @@ namespace PribeVio.Game
             // sync.txt moved along with the folder, so it is removed after the move.
             fresh.ForgetSync();
             // The camera setting is copied to the new id; the old key is left in place.
-            var key = PlayerPrefs.GetString(GameBootstrap.CameraKeyFor(slot.Id), string.Empty);
-            if (key.Length > 0) PlayerPrefs.SetString(GameBootstrap.CameraKeyFor(fresh.Id), key);
+            var cameraSetting = PlayerPrefs.GetString(GameBootstrap.CameraKeyFor(slot.Id), string.Empty);
+            if (cameraSetting.Length > 0) PlayerPrefs.SetString(GameBootstrap.CameraKeyFor(fresh.Id), cameraSetting);
             if (PlayerPrefs.GetString(LastSlotKey, string.Empty) == slot.Id) PlayerPrefs.SetString(LastSlotKey, fresh.Id);
             PlayerPrefs.Save();
             return fresh;

@@ -111,12 +111,12 @@ namespace PribeVio.Game
             var settings = village.Settings;
             // Adds the fractional day: day 2 at hour 12 gives 2.5.
             var dayOfSeason = village.DayOfSeason + _game.SmoothHour / 24f;
-            var dayIndex = Mathf.Max(1, settings.SeasonLengthDays);
+            var seasonLength = Mathf.Max(1, settings.SeasonLengthDays);
             var season = village.Season;
 
             // Rescales onto a 7-day season. Example: a 14-day season at day 7 gives 3.5. The Max
             // of 1 avoids a division by zero.
-            var timeInSeason = dayOfSeason * 7f / dayIndex;
+            var timeInSeason = dayOfSeason * 7f / seasonLength;
 
             LeafDrop = season switch
             {

@@ -228,11 +228,11 @@ namespace PribeVio.Game
             GUI.Label(new Rect(left, top, 728f, 48f), Summary(village, report), _small);
             top += 50f;
 
-            var x2 = left;
+            var headerX = left;
             for (var i = 0; i < Headers.Length; i++)
             {
-                GUI.Label(new Rect(x2, top, Columns[i], 22f), Headers[i], _header);
-                x2 += Columns[i];
+                GUI.Label(new Rect(headerX, top, Columns[i], 22f), Headers[i], _header);
+                headerX += Columns[i];
             }
 
             top += 26f;

@@ -3,7 +3,6 @@ using System.Globalization;
 using PribeVio.Simulation;
 using PribeVio.Simulation.Data;
 using UnityEngine;
-using SD = PribeVio.Simulation.Data;
 
 namespace PribeVio.Game
 {
@@ -29,7 +28,7 @@ namespace PribeVio.Game
         private readonly DragScroll _drag = new DragScroll();
         private Vector2 _scroll;
         private float _nextEstimate;
-        private readonly List<SD.ResourceDef> _foods = new List<SD.ResourceDef>();
+        private readonly List<ResourceDef> _foods = new List<ResourceDef>();
         /// <summary>
         /// One row per entry of _foods, with one value per season. Rows are reused and never
         /// removed, so there can be more arrays than foods, and only the first _foods.Count are
@@ -316,20 +315,20 @@ namespace PribeVio.Game
             float stockedCharcoal = village.StockedHeatingWood - village.StockedInStorages(village.Definitions.Resource(Wood));
             // Converts wood-equivalent back into charcoal pieces. The zero check keeps a zero
             // setting from dividing by zero.
-            float marketNights = village.Settings.CharcoalHeatingWood > 0f
+            float marketCharcoal = village.Settings.CharcoalHeatingWood > 0f
                 ? stockedCharcoal / village.Settings.CharcoalHeatingWood
                 : 0f;
             float heatedNights = village.WinterWoodNights;
             // Green when the nights cover the need, amber from half of it, red below that.
-            string mood = heatedNights >= need ? "#2e7d32" : heatedNights >= need * 0.5f ? "#c77a00" : "#c0392b";
+            string color = heatedNights >= need ? "#2e7d32" : heatedNights >= need * 0.5f ? "#c77a00" : "#c0392b";
             string verdict = heatedNights >= need
                 ? (village.IsWinter ? "de quoi finir l'hiver." : "de quoi passer tout l'hiver.")
                 : "de quoi chauffer " + Mathf.FloorToInt(heatedNights) + " nuits sur " + need + " : coupe encore du bois.";
             return rule + " Le village en brûlera <b>" + Number(perNight) + "</b> par nuit, soit <b>" + Number(perNight * need) + "</b> pour " +
                    (village.IsWinter ? "la fin de l'hiver" : "tout l'hiver") +
                    ". Tes stockages en ont " + Mathf.FloorToInt(stockedWood) +
-                   (marketNights >= 1f ? ", et tes marchés " + Mathf.FloorToInt(marketNights) + " charbon" + (marketNights >= 2f ? "s" : "") : "") +
-                   " : <color=" + mood + ">" + verdict + "</color>";
+                   (marketCharcoal >= 1f ? ", et tes marchés " + Mathf.FloorToInt(marketCharcoal) + " charbon" + (marketCharcoal >= 2f ? "s" : "") : "") +
+                   " : <color=" + color + ">" + verdict + "</color>";
         }
 
         // --- The numbers ----------------------------------------------------------------

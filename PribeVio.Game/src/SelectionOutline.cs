@@ -141,12 +141,12 @@ namespace PribeVio.Game
                     if (tiles.Contains(tile.Offset(DirX[d], DirY[d])))
                         continue;
                     // Each edge is bent and tilted like the ground under it (see WorldSpace).
-                    Vector3 walk = WorldSpace.FlatTileCenter(tile, 0f) + new Vector3(DirX[d] * 0.5f, 0f, DirY[d] * 0.5f);
+                    Vector3 edgeCenter = WorldSpace.FlatTileCenter(tile, 0f) + new Vector3(DirX[d] * 0.5f, 0f, DirY[d] * 0.5f);
                     // Edges along X are turned 90° so the long side of the cube runs along the
                     // tile border.
                     Quaternion turn = DirX[d] != 0 ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.identity;
-                    Vector3 at = WorldSpace.Bend(walk + new Vector3(0f, lift, 0f));
-                    into.Add(Matrix4x4.TRS(at, WorldSpace.Tilt(walk) * turn,
+                    Vector3 at = WorldSpace.Bend(edgeCenter + new Vector3(0f, lift, 0f));
+                    into.Add(Matrix4x4.TRS(at, WorldSpace.Tilt(edgeCenter) * turn,
                         new Vector3(1f + thickness, 0.05f, thickness)));
                 }
             }

@@ -288,15 +288,15 @@ namespace PribeVio.Game
         {
             float u = k / 2f;
             Material alabaster = colored(new Color(0.80f, 0.78f, 0.74f));
-            Material step = colored(new Color(0.72f, 0.30f, 0.20f));
+            Material ringMaterial = colored(new Color(0.72f, 0.30f, 0.20f));
             Material glass = colored(new Color(0.62f, 0.80f, 0.92f));
             Material bronze = colored(Bronze);
             // Socle d'albâtre, puis la tour ronde.
             Part(r, PrimitiveType.Cube, alabaster, new Vector3(0f, 0.06f * u, 0f), new Vector3(1.7f, 0.12f, 1.7f) * u);
             Part(r, PrimitiveType.Cylinder, alabaster, new Vector3(0f, 0.6f * u, 0f), new Vector3(0.95f, 0.5f, 0.95f) * u);
             // Deux anneaux de terre cuite.
-            Part(r, PrimitiveType.Cylinder, step, new Vector3(0f, 0.45f * u, 0f), new Vector3(0.98f, 0.04f, 0.98f) * u);
-            Part(r, PrimitiveType.Cylinder, step, new Vector3(0f, 1.08f * u, 0f), new Vector3(1.02f, 0.04f, 1.02f) * u);
+            Part(r, PrimitiveType.Cylinder, ringMaterial, new Vector3(0f, 0.45f * u, 0f), new Vector3(0.98f, 0.04f, 0.98f) * u);
+            Part(r, PrimitiveType.Cylinder, ringMaterial, new Vector3(0f, 1.08f * u, 0f), new Vector3(1.02f, 0.04f, 1.02f) * u);
             // Le dôme de verre.
             Part(r, PrimitiveType.Sphere, glass, new Vector3(0f, 1.12f * u, 0f), new Vector3(0.95f, 0.8f, 0.95f) * u);
             // La porte : un rectangle de bois dans le mur.

@@ -169,17 +169,17 @@ namespace PribeVio.Game
             float illumination = Sim.Sky.Illumination(moon, hours);
             // Moon light strength grows with height and phase. Example: elevation 0.2 and
             // illumination 0.5 give clamp01(0.6) * (0.35 + 0.325) ≈ 0.41, before night is applied.
-            float height = Mathf.Clamp01(Sim.Sky.Elevation(moonAngle) * 3f) * (0.35f + 0.65f * illumination);
+            float strength = Mathf.Clamp01(Sim.Sky.Elevation(moonAngle) * 3f) * (0.35f + 0.65f * illumination);
 
             disc.GetPropertyBlock(_block);
             _block.SetColor(BaseColor, disc.sharedMaterial.GetColor(BaseColor) * Mathf.Lerp(0.35f, 1.2f, illumination));
             disc.SetPropertyBlock(_block);
 
             light.transform.rotation = rotation;
-            light.intensity = 0.55f * height * night;
+            light.intensity = 0.55f * strength * night;
             // The return value adds this moon's tint to the night ambient, so a hidden or faint
             // moon adds little colour.
-            return height * night;
+            return strength * night;
         }
 
         private void Place(Transform body, Quaternion rotation)

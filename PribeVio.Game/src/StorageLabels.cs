@@ -57,7 +57,7 @@ namespace PribeVio.Game
         // gardent leurs étiquettes.
         private const float FarDistance = 34f;
 
-        private readonly List<(Rect, Building)> _slotRects = new List<(Rect, Building)>();
+        private readonly List<(Rect, Building)> _hitRects = new List<(Rect, Building)>();
         private readonly List<int> _shownTypes = new List<int>();
         private GameBootstrap _game;
         private Camera _camera;
@@ -88,19 +88,19 @@ namespace PribeVio.Game
             // Labels only register hit rects while they are drawn, so an empty list means nothing
             // on screen can be tapped and the input checks are skipped. The list is rebuilt on
             // each Repaint in OnGUI, so a tap is tested against the rects of the last frame drawn.
-            if (_slotRects.Count == 0 || !TryGetTap(out Vector2 start, out Vector2 end)) return;
+            if (_hitRects.Count == 0 || !TryGetTap(out Vector2 start, out Vector2 end)) return;
             // A tap that starts or ends over a UI panel belongs to that panel, even if a label
             // lies underneath it.
             if (UiBlocker.ContainsPanel(start) || UiBlocker.ContainsPanel(end)) return;
             Vector2 guiStart = UiBlocker.ScreenToGui(start);
             Vector2 guiEnd = UiBlocker.ScreenToGui(end);
-            for (int i = 0; i < _slotRects.Count; i++)
+            for (int i = 0; i < _hitRects.Count; i++)
             {
                 // Both the press point and the release point must fall inside the same rect. A
                 // drag that starts on one label and ends on another opens neither.
-                if (!_slotRects[i].Item1.Contains(guiStart) || !_slotRects[i].Item1.Contains(guiEnd)) continue;
+                if (!_hitRects[i].Item1.Contains(guiStart) || !_hitRects[i].Item1.Contains(guiEnd)) continue;
                 if (_build == null) _build = FindAnyObjectByType<BuildController>();
-                _build?.Inspect(_slotRects[i].Item2);
+                _build?.Inspect(_hitRects[i].Item2);
                 return;
             }
         }
@@ -152,7 +152,7 @@ namespace PribeVio.Game
 
             // Stale rects from the previous frame are dropped. A building whose label is now
             // hidden must not stay tappable.
-            _slotRects.Clear();
+            _hitRects.Clear();
             // GUI.skin can only be read inside OnGUI, so the styles are built lazily on the first
             // Repaint rather than in Initialize.
             if (_style == null)
@@ -280,7 +280,7 @@ namespace PribeVio.Game
                             // The hit rect extends 8 px past the box on every side, so a small
                             // label is easier to tap.
                             Rect hit = new Rect(rect.x - 8, rect.y - 8, rect.width + 16, rect.height + 16);
-                            _slotRects.Add((hit, building));
+                            _hitRects.Add((hit, building));
                             UiBlocker.RegisterWorldLabel(rect);
                         }
                     }
@@ -524,7 +524,7 @@ namespace PribeVio.Game
             // rows are drawn.
             if (Hidden(hit)) return;
             // Cible généreuse : les cases sont la porte d'entrée du menu d'embauche.
-            _slotRects.Add((new Rect(hit.x - 8, hit.y - 8, hit.width + 16, hit.height + 16), building));
+            _hitRects.Add((new Rect(hit.x - 8, hit.y - 8, hit.width + 16, hit.height + 16), building));
             UiBlocker.RegisterWorldLabel(hit);
             for (int i = 0; i < slots; i++)
             {

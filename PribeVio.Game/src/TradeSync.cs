@@ -61,13 +61,13 @@ namespace PribeVio.Game
             // The short round (parcels only) is used when the village has no trades, the market
             // panel is closed and there is no landing platform, so the market list is not fetched
             // for nobody.
-            bool slow = village.Trades.Count == 0 && (_game.MarketPanel == null || !_game.MarketPanel.IsOpen) &&
+            bool parcelsOnly = village.Trades.Count == 0 && (_game.MarketPanel == null || !_game.MarketPanel.IsOpen) &&
                 !village.HasLandingPlatform;
             // The next round is scheduled before the account check, so a missing account is
             // reported at most once per period instead of every frame.
             _next = Time.unscaledTime + Period;
             if (!PlayerProfile.HasAccount) { Problem = "Le marché demande un compte (le nom du joueur, sur l'écran titre)."; return; }
-            StartCoroutine(Run(_game.Slot.Id, village, slow));
+            StartCoroutine(Run(_game.Slot.Id, village, parcelsOnly));
         }
 
         private IEnumerator Run(string slot, Village village, bool parcelsOnly)

@@ -175,8 +175,8 @@ namespace PribeVio.Game
                 float p = up ? v : 1 - v;
                 // Half-width shrinks from 0.36 at the base to 0 at the tip, making a filled
                 // triangle.
-                float line = Mathf.Lerp(.36f, 0f, Mathf.InverseLerp(.2f, .8f, p));
-                float alpha = Mathf.Clamp01((line - Mathf.Abs(u - .5f)) * Size * 0.5f)
+                float halfWidth = Mathf.Lerp(.36f, 0f, Mathf.InverseLerp(.2f, .8f, p));
+                float alpha = Mathf.Clamp01((halfWidth - Mathf.Abs(u - .5f)) * Size * 0.5f)
                               * Mathf.Clamp01((p - .2f) * Size) * Mathf.Clamp01((.8f - p) * Size);
                 return new Color(1, 1, 1, alpha);
             });
@@ -188,9 +188,9 @@ namespace PribeVio.Game
             float dx = u - .5f, dy = v - .5f, d = Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy));
             if (d > .47f) return Clear;
             if (d > .41f) return new Color(.12f, .35f, .12f, 1); // le cerne sombre
-            bool tip = Mathf.Abs(dx) < .07f && dy > -.3f && dy < .08f;
+            bool shaft = Mathf.Abs(dx) < .07f && dy > -.3f && dy < .08f;
             bool head = dy >= .02f && dy < .32f && Mathf.Abs(dx) < (.32f - dy) * .95f;
-            return tip || head ? Color.white : new Color(.30f, .68f, .24f, 1);
+            return shaft || head ? Color.white : new Color(.30f, .68f, .24f, 1);
         });
         /// <summary>Une flèche blanche en diagonale sur un carré ambre cerné de sombre.</summary>
         public static Texture2D Tired => _tired != null ? _tired : _tired = Draw((u, v) =>
@@ -202,8 +202,8 @@ namespace PribeVio.Game
             float p = (dx - dy) * .70710677f, q = Mathf.Abs((dx + dy) * .70710677f); // position le long de la diagonale et écart à elle
             // A shaft along the diagonal, followed by a triangular head that narrows towards the
             // upper right corner.
-            bool hand = p > -.34f && p < .1f && q < .05f || p >= .06f && p < .34f && q < (.34f - p) * .62f;
-            return hand ? Color.white : amber;
+            bool arrow = p > -.34f && p < .1f && q < .05f || p >= .06f && p < .34f && q < (.34f - p) * .62f;
+            return arrow ? Color.white : amber;
         });
         /// <summary>Une coche nette, deux branches : la case cochée.</summary>
         public static Texture2D Check => _check != null ? _check : _check = Draw((u, v) =>

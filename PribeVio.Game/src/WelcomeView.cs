@@ -438,10 +438,10 @@ namespace PribeVio.Game
             // The bottom bar hides behind the bottom sheet. If it was hidden before the pages
             // opened, it stays hidden everywhere except on the build bar page, which has to show
             // it.
-            bool belowFocus = SpeaksFromBelow(current.Focus) || (_bottomHiddenBefore && current.Focus != Focus.BuildBar);
-            if (BottomBar.IsHidden != belowFocus)
+            bool hideBottomBar = SpeaksFromBelow(current.Focus) || (_bottomHiddenBefore && current.Focus != Focus.BuildBar);
+            if (BottomBar.IsHidden != hideBottomBar)
             {
-                BottomBar.SetHidden(belowFocus);
+                BottomBar.SetHidden(hideBottomBar);
             }
 
             if (current.Festival)
@@ -929,13 +929,13 @@ namespace PribeVio.Game
             }
 
             float textLeft = portraitFrame.xMax + 16f;
-            float textWidth2 = panel.xMax - 20f - textLeft;
+            float columnWidth = panel.xMax - 20f - textLeft;
             // The speaker is the first villager, or "Mimo" in an empty village, matching the name
             // used in the texts.
             string speaker = _game.Village.Evtador.Count > 0 ? _game.Village.Evtador[0].Name : "Mimo";
-            GUI.Label(new Rect(textLeft, portraitFrame.y + HandLabelHeight, textWidth2, 24f), speaker, _nameStyle);
-            GUI.Label(new Rect(textLeft, portraitFrame.y + 56f, textWidth2, 80f), page.Title, _titleStyle);
-            GUI.Label(new Rect(textLeft, portraitFrame.yMax - 22f, textWidth2, 20f), string.Format("{0} / {1}", _page + 1, _pages.Length), _nameStyle);
+            GUI.Label(new Rect(textLeft, portraitFrame.y + HandLabelHeight, columnWidth, 24f), speaker, _nameStyle);
+            GUI.Label(new Rect(textLeft, portraitFrame.y + 56f, columnWidth, 80f), page.Title, _titleStyle);
+            GUI.Label(new Rect(textLeft, portraitFrame.yMax - 22f, columnWidth, 20f), string.Format("{0} / {1}", _page + 1, _pages.Length), _nameStyle);
             float y = portraitFrame.yMax + 14f;
             GUI.Label(new Rect(panel.x + 20f, y, textWidth, textHeight), page.Text, _textStyle);
             y += textHeight + 18f;
@@ -991,31 +991,31 @@ namespace PribeVio.Game
             }
 
             float left = portraitFrame.xMax + 16f;
-            float top2 = panel.y + 16f;
+            float columnY = panel.y + 16f;
             string speaker = _game.Village.Evtador.Count > 0 ? _game.Village.Evtador[0].Name : "Mimo";
-            GUI.Label(new Rect(left, top2, textWidth, 22f), string.Format("{0} · {1} / {2}", speaker, _page + 1, _pages.Length), _nameStyle);
-            top2 += 22f;
-            GUI.Label(new Rect(left, top2, textWidth, titleHeight), page.Title, _titleStyle);
-            top2 += titleHeight + 6f;
-            GUI.Label(new Rect(left, top2, textWidth, textHeight), page.Text, _textStyle);
-            top2 += textHeight + 12f;
+            GUI.Label(new Rect(left, columnY, textWidth, 22f), string.Format("{0} · {1} / {2}", speaker, _page + 1, _pages.Length), _nameStyle);
+            columnY += 22f;
+            GUI.Label(new Rect(left, columnY, textWidth, titleHeight), page.Title, _titleStyle);
+            columnY += titleHeight + 6f;
+            GUI.Label(new Rect(left, columnY, textWidth, textHeight), page.Text, _textStyle);
+            columnY += textHeight + 12f;
             if (page.AskName)
             {
                 GUI.SetNextControlName("WelcomeName");
-                _nameInput = GUI.TextField(new Rect(left, top2, textWidth, NameRowHeight), _nameInput ?? string.Empty, 20, _field);
-                top2 += NameRowHeight + 10f;
+                _nameInput = GUI.TextField(new Rect(left, columnY, textWidth, NameRowHeight), _nameInput ?? string.Empty, 20, _field);
+                columnY += NameRowHeight + 10f;
             }
 
             if (page.AskHand)
             {
-                GUI.Label(new Rect(left, top2, textWidth, HandLabelHeight), "Es-tu droitier ou gaucher ?", _textStyle);
-                top2 += HandLabelHeight;
-                DrawHandChoice(new Rect(left, top2, textWidth, ButtonHeight));
-                top2 += 54f;
+                GUI.Label(new Rect(left, columnY, textWidth, HandLabelHeight), "Es-tu droitier ou gaucher ?", _textStyle);
+                columnY += HandLabelHeight;
+                DrawHandChoice(new Rect(left, columnY, textWidth, ButtonHeight));
+                columnY += 54f;
             }
 
             // The buttons are pinned to the card's bottom edge, unless the content runs lower.
-            DrawButtons(new Rect(left, Mathf.Max(top2, panel.yMax - 16f - ButtonHeight), textWidth, ButtonHeight), false);
+            DrawButtons(new Rect(left, Mathf.Max(columnY, panel.yMax - 16f - ButtonHeight), textWidth, ButtonHeight), false);
         }
 
         /// <summary>

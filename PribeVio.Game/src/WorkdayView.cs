@@ -64,14 +64,14 @@ namespace PribeVio.Game
 
             Village village = _game.Village;
             SimulationSettings s = village.Settings;
-            float scale = UiBlocker.Width;
+            float screenWidth = UiBlocker.Width;
             float top = 76f;
             // Room between the top margin and the build bar at the bottom, minus an 8 px gap.
-            float bottom = UiBlocker.Height - BuildController.ReservedHeight - 8f - top;
+            float availableHeight = UiBlocker.Height - BuildController.ReservedHeight - 8f - top;
             // A panel taller than the room left on screen is cut to fit,
             // with a scroll bar.
-            Rect panel = new Rect(scale - Width - 12f, top, Width,
-                Mathf.Min(Height, bottom));
+            Rect panel = new Rect(screenWidth - Width - 12f, top, Width,
+                Mathf.Min(Height, availableHeight));
             // Registered so clicks inside the panel don't reach the world behind.
             UiBlocker.Register(panel);
 
@@ -186,7 +186,7 @@ namespace PribeVio.Game
             // Decides which of three messages shows: no fatigue, tired in the evening, or no
             // recovery at all when energy reaches 0.
             float lowest = s.LowestEnergyAtHome();
-            string onest = lowest >= s.TiredBelowEnergy
+            string outlook = lowest >= s.TiredBelowEnergy
                 ? $"Avec cette journée, un mimo qui dort chez lui garde au moins {Mathf.RoundToInt(lowest * 100f)} % d'énergie : pas de fatigue."
                 : lowest > 0f
                     ? $"<color=#9a3412>Avec cette journée, un mimo qui dort chez lui descend à {Mathf.RoundToInt(lowest * 100f)} % d'énergie le soir : il finira fatigué.</color>"
@@ -201,7 +201,7 @@ namespace PribeVio.Game
                 1 => "1 mimo est fatigué en ce moment.",
                 _ => $"{tiredNow} evtador sont fatigués en ce moment.",
             };
-            GUI.Label(new Rect(area.x, y, area.width, 56f), onest + " " + now, _small);
+            GUI.Label(new Rect(area.x, y, area.width, 56f), outlook + " " + now, _small);
         }
 
         void DrawDay(Rect strip, SimulationSettings settings)

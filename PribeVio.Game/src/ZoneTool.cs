@@ -241,11 +241,11 @@ namespace PribeVio.Game
             int count = village.ZoneSummary(_building, _summary);
             float height = 196f + _summary.Count * 22f + (_note != null ? 36f : 0f);
             float screenW = UiBlocker.Width, screenH = UiBlocker.Height;
-            float topY = screenH - BuildController.ReservedHeight - 8f;
+            float bottomY = screenH - BuildController.ReservedHeight - 8f;
             // The panel height is capped so its top stays at least 82 units below the top of the
             // screen; the bottom sits 8 units above the reserved build bar.
-            height = Mathf.Min(height, topY - 82f);
-            var rect = new Rect(screenW - Width - 10f, topY - height, Width, height);
+            height = Mathf.Min(height, bottomY - 82f);
+            var rect = new Rect(screenW - Width - 10f, bottomY - height, Width, height);
             // The registered rect makes presses on the panel go to the buttons instead of starting
             // a drag.
             UiBlocker.Register(rect);

@@ -718,8 +718,8 @@ namespace PribeVio.Simulation
                 return stored != null && half == 0 && index < stored.TypeSlotCount ? stored.TypeAt(index) : null;
             }
 
-            int resource = Def.StockResourceIndex(index, half);
-            return resource < 0 ? null : Def.StockResources[resource];
+            int resourceIndex = Def.StockResourceIndex(index, half);
+            return resourceIndex < 0 ? null : Def.StockResources[resourceIndex];
         }
 
         public bool IsSplitStockCell(int index) => index < Def.SplitStockCells;

@@ -12,10 +12,10 @@ namespace PribeVio.Simulation {
 
         /// <summary>Appends village summary, notable buildings, and evtador.</summary>
         public static void AppendSnapshot(Village village, StringBuilder into) {
-            GameClock c = village.Clock;
+            GameClock clock = village.Clock;
             // Invariant culture keeps decimal points stable whatever the machine's locale is.
-            into.Append("=== jour ").Append(c.Day).Append(' ').Append(((int)c.HourOfDay).ToString("00", Invariant)).Append('h')
-                .Append(" | tick ").Append(c.Tick)
+            into.Append("=== jour ").Append(clock.Day).Append(' ').Append(((int)clock.HourOfDay).ToString("00", Invariant)).Append('h')
+                .Append(" | tick ").Append(clock.Tick)
                 .Append(" | ").Append(village.Season)
                 .Append(" | evtador ").Append(village.Population)
                 .Append(" | réserve ").Append(village.FoodReserveDays > 999f ? "illimitée" : village.FoodReserveDays.ToString("0.0", Invariant) + " j")
@@ -24,9 +24,9 @@ namespace PribeVio.Simulation {
             into.Append("stocks |");
             IReadOnlyList<ResourceDef> resources = village.Definitions.Resources;
             for (int i = 0; i < resources.Count; i++) {
-                float a = village.Stockpile.Get(resources[i]);
+                float amount = village.Stockpile.Get(resources[i]);
                 // Hides stocks under 0.05, which would otherwise print as 0 with the "0.#" format.
-                if (a >= 0.05f) into.Append(' ').Append(resources[i].Id).Append(' ').Append(a.ToString("0.#", Invariant));
+                if (amount >= 0.05f) into.Append(' ').Append(resources[i].Id).Append(' ').Append(amount.ToString("0.#", Invariant));
             }
             // Repas comptés sur tous les entrepôts.
             int meals = 0, diners = 0;
@@ -36,52 +36,52 @@ namespace PribeVio.Simulation {
                 .Append('\n');
 
             // Bâtiments notables : plein, à court, pas chauffé ou sans puits.
-            IReadOnlyList<Building> bl = village.Buildings;
+            IReadOnlyList<Building> buildings = village.Buildings;
             bool winter = village.Season == Season.Winter;
-            for (int b = 0; b < bl.Count; b++) {
-                Building bd = bl[b];
+            for (int b = 0; b < buildings.Count; b++) {
+                Building building = buildings[b];
                 // A house counts as cold in winter only when occupied and not heated on the
                 // current day.
-                bool cold = winter && bd.Def.HousingCapacity > 0 && bd.Residents.Count > 0 && bd.HeatedDay != c.Day;
+                bool cold = winter && building.Def.HousingCapacity > 0 && building.Residents.Count > 0 && building.HeatedDay != clock.Day;
                 // Only crop farms that already have fields are flagged for lacking water.
-                bool dry = bd.Def.Farm != null && bd.FarmKind == FarmKind.Crops && bd.Fields.Count > 0 && !bd.HasWater;
+                bool dry = building.Def.Farm != null && building.FarmKind == FarmKind.Crops && building.Fields.Count > 0 && !building.HasWater;
                 // Buildings with none of the four problems are left out of the dump.
-                if (!bd.IsOutOfRoom && !bd.IsLackingResources && !cold && !dry) continue;
-                into.Append("alerte | ").Append(bd.Def.Id).Append('#').Append(bd.Id)
-                    .Append(" @").Append(bd.Origin.X).Append(',').Append(bd.Origin.Y);
-                if (bd.IsOutOfRoom) into.Append(bd.IsWaitingForCarriers ? " | plein (attend les employés de l'entrepôt)" : " | plein");
-                if (bd.IsLackingResources) into.Append(" | à court");
+                if (!building.IsOutOfRoom && !building.IsLackingResources && !cold && !dry) continue;
+                into.Append("alerte | ").Append(building.Def.Id).Append('#').Append(building.Id)
+                    .Append(" @").Append(building.Origin.X).Append(',').Append(building.Origin.Y);
+                if (building.IsOutOfRoom) into.Append(building.IsWaitingForCarriers ? " | plein (attend les employés de l'entrepôt)" : " | plein");
+                if (building.IsLackingResources) into.Append(" | à court");
                 if (cold) into.Append(" | pas chauffée");
                 if (dry) into.Append(" | sans puits");
-                if (bd.Storage != null) into.Append(" | stock ").Append(bd.Storage.Total.ToString("0.#", Invariant)).Append('/').Append(bd.Storage.Capacity.ToString("0", Invariant));
-                into.Append(" | travailleurs ").Append(bd.Workers.Count).Append('\n');
+                if (building.Storage != null) into.Append(" | stock ").Append(building.Storage.Total.ToString("0.#", Invariant)).Append('/').Append(building.Storage.Capacity.ToString("0", Invariant));
+                into.Append(" | travailleurs ").Append(building.Workers.Count).Append('\n');
             }
-            IReadOnlyList<Mimo> ml = village.Evtador;
-            for (int m = 0; m < ml.Count; m++) {
-                Mimo mm = ml[m];
+            IReadOnlyList<Mimo> evtador = village.Evtador;
+            for (int m = 0; m < evtador.Count; m++) {
+                Mimo mimo = evtador[m];
                 Building at;
                 ResourceDef extra;
                 // GetDoing also reports the building the mimo is at and a related resource through
                 // the out parameters.
-                MimoDoing doing = MimoQueries.GetDoing(village, mm, out at, out extra);
-                into.Append("mimo | ").Append(mm.Name).Append('#').Append(mm.Id)
-                    .Append(" | ").Append(mm.IsAdult ? "adulte" : "enfant")
-                    .Append(" | ").Append(mm.Activity).Append('/').Append(doing)
-                    .Append(" | case ").Append(mm.Tile.X).Append(',').Append(mm.Tile.Y);
-                if (mm.IsMoving) into.Append(" -> ").Append(mm.Destination.X).Append(',').Append(mm.Destination.Y).Append(mm.IsDestinationUnreachable ? " (inaccessible)" : string.Empty);
-                into.Append(" | sat ").Append(mm.Satiety.ToString("0.00", Invariant))
-                    .Append(" | énergie ").Append(mm.Energy.ToString("0.00", Invariant))
-                    .Append(" | humeur ").Append(mm.Happiness.ToString("0.00", Invariant));
-                if (mm.Workplace != null) into.Append(" | travail ").Append(mm.Workplace.Def.Id).Append('#').Append(mm.Workplace.Id);
-                if (at != null && at != mm.Workplace) into.Append(" | lieu ").Append(at.Def.Id).Append('#').Append(at.Id);
+                MimoDoing doing = MimoQueries.GetDoing(village, mimo, out at, out extra);
+                into.Append("mimo | ").Append(mimo.Name).Append('#').Append(mimo.Id)
+                    .Append(" | ").Append(mimo.IsAdult ? "adulte" : "enfant")
+                    .Append(" | ").Append(mimo.Activity).Append('/').Append(doing)
+                    .Append(" | case ").Append(mimo.Tile.X).Append(',').Append(mimo.Tile.Y);
+                if (mimo.IsMoving) into.Append(" -> ").Append(mimo.Destination.X).Append(',').Append(mimo.Destination.Y).Append(mimo.IsDestinationUnreachable ? " (inaccessible)" : string.Empty);
+                into.Append(" | sat ").Append(mimo.Satiety.ToString("0.00", Invariant))
+                    .Append(" | énergie ").Append(mimo.Energy.ToString("0.00", Invariant))
+                    .Append(" | humeur ").Append(mimo.Happiness.ToString("0.00", Invariant));
+                if (mimo.Workplace != null) into.Append(" | travail ").Append(mimo.Workplace.Def.Id).Append('#').Append(mimo.Workplace.Id);
+                if (at != null && at != mimo.Workplace) into.Append(" | lieu ").Append(at.Def.Id).Append('#').Append(at.Id);
                 // A carried load is shown in preference to the resource from GetDoing; both never
                 // print together.
-                if (mm.CarriedAmount > 0f && mm.CarriedResource != null) into.Append(" | porte ").Append(mm.CarriedResource.Id).Append(' ').Append(mm.CarriedAmount.ToString("0.#", Invariant));
+                if (mimo.CarriedAmount > 0f && mimo.CarriedResource != null) into.Append(" | porte ").Append(mimo.CarriedResource.Id).Append(' ').Append(mimo.CarriedAmount.ToString("0.#", Invariant));
                 else if (extra != null) into.Append(" | ressource ").Append(extra.Id);
-                if (mm.IsWaitingForFood) into.Append(" | ATTEND À MANGER");
-                if (mm.IsShivering) into.Append(" | a froid");
-                if (mm.IsTired) into.Append(" | FATIGUÉ"); else if (mm.LowEnergyDays > 0) into.Append(" | jours épuisés ").Append(mm.LowEnergyDays);
-                if (mm.IsBored) into.Append(" | s'ennuie ").Append(mm.Boredom.ToString("0.00", Invariant));
+                if (mimo.IsWaitingForFood) into.Append(" | ATTEND À MANGER");
+                if (mimo.IsShivering) into.Append(" | a froid");
+                if (mimo.IsTired) into.Append(" | FATIGUÉ"); else if (mimo.LowEnergyDays > 0) into.Append(" | jours épuisés ").Append(mimo.LowEnergyDays);
+                if (mimo.IsBored) into.Append(" | s'ennuie ").Append(mimo.Boredom.ToString("0.00", Invariant));
                 into.Append('\n');
             }
         }

@@ -188,12 +188,12 @@ namespace PribeVio.Simulation {
             if (research != null && !_village.IsResearched(research) && _village.CurrentResearch != research) {
                 for (int c = 0; c < research.Cost.Length; c++) _missing[definitions.Resource(research.Cost[c].ResourceId).Index] += research.Cost[c].Amount;
             }
-            Stockpile crate = _village.Stockpile;
+            Stockpile stockpile = _village.Stockpile;
             IReadOnlyList<Mimo> carriers = _village.Evtador;
             bool any = false;
             for (int i = 0; i < resources.Count; i++) {
                 if (_missing[i] <= 0f) continue;
-                float held = crate.Get(resources[i]);
+                float held = stockpile.Get(resources[i]);
                 // Loads carried by evtador count toward what is held, as well as the stockpile.
                 for (int m = 0; m < carriers.Count; m++) if (carriers[m].CarriedResource == resources[i]) held += carriers[m].CarriedAmount;
                 _missing[i] = Math.Max(0f, _missing[i] - held);

@@ -995,11 +995,11 @@ namespace PribeVio.Simulation
         private void BuildYearReport(int year)
         {
             // The one _lastYear object is cleared and refilled each year. It is never replaced.
-            SeasonReport year_ = _lastYear;
+            SeasonReport yearReport = _lastYear;
             _hasLastYear = true;
-            year_.Clear();
-            year_.Year = year;
-            year_.IsYear = true;
+            yearReport.Clear();
+            yearReport.Year = year;
+            yearReport.IsYear = true;
 
             bool first = true;
             for (int i = 0; i < _pastSeasons.Count; i++)
@@ -1015,23 +1015,23 @@ namespace PribeVio.Simulation
                 // over every season of the year.
                 if (first)
                 {
-                    year_.StartDay = s.StartDay;
-                    year_.PopulationStart = s.PopulationStart;
-                    System.Array.Copy(s.StockStart, year_.StockStart, year_.StockStart.Length);
+                    yearReport.StartDay = s.StartDay;
+                    yearReport.PopulationStart = s.PopulationStart;
+                    System.Array.Copy(s.StockStart, yearReport.StockStart, yearReport.StockStart.Length);
                     first = false;
                 }
 
-                year_.Days += s.Days;
-                year_.Births += s.Births;
-                year_.Deaths += s.Deaths;
-                year_.Arrivals += s.Arrivals;
-                year_.Departures += s.Departures;
-                year_.PopulationEnd = s.PopulationEnd;
-                System.Array.Copy(s.StockEnd, year_.StockEnd, year_.StockEnd.Length);
-                for (int r = 0; r < year_.Gained.Length; r++)
+                yearReport.Days += s.Days;
+                yearReport.Births += s.Births;
+                yearReport.Deaths += s.Deaths;
+                yearReport.Arrivals += s.Arrivals;
+                yearReport.Departures += s.Departures;
+                yearReport.PopulationEnd = s.PopulationEnd;
+                System.Array.Copy(s.StockEnd, yearReport.StockEnd, yearReport.StockEnd.Length);
+                for (int r = 0; r < yearReport.Gained.Length; r++)
                 {
-                    year_.Gained[r] += s.Gained[r];
-                    year_.Used[r] += s.Used[r];
+                    yearReport.Gained[r] += s.Gained[r];
+                    yearReport.Used[r] += s.Used[r];
                 }
             }
         }
@@ -1184,8 +1184,8 @@ namespace PribeVio.Simulation
 
             // Half of the working hours are counted as harvesting time. Example: work from 8 to 18
             // gives 300 minutes.
-            float taken = (Settings.WorkEndHour - Settings.WorkStartHour) * 60f * HarvestTimeShare;
-            float able = building.Workers.Count * taken / minutes;
+            float harvestMinutes = (Settings.WorkEndHour - Settings.WorkStartHour) * 60f * HarvestTimeShare;
+            float able = building.Workers.Count * harvestMinutes / minutes;
             // Hands limit the yield. When the workers can take less than the zone supplies, the
             // harvest is scaled down by able over supply, and it never goes above the full supply.
             return harvested * System.Math.Min(1f, able / supply);

@@ -188,11 +188,11 @@ namespace PribeVio.Simulation
                         continue;
                     }
 
-                    int pb = JobPriority(b.Def);
-                    int pbBest = JobPriority(best.Def);
+                    int priority = JobPriority(b.Def);
+                    int bestPriority = JobPriority(best.Def);
                     // A lower JobPriority value wins. On equal priority the building with more
                     // open jobs wins, and a full tie keeps the earlier building.
-                    if (pb < pbBest || (pb == pbBest && b.OpenJobs > best.OpenJobs))
+                    if (priority < bestPriority || (priority == bestPriority && b.OpenJobs > best.OpenJobs))
                     {
                         best = b;
                     }
@@ -353,16 +353,16 @@ namespace PribeVio.Simulation
                     IReadOnlyList<Mimo> lent = b.LentOut;
                     // The last lent-out Mimo is chosen before any of the building's own workers. A
                     // null result means nobody is left to remove, which ends the loop.
-                    Mimo j = lent.Count > 0 ? lent[lent.Count - 1] : LastOwnWorker(b);
-                    if (j == null)
+                    Mimo released = lent.Count > 0 ? lent[lent.Count - 1] : LastOwnWorker(b);
+                    if (released == null)
                     {
                         break;
                     }
 
-                    ForgetLoan(j);
+                    ForgetLoan(released);
                     // The Mimo is left without a workplace. AssignmentsDirty asks for assignments
                     // to be redone so they get a job elsewhere.
-                    ChangeWorkplace(j, null);
+                    ChangeWorkplace(released, null);
                     AssignmentsDirty = true;
                 }
 
@@ -1068,9 +1068,9 @@ namespace PribeVio.Simulation
             NoteGiftTrigger(TeamGiftPrefix + serverId.ToString());
             // Checked before Deliver so the event can report that the gift did not fit in storage
             // and went into a crate.
-            bool alreadyCrated = FreeInStorages(resource) < amount;
+            bool inCrate = FreeInStorages(resource) < amount;
             Deliver(resource, amount);
-            Events.Add(new SimulationEvent(Clock.Tick, SimulationEventType.TeamGiftReceived, -1, resource.Id, (int)amount, alreadyCrated ? 1 : 0));
+            Events.Add(new SimulationEvent(Clock.Tick, SimulationEventType.TeamGiftReceived, -1, resource.Id, (int)amount, inCrate ? 1 : 0));
             return TradeResult.Ok;
         }
 

@@ -176,12 +176,12 @@ public sealed partial class Village
             if (target == null || Staff(b) >= Staff(target)) target = b;
         }
         if (target == null) return false;
-        var keepers = target.Workers;
-        for (int i = keepers.Count - 1; i >= 0; i--)
+        var workers = target.Workers;
+        for (int i = workers.Count - 1; i >= 0; i--)
         {
             // Skips workers borrowed from elsewhere. Own members are released first, newest first.
-            if (keepers[i].LentFrom != null) continue;
-            return UnassignWorker(keepers[i]);
+            if (workers[i].LentFrom != null) continue;
+            return UnassignWorker(workers[i]);
         }
         // Only if no own member is left does one of this building's lent-out workers get recalled,
         // the last one lent first.

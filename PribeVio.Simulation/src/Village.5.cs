@@ -52,19 +52,19 @@ public sealed partial class Village
             ticksRng,
             GameClock.TicksAt(0, settings.StartHour));
 
-        var woodCircle = definitions.Building(settings.CenterBuildingId);
+        var centerDef = definitions.Building(settings.CenterBuildingId);
         // Integer halves centre the footprint on map.Center. With an odd size, the extra tile
         // falls on the positive side.
-        var origin = map.Center.Offset(-woodCircle.Width / 2, -woodCircle.Height / 2);
+        var origin = map.Center.Offset(-centerDef.Width / 2, -centerDef.Height / 2);
 
         // The centre must fit the generated clearing. There is no fallback position, so an
         // unsuitable map aborts creation.
-        if (village.CheckFootprint(woodCircle, origin) != PlacementResult.Ok)
+        if (village.CheckFootprint(centerDef, origin) != PlacementResult.Ok)
         {
             throw new InvalidOperationException("La clairière centrale ne peut pas accueillir le centre du village.");
         }
 
-        village.Center = village.Build(woodCircle, origin, underConstruction: false);
+        village.Center = village.Build(centerDef, origin, underConstruction: false);
 
 
         // Crates are placed only after Center is set, because PlaceStarterCrate searches around
@@ -155,19 +155,19 @@ public sealed partial class Village
             // midi, bal et défilé se passeraient place vide.
             settings.NextFestivalStartTick(0));
 
-        var woodCircle = definitions.Building(settings.CenterBuildingId);
-        var origin = map.Center.Offset(-woodCircle.Width / 2, -woodCircle.Height / 2);
+        var centerDef = definitions.Building(settings.CenterBuildingId);
+        var origin = map.Center.Offset(-centerDef.Width / 2, -centerDef.Height / 2);
 
-        if (village.CheckFootprint(woodCircle, origin) != PlacementResult.Ok)
+        if (village.CheckFootprint(centerDef, origin) != PlacementResult.Ok)
         {
             throw new InvalidOperationException("La clairière centrale ne peut pas accueillir le centre du village.");
         }
 
-        village.Center = village.Build(woodCircle, origin, underConstruction: false);
+        village.Center = village.Build(centerDef, origin, underConstruction: false);
 
         // Chaque localisation posée sur la place, côté dégagé laissé libre pour les fêtes.
         var offset = Math.Max(settings.RondeMinRadius, mimoCount * settings.RondeSpacing / (2 * MathF.PI))
-                   + Math.Max(woodCircle.Width, woodCircle.Height) * 0.5f + 5f;
+                   + Math.Max(centerDef.Width, centerDef.Height) * 0.5f + 5f;
 
         for (var index = 0; index < buildings.Count; index++)
         {
@@ -365,8 +365,8 @@ public sealed partial class Village
     /// <summary>Terrain marqué chemin, ou bâtiment posé qui sert de chemin.</summary>
     public bool HasPathAt(GridPos p)
     {
-        return Map.InBounds(p) && (Map.HasPath(p) || TryGetBuilding(Map.GetBuildingId(p), out var plank)
-            && plank!.Def.PathKind != PathKind.None);
+        return Map.InBounds(p) && (Map.HasPath(p) || TryGetBuilding(Map.GetBuildingId(p), out var building)
+            && building!.Def.PathKind != PathKind.None);
     }
 
     /// <summary>

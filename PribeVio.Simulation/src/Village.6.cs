@@ -875,11 +875,11 @@ namespace PribeVio.Simulation
                 result.Buildings++;
                 // A building without a specialty that makes more than this resource counts only
                 // the workers currently harvesting it.
-                bool countWorkers = building.Specialty == null && !ProducesOnly(building.Def, resource);
+                bool onlyCurrentHarvesters = building.Specialty == null && !ProducesOnly(building.Def, resource);
                 var workers = building.Workers;
                 for (int m = 0; m < workers.Count; m++)
                 {
-                    if (!countWorkers || CurrentHarvest(workers[m]) == resource) result.Workers++;
+                    if (!onlyCurrentHarvesters || CurrentHarvest(workers[m]) == resource) result.Workers++;
                 }
             }
             return result;

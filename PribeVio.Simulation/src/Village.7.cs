@@ -721,7 +721,7 @@ namespace PribeVio.Simulation
             }
 
             IReadOnlyList<Mimo> members = household.Members;
-            GridPos campfire = SpotNearCenter(members[0].Id);
+            GridPos householdSpot = SpotNearCenter(members[0].Id);
             int index = 0;
             for (int i = 0; i < members.Count; i++)
             {
@@ -733,8 +733,8 @@ namespace PribeVio.Simulation
 
             // Members fill a two-wide grid from the spot of the first member: indices 0,1 on the
             // first row, 2,3 on the next. A blocked tile falls back to the shared spot.
-            GridPos spot = campfire.Offset(index % 2, index / 2);
-            return Pathfinder.IsWalkable(spot) ? spot : campfire;
+            GridPos spot = householdSpot.Offset(index % 2, index / 2);
+            return Pathfinder.IsWalkable(spot) ? spot : householdSpot;
         }
 
         internal Household FormHousehold(Mimo a, Mimo b)

@@ -187,7 +187,7 @@ public sealed partial class Village
         // Kinds not listed, such as AllWell, score their severity alone.
         int rank = advice.Severity * 100;
         bool winter = IsWinter;
-        bool lateSummer = Season == Season.Autumn;
+        bool autumn = Season == Season.Autumn;
         switch (advice.Kind)
         {
             case AdviceKind.Hungry:
@@ -207,7 +207,7 @@ public sealed partial class Village
             case AdviceKind.WinterFood:
             case AdviceKind.WinterWood:
             {
-                rank += winter || lateSummer ? 55 : 30;
+                rank += winter || autumn ? 55 : 30;
                 break;
             }
 
@@ -323,12 +323,12 @@ public sealed partial class Village
             stocked += StockedInStorages(coal) * Settings.CharcoalHeatingWood;
         }
 
-        float burning = Production.AveragePerDay(wood, 7, out _);
-        float surplus = need - burning;
-        // Surplus is the nightly need less the wood still coming in. When it is at or below
+        float incoming = Production.AveragePerDay(wood, 7, out _);
+        float shortfall = need - incoming;
+        // Shortfall is the nightly need less the wood still coming in. When it is at or below
         // ShortageMinimumLossPerDay the store never runs out, which also avoids dividing by zero
         // or a negative. Example: need 10, incoming 4, 90 stocked gives 90 / 6 = 15 nights.
-        float nightsLeft = surplus > ShortageMinimumLossPerDay ? stocked / surplus : float.MaxValue;
+        float nightsLeft = shortfall > ShortageMinimumLossPerDay ? stocked / shortfall : float.MaxValue;
         if (nightsLeft < days)
         {
             int severity = nightsLeft < days * 0.6f ? 2 : 1;
@@ -363,10 +363,10 @@ public sealed partial class Village
         }
 
         // Once nobody could move in either, the ask is for more folk, not more jobs filled.
-        bool homeless = FreeHousing - ChildPopulation <= 0;
+        bool housingFull = FreeHousing - ChildPopulation <= 0;
         into.Add(new Advice
         {
-            Kind = homeless ? AdviceKind.WorkersShort : AdviceKind.JobsOpen,
+            Kind = housingFull ? AdviceKind.WorkersShort : AdviceKind.JobsOpen,
             Severity = 1,
             Count = openSlots,
             Value = _evtador.Count,
@@ -1126,7 +1126,7 @@ public sealed partial class Village
         // the middle one repeating, total is 5; a roll of 3.5 leaves 0.5 after the first, skips
         // the second, and goes below zero on the third, so index 2 wins.
         float roll = random.NextFloat() * total;
-        int firstEligible = -1;
+        int lastEligible = -1;
         for (int i = 0; i < prizes.Count; i++)
         {
             if (RepeatsLastGift(prizes[i]))
@@ -1134,7 +1134,7 @@ public sealed partial class Village
                 continue;
             }
 
-            firstEligible = i;
+            lastEligible = i;
             roll -= prizes[i].Weight;
             if (roll < 0f)
             {
@@ -1142,9 +1142,9 @@ public sealed partial class Village
             }
         }
 
-        // The variable is set on every eligible prize, so it ends on the last eligible one. That
+        // lastEligible is set on every eligible prize, so it ends on the last eligible one. That
         // prize takes a roll left at zero or above by float rounding.
-        return firstEligible;   // float slack at the top of the weights
+        return lastEligible;   // float slack at the top of the weights
     }
 
     private bool RepeatsLastGift(GiftPrize prize) => _lastGiftKey != null && _lastGiftKey == GiftKey(prize);
@@ -1166,12 +1166,12 @@ public sealed partial class Village
         }
 
         // While the prize's resource isn't unlocked yet, its fallback stands in, when it has one.
-        if (IsResourceUnlocked(resource) || prize.FallbackId == null || !Definitions.TryGetResource(prize.FallbackId, out ResourceDef safety))
+        if (IsResourceUnlocked(resource) || prize.FallbackId == null || !Definitions.TryGetResource(prize.FallbackId, out ResourceDef fallback))
         {
             return resource;
         }
 
-        return safety;
+        return fallback;
     }
 
     /// <summary>

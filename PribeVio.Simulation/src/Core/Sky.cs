@@ -44,11 +44,11 @@ public static class Sky
     public static float MoonAngle(Moon moon, double hours)
     {
         // Any value other than Blue takes the red moon's period and start angle.
-        double speed = moon == Moon.Blue ? BlueMoonOrbitHours : RedMoonOrbitHours;
+        double periodHours = moon == Moon.Blue ? BlueMoonOrbitHours : RedMoonOrbitHours;
         double start = moon == Moon.Blue ? BlueMoonStartAngle : RedMoonStartAngle;
         // At hour 0 each moon sits at its start angle. The blue moon returns to 150 every 21
         // hours.
-        return Wrap((360.0 * hours / speed) + start);
+        return Wrap((360.0 * hours / periodHours) + start);
     }
 
     /// <summary>Height of an orbiting element above the horizon at <paramref name="angle"/> degrees, in [-1, 1].</summary>

@@ -272,8 +272,8 @@ public sealed class GameDefinitions
             return;
         }
         // Footprint as long side by short side, whatever the orientation. For example, a 2×3
-        // building gives long_ 3 and thick 2.
-        int long_ = Math.Max(building.Width, building.Height);
+        // building gives longSide 3 and thick 2.
+        int longSide = Math.Max(building.Width, building.Height);
         int thick = Math.Min(building.Width, building.Height);
         int types = building.IsTypedStorage ? building.MaxTypeSlots : building.StockResources.Length;
         // Untyped stock uses two cells per stock cell. For example, StockCellCount 2 gives 4
@@ -283,8 +283,8 @@ public sealed class GameDefinitions
         // storage. Otherwise the building must be 2 thick with at least one column left free. For
         // example, 3×2 with StockColumns 1 passes (3 - 1 ≥ 1). Untyped stock also cannot sit on a
         // building that grows when upgraded.
-        if (!(building.StockBehind ? building.StockColumns == 0 && building.Width == building.Height && long_ >= 2 && !building.IsTypedStorage
-            : thick == 2 && long_ - building.StockColumns >= 1)
+        if (!(building.StockBehind ? building.StockColumns == 0 && building.Width == building.Height && longSide >= 2 && !building.IsTypedStorage
+            : thick == 2 && longSide - building.StockColumns >= 1)
             || cells < types || types < 1 || (building.MaxLevel > 1 && building.GrowsWhenUpgraded && !building.IsTypedStorage))
         {
             throw new InvalidOperationException($"Les cases de stock du bâtiment « {building.Id} » ne tiennent pas dans son emprise.");
@@ -328,11 +328,11 @@ public sealed class GameDefinitions
             ok = tier.TypeSlots >= 1 && tier.CapacityPerType > 0 && tier.Width >= 1 && tier.Height >= 1;
             if (ok && level > 0)
             {
-                var above = tiers[level - 1];
+                var previous = tiers[level - 1];
                 // A tier may be the previous one rotated; for example, 3×2 after 2×3 passes. Cells
                 // and slots may stay the same, but the cost factor must strictly rise.
-                ok = (tier.Width >= above.Width && tier.Height >= above.Height || tier.Width >= above.Height && tier.Height >= above.Width)
-                    && tier.Cells >= above.Cells && tier.TypeSlots >= above.TypeSlots && tier.TotalCostFactor > above.TotalCostFactor;
+                ok = (tier.Width >= previous.Width && tier.Height >= previous.Height || tier.Width >= previous.Height && tier.Height >= previous.Width)
+                    && tier.Cells >= previous.Cells && tier.TypeSlots >= previous.TypeSlots && tier.TotalCostFactor > previous.TotalCostFactor;
             }
         }
         if (!ok)

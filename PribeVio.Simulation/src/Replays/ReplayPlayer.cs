@@ -125,15 +125,15 @@ namespace PribeVio.Simulation.Replays
         {
             GameClock clock = Village.Clock;
             if (!clock.IsStartOfDay) return;
-            List<ReplayCheckpoint> cps = Replay.Checkpoints;
+            List<ReplayCheckpoint> checkpoints = Replay.Checkpoints;
             // Checkpoints for days before the current one are skipped, so a jump in the clock does
             // not stall the cursor on an old entry.
-            while (_nextCheckpoint < cps.Count && cps[_nextCheckpoint].Day < clock.Day)
+            while (_nextCheckpoint < checkpoints.Count && checkpoints[_nextCheckpoint].Day < clock.Day)
                 _nextCheckpoint++; // les empreintes déjà dépassées sont sautées
-            if (_nextCheckpoint >= cps.Count || cps[_nextCheckpoint].Day != clock.Day) return;
+            if (_nextCheckpoint >= checkpoints.Count || checkpoints[_nextCheckpoint].Day != clock.Day) return;
             // Only the first mismatch is kept; later days keep advancing the cursor without
             // overwriting DesyncDay.
-            if (DesyncDay < 0 && Village.ComputeStateHash() != cps[_nextCheckpoint].Hash) DesyncDay = clock.Day;
+            if (DesyncDay < 0 && Village.ComputeStateHash() != checkpoints[_nextCheckpoint].Hash) DesyncDay = clock.Day;
             _nextCheckpoint++;
         }
 

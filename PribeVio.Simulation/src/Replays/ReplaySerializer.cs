@@ -141,8 +141,8 @@ namespace PribeVio.Simulation.Replays
                     if (Checksum(body) != checksum)
                         throw new SaveFormatException("Partie enregistrée abîmée : la somme de contrôle ne correspond pas.");
 
-                    var body2 = new ReplayReader(body);
-                    ReadBody(body2, replay);
+                    var bodyReader = new ReplayReader(body);
+                    ReadBody(bodyReader, replay);
                     return replay;
                 }
             });

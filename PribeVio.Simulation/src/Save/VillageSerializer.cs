@@ -588,19 +588,19 @@ namespace PribeVio.Simulation.Save
                 float carried = version >= 62 ? r.ReadSingle() : 0;
                 // A ParcelIn trade may have no give resource, and a ParcelOut trade no want resource.
                 // The -1 lower bounds below allow exactly those two cases.
-                bool kindKnown = kindIndex != (int)TradeKind.ParcelIn;
-                bool destinationKnown = kindIndex != (int)TradeKind.ParcelOut;
+                bool needsGive = kindIndex != (int)TradeKind.ParcelIn;
+                bool needsWant = kindIndex != (int)TradeKind.ParcelOut;
                 // Resource indexes refer to the saved table; state goes from 0 to 7 and kind from
                 // 0 to 2. The "!(x >= 0)" tests also reject NaN.
-                if (giveIndex < (kindKnown ? 0 : -1) || giveIndex >= saved.Resources.Length || wantIndex < (destinationKnown ? 0 : -1) || wantIndex >= saved.Resources.Length
+                if (giveIndex < (needsGive ? 0 : -1) || giveIndex >= saved.Resources.Length || wantIndex < (needsWant ? 0 : -1) || wantIndex >= saved.Resources.Length
                     || state < 0 || state > 7 || kindIndex < 0 || kindIndex > 2 || !(giveAmount >= 0) || !(wantAmount >= 0) || !(picked >= 0) || !(carried >= 0))
                     throw new SaveFormatException("Sauvegarde abîmée : échange incohérent.");
                 ResourceDef give = giveIndex < 0 ? null : saved.Resources[giveIndex];
                 ResourceDef want = wantIndex < 0 ? null : saved.Resources[wantIndex];
                 // The index was valid but the game no longer knows the resource, so the trade is
                 // skipped rather than failing the load.
-                if (kindKnown && give == null) continue;
-                if (destinationKnown && want == null) continue;
+                if (needsGive && give == null) continue;
+                if (needsWant && want == null) continue;
                 village.TradeList.Add(new TradeShipment
                 {
                     Id = id, ServerId = server, IsMyOffer = mine, Give = give, GiveAmount = giveAmount,
@@ -1775,8 +1775,8 @@ namespace PribeVio.Simulation.Save
                         // An untyped resource keeps nothing; a typed one keeps up to one slot's
                         // capacity. The rest, limited to what is not reserved, goes to the bucket.
                         float keep = storage.HasType(resource) ? storage.CapacityPerType : 0f;
-                        float half = Math.Min(storage.Get(resource) - keep, storage.Available(resource));
-                        if (half > 0) bucket[r] += storage.Take(resource, half);
+                        float excess = Math.Min(storage.Get(resource) - keep, storage.Available(resource));
+                        if (excess > 0) bucket[r] += storage.Take(resource, excess);
                     }
                 }
             }
@@ -1818,17 +1818,17 @@ namespace PribeVio.Simulation.Save
                 BuildingDef def = building.Def;
                 if (def.Crop == null && def.Herd == null) continue;
                 // A crop building refunds the field cost, anything else the pen cost.
-                ResourceAmount[] halfCost = def.Crop != null ? LegacyFieldCost : LegacyPenCost;
+                ResourceAmount[] refundCost = def.Crop != null ? LegacyFieldCost : LegacyPenCost;
                 if (building.IsUnderConstruction)
                     // What has already been delivered is given back.
                     for (int j = 0; j < def.Cost.Length; j++) bucket[definitions.Resource(def.Cost[j].ResourceId).Index] += building.Delivered(j);
                 else
                     // A finished building gives back its legacy cost.
-                    for (int j = 0; j < halfCost.Length; j++)
+                    for (int j = 0; j < refundCost.Length; j++)
                     {
                         ResourceDef resource;
                         // Refund resources missing from the current definitions are skipped.
-                        if (definitions.TryGetResource(halfCost[j].ResourceId, out resource)) bucket[resource.Index] += halfCost[j].Amount;
+                        if (definitions.TryGetResource(refundCost[j].ResourceId, out resource)) bucket[resource.Index] += refundCost[j].Amount;
                     }
                 if (def.Crop != null && building.CropPhase == CropPhase.Ripe) bucket[def.Crop.Crop.Index] += building.CropStock;
                 Storage storage = building.Storage ?? building.PendingStorage;
@@ -1971,12 +1971,12 @@ namespace PribeVio.Simulation.Save
                 NodeDef def = saved.Node(r.ReadInt());
                 GridPos pos = ReadPosOnMap(r, map);
                 // The stored amount: compact from format 27 on, a plain float before.
-                float node2 = version >= 27 ? ReadWholeOrExact(r) : r.ReadSingle();
+                float amount = version >= 27 ? ReadWholeOrExact(r) : r.ReadSingle();
                 int reservedBy = r.ReadInt();
                 int unreachableMapVersion = r.ReadInt();
                 // Before format 19 the capacity was not stored, so it is the larger of the
                 // definition's capacity and the amount.
-                float capacityWhole = Math.Max(def.Capacity, node2);
+                float capacity = Math.Max(def.Capacity, amount);
                 float size = 1f;
                 int idleDays = 0;
                 bool felled = false;
@@ -1984,7 +1984,7 @@ namespace PribeVio.Simulation.Save
                 {
                     int whole = r.ReadInt();
                     // The same whole-or-exact encoding as WriteMap.
-                    capacityWhole = whole == -1 ? r.ReadSingle() : whole;
+                    capacity = whole == -1 ? r.ReadSingle() : whole;
                     size = r.ReadByte() / 255f;
                     idleDays = r.ReadInt();
                     // An idle-days value of -1 marks a removed node, which must have no amount, no
@@ -1992,8 +1992,8 @@ namespace PribeVio.Simulation.Save
                     felled = idleDays == -1;
                     if (felled) idleDays = 0;
                     // The amount may not be greater than the capacity.
-                    if (capacityWhole < 0 || node2 < 0 || node2 > capacityWhole || idleDays < 0
-                        || (felled && (node2 != 0 || reservedBy != -1)))
+                    if (capacity < 0 || amount < 0 || amount > capacity || idleDays < 0
+                        || (felled && (amount != 0 || reservedBy != -1)))
                         throw new SaveFormatException("Sauvegarde abîmée : nœud impossible.");
                 }
                 // Growth days left, with the killed flag in the lowest bit since format 26.
@@ -2011,8 +2011,8 @@ namespace PribeVio.Simulation.Save
                 {
                     // Only one live node per tile; removed nodes are not checked.
                     if (map.GetNode(pos) != null) throw new SaveFormatException("Sauvegarde abîmée : deux nœuds sur la même case.");
-                    node = map.AppendNode(def, pos, node2);
-                    node.Restore(node2, capacityWhole, size);
+                    node = map.AppendNode(def, pos, amount);
+                    node.Restore(amount, capacity, size);
                 }
                 links.NodeReservedBy[i] = reservedBy;
                 node.UnreachableMapVersion = unreachableMapVersion;
@@ -2081,7 +2081,7 @@ namespace PribeVio.Simulation.Save
             int count = r.ReadCount();
             links.Residents = new int[count][];
             links.Workers = new int[count][];
-            int legacyStorages = 0;
+            int constructionSites = 0;
 
             for (int i = 0; i < count; i++)
             {
@@ -2121,21 +2121,21 @@ namespace PribeVio.Simulation.Save
                 if (!map.InBounds(pos) || !map.InBounds(pos.Offset(width - 1, height - 1)))
                     throw new SaveFormatException($"Sauvegarde abîmée : le bâtiment {id} dépasse de la carte.");
 
-                bool building = r.ReadBoolean();
+                bool underConstruction = r.ReadBoolean();
                 // Counts buildings under construction; used only to reserve storage list capacity.
-                if (building) legacyStorages++;
+                if (underConstruction) constructionSites++;
                 // The delivery share is read only for buildings under construction, matching
                 // WriteBuildings.
-                Building restored = building
+                Building restored = underConstruction
                     ? new Building(id, def, pos, r.ReadSingle(), modern: false)
                     : new Building(id, def, pos);
                 restored.WorkFactor = village.ConstructionWorkFactor(def);
                 restored.Width = width;
                 restored.Height = height;
                 restored.InputCapacity = def.Craft != null && def.Craft.Input != null ? village.Settings.CraftInputCapacity : 0f;
-                // Upgrade in progress: target level, then its work.
+                // Upgrade in progress: target level, then its delivery share.
                 int savedLevel = 0;
-                float upgradeWork = 0;
+                float upgradeDeliveryShare = 0;
                 if (version >= 15)
                 {
                     savedLevel = r.ReadInt();
@@ -2144,9 +2144,9 @@ namespace PribeVio.Simulation.Save
                         // A target level must be 2 or more and within the definition's maximum,
                         // which converted depots may exceed. It is not allowed on a building still
                         // under construction.
-                        if (savedLevel < 2 || savedLevel > def.MaxLevel && !converted || building)
+                        if (savedLevel < 2 || savedLevel > def.MaxLevel && !converted || underConstruction)
                             throw new SaveFormatException($"Sauvegarde abîmée : amélioration impossible pour le bâtiment {id} (niveau {savedLevel}).");
-                        upgradeWork = r.ReadSingle();
+                        upgradeDeliveryShare = r.ReadSingle();
                     }
                 }
                 float constructionWork = r.ReadSingle();
@@ -2182,7 +2182,7 @@ namespace PribeVio.Simulation.Save
                 }
                 // The upgrade is restored before the construction state, which then uses the
                 // delivered arrays.
-                if (savedLevel != 0) restored.RestoreUpgrade(savedLevel, upgradeWork, village.Settings.UpgradeMinCostPerCapacity);
+                if (savedLevel != 0) restored.RestoreUpgrade(savedLevel, upgradeDeliveryShare, village.Settings.UpgradeMinCostPerCapacity);
                 restored.RestoreConstruction(constructionWork, delivered, incoming, waiting);
                 restored.EntryTile = entry;
                 restored.IsLackingResources = r.ReadBoolean();
@@ -2274,7 +2274,7 @@ namespace PribeVio.Simulation.Save
                     Storage loaded = ReadStorage(r, version, village, restored, saved);
                     // The construction flag decides whether the store goes live or stays pending,
                     // mirroring WriteBuildings.
-                    if (building) restored.PendingStorage = loaded; else restored.Storage = loaded;
+                    if (underConstruction) restored.PendingStorage = loaded; else restored.Storage = loaded;
                 }
                 if (r.ReadBoolean())
                 {
@@ -2304,13 +2304,12 @@ namespace PribeVio.Simulation.Save
             // Before format 3, Migrate sets the next id from the building count.
             if (version >= 3) village.NextBuildingId = savedNextId;
 
-            int centreIndex = r.ReadInt();
-            // The centre is resolved by building id. The variable name says index, but
-            // FindBuilding looks up an id.
-            village.Center = centreIndex == -1 ? null : FindBuilding(village, centreIndex);
+            int centreId = r.ReadInt();
+            // The centre is resolved by building id.
+            village.Center = centreId == -1 ? null : FindBuilding(village, centreId);
 
             int storageListCount = r.ReadCount();
-            village.StorageList.Capacity = Math.Max(village.StorageList.Capacity, storageListCount + legacyStorages);
+            village.StorageList.Capacity = Math.Max(village.StorageList.Capacity, storageListCount + constructionSites);
             for (int i = 0; i < storageListCount; i++)
             {
                 // Every listed building must have a live store. Pending stores of buildings under
@@ -2776,13 +2775,13 @@ namespace PribeVio.Simulation.Save
             // Village level: since format 24 only the age is stored, the minor part must be zero.
             if (version >= 14)
             {
-                int savedEpoch = r.ReadInt(), savedAge = r.ReadInt();
-                if (savedEpoch < 1 || savedAge < 0 || version >= 24 && savedAge != 0)
-                    throw new SaveFormatException($"Sauvegarde abîmée : niveau du village impossible ({savedEpoch}.{savedAge}).");
+                int savedAge = r.ReadInt(), savedMinor = r.ReadInt();
+                if (savedAge < 1 || savedMinor < 0 || version >= 24 && savedMinor != 0)
+                    throw new SaveFormatException($"Sauvegarde abîmée : niveau du village impossible ({savedAge}.{savedMinor}).");
                 // Format 24 and later store the age; older saves keep the legacy level, which
                 // MigrateLevelsToResearch turns into research.
-                if (version >= 24) village.RestoreAge(savedEpoch);
-                else village.RestoreLegacyLevel(new LevelNumber(savedEpoch, savedAge));
+                if (version >= 24) village.RestoreAge(savedAge);
+                else village.RestoreLegacyLevel(new LevelNumber(savedAge, savedMinor));
                 int offeringCount = r.ReadCount();
                 for (int i = 0; i < offeringCount; i++)
                 {

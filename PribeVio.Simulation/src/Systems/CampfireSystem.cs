@@ -111,10 +111,10 @@ internal static class CampfireSystem
                 continue;
             // Enjoyment at or near full means it was reset last tick, i.e. the villager sat here
             // without a break; 1.5 times the decay leaves slack for float rounding.
-            bool lit = mimo.CampfireEnjoyment
-                       >= 1f - 1.5f * decay;
+            bool satWithoutBreak = mimo.CampfireEnjoyment
+                                   >= 1f - 1.5f * decay;
             mimo.CampfireWasLit = mimo.Campfire.IsLit
-                                  || (lit && mimo.CampfireWasLit);
+                                  || (satWithoutBreak && mimo.CampfireWasLit);
             mimo.CampfireEnjoyment = 1f;
         }
     }

@@ -282,7 +282,7 @@ namespace PribeVio.Simulation.Systems
             IReadOnlyList<Storage> all = village.Storages;
             Storage bestSource = null;
             ResourceDef bestResource = null;
-            float bestTarget = 0f;
+            float bestGap = 0f;
             for (int i = 0; i < resources.Count; i++)
             {
                 ResourceDef resource = resources[i];
@@ -312,7 +312,7 @@ namespace PribeVio.Simulation.Systems
                 float gap = senderFill - receiverFill;
                 // The gap must reach the minimum, and it must beat the best resource so far by
                 // more than Epsilon.
-                if (gap < settings.HaulerBalanceMinFillGap - Epsilon || gap <= bestTarget + Epsilon)
+                if (gap < settings.HaulerBalanceMinFillGap - Epsilon || gap <= bestGap + Epsilon)
                     continue;
                 float senderCapacity = BalanceCapacity(sender, resource), receiverCapacity = BalanceCapacity(receiver, resource);
                 // Skip when the amount that would even the two out is below the minimum number of loads.
@@ -326,7 +326,7 @@ namespace PribeVio.Simulation.Systems
                 // counts every incoming load.
                 if (receiver.FreeFor(resource) - Incoming(village, receiver, receiver.IsTyped ? resource : null) < cart - Epsilon)
                     continue;
-                bestTarget = gap;
+                bestGap = gap;
                 bestSource = sender;
                 bestResource = resource;
             }

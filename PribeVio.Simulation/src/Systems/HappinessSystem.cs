@@ -16,13 +16,13 @@ namespace PribeVio.Simulation.Systems
             SimulationSettings settings = village.Settings;
             // Response per hour is spread over 60 ticks and capped at 1 so a step can never
             // overshoot the target.
-            float perHour = System.Math.Min(1f, settings.HappinessResponsePerHour
+            float perTick = System.Math.Min(1f, settings.HappinessResponsePerHour
                 * (1f / 60f));
 
             // Hunger in winter uses a stronger pull, also capped at 1 so happiness lands on the
             // target at most.
             float winterDrift = System.Math.Min(
-                1f, perHour * settings.WinterHungerGloomFactor);
+                1f, perTick * settings.WinterHungerGloomFactor);
             bool winter = village.Season == Season.Winter;
 
             List<Building> monuments = village.MonumentList;
@@ -47,7 +47,7 @@ namespace PribeVio.Simulation.Systems
                 // Faster drift applies only downward: a winter-hungry mimo falls faster but
                 // recovers at the normal rate.
                 bool starving = target < mimo.Happiness && NeedsSystem.IsWinterHungry(settings, mimo, winter);
-                mimo.Happiness += (target - mimo.Happiness) * (starving ? winterDrift : perHour);
+                mimo.Happiness += (target - mimo.Happiness) * (starving ? winterDrift : perTick);
             }
         }
 

@@ -58,9 +58,9 @@ namespace PribeVio.Simulation.Systems
             mourning.Count = count;
 
             // The returned count is the mourners at the heart, which sizes the central ring.
-            int count2 = GatheringPlaces.Choose(village, mourning.Branches);
-            mourning.MournerCount = count2;
-            mourning.RingRadius = village.Settings.RondeRadiusFor(count2);
+            int mournerCount = GatheringPlaces.Choose(village, mourning.Branches);
+            mourning.MournerCount = mournerCount;
+            mourning.RingRadius = village.Settings.RondeRadiusFor(mournerCount);
             LayoutTree(village);
 
             int treeSlot = 0;
@@ -119,7 +119,7 @@ namespace PribeVio.Simulation.Systems
             float radius = branch?.Radius ?? mourning.RingRadius;
 
             mimo.DanceSlot = slot;
-            float ex = radius;
+            float placeRadius = radius;
             // The first circleCount slots are spaced evenly around the circle; e.g. 8 slots put
             // slot 2 at 90 degrees.
             if (slot < circleCount)
@@ -129,11 +129,11 @@ namespace PribeVio.Simulation.Systems
                 // Later slots fill the inner area, indexed from zero among the inner mourners.
                 Festival.InnerPlace(slot - circleCount, count - circleCount,
                     branch?.InnerMinRadius ?? mourning.InnerMinRadius, radius,
-                    0, out float angle, out ex);
+                    0, out float angle, out placeRadius);
                 mimo.DanceAngle = angle;
             }
             mimo.DanceTile = FestivalSystem.RondeTile(village,
-                branch?.Place ?? village.Center, mimo.DanceAngle, ex);
+                branch?.Place ?? village.Center, mimo.DanceAngle, placeRadius);
             mimo.IsDancing = false;
         }
 

@@ -15,13 +15,13 @@ namespace PribeVio.Simulation.Systems
         public static void Tick(Village village)
         {
             IReadOnlyList<Building> buildings = village.Buildings;
-            float stock = village.Settings.CraftInputCapacity;
+            float inputCapacity = village.Settings.CraftInputCapacity;
             // Input capacity is reset every tick from settings, so a change to the setting takes
             // effect on the next tick; buildings without a craft input get zero.
             for (int i = 0; i < buildings.Count; i++)
             {
                 buildings[i].InputCapacity = buildings[i].Def.Craft != null && buildings[i].Def.Craft.Input != null
-                    ? stock
+                    ? inputCapacity
                     : 0f;
             }
 

@@ -114,7 +114,7 @@ namespace PribeVio.Simulation.Systems
         /// <summary>Decides between delivering a load, fetching one, and having nothing to do.</summary>
         private static void Choose(Village village, Mimo mimo, Building post)
         {
-            TradeShipment incoming = village.CargoAt(post, TradeState.Loading);
+            TradeShipment outgoing = village.CargoAt(post, TradeState.Loading);
             // Both an amount and a resource are needed to count as carrying, so a leftover amount
             // with no resource is treated as empty.
             bool carrying = mimo.CarriedAmount > Epsilon && mimo.CarriedResource != null;
@@ -123,7 +123,7 @@ namespace PribeVio.Simulation.Systems
             {
                 // A carried good is taken to the post only if it matches the outgoing load; any
                 // other good goes to a store.
-                if (incoming != null && incoming.Give == mimo.CarriedResource)
+                if (outgoing != null && outgoing.Give == mimo.CarriedResource)
                 {
                     Go(mimo, post, WorkStep.GoingToStorage);
                 }
@@ -136,7 +136,7 @@ namespace PribeVio.Simulation.Systems
             }
 
             // Filling the outgoing load takes priority over unloading a delivery.
-            if (incoming != null && incoming.Picked < incoming.GiveAmount - Epsilon)
+            if (outgoing != null && outgoing.Picked < outgoing.GiveAmount - Epsilon)
             {
                 // When there is no storage building, goods are picked up at the post itself.
                 mimo.PickupPlace = village.NearestStorageBuilding(post.EntryTile, null) ?? post;
@@ -155,18 +155,18 @@ namespace PribeVio.Simulation.Systems
         private static void PickUp(Village village, Mimo mimo, Building post)
         {
             float load = village.Settings.TradeCarryLoad;
-            TradeShipment incoming = village.CargoAt(post, TradeState.Loading);
+            TradeShipment outgoing = village.CargoAt(post, TradeState.Loading);
             // The shipment is checked again on arrival, because another crew member may have taken
             // the last share during the walk.
             mimo.PickupPlace = null;
 
-            if (incoming != null && incoming.Picked < incoming.GiveAmount - Epsilon)
+            if (outgoing != null && outgoing.Picked < outgoing.GiveAmount - Epsilon)
             {
                 // Picked counts goods taken out, so with a load of 10 and 25 to give, the trips
                 // take 10, 10 and 5.
-                float amount = Math.Min(load, incoming.GiveAmount - incoming.Picked);
-                incoming.Picked += amount;
-                mimo.CarriedResource = incoming.Give;
+                float amount = Math.Min(load, outgoing.GiveAmount - outgoing.Picked);
+                outgoing.Picked += amount;
+                mimo.CarriedResource = outgoing.Give;
                 mimo.CarriedAmount = amount;
                 Go(mimo, post, WorkStep.GoingToStorage);
                 return;

@@ -249,16 +249,16 @@ public static class MapGenerator
     {
         var center = map.Center;
         var spots = new System.Collections.Generic.List<GridPos>();
-        int pondRadius = clearingRadius + 4;
-        const int maxAttempts = 15;
-        for (int y = center.Y - maxAttempts; y <= center.Y + maxAttempts; y++)
+        int minPondDistance = clearingRadius + 4;
+        const int searchRadius = 15;
+        for (int y = center.Y - searchRadius; y <= center.Y + searchRadius; y++)
         {
-            for (int x = center.X - maxAttempts; x <= center.X + maxAttempts; x++)
+            for (int x = center.X - searchRadius; x <= center.X + searchRadius; x++)
             {
                 var c = new GridPos(x, y);
                 // Pond centres lie in a ±15 square around the map centre, at least `clearingRadius
                 // + 4` away. Each one needs its whole 3×3 block free and on grass or forest.
-                if (c.ChebyshevDistance(center) < pondRadius) continue;
+                if (c.ChebyshevDistance(center) < minPondDistance) continue;
                 bool ok = true;
                 for (int dy = -1; dy <= 1 && ok; dy++)
                 {
@@ -275,12 +275,12 @@ public static class MapGenerator
         }
 
         if (spots.Count == 0) return;
-        var corner = spots[random.NextInt(spots.Count)];
+        var pondCenter = spots[random.NextInt(spots.Count)];
         for (int dy = -1; dy <= 1; dy++)
         {
             for (int dx = -1; dx <= 1; dx++)
             {
-                map.SetTerrain(corner.Offset(dx, dy), Terrain.Water);
+                map.SetTerrain(pondCenter.Offset(dx, dy), Terrain.Water);
             }
         }
 
@@ -352,18 +352,18 @@ public static class MapGenerator
 
                 // Noised by direction, not by position, so the shore wanders instead
                 // of repeating as rings.
-                float angle = distance > 0 ? dx / distance : 0f;
-                float angleY = distance > 0 ? dy / distance : 0f;
-                float hair = Noise.Fractal(
-                    angle * ShoreNoiseScale + 50f,
-                    angleY * ShoreNoiseScale + 50f,
+                float dirX = distance > 0 ? dx / distance : 0f;
+                float dirY = distance > 0 ? dy / distance : 0f;
+                float shoreNoise = Noise.Fractal(
+                    dirX * ShoreNoiseScale + 50f,
+                    dirY * ShoreNoiseScale + 50f,
                     seed ^ 0x2545F491u,
                     octaves: 3);
                 // Maps noise between 0.3 and 0.7 onto 0..1 and clamps the rest. A noise value of
                 // 0.5 gives 0.5, so with widths of 2 to 6 the shore is 4 cells wide in that
                 // direction.
-                float hairLevel = System.Math.Clamp((hair - 0.3f) / 0.4f, 0f, 1f);
-                float shoreWidth = shoreMin + (shoreMax - shoreMin) * hairLevel;
+                float shoreLevel = System.Math.Clamp((shoreNoise - 0.3f) / 0.4f, 0f, 1f);
+                float shoreWidth = shoreMin + (shoreMax - shoreMin) * shoreLevel;
                 // A cell is shore when it lies within `shoreWidth` of the rim. Everything farther
                 // than `radius` was already marked as outside.
                 zone[i] = (byte)(radius - distance < shoreWidth ? Shore : Land);
@@ -538,7 +538,7 @@ public static class MapGenerator
             parent[i] = -1;
         }
 
-        var units = new System.Collections.Generic.List<int>();
+        var nextLevel = new System.Collections.Generic.List<int>();
         queue.Clear();
         for (int i = 0; i < n; i++)
         {
@@ -551,7 +551,7 @@ public static class MapGenerator
         int level = 0;
         // A 0-1 breadth-first search. The cost is the number of unwalkable cells that must be dug.
         // `queue` holds the cells at the current level, and walkable neighbours join it at the
-        // same cost. `units` collects cells one dig more expensive for the next level.
+        // same cost. `nextLevel` collects cells one dig more expensive for the next level.
         while (found < 0 && queue.Count > 0)
         {
             // Settle the whole level before trying the next one: a region may straddle
@@ -571,8 +571,8 @@ public static class MapGenerator
                     // is already 0. The passage therefore stays inside land cells and never opens
                     // a way through the shore band.
                     if (zone[next] != Land) continue; // never past the shore into the void
-                    bool open = !map.TerrainAt(next).IsWalkable();
-                    int nextCost = level + (open ? 1 : 0);
+                    bool blocked = !map.TerrainAt(next).IsWalkable();
+                    int nextCost = level + (blocked ? 1 : 0);
                     if (nextCost >= cost[next]) continue;
                     cost[next] = nextCost;
                     parent[next] = cell;
@@ -585,13 +585,13 @@ public static class MapGenerator
                     // Cells reached by digging cost one more, so they wait for the next level.
                     // Cells reached over open ground are appended to the list being iterated and
                     // are handled in this same pass.
-                    if (open) units.Add(next);
+                    if (blocked) nextLevel.Add(next);
                     else queue.Add(next);
                 }
             }
 
-            (queue, units) = (units, queue);
-            units.Clear();
+            (queue, nextLevel) = (nextLevel, queue);
+            nextLevel.Clear();
             level++;
         }
 
